@@ -1,0 +1,25 @@
+using System;
+using System.Diagnostics.CodeAnalysis;
+
+namespace Bit.BevTools;
+
+/// <summary>
+/// Names the entry point type of a class, keeping that type's public parameterless constructor for
+/// trimming.
+/// </summary>
+[AttributeUsage(AttributeTargets.Class)]
+internal sealed class BevToolsEntryPointAttribute(
+                                                  [DynamicallyAccessedMembers(
+                                                      DynamicallyAccessedMemberTypes.PublicParameterlessConstructor
+                                                  )]
+                                                  Type entryPointType
+) : Attribute
+{
+    [DynamicallyAccessedMembers(
+        DynamicallyAccessedMemberTypes.PublicParameterlessConstructor
+    )]
+    public Type EntryPointType
+    {
+        get;
+    } = entryPointType;
+}

@@ -1,0 +1,16 @@
+using System;
+using System.Diagnostics.CodeAnalysis;
+using System.Runtime.CompilerServices;
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Web;
+using Microsoft.JSInterop;
+
+namespace Bit.BlazorUI
+{
+    public class BitAiRendererBoundaryParams : BitComponentBaseParams
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void UpdateParameters(BitAiRendererBoundary bitAiRendererBoundary)
+            => throw new NotSupportedException("Linked away");
+    }
+}

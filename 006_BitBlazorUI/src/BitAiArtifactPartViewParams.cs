@@ -1,0 +1,5 @@
+namespace Bit.BlazorUI;
+
+public partial class BitAiArtifactPartViewParams : BitComponentBaseParams
+{
+}

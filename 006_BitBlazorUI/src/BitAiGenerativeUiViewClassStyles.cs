@@ -1,0 +1,37 @@
+namespace Bit.BlazorUI;
+
+/// <summary>
+/// Custom CSS classes, CSS styles, and nested component styles for <see cref="BitAiGenerativeUiView"/>.
+/// </summary>
+public class BitAiGenerativeUiViewClassStyles
+{
+    /// <summary>
+    /// Custom CSS classes for the root message-part element.
+    /// </summary>
+    public string Root => throw new NotSupportedException("Linked away");
+
+    /// <summary>
+    /// Custom CSS classes for the registered UI host.
+    /// </summary>
+    public string Content => throw new NotSupportedException("Linked away");
+
+    /// <summary>
+    /// Parameters forwarded to the nested <see cref="BitTag"/> shown when no component is registered.
+    /// </summary>
+    public BitTagClassStyles Unregistered => throw new NotSupportedException("Linked away");
+
+    /// <summary>
+    /// Custom CSS classes for the diagnostics host.
+    /// </summary>
+    public string Diagnostics => throw new NotSupportedException("Linked away");
+
+    /// <summary>
+    /// Parameters forwarded to nested error tags.
+    /// </summary>
+    public BitTagClassStyles Error => throw new NotSupportedException("Linked away");
+
+    /// <summary>
+    /// Parameters forwarded to nested ignored-property tags.
+    /// </summary>
+    public BitTagClassStyles Ignored => throw new NotSupportedException("Linked away");
+}

@@ -1,0 +1,42 @@
+using System;
+
+namespace Bit.Belemetry;
+
+/// <summary>
+/// Configures durable browser outbox and retry settings.
+/// </summary>
+public sealed class BelemetryPersistenceOptions
+{
+    /// <summary>Backing store for <see cref="Enabled"/>.</summary>
+    private bool enabled = true;
+    /// <summary>Backing store for <see cref="Directory"/>.</summary>
+    private string? directory;
+    /// <summary>Backing store for <see cref="MaxBytes"/>.</summary>
+    private long maxBytes = 20L * 1024 * 1024;
+    /// <summary>Backing store for <see cref="BrowserMaxBytes"/>.</summary>
+    private long browserMaxBytes = 1024 * 1024;
+    /// <summary>Backing store for <see cref="MaxAge"/>.</summary>
+    private TimeSpan maxAge = TimeSpan.FromHours(48);
+    /// <summary>Backing store for <see cref="RetryInterval"/>.</summary>
+    private TimeSpan retryInterval = TimeSpan.FromMinutes(1);
+    /// <summary>Gets whether recoverable batches survive page reloads.</summary>
+    public bool Enabled => enabled;
+
+    /// <summary>Gets an optional host-specific storage directory.</summary>
+    public string? Directory => directory;
+
+    /// <summary>Gets the maximum persisted outbox size in bytes.</summary>
+    public long MaxBytes => maxBytes;
+
+    /// <summary>
+    /// Gets the maximum localStorage bytes persisted for browser diagnostics.
+    /// Default 1 MiB. 0 = unlimited.
+    /// </summary>
+    public long BrowserMaxBytes => browserMaxBytes;
+
+    /// <summary>Gets how long persisted batches are retained before expiry.</summary>
+    public TimeSpan MaxAge => maxAge;
+
+    /// <summary>Gets the interval between retries of persisted batches.</summary>
+    public TimeSpan RetryInterval => retryInterval;
+}

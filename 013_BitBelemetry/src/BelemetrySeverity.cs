@@ -1,0 +1,15 @@
+namespace Bit.Belemetry;
+
+/// <summary>
+/// Spaced values (1, 5, 9, 13, 17, 21) follow OpenTelemetry severity numbers.
+/// </summary>
+public enum BelemetrySeverity
+{
+    Unspecified = 0,
+    Trace = 1,
+    Debug = 5,
+    Info = 9,
+    Warn = 13,
+    Error = 17,
+    Fatal = 21
+}

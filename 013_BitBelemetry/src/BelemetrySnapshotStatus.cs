@@ -1,0 +1,13 @@
+namespace Bit.Belemetry;
+
+/// <summary>
+/// Result of one snapshot provider's capture attempt.
+/// </summary>
+public enum BelemetrySnapshotStatus
+{
+    Captured,
+    Empty,
+    Failed,
+    TimedOut,
+    Excluded
+}

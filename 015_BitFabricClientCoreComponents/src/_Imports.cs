@@ -1,0 +1,23 @@
+global using Bit.BlazorUI;
+global using Bit.Fabric.Client.Core.Components.Common;
+global using Bit.Fabric.Client.Core.Components.Dtos;
+global using Bit.Fabric.Client.Core.Components.Enums;
+global using Bit.Fabric.Client.Core.Components.Pages.NewProject.Data;
+global using Bit.Fabric.Client.Core.Components.Pages.NewProject.Parts;
+global using Bit.Fabric.Client.Core.Components.Pages.SetupProject.Data;
+global using Bit.Fabric.Client.Core.Components.Shared;
+global using Bit.Fabric.Client.Core.Dtos;
+global using Bit.Fabric.Client.Core.Dtos.Base;
+global using Bit.Fabric.Client.Core.Dtos.Enums;
+global using Bit.Fabric.Client.Core.Utils;
+global using Bit.Fabric.Shared.Serializers;
+global using Microsoft.AspNetCore.Components.Authorization;
+global using Microsoft.AspNetCore.Components.Forms;
+global using Microsoft.AspNetCore.Components.Web;
+global using Microsoft.AspNetCore.SignalR.Client;
+global using Microsoft.Extensions.Configuration;
+global using Microsoft.Extensions.Logging;
+global using Microsoft.Extensions.Options;
+global using Microsoft.JSInterop;
+
+namespace Bit.Fabric.Client.Core.Components;
