@@ -103,7 +103,7 @@ public sealed class BelemetryBrowserOptions
     /// <summary>
     /// Browser data is relayed through the server by default, so server-side relay limits apply.
     /// </summary>
-    private BelemetryBrowserTransport _transport = BelemetryBrowserTransport.RelayedToServer;
+    private BelemetryBrowserTransport _transport = BelemetryBrowserTransport.Relay;
     private bool _trackHashChanges;
     private bool _discoverPageRoutes = true;
     private bool _captureInteractionText;

@@ -44,8 +44,8 @@ internal static class BelemetryCaptureSummary
             content.SnapshotsRequested == false && content.Snapshots.Count == 0
                 ? new BelemetryBundleSection(BelemetryBundleSections.Snapshots, "excluded", 0, 0, "not requested")
                 : Section(capture, BelemetryBundleSections.Snapshots,
-                    content.Snapshots.Count(s => s.Status == BelemetryDiagnosticSnapshotStatus.Available && !capture.IsSnapshotExcluded(s.Name)),
-                    content.Snapshots.Count(s => s.Status != BelemetryDiagnosticSnapshotStatus.Available || capture.IsSnapshotExcluded(s.Name))),
+                    content.Snapshots.Count(s => s.Status == BelemetrySnapshotStatus.Captured && !capture.IsSnapshotExcluded(s.Name)),
+                    content.Snapshots.Count(s => s.Status != BelemetrySnapshotStatus.Captured || capture.IsSnapshotExcluded(s.Name))),
             Section(capture, BelemetryBundleSections.Description,
                 capture.Includes(BelemetryBundleSections.Description) && capture.Description is not null ? 1 : 0, 0),
         ];

@@ -80,9 +80,9 @@ internal sealed class BelemetryDiagnosticEventFactory
 
         // JSInterop exception types win over a circuit origin. A log with no exception is Logs
         // unless its scope is a circuit scope, which the next line handles.
-        var category = exception is null ? BelemetryDiagnosticCategories.Logs :
-            exception.Type.StartsWith("Microsoft.JSInterop.", StringComparison.Ordinal) ? BelemetryDiagnosticCategories.JavaScript :
-            exception.Origin == "circuit" ? BelemetryDiagnosticCategories.Circuit : BelemetryDiagnosticCategories.Exceptions;
+        var category = exception is null ? BelemetryDiagnosticCategories.Log :
+            exception.Type.StartsWith("Microsoft.JSInterop.", StringComparison.Ordinal) ? BelemetryDiagnosticCategories.JsInterop :
+            exception.Origin == "circuit" ? BelemetryDiagnosticCategories.Circuit : BelemetryDiagnosticCategories.Exception;
         if (exception is null && IsCircuitScope(scope)) category = BelemetryDiagnosticCategories.Circuit;
         // The category filter is applied only after classification, so ignored exceptions never
         // reach it.
@@ -151,9 +151,9 @@ internal sealed class BelemetryDiagnosticEventFactory
 
         var method = span.Attributes.GetString("http.request.method");
         // The pattern binds as method is not null && (Server or Client), so an HTTP method on an
-        // internal span becomes a Dependency event.
+        // internal span becomes a Trace event.
         var http = method is not null && span.Kind is BelemetrySpanKind.Server or BelemetrySpanKind.Client;
-        var category = http ? BelemetryDiagnosticCategories.Http : BelemetryDiagnosticCategories.Dependency;
+        var category = http ? BelemetryDiagnosticCategories.Http : BelemetryDiagnosticCategories.Trace;
         if ((Options.Categories & category) == 0) return null;
 
         var attributes = new Dictionary<string, object?>(StringComparer.Ordinal);
@@ -176,7 +176,7 @@ internal sealed class BelemetryDiagnosticEventFactory
             ElapsedMilliseconds = recorder.ElapsedMilliseconds(),
             Category = category,
             Name = http ? method! : _sanitizer.Text(span.Name, 128, ref counters) ?? "span",
-            Severity = failed ? IsClientError(span) ? BelemetrySeverity.Warning : BelemetrySeverity.Error : BelemetrySeverity.Debug,
+            Severity = failed ? IsClientError(span) ? BelemetrySeverity.Warn : BelemetrySeverity.Error : BelemetrySeverity.Debug,
             Outcome = outcome,
             Source = BelemetryDiagnosticSource.Dotnet,
             Feature = span.Feature,
@@ -240,7 +240,7 @@ internal sealed class BelemetryDiagnosticEventFactory
             Severity = failed ? BelemetrySeverity.Error : BelemetrySeverity.Debug,
             Outcome = failed ? BelemetryDiagnosticOutcome.Failure : BelemetryDiagnosticOutcome.Success,
             Source = BelemetryDiagnosticSource.Framework,
-            Feature = category == BelemetryDiagnosticCategories.Navigation ? BelemetryFeatures.Navigation : BelemetryFeatures.Records,
+            Feature = category == BelemetryDiagnosticCategories.Navigation ? BelemetryFeatures.PageViews : BelemetryFeatures.Traces,
             TraceId = activity.IdFormat == ActivityIdFormat.W3C ? activity.TraceId.ToHexString() : null,
             SpanId = activity.IdFormat == ActivityIdFormat.W3C ? activity.SpanId.ToHexString() : null,
             ParentSpanId = activity.IdFormat == ActivityIdFormat.W3C && activity.ParentSpanId != default ? activity.ParentSpanId.ToHexString() : null,

@@ -184,11 +184,7 @@ public sealed class BelemetryDiagnosticsOptions
     private bool includeExceptionMessages = true;
     /// <summary>Backing store for <see cref="AutoCaptureTriggers"/>.</summary>
     private BelemetryDiagnosticTriggers autoCaptureTriggers =
-        BelemetryDiagnosticTriggers.CircuitDownUnemployed |
-        BelemetryDiagnosticTriggers.UnhandledException |
-        BelemetryDiagnosticTriggers.FatalError |
-        BelemetryDiagnosticTriggers.JavaScriptRuntimeFault |
-        BelemetryDiagnosticTriggers.NavigationFault;
+        BelemetryDiagnosticTriggers.Default;
     /// <summary>Backing store for <see cref="PostTriggerWindow"/>.</summary>
     private TimeSpan postTriggerWindow = TimeSpan.FromSeconds(2);
     /// <summary>Backing store for <see cref="AutoCaptureCooldown"/>.</summary>

@@ -28,7 +28,7 @@ internal sealed class BelemetryErrorLimiter(BelemetryErrorOptions options, Func<
     {
         // With no window, only the optional per-minute cap applies; Take returning 1 means a slot
         // was granted.
-        if (_windowMs <= 0) return _rate is null || _rate.Take() == 1;
+        if (_windowMs <= 0) return _rate is null || _rate.Take(1) == 1;
 
         var key = Signature(scope, attributes, body);
         var now = _clock();
@@ -38,7 +38,7 @@ internal sealed class BelemetryErrorLimiter(BelemetryErrorOptions options, Func<
             // window runs from the last recorded occurrence.
             if (_recent.TryGetValue(key, out var last) && now - last < _windowMs) return false;
             // Dedup doesn't touch the rate bucket: a windowed duplicate was not recorded, so it must not count toward the rate either.
-            if (_rate is not null && _rate.Take() == 0) return false;
+            if (_rate is not null && _rate.Take(1) == 0) return false;
 
             if (!_recent.ContainsKey(key))
             {

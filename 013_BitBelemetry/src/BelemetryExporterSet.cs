@@ -132,7 +132,7 @@ internal sealed class BelemetryExporterSet : IAsyncDisposable
                 }
 
                 BelemetrySendResult result = await _sender.SendWithResultAsync(
-                    exporter, request, tracked: true, mark, cancellationToken);
+                    exporter, request, retry: true, mark, cancellationToken);
 
                 _pipeline.Self.Exported(exporter.Name, "delivered", result.Delivered);
                 _pipeline.Self.Exported(exporter.Name, "rejected", result.Rejected);
@@ -323,7 +323,7 @@ internal sealed class BelemetryExporterSet : IAsyncDisposable
 
             using IDisposable _ = BelemetrySuppression.Begin();
             BelemetrySendResult sent = await _sender.SendWithResultAsync(
-                exporter, request, tracked: false, cancellationToken);
+                exporter, request, retry: false, cancellationToken);
             _pipeline.Self.Exported(exporter.Name, "delivered", sent.Delivered);
             _pipeline.Self.Exported(exporter.Name, "rejected", sent.Rejected);
 

@@ -193,7 +193,7 @@ internal static class BelemetryIssueReportBuilder
             Summary = summary,
             CaptureId = capture.Id,
             CreatedAt = capture.CreatedAt,
-            Trigger = capture.Trigger.Reason ?? (capture.Trigger.Kind == BelemetryDiagnosticTriggerKind.Manual ? "manual" : "automatic"),
+            Trigger = capture.Trigger.Reason ?? (capture.Trigger.Kind == BelemetryCaptureTriggerKind.Manual ? "manual" : "automatic"),
             ExceptionType = exception?.Type,
             ExceptionMessage = exception?.Message,
             Fingerprint = exception?.Fingerprint,

@@ -180,7 +180,7 @@ internal sealed class BelemetryLogger : ILogger
 
             // The export decision travels with the record, so a record wanted only by diagnostics
             // stays local.
-            _pipeline.Enqueue(record, settings: null, force: false, exports: Exports(logLevel));
+            _pipeline.Enqueue(record, resource: null, relayed: false, export: Exports(logLevel));
         }
         catch
         {

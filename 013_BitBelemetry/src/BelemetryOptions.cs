@@ -21,7 +21,7 @@ public sealed class BelemetryOptions
     /// <summary>Backing store for <see cref="Features"/>.</summary>
     private BelemetryFeatures features = BelemetryFeatures.All;
     /// <summary>Backing store for <see cref="Host"/>.</summary>
-    private BelemetryHostKind host = BelemetryHostKind.Default;
+    private BelemetryHostKind host = BelemetryHostKind.Auto;
     /// <summary>Backing store for <see cref="UseEnvironmentVariables"/>.</summary>
     private bool useEnvironmentVariables = true;
     /// <summary>Backing store for <see cref="MaxValueLength"/>.</summary>

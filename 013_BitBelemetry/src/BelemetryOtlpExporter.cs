@@ -125,7 +125,7 @@ internal sealed class BelemetryOtlpExporter : IBelemetryHttpExporter
         if (body.IsEmpty)
             return null;
 
-        return BelemetryOtlpPartialSuccess.Describe(body, isJson: mediaType?.Contains("json", StringComparison.OrdinalIgnoreCase) == true, out rejected);
+        return BelemetryOtlpPartialSuccess.Describe(body, json: mediaType?.Contains("json", StringComparison.OrdinalIgnoreCase) == true, out rejected);
     }
 
     public BelemetryHttpRequest? GetRetryForPartialSuccess(BelemetryHttpRequest request, int statusCode, string? responseBody, out int rejected)

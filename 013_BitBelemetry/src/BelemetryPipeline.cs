@@ -307,7 +307,7 @@ internal sealed class BelemetryPipeline : IAsyncDisposable
         // errors were already limited by their page.
         if (!relayed && log.Feature == BelemetryFeatures.Errors && _errors?.ShouldRecord(log) == false)
         {
-            Self.Dropped("error_limit");
+            Self.Dropped("error_limit", span: false);
             return;
         }
         _privacy.Apply(log);
@@ -319,7 +319,7 @@ internal sealed class BelemetryPipeline : IAsyncDisposable
             {
                 if (!processor.OnLog(log))
                 {
-                    Self.Dropped("filtered");
+                    Self.Dropped("filtered", span: false);
                     return;
                 }
             }

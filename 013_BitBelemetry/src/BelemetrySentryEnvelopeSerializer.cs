@@ -359,8 +359,8 @@ internal static class BelemetrySentryEnvelopeSerializer
     {
         >= BelemetrySeverity.Fatal => "fatal",
         >= BelemetrySeverity.Error => "error",
-        >= BelemetrySeverity.Warning => "warning",
-        >= BelemetrySeverity.Information => "info",
+        >= BelemetrySeverity.Warn => "warning",
+        >= BelemetrySeverity.Info => "info",
         _ => "debug",
     };
 
@@ -510,7 +510,7 @@ internal static class BelemetrySentryEnvelopeSerializer
                 }
                 else if (!BelemetrySentryStackTrace.TryAddFileInfo(mine, frames))
                 {
-                    mine = BelemetrySentryStackTrace.FromException(current, allowTrace: true).Frames;
+                    mine = BelemetrySentryStackTrace.FromException(current, fileInfo: true).Frames;
                 }
             }
 

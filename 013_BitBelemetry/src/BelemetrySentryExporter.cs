@@ -21,7 +21,7 @@ internal sealed class BelemetrySentryExporter(
     /// trimmed.
     /// </summary>
     internal BelemetrySentryEnvelopeSerializer.Context Context { get; } = new(
-        Dsn,
+        dsn,
         string.IsNullOrWhiteSpace(options.Release) ? null : options.Release.Trim(),
         BelemetryLogger.ToMinimumSeverity(options.MinimumEventLevel),
         options.IncludeUnhandledExceptions,

@@ -40,7 +40,7 @@ internal sealed class BelemetrySettings
         Options = options;
         IsBrowser = isBrowser ?? false;
         Host = options.Host != BelemetryHostKind.Auto ? options.Host
-            : IsBrowser ? BelemetryHostKind.Browser
+            : IsBrowser ? BelemetryHostKind.WebAssembly
             : detection.HasWebHost ? BelemetryHostKind.Server
             : BelemetryHostKind.Hybrid;
 

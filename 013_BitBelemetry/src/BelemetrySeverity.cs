@@ -11,5 +11,9 @@ public enum BelemetrySeverity
     Info = 9,
     Warn = 13,
     Error = 17,
-    Fatal = 21
+    Fatal = 21,
+    /// <summary>
+    /// Above every OpenTelemetry severity number, so a minimum of Off lets no record through.
+    /// </summary>
+    Off = 25
 }

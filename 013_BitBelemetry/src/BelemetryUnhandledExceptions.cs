@@ -88,7 +88,7 @@ internal sealed class BelemetryUnhandledExceptions : IDisposable
             // only one records it; a different exception in between clears the dedup.
             if (Interlocked.Exchange(ref _lastUnhandled, exception) != exception)
             {
-                Record(exception, terminating ? BelemetrySeverity.Critical : BelemetrySeverity.Error,
+                Record(exception, terminating ? BelemetrySeverity.Fatal : BelemetrySeverity.Error,
                     terminating ? "Critical" : "Error",
                     terminating ? "An unhandled exception ended the process." : "An unhandled exception was thrown.");
             }
