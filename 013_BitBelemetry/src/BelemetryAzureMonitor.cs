@@ -42,35 +42,35 @@ public sealed class BelemetryAzureMonitorExporterOptions
     /// connection string's instrumentation key. This enables workload identity,
     /// managed identity, and certificate-based authentication.
     /// </summary>
-    public Func<CancellationToken, ValueTask<string>>? AccessTokenProvider => _accessTokenProvider;
+    public Func<CancellationToken, ValueTask<string>>? AccessTokenProvider { get => _accessTokenProvider; set => _accessTokenProvider = value; }
 
     /// <summary>
     /// `?` Mask the final octet of client IP addresses. Default: true. Set to false to collect exact IP addresses.
     /// Use this only when your privacy policy permits collecting exact client IP addresses.
     /// </summary>
-    public bool MaskIp => _maskIp;
+    public bool MaskIp { get => _maskIp; set => _maskIp = value; }
 
     /// <summary>`?` Compression for ingestion requests.</summary>
-    public BelemetryCompression Compression => _compression;
+    public BelemetryCompression Compression { get => _compression; set => _compression = value; }
 
     /// <summary>`?` HTTP timeout per ingestion request. Default: 30s.</summary>
-    public TimeSpan Timeout => _timeout;
+    public TimeSpan Timeout { get => _timeout; set => _timeout = value; }
 
     /// <summary>`?` When true, metric documents are also sent to the live metrics feed. Default: false.</summary>
-    public bool EnableLiveMetrics => _enableLiveMetrics;
+    public bool EnableLiveMetrics { get => _enableLiveMetrics; set => _enableLiveMetrics = value; }
 
     /// <summary>`?` When true, in-browser spans, logs, and metrics are exported to the same Azure Monitor resource. Default: true.</summary>
-    public bool IncludeInBrowser => _includeInBrowser;
+    public bool IncludeInBrowser { get => _includeInBrowser; set => _includeInBrowser = value; }
 
     /// <summary>`?` Signals exported from this process. Default: spans, logs, and metrics.</summary>
-    public BelemetrySignals Signals => _signals;
+    public BelemetrySignals Signals { get => _signals; set => _signals = value; }
 
     /// <summary>
     /// `?` Minimum severity of log records forwarded to Azure Monitor. Records below this
     /// level are dropped before they reach a batch, which is the primary control on
     /// what leaves the application. Unset means all log records are forwarded.
     /// </summary>
-    public LogLevel? MinimumLogLevel => _minimumLogLevel;
+    public LogLevel? MinimumLogLevel { get => _minimumLogLevel; set => _minimumLogLevel = value; }
 }
 
 /// <summary>`?` Batch worker tuning for Azure Monitor export.</summary>
@@ -87,13 +87,13 @@ public sealed class BelemetryBatchOptions
     private TimeSpan _flushInterval = TimeSpan.FromSeconds(5);
 
     /// <summary>`?` Bounded queue capacity. Default: 2048.</summary>
-    public int MaxQueueSize => _maxQueueSize;
+    public int MaxQueueSize { get => _maxQueueSize; set => _maxQueueSize = value; }
 
     /// <summary>`?` Maximum items per request. Default: 512.</summary>
-    public int MaxBatchSize => _maxBatchSize;
+    public int MaxBatchSize { get => _maxBatchSize; set => _maxBatchSize = value; }
 
     /// <summary>`?` Flush cadence when batch is not full. Default: 5s.</summary>
-    public TimeSpan FlushInterval => _flushInterval;
+    public TimeSpan FlushInterval { get => _flushInterval; set => _flushInterval = value; }
 }
 
 /// <summary>`?` Belemetry browser SDK options, including Application Insights parity controls.</summary>
@@ -157,13 +157,13 @@ public sealed class BelemetryBrowserOptions
     }
 
     /// <summary>`?` Inject the browser SDK when the service targets a browser platform. Default: true.</summary>
-    public bool Enabled => _enabled;
+    public bool Enabled { get => _enabled; set => _enabled = value; }
 
     /// <summary>`?` Default ingestion path.</summary>
-    public BelemetryBrowserTransport Transport => _transport;
+    public BelemetryBrowserTransport Transport { get => _transport; set => _transport = value; }
 
     /// <summary>`?` Track location.hash changes. Default: false.</summary>
-    public bool TrackHashChanges => _trackHashChanges;
+    public bool TrackHashChanges { get => _trackHashChanges; set => _trackHashChanges = value; }
 
     /// <summary>`?` Sent by the browser bundle on each subsequent SPA route change. Default: false.</summary>
     public bool TrackPageVisitTime { get; set; }
@@ -176,7 +176,7 @@ public sealed class BelemetryBrowserOptions
     public List<string> PageRoutes { get; }
 
     /// <summary>`?` Automatically discover SPA page routes from component templates. Default: true.</summary>
-    public bool DiscoverPageRoutes => _discoverPageRoutes;
+    public bool DiscoverPageRoutes { get => _discoverPageRoutes; set => _discoverPageRoutes = value; }
 
     /// <summary>
     /// `?` Assemblies scanned for <see cref="Microsoft.AspNetCore.Components.RouteAttribute"/> page templates during route discovery.
@@ -189,31 +189,31 @@ public sealed class BelemetryBrowserOptions
     public List<string> InteractionEvents { get; }
 
     /// <summary>`?` Include interaction target text. Default: false.</summary>
-    public bool CaptureInteractionText => _captureInteractionText;
+    public bool CaptureInteractionText { get => _captureInteractionText; set => _captureInteractionText = value; }
 
     /// <summary>`?` Maximum interaction text length. Default: 64.</summary>
-    public int MaxInteractionTextLength => _maxInteractionTextLength;
+    public int MaxInteractionTextLength { get => _maxInteractionTextLength; set => _maxInteractionTextLength = value; }
 
     /// <summary>`?` Detect rapid repeated clicks on the same target. Default: true.</summary>
-    public bool TrackRageClicks => _trackRageClicks;
+    public bool TrackRageClicks { get => _trackRageClicks; set => _trackRageClicks = value; }
 
     /// <summary>`?` Observe Core Web Vitals. Default: true.</summary>
-    public bool WebVitals => _webVitals;
+    public bool WebVitals { get => _webVitals; set => _webVitals = value; }
 
     /// <summary>`?` Observe navigation document load. Default: true.</summary>
-    public bool DocumentLoad => _documentLoad;
+    public bool DocumentLoad { get => _documentLoad; set => _documentLoad = value; }
 
     /// <summary>`?` Observe resource timing rows. Default: false.</summary>
-    public bool ResourceTiming => _resourceTiming;
+    public bool ResourceTiming { get => _resourceTiming; set => _resourceTiming = value; }
 
     /// <summary>`?` Observe long tasks. Default: false.</summary>
-    public bool LongTasks => _longTasks;
+    public bool LongTasks { get => _longTasks; set => _longTasks = value; }
 
     /// <summary>`?` Instrument fetch requests. Default: true.</summary>
-    public bool Fetch => _fetch;
+    public bool Fetch { get => _fetch; set => _fetch = value; }
 
     /// <summary>`?` Instrument XMLHttpRequest calls. Default: true.</summary>
-    public bool Xhr => _xhr;
+    public bool Xhr { get => _xhr; set => _xhr = value; }
 
     /// <summary>`?` Same-origin target, relative "/" prefix, or origin URL prefix for outgoing trace context. Default: same-origin.</summary>
     public List<string> PropagateTraceContextTo { get; }
@@ -225,36 +225,36 @@ public sealed class BelemetryBrowserOptions
     public List<string> IgnoreErrorMessages { get; }
 
     /// <summary>`?` Capture selected browser console levels. Default: false.</summary>
-    public bool CaptureConsole => _captureConsole;
+    public bool CaptureConsole { get => _captureConsole; set => _captureConsole = value; }
 
     /// <summary>`?` Console methods forwarded when console capture is enabled. Default: ["error", "warn"].</summary>
     public List<string> ConsoleLevels { get; }
 
     /// <summary>`?` Start a new session after this much user inactivity. Default: 30 minutes.</summary>
-    public TimeSpan SessionInactivityTimeout => _sessionInactivityTimeout;
+    public TimeSpan SessionInactivityTimeout { get => _sessionInactivityTimeout; set => _sessionInactivityTimeout = value; }
 
     /// <summary>`?` Start a new session after this maximum duration. Default: 24 hours.</summary>
-    public TimeSpan SessionMaxDuration => _sessionMaxDuration;
+    public TimeSpan SessionMaxDuration { get => _sessionMaxDuration; set => _sessionMaxDuration = value; }
 
     /// <summary>`?` Browser session sampling probability. Default: 1.0.</summary>
-    public double SessionSampleRatio => _sessionSampleRatio;
+    public double SessionSampleRatio { get => _sessionSampleRatio; set => _sessionSampleRatio = value; }
 
     /// <summary>`?` BOUND-QUEUE. Maximum number of in-browser spans, logs, and metrics queued before drop counting. Default: 1024.</summary>
-    public int MaxQueueSize => _maxQueueSize;
+    public int MaxQueueSize { get => _maxQueueSize; set => _maxQueueSize = value; }
 
     /// <summary>`?` Maximum in-browser spans, logs, and metrics per export request. Default: 100.</summary>
-    public int MaxBatchSize => _maxBatchSize;
+    public int MaxBatchSize { get => _maxBatchSize; set => _maxBatchSize = value; }
 
     /// <summary>`?` In-browser flush interval. Default: 5 seconds.</summary>
-    public TimeSpan FlushInterval => _flushInterval;
+    public TimeSpan FlushInterval { get => _flushInterval; set => _flushInterval = value; }
 
     /// <summary>`?` Maximum successfully relayed browser items per minute before rate limiting.
     /// Default: 3000.</summary>
-    public int MaxRelayedPerMinute => _maxRelayedPerMinute;
+    public int MaxRelayedPerMinute { get => _maxRelayedPerMinute; set => _maxRelayedPerMinute = value; }
 
     /// <summary>`?` BOUND-STRING. Maximum bytes accepted per browser relay message payload. Default: 16384.</summary>
-    public int MaxRelayMessageBytes => _maxRelayMessageBytes;
+    public int MaxRelayMessageBytes { get => _maxRelayMessageBytes; set => _maxRelayMessageBytes = value; }
 
     /// <summary>`?` Print browser SDK diagnostics to the browser console. Default: false.</summary>
-    public bool Debug => _debug;
+    public bool Debug { get => _debug; set => _debug = value; }
 }

@@ -19,11 +19,11 @@ public sealed class BelemetryConsentOptions
     public BelemetryFeatures Default { get; set; }
 
     /// <summary>`?` Store explicit consent in the browser (localStorage). Default: true.</summary>
-    public bool Persist => _persist;
+    public bool Persist { get => _persist; set => _persist = value; }
 
     /// <summary>`?` Honor the browser Global Privacy Control signal. Default: true.</summary>
-    public bool HonorGlobalPrivacyControl => _honorGlobalPrivacyControl;
+    public bool HonorGlobalPrivacyControl { get => _honorGlobalPrivacyControl; set => _honorGlobalPrivacyControl = value; }
 
     /// <summary>`?` BOUND-QUEUE. Maximum events buffered while consent is undecided. Default: 500.</summary>
-    public int PendingLimit => _pendingLimit;
+    public int PendingLimit { get => _pendingLimit; set => _pendingLimit = value; }
 }

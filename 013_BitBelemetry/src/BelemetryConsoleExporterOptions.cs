@@ -4,8 +4,8 @@ namespace Bit.Belemetry;
 public sealed class BelemetryConsoleExporterOptions
 {
     /// <summary>`!` Console telemetry is server-only and must not be injected into in-browser SDK bundles.</summary>
-    public bool IncludeInBrowser => throw new NotSupportedException("Linked away");
+    public bool IncludeInBrowser { get; set; }
 
     /// <summary>`?` Signals written to the console.</summary>
-    public BelemetrySignals Signals => throw new NotSupportedException("Linked away");
+    public BelemetrySignals Signals { get; set; } = BelemetrySignals.All;
 }

@@ -1,20 +1,19 @@
 namespace Bit.Belemetry;
 
 /// <summary>
-/// Only Reason has a setter; every other member keeps its initializer, so the Include flags stay
-/// true and IncludeSnapshots stays false.
+/// What one capture takes in. The Include flags default to true, except IncludeSnapshots.
 /// </summary>
 public sealed class BelemetryDiagnosticCaptureOptions
 {
     public string? Reason { get; set; }
-    public string? Description { get; }
-    public Exception? Exception { get; }
+    public string? Description { get; init; }
+    public Exception? Exception { get; init; }
 
-    public bool IncludeRecentActivity { get; } = true;
-    public TimeSpan? Lookback { get; }
+    public bool IncludeRecentActivity { get; init; } = true;
+    public TimeSpan? Lookback { get; init; }
 
-    public bool IncludeBrowserEvidence { get; } = true;
-    public bool IncludeComponentContext { get; } = true;
-    public bool IncludeSnapshots { get; }
-    public IReadOnlyCollection<string>? SnapshotProviders { get; }
+    public bool IncludeBrowserEvidence { get; init; } = true;
+    public bool IncludeComponentContext { get; init; } = true;
+    public bool IncludeSnapshots { get; init; }
+    public IReadOnlyCollection<string>? SnapshotProviders { get; init; }
 }

@@ -18,23 +18,23 @@ public sealed class BelemetryDiagnosticsOptions
     /// Gets the maximum retained events: an in-memory eviction ring in
     /// sustained mode, and the deterministic per-capture timeline cap.
     /// </summary>
-    public int MaxEvents => maxEvents;
+    public int MaxEvents { get => maxEvents; set => maxEvents = value; }
 
     /// <summary>
     /// Gets the maximum captured failure events retained in memory.
     /// Older failure events are evicted first; 0 disables failure history.
     /// </summary>
-    public int MaxFailureEvents => maxFailureEvents;
+    public int MaxFailureEvents { get => maxFailureEvents; set => maxFailureEvents = value; }
 
     /// <summary>
     /// Gets the approximate retained event memory budget in bytes; 0 = unlimited.
     /// The byte budget bounds bytes, not event count: events carry
     /// variable-size telemetry values.
     /// </summary>
-    public int MaxMemoryBytes => maxMemoryBytes;
+    public int MaxMemoryBytes { get => maxMemoryBytes; set => maxMemoryBytes = value; }
 
     /// <summary>Gets the listened diagnostic categories.</summary>
-    public BelemetryDiagnosticCategories Categories => categories;
+    public BelemetryDiagnosticCategories Categories { get => categories; set => categories = value; }
 
     /// <summary>
     /// Gets the minimum severity for .NET <c>ILogger</c> messages captured into
@@ -42,25 +42,25 @@ public sealed class BelemetryDiagnosticsOptions
     /// the log source even when <see cref="BelemetryDiagnosticCategories.Log"/>
     /// is present.
     /// </summary>
-    public LogLevel MinimumLogLevel => minimumLogLevel;
+    public LogLevel MinimumLogLevel { get => minimumLogLevel; set => minimumLogLevel = value; }
 
     /// <summary>
     /// Gets whether finished successful activities enter the bounded
     /// diagnostic timeline. Failed and Error/Critical activities are retained
     /// independently for deterministic automatic evidence selection.
     /// </summary>
-    public bool IncludeSuccessfulActivity => includeSuccessfulActivity;
+    public bool IncludeSuccessfulActivity { get => includeSuccessfulActivity; set => includeSuccessfulActivity = value; }
 
     /// <summary>
     /// Gets whether failure event, activity, and log summaries may include their
     /// message text, which can be useful but may contain sensitive data.
     /// </summary>
-    public bool IncludeLogMessages => includeLogMessages;
+    public bool IncludeLogMessages { get => includeLogMessages; set => includeLogMessages = value; }
 
     /// <summary>
     /// Gets whether failure records may include exception messages.
     /// </summary>
-    public bool IncludeExceptionMessages => includeExceptionMessages;
+    public bool IncludeExceptionMessages { get => includeExceptionMessages; set => includeExceptionMessages = value; }
 
     /// <summary>
     /// Gets tag, metadata, and resource names whose values may be recorded
@@ -87,8 +87,7 @@ public sealed class BelemetryDiagnosticsOptions
     };
 
     /// <summary>Gets the automatic-capture trigger mask.</summary>
-    public BelemetryDiagnosticTriggers AutoCaptureTriggers =>
-        autoCaptureTriggers;
+    public BelemetryDiagnosticTriggers AutoCaptureTriggers { get => autoCaptureTriggers; set => autoCaptureTriggers = value; }
 
     /// <summary>
     /// Gets how long after a trigger more events accumulate into the same
@@ -96,69 +95,69 @@ public sealed class BelemetryDiagnosticsOptions
     /// A failure after finalization opens a new capture,
     /// subject to <see cref="AutoCaptureCooldown"/>.
     /// </summary>
-    public TimeSpan PostTriggerWindow => postTriggerWindow;
+    public TimeSpan PostTriggerWindow { get => postTriggerWindow; set => postTriggerWindow = value; }
 
     /// <summary>
     /// Gets the minimum delay between distinct automatic captures;
     /// 0 disables (every trigger captures). Default 10 minutes.
     /// </summary>
-    public TimeSpan AutoCaptureCooldown => autoCaptureCooldown;
+    public TimeSpan AutoCaptureCooldown { get => autoCaptureCooldown; set => autoCaptureCooldown = value; }
 
     /// <summary>
     /// Gets the cap on completed automatic captures whose upload failed and
     /// which are retained for a later save; oldest evicted first.
     /// 0 disables retaining failed captures. Default 3.
     /// </summary>
-    public int MaxPendingCaptures => maxPendingCaptures;
+    public int MaxPendingCaptures { get => maxPendingCaptures; set => maxPendingCaptures = value; }
 
     /// <summary>
     /// Gets the pending-capture retention period; stale captures are evicted
     /// on first touch. Default 30 minutes.
     /// </summary>
-    public TimeSpan CaptureRetention => captureRetention;
+    public TimeSpan CaptureRetention { get => captureRetention; set => captureRetention = value; }
 
     /// <summary>
     /// Gets the compressed-upload target; a larger capture file is saved but
     /// not uploaded. Default 4 MiB.
     /// </summary>
-    public int MaxBundleBytes => maxBundleBytes;
+    public int MaxBundleBytes { get => maxBundleBytes; set => maxBundleBytes = value; }
 
     /// <summary>
     /// Gets the deduplication-map bound. Each distinct failure shape adds a
     /// record; oldest evicted first. Default 50.
     /// </summary>
-    public int MaxExceptionGroups => maxExceptionGroups;
+    public int MaxExceptionGroups { get => maxExceptionGroups; set => maxExceptionGroups = value; }
 
     /// <summary>
     /// Gets whether the deduplication signature spans releases, so identical
     /// failure shapes across versions share one record. Default true.
     /// </summary>
-    public bool GroupAcrossReleases => groupAcrossReleases;
+    public bool GroupAcrossReleases { get => groupAcrossReleases; set => groupAcrossReleases = value; }
 
     /// <summary>
     /// Gets whether component renders create render activities.
     /// Default <c>false</c>: component-render traffic otherwise dominates a
     /// retained trace by count.
     /// </summary>
-    public bool ComponentRenderStatistics => componentRenderStatistics;
+    public bool ComponentRenderStatistics { get => componentRenderStatistics; set => componentRenderStatistics = value; }
 
     /// <summary>
     /// Gets whether the hosts create ASP.NET Core framework activities.
     /// Default <c>null</c>.
     /// </summary>
-    public bool? CreateFrameworkActivities => createFrameworkActivities;
+    public bool? CreateFrameworkActivities { get => createFrameworkActivities; set => createFrameworkActivities = value; }
 
     /// <summary>
     /// Gets the browser-side diagnostics event cap; 0 = unlimited.
     /// Default 200 (separate from <see cref="MaxEvents"/>).
     /// </summary>
-    public int BrowserMaxEvents => browserMaxEvents;
+    public int BrowserMaxEvents { get => browserMaxEvents; set => browserMaxEvents = value; }
 
     /// <summary>
     /// Gets whether browser-side diagnostics events persist to localStorage so
     /// a page reload keeps the prior timeline. Default true.
     /// </summary>
-    public bool PersistBrowserTimeline => persistBrowserTimeline;
+    public bool PersistBrowserTimeline { get => persistBrowserTimeline; set => persistBrowserTimeline = value; }
 
     /// <summary>Gets build identity metadata stamped on captured activities.</summary>
     public BelemetryReleaseOptions Release { get; } = new();

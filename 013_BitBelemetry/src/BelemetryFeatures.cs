@@ -32,6 +32,12 @@ public enum BelemetryFeatures
     Monitoring = Performance | Metrics,
 
     /// <summary>
+    /// What a support bundle is built from: the diagnostic signals (errors, dependencies, logs,
+    /// traces) and the local store that keeps them until they are sent.
+    /// </summary>
+    ModificationHistoryAndDiagnosticInformationPack = Diagnostics | Persistence,
+
+    /// <summary>
     /// All lists every single bit, so a new feature must be added here too.
     /// </summary>
     All = Errors | PageViews | Interactions | Performance | Dependencies | Sessions | UserTracking | Logs | Traces | Metrics | Persistence | Events

@@ -5,12 +5,6 @@ namespace Bit.Belemetry;
 /// </summary>
 public sealed class BelemetryHttpMessageHandlerProvider
 {
-    /// The injection point. This build provides no handler and throws on access.
-    public HttpMessageHandler? Handler
-    {
-        // NoInlining keeps the throwing getter a separate call, so callers do not inline the
-        // throw.
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        get => throw new NotSupportedException("Linked away");
-    }
+    /// The injection point: the handler the exporters' HttpClient sends through, null for the default.
+    public HttpMessageHandler? Handler { get; set; }
 }

@@ -18,17 +18,17 @@ public sealed class BelemetryLoggingOptions
     private bool includeMessageTemplate = false;
 
     /// <summary>Gets the minimum log level retained and exported.</summary>
-    public LogLevel MinimumLevel => minimumLevel;
+    public LogLevel MinimumLevel { get => minimumLevel; set => minimumLevel = value; }
 
     /// <summary>Gets logger category names excluded from log capture.</summary>
     public List<string> ExcludedCategories { get; } = new();
 
     /// <summary>Gets whether active logger scopes are added as log attributes.</summary>
-    public bool IncludeScopes => includeScopes;
+    public bool IncludeScopes { get => includeScopes; set => includeScopes = value; }
 
     /// <summary>
     /// Gets whether the raw message template is attached. This is disabled by
     /// default to avoid retaining user-provided formatting templates remotely.
     /// </summary>
-    public bool IncludeMessageTemplate => includeMessageTemplate;
+    public bool IncludeMessageTemplate { get => includeMessageTemplate; set => includeMessageTemplate = value; }
 }

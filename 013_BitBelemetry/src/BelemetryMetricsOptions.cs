@@ -25,19 +25,19 @@ public sealed class BelemetryMetricsOptions
     };
 
     /// <summary>Gets how often metrics are collected and exported.</summary>
-    public TimeSpan ExportInterval => exportInterval;
+    public TimeSpan ExportInterval { get => exportInterval; set => exportInterval = value; }
 
     /// <summary>Gets the metrics aggregation temporality.</summary>
-    public BelemetryMetricTemporality Temporality => temporality;
+    public BelemetryMetricTemporality Temporality { get => temporality; set => temporality = value; }
 
     /// <summary>
     /// Gets the default explicit histogram boundaries used when a view does not
     /// define a higher-priority instrument-specific boundary.
     /// </summary>
-    public double[] HistogramBoundaries => histogramBoundaries;
+    public double[] HistogramBoundaries { get => histogramBoundaries; set => histogramBoundaries = value; }
 
     /// <summary>Gets the maximum distinct metric streams per metric.</summary>
-    public int CardinalityLimit => cardinalityLimit;
+    public int CardinalityLimit { get => cardinalityLimit; set => cardinalityLimit = value; }
 
     /// <summary>Gets the default histogram bucket boundaries.</summary>
     public static readonly double[] DefaultHistogramBoundaries =

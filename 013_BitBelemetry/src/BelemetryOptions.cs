@@ -35,33 +35,33 @@ public sealed class BelemetryOptions
     public bool Enabled { get; set; } = true;
 
     /// <summary>Gets the logical service name used as the trace/resource service name.</summary>
-    public string ServiceName => serviceName;
+    public string ServiceName { get => serviceName; set => serviceName = value; }
 
     /// <summary>Gets the service version/release identifier.</summary>
-    public string ServiceVersion => serviceVersion;
+    public string ServiceVersion { get => serviceVersion; set => serviceVersion = value; }
 
     /// <summary>Gets the logical service namespace.</summary>
-    public string ServiceNamespace => serviceNamespace;
+    public string ServiceNamespace { get => serviceNamespace; set => serviceNamespace = value; }
 
     /// <summary>
     /// Gets the stable service instance identifier.
     /// </summary>
-    public string ServiceInstanceId => serviceInstanceId;
+    public string ServiceInstanceId { get => serviceInstanceId; set => serviceInstanceId = value; }
 
     /// <summary>Gets the deployment environment name.</summary>
-    public string Environment => environment;
+    public string Environment { get => environment; set => environment = value; }
 
     /// <summary>Gets extra OpenTelemetry resource attributes for every browser signal.</summary>
     public Dictionary<string, object> ResourceAttributes { get; } = new();
 
     /// <summary>Gets the enabled browser signals and browser-side feature areas.</summary>
-    public BelemetryFeatures Features => features;
+    public BelemetryFeatures Features { get => features; set => features = value; }
 
     /// <summary>
     /// Gets the host integration mode selecting the .NET host's OpenTelemetry and
     /// diagnostics strategy; see <see cref="BelemetryHostKind"/>.
     /// </summary>
-    public BelemetryHostKind Host => host;
+    public BelemetryHostKind Host { get => host; set => host = value; }
 
     /// <summary>
     /// Gets consent and ordering behavior.
@@ -94,10 +94,10 @@ public sealed class BelemetryOptions
     /// <c>OTEL_METRIC_EXPORT_INTERVAL</c>, <c>BELEMETRY_ENABLED</c>, and <c>BELEMETRY_DEBUG</c>.
     /// With <c>false</c>, programmatic options win.
     /// </summary>
-    public bool UseEnvironmentVariables => useEnvironmentVariables;
+    public bool UseEnvironmentVariables { get => useEnvironmentVariables; set => useEnvironmentVariables = value; }
 
     /// <summary>Gets the maximum retained extended-property value length in characters.</summary>
-    public int MaxValueLength => maxValueLength;
+    public int MaxValueLength { get => maxValueLength; set => maxValueLength = value; }
 
     /// <summary>
     /// Gets durable browser storage and retry behavior.
@@ -157,14 +157,14 @@ public sealed class BelemetryOptions
     /// <summary>
     /// Gets the console exporter (stdout) options.
     /// </summary>
-    public BelemetryConsoleExporterOptions ConsoleExporter => consoleExporter;
+    public BelemetryConsoleExporterOptions ConsoleExporter { get => consoleExporter; set => consoleExporter = value; }
 
     /// <summary>
     /// Gets whether Belemetry emits human-readable debug diagnostics from both
     /// the browser and .NET host. Default <c>false</c>. Debug diagnostics are
     /// independent of <see cref="ConsoleExporter"/>.
     /// </summary>
-    public bool Debug => debug;
+    public bool Debug { get => debug; set => debug = value; }
 
     /// <summary>
     /// Adds a direct OTLP exporter destination.

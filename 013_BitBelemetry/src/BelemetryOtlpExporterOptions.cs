@@ -104,15 +104,15 @@ public sealed class BelemetryOtlpExporterOptions
     internal bool IsTimeoutSet => _timeout is not null;
 
     /// <summary>Gets whether browser ingestion forwards records through SignalR.</summary>
-    public bool IncludeInBrowser => includeInBrowser;
+    public bool IncludeInBrowser { get => includeInBrowser; set => includeInBrowser = value; }
 
     /// <summary>Gets browser signals sent to this destination; default is all supported.</summary>
-    public BelemetrySignals Signals => signals;
+    public BelemetrySignals Signals { get => signals; set => signals = value; }
 
     /// <summary>
     /// Gets the direct-OTLP severity floor for browser log records addressed
     /// to this destination. <c>null</c> (default) inherits the shared
     /// payload's effective minimum.
     /// </summary>
-    public LogLevel? MinimumLogLevel => minimumLogLevel;
+    public LogLevel? MinimumLogLevel { get => minimumLogLevel; set => minimumLogLevel = value; }
 }

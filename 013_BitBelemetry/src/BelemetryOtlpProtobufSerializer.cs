@@ -152,16 +152,16 @@ internal static class BelemetryOtlpProtobufSerializer
 
         // A status message is only sent with an Error status; Ok or Unset with a message still
         // emits an empty or code-only Status.
-        if (span.Status != Belemetry.BelemetryStatusCode.Unset || span.StatusMessage != null)
+        if (span.Status != BelemetryStatusCode.Unset || span.StatusMessage != null)
         {
             int sm = w.BeginMessage(15);
 
-            if (span.Status == Belemetry.BelemetryStatusCode.Error)
+            if (span.Status == BelemetryStatusCode.Error)
             {
                 w.WriteStringIfNotEmpty(2, span.StatusMessage);
             }
 
-            if (span.Status != Belemetry.BelemetryStatusCode.Unset)
+            if (span.Status != BelemetryStatusCode.Unset)
             {
                 w.WriteInt64(3, (long)span.Status);
             }
@@ -181,7 +181,7 @@ internal static class BelemetryOtlpProtobufSerializer
         int m = w.BeginMessage(2);
         w.WriteFixed64(1, (ulong)log.TimeUnixNano);
 
-        if (log.Severity != Belemetry.BelemetrySeverity.Unspecified)
+        if (log.Severity != BelemetrySeverity.Unspecified)
         {
             w.WriteInt64(2, (long)log.Severity);
         }

@@ -20,23 +20,23 @@ public sealed class BelemetryPersistenceOptions
     /// <summary>Backing store for <see cref="RetryInterval"/>.</summary>
     private TimeSpan retryInterval = TimeSpan.FromMinutes(1);
     /// <summary>Gets whether recoverable batches survive page reloads.</summary>
-    public bool Enabled => enabled;
+    public bool Enabled { get => enabled; set => enabled = value; }
 
     /// <summary>Gets an optional host-specific storage directory.</summary>
-    public string? Directory => directory;
+    public string? Directory { get => directory; set => directory = value; }
 
     /// <summary>Gets the maximum persisted outbox size in bytes.</summary>
-    public long MaxBytes => maxBytes;
+    public long MaxBytes { get => maxBytes; set => maxBytes = value; }
 
     /// <summary>
     /// Gets the maximum localStorage bytes persisted for browser diagnostics.
     /// Default 1 MiB. 0 = unlimited.
     /// </summary>
-    public long BrowserMaxBytes => browserMaxBytes;
+    public long BrowserMaxBytes { get => browserMaxBytes; set => browserMaxBytes = value; }
 
     /// <summary>Gets how long persisted batches are retained before expiry.</summary>
-    public TimeSpan MaxAge => maxAge;
+    public TimeSpan MaxAge { get => maxAge; set => maxAge = value; }
 
     /// <summary>Gets the interval between retries of persisted batches.</summary>
-    public TimeSpan RetryInterval => retryInterval;
+    public TimeSpan RetryInterval { get => retryInterval; set => retryInterval = value; }
 }

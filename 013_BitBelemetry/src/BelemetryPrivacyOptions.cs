@@ -29,7 +29,7 @@ public sealed class BelemetryPrivacyOptions
     /// <summary>
     /// Gets whether the browser collects <c>navigator.userAgent</c>.
     /// </summary>
-    public bool CollectUserAgent => collectUserAgent;
+    public bool CollectUserAgent { get => collectUserAgent; set => collectUserAgent = value; }
 
     /// <summary>Gets semantic-convention attributes removed before output.</summary>
     public List<string> BlockedAttributes { get; } = new();

@@ -24,13 +24,13 @@ public sealed class BelemetryReleaseOptions
     private string? configurationVersion;
 
     /// <summary>Gets the source control commit identifier (<c>belemetry.release.commit</c>).</summary>
-    public string? Commit => commit;
+    public string? Commit { get => commit; set => commit = value; }
 
     /// <summary>Gets the CI build identifier (<c>belemetry.release.build_id</c>).</summary>
-    public string? BuildId => buildId;
+    public string? BuildId { get => buildId; set => buildId = value; }
 
     /// <summary>Gets a configuration version (<c>belemetry.release.configuration_version</c>).</summary>
-    public string? ConfigurationVersion => configurationVersion;
+    public string? ConfigurationVersion { get => configurationVersion; set => configurationVersion = value; }
 
     /// <summary>Gets extra key-value metadata stamped alongside the typed properties.</summary>
     public Dictionary<string, string> Metadata { get; } = new();

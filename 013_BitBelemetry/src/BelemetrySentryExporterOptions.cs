@@ -40,33 +40,33 @@ public sealed class BelemetrySentryExporterOptions
     /// <summary>
     /// Gets the Sentry release override.
     /// </summary>
-    public string? Release => release;
+    public string? Release { get => release; set => release = value; }
 
     /// <summary>
     /// Gets the exporter-local minimum log severity for DSN delivery, independent
     /// of collector filters. Defaults to Error.
     /// See <see cref="IncludeUnhandledExceptions"/> for synthetic upload failures.
     /// </summary>
-    public LogLevel MinimumEventLevel => minimumEventLevel;
+    public LogLevel MinimumEventLevel { get => minimumEventLevel; set => minimumEventLevel = value; }
 
     /// <summary>
     /// Gets whether a synthetic unhandled-exception failure log is sent even
     /// when its severity is below the ordinary log-level floor. Defaults to
     /// true.
     /// </summary>
-    public bool IncludeUnhandledExceptions => includeUnhandledExceptions;
+    public bool IncludeUnhandledExceptions { get => includeUnhandledExceptions; set => includeUnhandledExceptions = value; }
 
     /// <summary>Gets whether the operational client, user, session, and browser host IP are omitted; default true.</summary>
-    public bool MaskIp => maskIp;
+    public bool MaskIp { get => maskIp; set => maskIp = value; }
 
     /// <summary>
     /// Gets the request-body compression.
     /// </summary>
-    public BelemetryCompression Compression => compression;
+    public BelemetryCompression Compression { get => compression; set => compression = value; }
 
     /// <summary>Gets the per-envelope HTTP timeout; default 30 seconds.</summary>
-    public TimeSpan Timeout => timeout;
+    public TimeSpan Timeout { get => timeout; set => timeout = value; }
 
     /// <summary>Gets whether the configuration-created browser instance may deliver this destination; default true.</summary>
-    public bool IncludeInBrowser => includeInBrowser;
+    public bool IncludeInBrowser { get => includeInBrowser; set => includeInBrowser = value; }
 }

@@ -17,7 +17,7 @@ public sealed class BelemetryServerOptions
     /// Gets whether OpenTelemetry instrumentation and resource detectors for .NET itself are enabled.
     /// Default <c>false</c>.
     /// </summary>
-    public bool CollectDotnetTelemetry => collectDotnetTelemetry;
+    public bool CollectDotnetTelemetry { get => collectDotnetTelemetry; set => collectDotnetTelemetry = value; }
 
     /// <summary>Gets exact health, metrics, probe, or asset paths excluded from server trace collection.</summary>
     public List<string> IgnoredRequestPaths { get; } = new();
@@ -26,7 +26,7 @@ public sealed class BelemetryServerOptions
     /// Gets the server telemetry signals shipped by the .NET host: errors,
     /// logs, traces, and metrics by default.
     /// </summary>
-    public BelemetryFeatures Features => configuredFeatures;
+    public BelemetryFeatures Features { get => configuredFeatures; set => configuredFeatures = value; }
 
     /// <summary>Backing store for <see cref="Features"/>.</summary>
     private BelemetryFeatures configuredFeatures =

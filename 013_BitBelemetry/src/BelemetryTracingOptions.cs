@@ -28,11 +28,11 @@ public sealed class BelemetryTracingOptions
     public List<string> IgnoredActivityNames { get; } = new();
 
     /// <summary>Gets the trace sampling ratio applied independently of recent span retention.</summary>
-    public double SamplingRatio => samplingRatio;
+    public double SamplingRatio { get => samplingRatio; set => samplingRatio = value; }
 
     /// <summary>Gets the exact per-span event ceiling; negative retains every event.</summary>
-    public int MaxEventsPerSpan => maxEventsPerSpan;
+    public int MaxEventsPerSpan { get => maxEventsPerSpan; set => maxEventsPerSpan = value; }
 
     /// <summary>Gets the exact per-span link ceiling; negative retains every link.</summary>
-    public int MaxLinksPerSpan => maxLinksPerSpan;
+    public int MaxLinksPerSpan { get => maxLinksPerSpan; set => maxLinksPerSpan = value; }
 }
