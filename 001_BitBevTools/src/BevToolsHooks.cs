@@ -16,6 +16,7 @@ internal static class BevToolsHooks
     /// </summary>
     public static IBevToolsHttpRecorder? Http
     {
+        get => Volatile.Read(ref _http);
         set
         {
             // Written with a volatile write, so a thread reading the recorder later sees the one
@@ -48,6 +49,18 @@ internal static class BevToolsHooks
         OwnWork.Value = true;
         return new OwnWorkScope(previous);
     }
+
+    /// <summary>
+    /// The name of the HTTP client pipeline BevTools sends its own requests on.
+    /// </summary>
+    public const string BevToolsHttpMessageHandlerBuilder = "Bit.BevTools";
+
+    /// <summary>
+    /// Adds the loader's hook to the pipeline of BevTools' own client, so what it sends runs as
+    /// BevTools' own work and is not recorded as the app's.
+    /// </summary>
+    public static void AddLoaderToBevToolsHttpMessageHandler(Microsoft.Extensions.Http.HttpMessageHandlerBuilder builder)
+        => builder.AdditionalHandlers.Insert(0, new BevToolsHttpHookFilter.RecordHook());
 
     private static readonly AsyncLocal<bool> OwnWork = new();
 

@@ -31,4 +31,16 @@ internal sealed class BevToolsHttpHookFilter : IHttpMessageHandlerBuilderFilter
             next(builder);
         };
     }
+
+    /// <summary>
+    /// The hook in BevTools' own client pipeline: its sends run under <see cref="BevToolsHooks.BeginOwnWork"/>.
+    /// </summary>
+    internal sealed class RecordHook : DelegatingHandler
+    {
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            using (BevToolsHooks.BeginOwnWork())
+                return await base.SendAsync(request, cancellationToken);
+        }
+    }
 }

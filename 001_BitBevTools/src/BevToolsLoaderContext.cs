@@ -89,7 +89,7 @@ internal sealed class BevToolsLoaderContext
         }
     }
 
-    internal (bool Enabled, string Reason) ResolveAttach(IServiceProvider services) =>
+    internal (bool CanBeAttached, string Detail) ResolveAttach(IServiceProvider services) =>
         BevToolsAttachPolicy.Resolve(services, IsMultiUserHost, Options.AllowInMultiUserHost, Options.Authorize != null, "Set BevToolsLoaderOptions.AllowInMultiUserHost, with BevToolsLoaderOptions.Authorize, to allow it.");
 
     internal void Registered(IBevToolsEntryPoint entryPoint, string reason)
@@ -104,9 +104,9 @@ internal sealed class BevToolsLoaderContext
     /// Unlike Registered, this leaves RegisteredAtStartup false, so callers can tell a deferred
     /// entry point from one registered at startup.
     /// </summary>
-    internal void Deferred(IBevToolsEntryPoint entryPoint, string reason)
+    internal void Deferred(IBevToolsEntryPoint? attachNow, string reason)
     {
-        EntryPoint = entryPoint;
+        EntryPoint = attachNow;
 
         StartupDecision = reason;
     }
@@ -241,7 +241,7 @@ internal sealed class BevToolsLoaderContext
     {
         // Cleared on each attempt, so the flag reflects only the latest try.
         LoadFailedToDownload = false;
-        List<string> names = new();
+        List<string> names = AssemblyNames().ToList();
 
         try
         {

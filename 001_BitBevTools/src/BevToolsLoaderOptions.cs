@@ -5,9 +5,6 @@ namespace Bit.BevTools;
 /// </summary>
 public sealed class BevToolsLoaderOptions
 {
-    /// <summary>
-    /// Settable only inside the library; callers read it through AllowInMultiUserHost.
-    /// </summary>
     private bool _allowInMultiUserHost;
     private Func<IServiceProvider, ValueTask<bool>>? _authorize;
     private string? _toggleShortcut;
@@ -32,6 +29,16 @@ public sealed class BevToolsLoaderOptions
     internal List<System.Action<object>> BevToolsConfigurations { get; } = [];
 
     /// <summary>
+    /// Adds a configuration of BevTools' own options (a BevToolsOptions, passed as object), applied
+    /// when BevTools is registered or attached.
+    /// </summary>
+    public BevToolsLoaderOptions ConfigureBevTools(System.Action<object> configure)
+    {
+        BevToolsConfigurations.Add(configure);
+        return this;
+    }
+
+    /// <summary>
     /// Download and attach BevTools to this app at startup (the default). Set to
     /// <see langword="false"/> to keep startup lean and attach later, through the
     /// <see cref="BevToolsLoader"/> provided as a service.
@@ -43,49 +50,49 @@ public sealed class BevToolsLoaderOptions
     /// a host that serves many users (Blazor Server, or Blazor WebAssembly
     /// prerendered from it).
     /// </summary>
-    public bool AllowInMultiUserHost => _allowInMultiUserHost;
+    public bool AllowInMultiUserHost { get => _allowInMultiUserHost; set => _allowInMultiUserHost = value; }
 
     /// <summary>
     /// Who may use BevTools in this app, asked of the circuit's services every
     /// time BevTools may be opened for it. <see langword="null"/> means no check.
     /// </summary>
-    public Func<IServiceProvider, ValueTask<bool>>? Authorize => _authorize;
+    public Func<IServiceProvider, ValueTask<bool>>? Authorize { get => _authorize; set => _authorize = value; }
 
     /// <summary>
     /// Instrument the app's own .NET framework activity (components, HTTP, the
     /// process) with activities and metrics, and show it in the panel. On by default.
     /// </summary>
-    public bool UseFrameworkInstrumentation => _useFrameworkInstrumentation;
+    public bool UseFrameworkInstrumentation { get => _useFrameworkInstrumentation; set => _useFrameworkInstrumentation = value; }
 
     /// <summary>
     /// Track outgoing requests. On by default.
     /// </summary>
-    public bool TrackHttp => _trackHttp;
+    public bool TrackHttp { get => _trackHttp; set => _trackHttp = value; }
 
     /// <summary>
     /// A keyboard shortcut that opens BevTools from anywhere in the app, for
     /// example "Ctrl+Alt+D"; null (the default) is no shortcut.
     /// </summary>
-    public string? ToggleShortcut => _toggleShortcut;
+    public string? ToggleShortcut { get => _toggleShortcut; set => _toggleShortcut = value; }
 
     /// <summary>
     /// What BevTools starts collecting before it is attached, such as
     /// <see cref="BevToolsAutoStart.Logs"/>.
     /// </summary>
-    public BevToolsAutoStart AutoStart => _autoStart;
+    public BevToolsAutoStart AutoStart { get => _autoStart; set => _autoStart = value; }
 
     /// <summary>Put BevTools' badge wherever the app already shows one, when it does.</summary>
     public bool ShowBadge { get; set; } = true;
 
     /// <summary>Only entries of this level and above are copied out of the app's ILogger.</summary>
-    public Microsoft.Extensions.Logging.LogLevel MinimumLogLevel => _minimumLogLevel;
+    public Microsoft.Extensions.Logging.LogLevel MinimumLogLevel { get => _minimumLogLevel; set => _minimumLogLevel = value; }
 
     /// <summary>
     /// How many log entries a circuit keeps, copied out of the app's ILogger,
     /// before BevTools is attached and reads them. Once full, the oldest entries
     /// are dropped and counted.
     /// </summary>
-    public int MaxLogs => _maxLogs;
+    public int MaxLogs { get => _maxLogs; set => _maxLogs = value; }
 
     /// <summary>
     /// Optional logging assemblies BevTools should also load along its own.

@@ -79,10 +79,10 @@ public static class BitBevToolsLoader
         {
             // BevTools sees nothing of the framework without instrumentation: make sure the
             // framework's own activity and metric instrumentation is on.
-            services.AddComponentsTracing();
+            ComponentsMetricsServiceCollectionExtensions.AddComponentsTracing(services);
             // Both are needed: tracing gives the activities and metrics gives the meters the panel
             // shows.
-            services.AddComponentsMetrics();
+            ComponentsMetricsServiceCollectionExtensions.AddComponentsMetrics(services);
         }
 
         StartAutoStartParts(services, context);
