@@ -131,7 +131,7 @@ namespace Bit.Blow
             _autoPanned = false;
             if (!_disposed)
             {
-                SurfaceFailureAsync(DrawMarksAsync());
+                SurfaceFailureAsync(RefreshStalePaneRectAsync());
             }
         }
 
@@ -172,16 +172,9 @@ namespace Bit.Blow
                             // A keyboard reconnect that is aimed at a handle keeps its end pinned
                             // to that handle's flow position. Only a free end, or a handle whose
                             // node is no longer measured, follows the resting pointer.
-                            _connEnd = _connTo is null
-                                ? ScreenToFlowPosition(px, py)
-                                : _nodeHandles.TryGetValue(NodeKey(_connTo.NodeId), out var at)
-                                    ? HandlePosition(_connTo.NodeId, at.Handles,
-                                        _connTo.Type == BlowHandleType.Target ? BlowPosition.Left : BlowPosition.Right,
-                                        _connTo.HandleId)
-                                    : ScreenToFlowPosition(px, py);
-                            // A pan repositions the whole scene, so the candidates have
-                            // to be recomputed: they were measured in the old layout.
-                            _connectionTargets = null;
+                            // The end is kept in flow coordinates, so it stays on its handle;
+                            // only its client point follows the moved viewport.
+                            SetKeyboardEnd(_connEnd);
                         }
                         else if (_connecting)
                         {
@@ -189,7 +182,7 @@ namespace Bit.Blow
                         }
                         else if (_draggingNodes)
                         {
-                            MoveDraggedNodes(from: ScreenToFlowPosition(px, py));
+                            ApplyNodeDrag(px, py);
                         }
                         // Only what the pan touched is measured: a class step and one
                         // node move between passes, whose remembered size cannot have
@@ -355,34 +348,6 @@ namespace Bit.Blow
             => IsGesturing ? EventCallback.Factory.Create<PointerEventArgs>(this, OnPanePointerMove) : default;
         private EventCallback<MouseEventArgs> PaneMouseMoveHandler
             => OnPaneMouseMove.HasDelegate ? OnPaneMouseMove : default;
-        private async Task OnPanePointerMove(PointerEventArgs e)
-        {
-            TrackPointer(e);
-            // The viewport and rect are captured before any await, so the emitted event projects
-            // the pointer against the state that was current when it moved.
-            var currentViewport = _viewport;
-            var currentRect = _paneRect;
-            var hover = UpdateHover(e.ClientX, e.ClientY);
-
-            if (_needsMeasure)
-            {
-                await InvokeAsync(() => _pendingScope |= RenderScope.Geometry);
-            }
-
-            // The move event is throttled to MoveEmitFps. At 30 fps that is at most one event
-            // every 33.3 ms, and the ones in between are dropped and never queued.
-            if (Environment.TickCount64 - _lastNotifyMs >= 1000.0 / MoveEmitFps)
-            {
-                _lastNotifyMs = Environment.TickCount64;
-                await OnMouseMove.InvokeAsync(new BlowFlowMouseEvent(Projected(e, currentViewport, currentRect), ToFlow(hover)));
-            }
-
-            if (_connecting && !_keyboardConnecting && !String.IsNullOrEmpty(hover.NodeId))
-            {
-                await _interop.StartConnectionAsync(_viewport.Zoom);
-            }
-        }
-
 
         /// <summary>
         /// Releasing the pointer ends the current pan, drag, selection or reconnect.
@@ -512,7 +477,7 @@ namespace Bit.Blow
                 _needsMeasure = true;
                 // A resize is committed even without a node, with a null list, so the resize
                 // gesture still closes the undo step.
-                Commit(BlowChangeKind.Sized, "resize", sized is null ? null : new[] { sized });
+                Commit(BlowChangeKind.Resized, "resize", sized is null ? null : new[] { sized });
                 await RaiseNodesChangedAsync();
                 StateHasChanged();
             }
@@ -684,38 +649,8 @@ namespace Bit.Blow
             return HitTestDrop.Completed;
         }
 
-        private async Task OnWheel(WheelEventArgs e)
-        {
-            // A ctrl-wheel zooms when ZoomOnScroll is set. With only ZoomOnPinch, a plain wheel
-            // zooms and a ctrl-wheel falls through to the pan.
-            if ((ZoomOnScroll && e.CtrlKey) || (ZoomOnPinch && !e.CtrlKey))
-            {
-                if (ZoomOnScroll)
-                {
-                    await BeginWheelZoomAsync(e);
-                }
-                else
-                {
-                    // The browser sends the pinch to the canvas as a ctrl-wheel; the alias
-                    // zooms without the ctrl the platform itself synthesizes, so the
-                    // gesture and the modifier stop being the same key.
-                    ZoomAtPointer(e);
-                }
-                return;
-            }
-            if (!PaneInteractions)
-            {
-                return;
-            }
-
-            double scale = WheelDeltaScale(e);
-            // The delta is converted to pixels before the pan. For example, 3 lines at 20 pixels
-            // each move the view 60 pixels.
-            ApplyViewport(ClampViewport(new BlowViewport(
-                _viewport.X - e.DeltaX * scale,
-                _viewport.Y - e.DeltaY * scale,
-                _viewport.Zoom)));
-        }
+        /// <summary>The wheel handler the pane binds; the work is done by <see cref="OnPaneWheel"/>.</summary>
+        private Task OnWheel(WheelEventArgs e) => OnPaneWheel(e);
 
         private void BeginWheelGesture()
         {
@@ -868,19 +803,7 @@ namespace Bit.Blow
         /// <summary>
         /// Single-key shortcuts over selected items.
         /// </summary>
-        private async Task OnKeyDown(KeyboardEventArgs e)
-        {
-            // The marker is reset per key, so only a handler that called MarkKeyHandled for this
-            // very key triggers the preventDefault below.
-            _keyHandled = null;
-            bool handled = await HandleKeyAsync(e);
-            // Only a bubbled key still sitting in the browser's editing buffer needs
-            // cancelling, otherwise translating the caret again here would double-step.
-            if (handled && SelectionSync && _keyHandled == e.Key)
-            {
-                SurfaceFailureAsync(_interop.PreventDefaultAsync(_paneRef, e.Key));
-            }
-        }
+        private Task OnKeyDown(KeyboardEventArgs e) => HandleKeyDownAsync(e);
 
         private async Task<bool> ShouldHandleKeyAsync()
         {

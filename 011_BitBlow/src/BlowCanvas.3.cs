@@ -346,9 +346,9 @@ public partial class BlowCanvas : IBlowContext
         foreach (var node in Nodes)
         {
             if (_dragOriginals.TryGetValue(node, out var original))
-                list.Add(Settled(node, original.P, original.W, original.H));
+                list.Add(Settled(node, original.Position, original.Width, original.Height));
             else if (ReferenceEquals(node, resized))
-                list.Add(Settled(node, _resizeStartPos, _resizeOriginalSize.W, _resizeOriginalSize.H));
+                list.Add(Settled(node, _resizeStartPos, _resizeOriginalSize.Width, _resizeOriginalSize.Height));
             else
                 list.Add(node);
         }
@@ -379,7 +379,7 @@ public partial class BlowCanvas : IBlowContext
         _restoring = true;
         try
         {
-            await RestoreCoreAsync(snapshot, restoreViewport: false, notify: true, origin: BlowChangeOrigin.History, label: label);
+            await RestoreCoreAsync(snapshot, restoreViewport: false, detach: true, origin: BlowChangeOrigin.History, label: label);
         }
         finally
         {
@@ -413,7 +413,7 @@ public partial class BlowCanvas : IBlowContext
         _history = new BlowHistory(capacity);
         // The fresh stack starts from the current graph, viewport included. The first undo then
         // returns here rather than to nothing.
-        _history.Capture(ToObject(restoreViewport: true));
+        _history.Capture(ToObject(deep: true));
     }
 
     // ---- copy / cut / paste / duplicate -------------------------------------------

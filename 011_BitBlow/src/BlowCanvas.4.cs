@@ -280,7 +280,7 @@ public partial class BlowCanvas : ComponentBase, IBlowContext, IAsyncDisposable
             // The commit runs in finally, so an edit that throws still records and announces
             // whatever it changed before the exception.
             await CommitEditAsync(nodesBefore, edgesBefore, label ?? "edit", origin,
-                recordHistory ? HistoryAction.Record : HistoryAction.Ignore);
+                recordHistory ? HistoryAction.Record : HistoryAction.Skip);
         }
     }
 

@@ -23,5 +23,5 @@ public partial class BlowCanvas : IBlowContext, IAsyncDisposable
         public CancellationTokenSource Cts { get; }
     }
 
-    private readonly partial record struct ConnectionSource(string NodeId, string HandleId, BlowHandleType Type, BlowPosition Position, BlowXYPosition Anchor);
+    private sealed partial record ConnectionSource(string NodeId, string HandleId, BlowHandleType Type, BlowPosition Position, BlowXYPosition Anchor);
 }

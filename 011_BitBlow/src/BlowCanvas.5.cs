@@ -520,7 +520,7 @@ public partial class BlowCanvas : ComponentBase, IBlowContext, IAsyncDisposable
                 var entry = _dragSet[i];
                 if (entry.Node.ParentId == parentId)
                 {
-                    _dragSet[i] = (entry.Node, new BlowXYPosition(entry.Origin.X + gapLeft, entry.Origin.Y + gapTop));
+                    _dragSet[i] = (entry.Node, new BlowXYPosition(entry.Start.X + gapLeft, entry.Start.Y + gapTop));
                 }
             }
         }

@@ -21,7 +21,7 @@ public partial class BlowCanvas : ComponentBase, IBlowContext, IAsyncDisposable
     /// One attachment of one connection: a resolved handle pin or a computed
     /// floating anchor (source or target end of the dragged line).
     /// </summary>
-    private readonly partial record struct ConnectionSource;
+    private sealed partial record ConnectionSource;
 
     /// <summary>
     /// The full input key of a geometry derivation: the two endpoints and

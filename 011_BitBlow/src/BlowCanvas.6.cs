@@ -105,25 +105,21 @@ public partial class BlowCanvas : ComponentBase, IBlowContext, IAsyncDisposable
 
                 // The reported start is moved onto the reconnected edge's endpoint: its target for
                 // any handle type other than Source, otherwise its source.
-                if (begin.HandleType != BlowItemHandleType.Source)
+                if (begin.HandleType != BlowHandleType.Source)
                 {
-                    begin.NodeId = reconnecting.Target!;
-                    begin.HandleId = reconnecting.TargetHandle!;
+                    begin = begin with { NodeId = reconnecting.Target!, HandleId = reconnecting.TargetHandle! };
                 }
                 else
                 {
-                    begin.NodeId = reconnecting.Source!;
-                    begin.HandleId = reconnecting.SourceHandle!;
+                    begin = begin with { NodeId = reconnecting.Source!, HandleId = reconnecting.SourceHandle! };
                 }
 
-                end.Start = begin;
+                end = end with { Start = begin };
             }
 
-            end.Valid = check.IsValid;
             // Rewired is only true for a valid commit of an existing edge, never for a fresh
             // connection.
-            end.Rewired = check.IsValid && reconnecting != null;
-            end.Rejection = check.Rejection;
+            end = end with { Valid = check.IsValid, Rewired = check.IsValid && reconnecting != null, Rejection = check.Rejection };
             RaiseConnectionEnd(end);
             StateHasChanged();
         }
@@ -132,8 +128,7 @@ public partial class BlowCanvas : ComponentBase, IBlowContext, IAsyncDisposable
             // A connection that failed before its end was reported still ends, as rejected.
             if (!reported && !_disposed)
             {
-                end.Valid = false;
-                end.Rejection = BlowConnectionRejection.RejectedByRule;
+                end = end with { Valid = false, Rejection = BlowConnectionRejection.RejectedByRule };
                 RaiseConnectionEnd(end);
             }
         }
@@ -231,7 +226,7 @@ public partial class BlowCanvas : ComponentBase, IBlowContext, IAsyncDisposable
         }
 
         // The group and its reparented children are committed as one edit.
-        await FinishEditAsync(BlowChangeKind.Group, "group", [group, .. nodes]);
+        await FinishEditAsync(BlowChangeKind.Edited, "group", [group, .. nodes]);
         return group;
     }
 

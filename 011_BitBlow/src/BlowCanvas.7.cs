@@ -31,13 +31,6 @@ public partial class BlowCanvas : ComponentBase, IBlowContext, IAsyncDisposable
         Duplicate
     }
 
-    private enum PaneDrag
-    {
-        None,
-        Pan,
-        Select
-    }
-
     private enum StaleGesture
     {
         Drag,
@@ -50,22 +43,6 @@ public partial class BlowCanvas : ComponentBase, IBlowContext, IAsyncDisposable
         Record,
         Skip,
         Rebase
-    }
-
-    private enum HitTestDrop
-    {
-        NoHandle,
-        Refused,
-        Completed
-    }
-
-    [Flags]
-    private enum RenderScope
-    {
-        None = 0,
-        Overlay = 1,
-        Geometry = 2,
-        Full = 4
     }
 
     /// <summary>

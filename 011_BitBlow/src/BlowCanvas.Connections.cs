@@ -268,7 +268,7 @@ public partial class BlowCanvas
     /// Begins moving <paramref name="edge"/>'s <paramref name="movingEnd"/>, holding its other end as
     /// where the connection began. Shared by the pointer and the keyboard.
     /// </summary>
-    private bool BeginReconnect(BlowEdge edge, BlowHandleType movingEnd, BlowXYPosition end, double clientX, double clientY, long? pointerId)
+    private bool BeginReconnect(BlowEdge edge, BlowHandleType movingEnd, BlowXYPosition end, double clientX, double clientY, long? pointerId = null)
     {
         _connHover = null;
         _connSnap = null;

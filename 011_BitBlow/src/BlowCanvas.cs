@@ -75,8 +75,8 @@ public partial class BlowCanvas : ComponentBase, IBlowContext, IAsyncDisposable
     ViewportTransition? _viewportTransition;
 
     CancellationTokenSource? _autoPanCts;
-    (double X, double Y) _autoPanVector;
-    (double X, double Y) _autoPanPointer;
+    (double X, double Y)? _autoPanVector;
+    (double X, double Y)? _autoPanPointer;
     bool _autoPanned;
     long? _capturedPointerId;
     /// <summary>

@@ -313,7 +313,7 @@ public partial class BlowCanvas : ComponentBase, IBlowContext, IAsyncDisposable
         if (previous is not null && previous.Geometry == geometry)
         {
             var carried = previous.GeometryKey;
-            carried.RouteVersion = key.RouteVersion;
+            carried = carried with { RouteVersion = key.RouteVersion };
             if (carried == key)
             {
                 previous.GeometryKey = key;
@@ -351,7 +351,7 @@ public partial class BlowCanvas : ComponentBase, IBlowContext, IAsyncDisposable
         // Obstacles are compared in order, so the same set in a different order counts as a change
         // and forces a new route.
         if (_routes.TryGetValue(edge.Id, out var cached) && cached.Key == key && cached.Obstacles.SequenceEqual(obstacles))
-            return cached.Result;
+            return cached.Path;
 
         var result = router.Route(new BlowRouteRequest(edge, key.Source, sPos, key.Target, tPos, obstacles));
         // A result without a path counts as no route and is cached that way too.

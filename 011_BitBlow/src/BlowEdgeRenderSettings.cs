@@ -49,7 +49,7 @@ public sealed class BlowEdgeRenderSettings
     /// Deliberately left out of SameAs; swapping this delegate alone never invalidates the cached
     /// snapshot.
     /// </summary>
-    internal Func<BlowEdge, BlowEdgeState> State { get; init; } = _ => BlowEdgeState.Default;
+    internal Func<BlowEdge, BlowEdgeState> State { get; init; } = edge => new BlowEdgeState(edge, []);
 
     /// <summary>
     /// Identity by default, so endpoints are named by their raw node id until a resolver is

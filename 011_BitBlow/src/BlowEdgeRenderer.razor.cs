@@ -181,10 +181,8 @@ public class BlowEdgeRenderer : ComponentBase
         _renderedLook = CurrentLook();
 
         var state = Settings.State?.Invoke(Edge);
-        // Only the first issue decides the severity class. No issues, or a first issue that is
-        // Valid, yields null.
-        BlowValidationSeverity? severity = state is { Issues.Count: > 0 } s && s.Issues[0].Severity != BlowValidationSeverity.Valid
-            ? s.Issues[0].Severity : null;
+        // Only the first issue decides the severity class. No issues yields null.
+        BlowValidationSeverity? severity = state is { Issues.Count: > 0 } s ? s.Issues[0].Severity : null;
         // State text is built only for focusable edges. This matches DescribedByWith, which is the
         // only place the text is referenced.
         var stateText = TabIndex is not null && state is { } current ? AriaLabels.EdgeState(current) : null;

@@ -46,7 +46,7 @@ public class BlowNodeRenderer : ComponentBase
     /// selected nodes at 1000. With neither, the value is null and no z-index is written.
     /// </summary>
     private int? ZIndex => Node.ZIndex ??
-                           (ElevateWhileDragging && Node.Dragging ? ElevatedZIndex + 1 : null) ??
+                           (ElevateWhileDragging && Node.Dragging ? (int?)(ElevatedZIndex + 1) : null) ??
                            (Elevate && Node.Selected ? ElevatedZIndex : null);
 
     /// <summary>

@@ -194,7 +194,7 @@ public static class BlowSerializer
         if (e.SourceHandle is not null) w.WriteString("sourceHandle", e.SourceHandle);
         if (e.TargetHandle is not null) w.WriteString("targetHandle", e.TargetHandle);
 
-        if (e.Type is not BlowEdgeType.Default) w.WriteString("type", Name(e.Type));
+        if (e.Type is not BlowEdgeType.Bezier) w.WriteString("type", Name(e.Type));
 
         if (e.PathOptions is { } path)
         {
@@ -227,7 +227,7 @@ public static class BlowSerializer
         if (e.Stroke is not null) w.WriteString("stroke", e.Stroke);
         if (!e.MarkerEnd) w.WriteBoolean("markerEnd", false);
         if (e.MarkerStart) w.WriteBoolean("markerStart", true);
-        if (e.MarkerType is not BlowMarkerType.ArrowClosed) w.WriteString("markerType", "arrowclosed");
+        if (e.MarkerType is not BlowMarkerType.ArrowClosed) w.WriteString("markerType", "arrow");
         if (e.MarkerColor is not null) w.WriteString("markerColor", e.MarkerColor);
         if (e.MarkerWidth is { } mw) w.WriteNumber("markerWidth", mw);
         if (e.MarkerHeight is { } mh) w.WriteNumber("markerHeight", mh);
@@ -434,7 +434,7 @@ public static class BlowSerializer
     {
         private readonly BlowSerializerOptions _o;
 
-        public Reader(BlowSerializerOptions options) => _o = options;
+        public Reader(BlowSerializerOptions options) : base(options.Limits) => _o = options;
 
         public BlowImportResult Read(JsonElement root)
         {

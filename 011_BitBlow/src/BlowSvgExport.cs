@@ -149,7 +149,7 @@ public static class BlowSvgExport
         string? Marker(BlowEdge e, bool show)
         {
             if (!show) return null;
-            var spec = e.ResolveMarker();
+            var spec = e.ResolveMarker(null!);
             var color = Paint(spec.Color ?? e.Stroke, o.EdgeStroke);
             var key = (spec.Type, color, spec.Width, spec.Height);
             if (!markers.TryGetValue(key, out var id)) markers[key] = id = $"m{markers.Count}";
