@@ -20,4 +20,7 @@ public sealed class BonboardingDefaultLocalizer(IOptions<BonboardingOptions> opt
         // to the global labels.
         return tour?.Labels ?? _options.Labels;
     }
+
+    /// <summary>Texts are shown as the tour gives them.</summary>
+    public string? Localize(string? text) => text;
 }

@@ -18,6 +18,12 @@ public enum BonboardingMissingTargetBehavior
 
     /// <summary>End the tour with a failed outcome and report an advisory event.</summary>
     Fail,
+
+    /// <summary>Keep the step out of sight, without a waiting card, until the target appears.</summary>
+    Hide,
+
+    /// <summary>Show the card centred at once and move it to the target when the target appears.</summary>
+    Show,
 }
 
 /// <summary>
@@ -83,6 +89,8 @@ public enum BonboardingScrollMode
     Instant,
     /// <summary>Do not scroll.</summary>
     None,
+    /// <summary>Scroll smoothly to centre the target, even when it is already in view.</summary>
+    Always,
 }
 
 public enum BonboardingProgressStyle

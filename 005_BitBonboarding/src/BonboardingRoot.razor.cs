@@ -145,7 +145,7 @@ public sealed partial class BonboardingRoot : ComponentBase, IAsyncDisposable
         // A wait for a route change hides the tour entirely, unlike other waits, which show the
         // waiting popover. All derived state is cleared so nothing stale renders or is announced.
         if (session is null || !session.IsActive || session.CurrentStep is null
-            || session.CurrentOptions is null || session.WaitReason == BonboardingWaitReason.Route)
+            || session.CurrentOptions is null || session.WaitReason == BonboardingWaitReason.Route || session.IsHidden)
         {
             _step = null;
             _options = null;
@@ -468,7 +468,7 @@ public sealed partial class BonboardingRoot : ComponentBase, IAsyncDisposable
             // can be shown.
             if (!_session.IsWaiting)
             {
-                if (_options.Interaction == BonboardingInteractionMode.Modal)
+                if (_options.Interaction == BonboardingInteractionMode.Blocked)
                 {
                     AddBlocker(builder, 14, "inset:0");
                 }
@@ -497,7 +497,7 @@ public sealed partial class BonboardingRoot : ComponentBase, IAsyncDisposable
             // aria-modal is true only for Modal interaction outside a wait, which matches when the
             // full-page blocker is rendered.
             builder.AddAttribute(23, "aria-modal",
-                _options.Interaction == BonboardingInteractionMode.Modal && !_session.IsWaiting ? "true" : "false");
+                _options.Interaction == BonboardingInteractionMode.Blocked && !_session.IsWaiting ? "true" : "false");
             builder.AddAttribute(24, "aria-label", AriaLabel);
             builder.AddAttribute(25, "aria-labelledby", AriaLabelledBy);
             builder.AddAttribute(26, "aria-describedby", AriaDescribedBy);

@@ -259,6 +259,8 @@ internal sealed class BonboardingRuntime
         /// </summary>
         public object? GetKeyedService(Type serviceType, object? serviceKey) => this.Keyed.GetKeyedService(serviceType, serviceKey);
 
+        public object GetRequiredKeyedService(Type serviceType, object? serviceKey) => this.Keyed.GetRequiredKeyedService(serviceType, serviceKey);
+
         private IKeyedServiceProvider Keyed =>
             this._services as IKeyedServiceProvider ?? throw new InvalidOperationException("This service provider doesn't support keyed services.");
     }

@@ -364,7 +364,7 @@ internal sealed class BonboardingService : IBonboardingService, IDisposable, IAs
         await session.StartAsync(startOptions, cancellationToken);
 
         // A session that declined to start is cancelled, so it does not hold the active slot.
-        if (session.Status == BonboardingTourStatus.Ready)
+        if (session.Status == BonboardingTourStatus.Idle)
         {
             await session.CancelAsync(CancellationToken.None);
 

@@ -7,7 +7,7 @@ namespace Bit.Bonboarding;
 
 public sealed class BonboardingStepAction
 {
-    public string Id { get; } = default!;
+    public string Id { get; init; } = default!;
 
     /// <summary>
     /// Object initializers must set Label; the compiler rejects creating an action without it.
@@ -15,21 +15,21 @@ public sealed class BonboardingStepAction
     public required string Label { get; init; }
 
     /// <summary>
-    /// Buttons default to the Primary style and the Execute effect.
+    /// Buttons default to the Primary style and the None effect: the click runs and the step stays.
     /// </summary>
-    public BonboardingStepActionStyle Style { get; } = BonboardingStepActionStyle.Primary;
+    public BonboardingStepActionStyle Style { get; init; } = BonboardingStepActionStyle.Primary;
 
-    public Func<BonboardingStepContext, ValueTask> OnClick { get; } = default!;
+    public Func<BonboardingStepContext, ValueTask> OnClick { get; init; } = default!;
 
-    public BonboardingStepActionEffect Effect { get; } = BonboardingStepActionEffect.Execute;
+    public BonboardingStepActionEffect Effect { get; init; } = BonboardingStepActionEffect.None;
 
-    public string? TargetStepId { get; }
+    public string? TargetStepId { get; init; }
 
-    public TimeSpan? SnoozeFor { get; }
+    public TimeSpan? SnoozeFor { get; init; }
 
-    public Func<BonboardingStepContext, bool>? IsDisabled { get; }
+    public Func<BonboardingStepContext, bool>? IsDisabled { get; init; }
 
-    public string? CssClass { get; }
+    public string? CssClass { get; init; }
 
-    public bool AutoFocus { get; }
+    public bool AutoFocus { get; init; }
 }

@@ -25,6 +25,16 @@ public sealed class BonboardingStepContext
         this.cancellationToken = cancellationToken;
     }
 
+    public IBonboardingTourSession Session => session;
+
+    public BonboardingStepDefinition Step => step;
+
+    public int Index => index;
+
+    public IServiceProvider Services => services;
+
+    public CancellationToken CancellationToken => cancellationToken;
+
     /// <summary>
     /// Starts null; only code inside this class can set it.
     /// </summary>

@@ -22,4 +22,10 @@ public sealed class BonboardingTourContext
         _services = services;
         _session = session;
     }
+
+    public BonboardingTourDefinition Tour => _tour;
+
+    public IServiceProvider Services => _services;
+
+    public IBonboardingTourSession? Session => _session;
 }

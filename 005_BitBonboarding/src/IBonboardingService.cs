@@ -18,7 +18,7 @@ public interface IBonboardingService
     /// <summary>
     /// Starts <paramref name="tour"/> once.
     /// </summary>
-    Task<IBonboardingTourSession> StartOnceAsync(BonboardingTourDefinition tour, BonboardingStartOptions? options = null, CancellationToken cancellationToken = default);
+    Task<IBonboardingTourSession?> StartOnceAsync(BonboardingTourDefinition tour, BonboardingStartOptions? options = null, CancellationToken cancellationToken = default);
 
     /// <summary>Finds the session for the tour identity in this circuit.</summary>
     IBonboardingTourSession? FindSession(string tourId);
