@@ -67,7 +67,7 @@ internal static class BraretorColorQuantizer
             palette.Insert(0, BraretorRgba32.Transparent);
         var ordered = Order(palette);
 
-        return new BraretorQuantizedImage(ordered, Map(image, ordered, dither, binaryAlpha, cancellationToken), exact: false);
+        return new BraretorQuantizedImage(ordered, Map(image, ordered, dither, binaryAlpha, cancellationToken), IsExact: false);
     }
 
     /// <summary>
@@ -107,7 +107,7 @@ internal static class BraretorColorQuantizer
             for (var x = 0; x < row.Length; x++)
                 destination[x] = index[Normalize(binaryAlpha ? Binarize(row[x]) : row[x]).PackedValue];
         }
-        return new BraretorQuantizedImage(palette, indices, exact: true);
+        return new BraretorQuantizedImage(palette, indices, IsExact: true);
     }
 
     /// <summary>

@@ -77,7 +77,7 @@ public sealed class BraretorDocumentRenderer
             options.Limits,
             options.CancellationToken,
             progress,
-            MaxDegreeOfParallelism: options.MaxDegreeOfParallelism);
+            maxDegreeOfParallelism: options.MaxDegreeOfParallelism);
     }
 
     // Stage 2 of the composite pipeline: paint beneath annotations.

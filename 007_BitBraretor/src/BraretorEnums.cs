@@ -98,8 +98,6 @@ public enum BraretorResizeMode
     Stretch,
     /// <summary>Like Fit, but never enlarges.</summary>
     Max,
-    /// <summary>Like Fill's scale, but never shrinks below the box and does not crop.</summary>
-    Min,
     /// <summary>Keeps the scale and pads to the box at the anchor.</summary>
     Pad,
 }
@@ -207,6 +205,7 @@ public enum BraretorTextBaseline
 
 public enum BraretorTrimMode
 {
+    Auto,
     Transparent,
     Color,
 }

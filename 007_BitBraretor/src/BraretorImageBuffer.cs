@@ -108,6 +108,18 @@ public sealed class BraretorImageBuffer : IDisposable
         return copy;
     }
 
+    /// <summary>Copies every pixel into a buffer of the same size.</summary>
+    public void CopyTo(BraretorImageBuffer target)
+    {
+        ArgumentNullException.ThrowIfNull(target);
+        if (target.Width != Width || target.Height != Height)
+        {
+            throw new ArgumentException("The target must have the same size.", nameof(target));
+        }
+
+        Bytes.CopyTo(target.Bytes);
+    }
+
     /// <summary>Copies a region (clipped to the image) into a new buffer.</summary>
     public BraretorImageBuffer CopyRegion(Rectangle region, IBraretorPixelAllocator? allocator = null)
     {

@@ -7,7 +7,8 @@ public sealed record BraretorImageInfo(
     int Height,
     BraretorImageFormat Format,
     BraretorOrientation Orientation = BraretorOrientation.Normal,
-    bool? HasAlpha = null)
+    bool? HasAlpha = null,
+    bool IsAnimated = false)
 {
     /// <summary>
     /// Width and height are as stored; DisplaySize applies the orientation, which may swap them.

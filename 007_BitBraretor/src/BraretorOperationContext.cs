@@ -36,8 +36,8 @@ public sealed class BraretorOperationContext
 
     public int MaxDegreeOfParallelism { get; }
 
-    public BraretorImageBuffer Allocate(int width, int height, bool clear = false) =>
-        BraretorImageBuffer.Create(width, height, Allocator, clear, Limits);
+    public BraretorImageBuffer Allocate(int width, int height, bool initialize = false) =>
+        BraretorImageBuffer.Create(width, height, Allocator, initialize, Limits);
 
     public void ThrowIfCancellationRequested() => CancellationToken.ThrowIfCancellationRequested();
 

@@ -65,6 +65,27 @@ public static class BraretorOrientationMath
     /// <summary>The orientation of a clockwise rotation by a multiple of 90 degrees.</summary>
     public static BraretorOrientation FromRotation(int degrees) => Join(false, (((degrees / 90) % 4) + 4) % 4);
 
+    /// <summary>The continuous map (pixel edges, not centres) from the stored to the oriented image.</summary>
+    public static System.Numerics.Matrix3x2 GetTransform(BraretorOrientation orientation, Size size)
+    {
+        var (mirror, turns) = Split(orientation);
+        var matrix = System.Numerics.Matrix3x2.Identity;
+        float width = size.Width, height = size.Height;
+        if (mirror)
+        {
+            matrix *= new System.Numerics.Matrix3x2(-1, 0, 0, 1, width, 0);
+        }
+
+        for (var i = 0; i < turns; i++)
+        {
+            // A quarter turn clockwise: x' = h - y, y' = x.
+            matrix *= new System.Numerics.Matrix3x2(0, 1, -1, 0, height, 0);
+            (width, height) = (height, width);
+        }
+
+        return matrix;
+    }
+
     /// <summary>Where the pixel (x, y) of a width × height image lands after the orientation.</summary>
     public static Point MapPoint(BraretorOrientation orientation, int x, int y, int width, int height)
     {
