@@ -1,0 +1,7 @@
+namespace Bit.Fabric.Shared.Features.Attachments;
+
+public enum AttachmentKind
+{
+    Icon,
+    MonitoringStatus,
+}

@@ -1,0 +1,9 @@
+namespace Bit.Fabric.Shared.Features.Diagnostic;
+
+public enum HealthCheckStatus
+{
+    Healthy,
+    Degraded,
+    Unhealthy,
+    Failed,
+}

@@ -1,0 +1,5 @@
+namespace Bit.Fabric.Shared.Features.Identity.Dtos;
+
+public class UserDto
+{
+}

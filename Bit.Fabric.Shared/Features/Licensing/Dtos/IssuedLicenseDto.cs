@@ -1,0 +1,5 @@
+namespace Bit.Fabric.Shared.Features.Licensing.Dtos;
+
+public class IssuedLicenseDto
+{
+}

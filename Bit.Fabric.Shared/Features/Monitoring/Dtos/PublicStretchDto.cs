@@ -1,0 +1,5 @@
+namespace Bit.Fabric.Shared.Features.Monitoring.Dtos;
+
+public class PublicStretchDto
+{
+}

@@ -1,0 +1,10 @@
+namespace Bit.Fabric.Shared.Features.Monitoring;
+
+public enum ProjectAlertProblem
+{
+    MissingTarget,
+    MissingEmail,
+    MissingPhoneNumber,
+    InvalidWebhook,
+    WebhookRejected,
+}

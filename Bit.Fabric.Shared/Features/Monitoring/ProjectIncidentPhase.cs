@@ -1,0 +1,9 @@
+namespace Bit.Fabric.Shared.Features.Monitoring;
+
+public enum ProjectIncidentPhase
+{
+    Investigating,
+    Identified,
+    Monitoring,
+    Resolved,
+}

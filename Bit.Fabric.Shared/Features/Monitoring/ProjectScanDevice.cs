@@ -1,0 +1,7 @@
+namespace Bit.Fabric.Shared.Features.Monitoring;
+
+public enum ProjectScanDevice
+{
+    Desktop,
+    Phone,
+}

@@ -1,0 +1,9 @@
+namespace Bit.Fabric.Shared.Features.Monitoring;
+
+public enum ProjectScanOutcome
+{
+    Success,
+    Done,
+    Failed,
+    Unreachable,
+}

@@ -1,0 +1,8 @@
+namespace Bit.Fabric.Shared.Features.Monitoring;
+
+public enum ProjectScanTrigger
+{
+    Scheduled,
+    Manual,
+    Deployment,
+}

@@ -1,0 +1,10 @@
+namespace Bit.Fabric.Shared.Features.Monitoring;
+
+public enum ScanFindingSeverity
+{
+    Improvement,
+    Important,
+    Major,
+    Urgent,
+    Critical,
+}

@@ -1,0 +1,5 @@
+namespace Bit.Fabric.Shared.Features.Tenants.Dtos;
+
+public class TenantDto
+{
+}

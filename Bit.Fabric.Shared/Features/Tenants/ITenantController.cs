@@ -1,0 +1,6 @@
+using Bit.Fabric.Shared;
+namespace Bit.Fabric.Shared.Features.Tenants;
+
+public interface ITenantController : IAppController
+{
+}

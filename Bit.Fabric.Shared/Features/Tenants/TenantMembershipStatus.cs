@@ -1,0 +1,7 @@
+namespace Bit.Fabric.Shared.Features.Tenants;
+
+public enum TenantMembershipStatus
+{
+    Active,
+    PendingInvitation,
+}

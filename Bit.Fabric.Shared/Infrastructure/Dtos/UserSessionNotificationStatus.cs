@@ -1,0 +1,7 @@
+namespace Bit.Fabric.Shared.Infrastructure.Dtos;
+
+public enum UserSessionNotificationStatus
+{
+    NotAllowed,
+    Allowed,
+}
