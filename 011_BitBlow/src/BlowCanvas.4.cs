@@ -149,11 +149,7 @@ public partial class BlowCanvas : ComponentBase, IBlowContext, IAsyncDisposable
         return await FocusElementAsync("edge", edgeId);
     }
 
-    private async Task<bool> FocusElementAsync(string kind, string id)
-    {
-        var element = await ModuleAsync();
-        return element is not null && await element.InvokeOrDefaultAsync<bool>("blowFocusElement", Container, kind, id);
-    }
+    private Task<bool> FocusElementAsync(string kind, string id) => FocusRegionAsync(kind, id);
 
     /// <summary>
     /// Selects the given nodes/edges. <paramref name="additive"/> keeps

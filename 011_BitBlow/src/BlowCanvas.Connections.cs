@@ -377,7 +377,7 @@ public partial class BlowCanvas
         // two.
         var end = TakeConnectionEnd();
         StateHasChanged();
-        _ = SurfaceFailureAsync(ConfirmConnectionAsync(described, drop, existing, end));
+        _ = SurfaceFailureAsync(FinishConnectionAsync(described, drop, existing, end));
     }
 
     private async Task SurfaceFailureAsync(Task work)
