@@ -28,7 +28,7 @@ public sealed record FilmBubble(string Text, bool Mine = false) : AppHomeFilmPar
 public sealed record FilmDone(string Text, AppHomeTone Tone = AppHomeTone.Good, string? Sub = null) : AppHomeFilmPart;
 
 /// <summary>A small bar chart of <par>Values</par>.</summary>
-public sealed record FilmBars(int[] Values) : AppHomeFilmPart;
+public sealed record FilmBars(params int[] Values) : AppHomeFilmPart;
 
 /// <summary>A bold number with a small label under it: "12 tasks" under "done today".</summary>
 public sealed record FilmStat(string Number, string Label) : AppHomeFilmPart;

@@ -43,7 +43,7 @@ public sealed record FilmSheet(string Text, string Button, double Tap) : AppHome
 /// <summary>The guided tour opening over the hero: a dialog holding the parts a tour plays its steps through.</summary>
 /// <param name="Title">The dialog's own heading.</param>
 /// <param name="Parts">The tour's cards in order.</param>
-public sealed record FilmDialog(string Title, AppHomeFilmPart[] Parts) : AppHomeFilmOverlay
+public sealed record FilmDialog(string Title, params AppHomeFilmPart[] Parts) : AppHomeFilmOverlay
 {
     /// <summary>
     /// Appending At keeps an empty dialog from failing Max and makes it end no earlier than it

@@ -79,7 +79,7 @@ public sealed partial class AppHomeFilms
                 [
                     new FilmTitle(Localizer["AppHomeYourData"]),
                     new FilmButton(Localizer["AppHomeDownloadMyData"], 1.4, Accent, true),
-                    new FilmButton(Localizer["AppHomeDeleteMyAccount"], Tone: Accent, Typed: true)
+                    new FilmButton(Localizer["AppHomeDeleteMyAccount"], Tone: Accent)
                 ], Laptop) { Url = "yourapp.com", Person = Sara }
         ],
 
@@ -153,8 +153,8 @@ public sealed partial class AppHomeFilms
                 [
                     new FilmTitle(Localizer["AppHomeSignIn"]),
                     new FilmButton(Localizer["AppHomeContinueWithGoogle"], 1.4, Accent, true),
-                    new FilmButton(Localizer["AppHomeContinueWithApple"], Tone: Accent, Typed: true),
-                    new FilmButton(Localizer["AppHomeContinueWithMicrosoft"], Tone: Accent, Typed: true)
+                    new FilmButton(Localizer["AppHomeContinueWithApple"], Tone: Accent),
+                    new FilmButton(Localizer["AppHomeContinueWithMicrosoft"], Tone: Accent)
                 ], Phone),
             new(Localizer["AppHomePickItWithOneTap"],
                 [
@@ -190,7 +190,7 @@ public sealed partial class AppHomeFilms
                 [
                     new FilmStep(Localizer["AppHomeStep1Of2"]),
                     new FilmTitle(Localizer["AppHomeEnterTheCodeWeSent"]),
-                    new FilmCode("482913", Typed: true),
+                    new FilmCode("482913", Fill: true),
                     new FilmNote(Localizer["AppHomeFilledInByItself"], Good) { At = 1.0 }
                 ], Phone) { Milliseconds = 2600 },
             new(Localizer["AppHomeTheSecondStepMustBeAnotherWaySMSWas"],
@@ -204,7 +204,7 @@ public sealed partial class AppHomeFilms
             new(Localizer["AppHomeTheCodeFromAnAuthenticatorAppProves"],
                 [
                     new FilmStep(Localizer["AppHomeStep2Of2"]), new FilmTitle(Localizer["AppHomeEnterTheCodeFromYourApp"]),
-                    new FilmCode("731904", Typed: true)
+                    new FilmCode("731904", Fill: true)
                 ], Phone) { Milliseconds = 2600 },
             new(Localizer["AppHomeSignedInWithTwoDifferentProofs"],
                 [new FilmDone(Localizer["AppHomeYouReSignedIn"], Good)], Phone) { Milliseconds = 3000 }
@@ -223,7 +223,7 @@ public sealed partial class AppHomeFilms
                     new FilmTitle(Localizer["AppHomeTapToSignInToYourApp"]),
                     new FilmButton(Localizer["AppHomeSignIn"], 2.4),
                     new FilmText(Localizer["AppHomeOrEnterThisCode"]) { At = 0.6 },
-                    new FilmCode("530172", Typed: true) { At = 0.8 }
+                    new FilmCode("530172", Fill: true) { At = 0.8 }
                 ], Phone) { Url = "mail.example.com" },
             new(Localizer["AppHomeOneTapOnTheLinkOrTheCodeAndYouReIn"],
                 [new FilmDone(Localizer["AppHomeYouReSignedIn"], Good)], Phone)
@@ -320,7 +320,7 @@ public sealed partial class AppHomeFilms
                 [
                     ..UsersList(),
                     new FilmDialog(Localizer["AppHomeIsItReallyYou"], new FilmText(Localizer["AppHomeEnterTheCodeWeSentBeforeYouDelete"]),
-                        new FilmCode("519204", Typed: true) { At = 1.1 },
+                        new FilmCode("519204", Fill: true) { At = 1.1 },
                         new FilmButton(Localizer["AppHomeConfirm"], 2.7)) { At = 0.3 }
                 ], Browser) { Url = "yourapp.com/admin/users" },
             new(Localizer["AppHomeThenLucasIsDeletedAndForAFewMinutes"],
@@ -763,12 +763,12 @@ public sealed partial class AppHomeFilms
             new(Localizer["AppHomeEmpty"], [
                     new FilmChips(States, 2),
                     new FilmText(Localizer["AppHomeNoOrdersYet"]),
-                    new FilmButton(Localizer["AppHomeAddAProduct"], Tone: Accent, Typed: true)
+                    new FilmButton(Localizer["AppHomeAddAProduct"], Tone: Accent)
                 ], Browser) { Url = "localhost/workbench" },
             new(Localizer["AppHomeOrFailedOnPhonesTabletsAndDesktopsIn"], [
                     new FilmChips(States, 3),
                     new FilmNote(Localizer["AppHomeCouldnTLoadTheOrders"], Bad),
-                    new FilmButton(Localizer["PosRetry"], Tone: Accent, Typed: true)
+                    new FilmButton(Localizer["PosRetry"], Tone: Accent)
                 ], Browser) { Url = "localhost/workbench" }
         ],
 
@@ -855,7 +855,7 @@ public sealed partial class AppHomeFilms
                 [new FilmStep(Localizer["AppHomeMessages"]), new FilmBubble(Localizer["AppHomeLookAtThisOne"]), new FilmButton("yourapp.com/p/blue-mug", 1.4, Accent, true)], Phone)
             { Person = Noah, Label = Localizer["AppHomeNoApp"] },
             new(Localizer["AppHomeSoItOpensTheSamePageInHisBrowserWith"],
-                [..ProductPage, new FilmButton(Localizer["AppHomeGetTheApp"], Typed: true)], Phone)
+                [..ProductPage, new FilmButton(Localizer["AppHomeGetTheApp"])], Phone)
             { Url = "yourapp.com/p/blue-mug", Person = Noah, Label = Localizer["AppHomeNoApp"] }
         ],
 

@@ -10,7 +10,9 @@ namespace Bit.Fabric.Client.Films.Components;
 
 public sealed partial class AppHomeFilms
 {
-    private IStringLocalizer<AppStrings> localizer;
+    private readonly IStringLocalizer<AppStrings> localizer = localizer;
+
+    private IStringLocalizer<AppStrings> Localizer => localizer;
 
     /// <summary>
     /// Read anew from the localizer on each access, so it follows the current culture.
@@ -21,7 +23,7 @@ public sealed partial class AppHomeFilms
     /// The flag swaps only the mail row, so the database and SMS rows stay the same in both states
     /// and only the failure appears late at 0.5.
     /// </summary>
-    private AppHomeFilmPart[] HealthOf(bool emailDown) =>
+    private AppHomeFilmPart[] HealthOf(bool emailDown = false) =>
     [
         new FilmRow("Database", localizer["AppHomeDatabase"], localizer["AppHomeMs", 12], "✓", AppHomeMark.None, AppHomeTone.Good),
         emailDown
@@ -34,7 +36,7 @@ public sealed partial class AppHomeFilms
     /// The flag swaps only the DMARC row; the failing variant is marked new and appears at 0.5,
     /// after the SPF row.
     /// </summary>
-    private AppHomeFilmPart[] EmailDeliveryOf(bool dmarcMissing) =>
+    private AppHomeFilmPart[] EmailDeliveryOf(bool dmarcMissing = false) =>
     [
         new FilmRow("Mail", "SPF", localizer["AppHomeWhoMaySendEmailAsYourappCom"], "✓", AppHomeMark.None, AppHomeTone.Good),
         dmarcMissing
@@ -45,7 +47,7 @@ public sealed partial class AppHomeFilms
     /// <summary>
     /// The flag swaps only the blog row; the other two sites read as healthy in both states.
     /// </summary>
-    private AppHomeFilmPart[] WebsitesOf(bool blogDown) =>
+    private AppHomeFilmPart[] WebsitesOf(bool blogDown = false) =>
     [
         new FilmRow("Website", "www.yourapp.com", localizer["AppHomeLandingPage"], "✓", AppHomeMark.None, AppHomeTone.Good),
         blogDown
@@ -58,7 +60,7 @@ public sealed partial class AppHomeFilms
     /// The healthy mail row passes null for its detail, so only the outage variant shows a time and
     /// appears later at 0.4.
     /// </summary>
-    private AppHomeFilmPart[] StatusOf(bool emailDown) =>
+    private AppHomeFilmPart[] StatusOf(bool emailDown = false) =>
     [
         emailDown
             ? new FilmRow("Mail", localizer["AppHomeSignInWithEmail"], localizer["AppHomeSince1003"], localizer["AppHomePartialOutage"], AppHomeMark.New, AppHomeTone.Bad) { At = 0.4 }
@@ -138,7 +140,7 @@ public sealed partial class AppHomeFilms
     /// Before deletion, Lucas's row carries a tap at 1.4 on the delete action; after it, the row
     /// has no tap and is marked used and shown as deleted.
     /// </summary>
-    private AppHomeFilmPart[] UsersList(bool lucasGone) =>
+    private AppHomeFilmPart[] UsersList(bool lucasGone = false) =>
     [
         new FilmTitle(localizer["AppHomeUsers"]),
         new FilmRow("Contact", "Emma", localizer["AppHomeAdmin"], localizer["AppHomeYou"], AppHomeMark.None, AppHomeTone.Neutral) { Person = AppHomePerson.Emma },
@@ -177,7 +179,7 @@ public sealed partial class AppHomeFilms
     /// share the same at, so the card appears as one unit. Only the approve button receives the
     /// tap.
     /// </summary>
-    private AppHomeFilmPart[] ClearAppDataCard(double at, double? tap) =>
+    private AppHomeFilmPart[] ClearAppDataCard(double at, double? tap = null) =>
     [
         new FilmRow("Warning", localizer["AiChatApprovalClearAppFilesTitle"],
             $"{localizer["AiChatApprovalClearAppFilesSignOut"]} · {localizer["AiChatApprovalClearAppFilesRestart"]}",

@@ -1,9 +1,6 @@
 using System.Linq;
 using Microsoft.Extensions.Localization;
-using Bit.Bonboarding.Styles;
 using Microsoft.AspNetCore.Components;
-using Bit.Fabric.Shared.Data.Relational.Entities;
-using Bit.Fabric.Shared.Data.Relational;
 using Bit.Fabric.Shared.Resources;
 
 namespace Bit.Fabric.Client.Films.Components

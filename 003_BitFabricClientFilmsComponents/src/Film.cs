@@ -9,10 +9,10 @@ public abstract record AppHomeFilmPart
 {
     /// <summary>
     /// Start time of the part; every Ends override is measured from it, so Ends is never earlier
-    /// than At unless a Tap earlier than At is ignored by Math.Max. Required so no part starts at
-    /// zero by accident.
+    /// than At unless a Tap earlier than At is ignored by Math.Max. A part that sets none starts
+    /// with its scene, at zero.
     /// </summary>
-    public required double At { get; init; }
+    public double At { get; init; }
 
     /// <summary>When this part is done. Defaults to when it starts.</summary>
     public virtual double Ends => At;
