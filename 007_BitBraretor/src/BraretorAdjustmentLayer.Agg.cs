@@ -57,7 +57,7 @@ public sealed record BraretorAdjustmentLayer : BraretorLayer
 
         // Blending is not reported as progress. The adjusted buffer is disposed when the method
         // returns, so its rows are only used during this call.
-        BlendRows(target, target.Bounds, context.WithProgress(null), y => adjusted.GetRow(y), premultiply: true);
+        BlendRows(target, target.Bounds, context.WithProgress(null), y => adjusted.GetRow(y), mixForSourceOver: true);
     }
     /// <returns><see cref="Pipeline"/>, <see cref="BraretorImagePipeline.ForScale"/>'d to <paramref name="scale"/>.</returns>
     protected override BraretorLayer ScaleCore(double scale) => this with { Pipeline = Pipeline.ForScale(scale) };

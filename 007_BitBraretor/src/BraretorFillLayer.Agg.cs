@@ -30,7 +30,7 @@ public sealed record BraretorFillLayer : BraretorLayer
         // Every pixel is the same color, so this one row is handed to BlendRows for every y.
         var row = new BraretorRgba32[target.Width];
         row.AsSpan().Fill(Color);
-        BlendRows(target, target.Bounds, context, _ => row, premultiply: false);
+        BlendRows(target, target.Bounds, context, _ => row, mixForSourceOver: false);
     }
 
     /// <returns><see langword="this"/>, because a fill is the same at every scale.</returns>
