@@ -158,7 +158,7 @@ internal static partial class BelemetryExceptionFingerprint
     private static string Hash(string key) =>
         Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(key)), 0, 16);
 
-    [GeneratedRegex(@"^at (?<member>[^\s(]+)\s*\(.*?\)(?: in .*)?$", RegexOptions.CultureInvariant)]
+    [GeneratedRegex(@"^at (?<member>[^\s(]+)\([^()]*\)(?: in .*)?$", RegexOptions.CultureInvariant)]
     private static partial Regex DotnetFrameRegex();
 
     [GeneratedRegex(@"<([^<>]+)>d__\d+\.MoveNext$", RegexOptions.CultureInvariant)]

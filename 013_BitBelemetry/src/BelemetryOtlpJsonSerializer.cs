@@ -105,8 +105,8 @@ internal static class BelemetryOtlpJsonSerializer
     private static byte[] Write(Action<Utf8JsonWriter> write)
     {
         var buffer = new ArrayBufferWriter<byte>(4096);
-        using var writer = new Utf8JsonWriter(buffer);
-        write(writer);
+        using (var writer = new Utf8JsonWriter(buffer))
+            write(writer);
 
         return buffer.WrittenSpan.ToArray();
     }

@@ -1,0 +1,84 @@
+using System.Diagnostics;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+
+namespace Bit.Belemetry.Tests;
+
+/// <summary>The rules between a record and its export.</summary>
+public class PipelineTests
+{
+    [Fact]
+    public async Task Nothing_is_sent_without_consent_and_records_flow_once_granted()
+    {
+        await using var app = await Harness.StartAsync((o, url) =>
+        {
+            o.Consent.Default = BelemetryFeatures.None;
+            o.AddOtlpExporter(url, e => e.Protocol = BelemetryOtlpProtocol.HttpJson);
+        });
+        await using var scope = app.Services.CreateAsyncScope();
+        var consent = scope.ServiceProvider.GetRequiredService<IBelemetryConsent>();
+        await consent.SetAsync(BelemetryFeatures.None);
+        app.Logger.LogError("refused error");
+        Assert.Empty(await app.ReceivedAsync("otlp-logs", timeoutMs: 600));
+
+        await consent.SetAsync(BelemetryFeatures.ModificationHistoryAndDiagnosticInformationPack);
+        app.Logger.LogError("granted error");
+        var text = string.Join("", (await app.ReceivedAsync("otlp-logs")).Select(r => r.GetProperty("text").GetString()));
+        Assert.Contains("granted error", text);
+        Assert.DoesNotContain("refused error", text);
+    }
+
+    [Fact]
+    public async Task Records_are_batched_and_a_failed_send_is_retried()
+    {
+        await using var app = await Harness.StartAsync((o, url) =>
+        {
+            o.Batch.MaxBatchSize = 2;
+            o.AddOtlpExporter(url, e => e.Protocol = BelemetryOtlpProtocol.HttpJson);
+        });
+        await app.FailNextAsync(1);
+        for (var i = 0; i < 5; i++) app.Logger.LogError("failure {Index}", i);
+        var requests = await app.ReceivedAsync("otlp-logs", atLeast: 5);
+        Assert.Equal(5, requests.Sum(r => r.GetProperty("items").GetInt32()));
+        Assert.All(requests, r => Assert.InRange(r.GetProperty("items").GetInt32(), 1, 2));
+    }
+
+    [Fact]
+    public void Sampling_is_deterministic_per_trace_and_session()
+    {
+        var trace = ActivityTraceId.CreateRandom();
+        Assert.False(BelemetrySampler.ShouldSample(trace, 0));
+        Assert.True(BelemetrySampler.ShouldSample(trace, 1));
+        Assert.Equal(BelemetrySampler.ShouldSample(trace, 0.5), BelemetrySampler.ShouldSample(trace, 0.5));
+        var kept = Enumerable.Range(0, 2000).Count(i => BelemetrySampler.IsSessionSampled(Guid.NewGuid().ToString("N"), 0.25));
+        Assert.InRange(kept, 400, 600);
+    }
+
+    [Fact]
+    public void Scrubbing_removes_addresses_secrets_and_redacted_attributes()
+    {
+        var options = new BelemetryPrivacyOptions { ScrubPatterns = true };
+        options.RedactedAttributes.Add("order.note");
+        options.RedactQueryParameters.Add("token");
+        var privacy = new BelemetryPrivacy(options);
+        var log = new BelemetryLogRecord { Body = "Mail bob@example.com via https://api.example.com/pay?token=s3cr3t failed" };
+        log.Attributes.Set("order.note", "call me on 555-0100");
+        privacy.Apply(log);
+        Assert.DoesNotContain("bob@example.com", log.Body);
+        Assert.DoesNotContain("s3cr3t", log.Body);
+        Assert.NotEqual("call me on 555-0100", log.Attributes.GetString("order.note"));
+    }
+
+    [Fact]
+    public void Errors_are_deduplicated_within_the_window_and_capped_per_minute()
+    {
+        long now = 0;
+        var limiter = new BelemetryErrorLimiter(new BelemetryErrorOptions { DuplicateWindow = TimeSpan.FromSeconds(5), MaxPerMinute = 2 }, () => now);
+        BelemetryLogRecord Error(string body) => new() { Body = body, Feature = BelemetryFeatures.Errors };
+        Assert.True(limiter.ShouldRecord(Error("a")));
+        Assert.False(limiter.ShouldRecord(Error("a")));
+        now = 6000;
+        Assert.True(limiter.ShouldRecord(Error("a")));
+        Assert.False(limiter.ShouldRecord(Error("b")));
+    }
+}
