@@ -65,6 +65,7 @@ public enum BevToolsJsInteropDirection
 {
     DotNetToJs,
     JsToDotNet,
+    ToJs = DotNetToJs,
 }
 
 public enum BevToolsNodeKind
@@ -117,6 +118,10 @@ public enum BevToolsSeverity
     Info,
     Warning,
     Error,
+    Information = Info,
+    Normal = Info,
+    Warn = Warning,
+    Elevated = Warning,
 }
 
 public enum BevToolsTheme

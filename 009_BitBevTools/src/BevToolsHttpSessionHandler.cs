@@ -37,7 +37,7 @@ internal sealed class BevToolsHttpSessionHandler : DelegatingHandler
             session.Options.TrackHttp &&
             session.Options.CaptureHttpCallers)
         {
-            request.Options.Set(CallerKey, BevToolsCallSites.Find());
+            request.Options.Set(CallerKey, BevToolsCallSites.Find(skipFrames: 0));
         }
     }
 }
