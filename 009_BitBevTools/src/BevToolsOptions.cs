@@ -12,30 +12,30 @@ public sealed class BevToolsOptions
     public bool? Enabled { get; set; }
 
     /// <summary>
-    /// These capacity limits default to 0 when not assigned.
+    /// Capacity limits: each store keeps this many of its newest entries.
     /// </summary>
-    public int MaxEvents { get; set; }
+    public int MaxEvents { get; set; } = 5_000;
 
-    public int MaxRendersPerComponent { get; set; }
+    public int MaxRendersPerComponent { get; set; } = 100;
 
-    public int MaxTrackedComponents { get; set; }
+    public int MaxTrackedComponents { get; set; } = 10_000;
 
     /// <summary>
     /// Measured in seconds.
     /// </summary>
-    public int DisposedComponentRetentionSeconds { get; set; }
+    public int DisposedComponentRetentionSeconds { get; set; } = 60;
 
-    public int MaxErrors { get; set; }
+    public int MaxErrors { get; set; } = 500;
 
-    public int MaxHttpRequests { get; set; }
+    public int MaxHttpRequests { get; set; } = 1_000;
 
-    public int MaxJsInteropCalls { get; set; }
+    public int MaxJsInteropCalls { get; set; } = 2_000;
 
-    public int MaxLogs { get; set; }
+    public int MaxLogs { get; set; } = 2_000;
 
-    public int MaxStateChangesPerProvider { get; set; }
+    public int MaxStateChangesPerProvider { get; set; } = 100;
 
-    public int MaxFindings { get; set; }
+    public int MaxFindings { get; set; } = 200;
 
     // --- Capture switches ------------------------------------------------------
     // Each turns off one instrumentation path.
@@ -61,9 +61,9 @@ public sealed class BevToolsOptions
     public bool CaptureHttpBodies { get; set; }
 
     /// <summary>
-    /// Byte cap applied when CaptureHttpBodies is on; 0 unless set.
+    /// Byte cap applied when CaptureHttpBodies is on.
     /// </summary>
-    public int MaxHttpBodyBytes { get; set; }
+    public int MaxHttpBodyBytes { get; set; } = 64 * 1024;
 
     /// <summary>Record the .NET method that initiated an HTTP request — one stack walk each.</summary>
     public bool CaptureHttpCallers { get; set; } = true;
@@ -113,13 +113,13 @@ public sealed class BevToolsOptions
     public bool CaptureComponentStateOnRender { get; set; } = true;
 
     /// <summary>Maximum nesting depth of inspected component state.</summary>
-    public int MaxInspectionDepth { get; set; }
+    public int MaxInspectionDepth { get; set; } = 6;
 
     /// <summary>Maximum items read from each collection during inspection.</summary>
-    public int MaxCollectionItems { get; set; }
+    public int MaxCollectionItems { get; set; } = 100;
 
     /// <summary>Maximum characters taken from any inspected string.</summary>
-    public int MaxStringLength { get; set; }
+    public int MaxStringLength { get; set; } = 2_000;
 
     /// <summary>
     /// Who may read captured diagnostics. Null (default) resolves by hosting environment.
