@@ -135,9 +135,9 @@ public sealed class BitAiAgentRun
         {
             removed.Changed -= OnStepChanged;
         }
-        // Only the first plan moves a queued run to Planning; later revisions leave any other
+        // Only the first plan moves an idle run to Planning; later revisions leave any other
         // status alone.
-        if (Status == BitAiAgentRunStatus.Queued)
+        if (Status == BitAiAgentRunStatus.Idle)
         {
             Status = BitAiAgentRunStatus.Planning;
         }

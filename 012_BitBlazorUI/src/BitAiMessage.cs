@@ -271,7 +271,7 @@ public sealed class BitAiMessage : IBitAiMessage
         Error = error;
         if (error is not null)
         {
-            Status = error.Kind == BitAiErrorKind.Cancelled ? BitAiMessageStatus.Cancelled : BitAiMessageStatus.Error;
+            Status = error.Kind == BitAiErrorKind.Cancelled ? BitAiMessageStatus.Cancelled : BitAiMessageStatus.Failed;
         }
         NotifyChanged();
     }

@@ -16,6 +16,14 @@ public sealed class BitAiOrphanedToolResultException : Exception
 
     private readonly TimeSpan _elapsed;
 
+    public BitAiOrphanedToolResultException(string toolCallId, BitAiToolOutcome outcome, TimeSpan elapsed)
+        : base($"The result of tool call '{toolCallId}' arrived without its call and was dropped after {elapsed.TotalSeconds:0.#} s.")
+    {
+        ToolCallId = toolCallId;
+        _outcome = outcome;
+        _elapsed = elapsed;
+    }
+
     /// <summary>
     /// Tool-call id of the orphaned activity.
     /// </summary>

@@ -225,7 +225,7 @@ public sealed class BitAiToolCallPart : BitAiMessagePart, IBitAiStreamablePart
     /// <param name="status">The new status. Equal-status calls are dropped (no event, no timestamp move).</param>
     /// <remarks>
     /// This method trusts the runtime to drive a legal sequence
-    /// (<c>Streaming → Pending → Running → Succeeded/Failed</c>, or any state <c>→ Cancelled</c>).
+    /// (<c>Streaming → Pending → Running → Completed/Failed</c>, or any state <c>→ Cancelled</c>).
     /// </remarks>
     public void SetStatus(BitAiToolCallStatus status)
     {
@@ -284,7 +284,7 @@ public sealed class BitAiToolCallPart : BitAiMessagePart, IBitAiStreamablePart
         NotifyChanged();
     }
 
-    /// <summary>Records the terminal tool outcome and moves the call to <see cref="BitAiToolCallStatus.Succeeded"/> or <see cref="BitAiToolCallStatus.Failed"/>.</summary>
+    /// <summary>Records the terminal tool outcome and moves the call to <see cref="BitAiToolCallStatus.Completed"/> or <see cref="BitAiToolCallStatus.Failed"/>.</summary>
     /// <param name="outcome">The outcome from executing the tool. <see cref="BitAiToolOutcome.IsSuccess"/> drives the terminal status.</param>
     /// <exception cref="ArgumentNullException"><paramref name="outcome"/> is <c>null</c>.</exception>
     public void SetResult(BitAiToolOutcome outcome)
@@ -294,7 +294,7 @@ public sealed class BitAiToolCallPart : BitAiMessagePart, IBitAiStreamablePart
         // The completion time is stamped here, not taken from the outcome. Duration still prefers
         // the outcome's own Duration when present.
         CompletedAt = DateTimeOffset.UtcNow;
-        Status = outcome.IsSuccess ? BitAiToolCallStatus.Succeeded : BitAiToolCallStatus.Failed;
+        Status = outcome.IsSuccess ? BitAiToolCallStatus.Completed : BitAiToolCallStatus.Failed;
         // Progress is cleared so a finished card stops showing the last in-flight label.
         Progress = null;
         NotifyChanged();
