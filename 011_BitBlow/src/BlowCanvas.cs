@@ -145,7 +145,7 @@ public partial class BlowCanvas : ComponentBase, IBlowContext, IAsyncDisposable
     /// </summary>
     const char RepeatMarker = '\u200B';
 
-    BlowHistory _history = new();
+    BlowHistory? _history;
     bool _restoring;
 
     bool _probeConnectionHover;

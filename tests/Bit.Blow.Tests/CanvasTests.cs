@@ -1,0 +1,56 @@
+using Bit.Blow;
+using Bunit;
+using Microsoft.AspNetCore.Components.Web;
+
+namespace Bit.Blow.Tests;
+
+public class CanvasTests
+{
+    private static (BunitContext Context, IRenderedComponent<BlowCanvas> Canvas) Render(List<BlowNode> nodes, List<BlowEdge> edges, bool history = false)
+    {
+        var context = new BunitContext();
+        context.JSInterop.Mode = JSRuntimeMode.Loose;
+        var canvas = context.Render<BlowCanvas>(p => p
+            .Add(c => c.Nodes, nodes)
+            .Add(c => c.Edges, edges)
+            .Add(c => c.HistoryEnabled, history));
+        return (context, canvas);
+    }
+
+    [Fact]
+    public void Canvas_renders_nodes_with_attached_handles_and_edges_and_loads_its_module()
+    {
+        var nodes = new List<BlowNode> { new() { Id = "a", Label = "A" }, new() { Id = "b", Label = "B", Position = new(0, 100) } };
+        var (context, canvas) = Render(nodes, [new BlowEdge { Id = "ab", Source = "a", Target = "b" }]);
+        using var _ = context;
+
+        Assert.Equal(2, canvas.FindAll(".bit-blow-node").Count);
+        // A handle only carries its node id once it has the canvas from the cascade.
+        Assert.NotEmpty(canvas.FindAll(".bit-blow-handle[data-id='a']"));
+        Assert.Single(canvas.FindAll(".bit-blow-edge"));
+        Assert.Contains(context.JSInterop.Invocations, i => i.Identifier == "import" && (string)i.Arguments[0]! == "./_content/Bit.Blow/bit-blow.js");
+        Assert.Contains(context.JSInterop.Invocations, i => i.Identifier == "measureNodes");
+    }
+
+    [Fact]
+    public async Task Canvas_copies_pastes_undoes_saves_and_exports_through_its_api()
+    {
+        var nodes = new List<BlowNode> { new() { Id = "a", Selected = true }, new() { Id = "b", Position = new(0, 100) } };
+        var (context, canvas) = Render(nodes, [], history: true);
+        using var _ = context;
+        var flow = canvas.Instance;
+
+        await canvas.InvokeAsync(() => flow.Copy());
+        await canvas.InvokeAsync(() => flow.PasteAsync());
+        Assert.Equal(["a", "b", "a-1"], nodes.Select(n => n.Id));
+
+        await canvas.InvokeAsync(() => flow.UndoAsync());
+        Assert.Equal(["a", "b"], flow.Nodes.Select(n => n.Id));
+        await canvas.InvokeAsync(() => flow.RedoAsync());
+        Assert.Equal(["a", "b", "a-1"], flow.Nodes.Select(n => n.Id));
+
+        var json = flow.ToJson();
+        Assert.Equal(3, BlowSerializer.Deserialize(json).Document!.Nodes.Count);
+        Assert.Contains("<svg", flow.ToSvg());
+    }
+}
