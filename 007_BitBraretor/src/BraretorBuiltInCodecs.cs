@@ -213,7 +213,7 @@ internal static class BraretorBuiltInCodecs
                 ReadVector3(r, "blue", Vector3.UnitZ), ReadVector3(r, "constant", Vector3.Zero))),
         Op<BraretorColorizeAdjustment>("colorize", static (w, o) => w.Write("hue", o.Hue).Write("saturation", o.Saturation).Write("lightness", o.Lightness).Write("amount", o.Amount),
             static r => new BraretorColorizeAdjustment(r.GetSingle("hue"), r.GetSingle("saturation", 0.25f), r.GetSingle("lightness", 0), r.GetSingle("amount", 1))),
-        Op<BraretorGradientMapOperation>("gradientMap", static (w, o) => w.WriteObjects("stops", o.Stops, static (s, stop) => s.Write("offset", stop.Offset).Write("color", stop.Color)).Write("amount", o.Amount),
+        Op<BraretorGradientMapOperation>("gradientMap", static (w, o) => w.WriteObjects("stops", o.Stops, static (s, stop) => s.Write("offset", stop.Offset).Write("color", stop.Colour)).Write("amount", o.Amount),
             static r => new BraretorGradientMapOperation(r.GetObjects("stops").Select(static s => (s.GetSingle("offset"), s.GetColor("color"))).ToArray(), r.GetSingle("amount", 1))),
         Op<BraretorColorMatrixOperation>("colorMatrix", static (w, o) => w.Write("matrix", o.Matrix.ToArray()).Write("name", o.Name),
             static r => r.GetSingles("matrix") is { Length: 20 } m

@@ -46,7 +46,7 @@ public sealed class BraretorJsonOptions
     /// Copies share the same codec registry, so a codec added through one copy is seen by the
     /// other.
     /// </summary>
-    internal BraretorJsonOptions WithImages(Func<BraretorImageBuffer, string>? references, Func<string, BraretorImageBuffer>? resolver) => new(Codecs)
+    internal BraretorJsonOptions WithImages(Func<BraretorImageBuffer, string>? references, Func<string, BraretorImageBuffer>? resolver = null) => new(Codecs)
     {
         ImageReferences = references,
         ImageResolver = resolver,

@@ -10,29 +10,29 @@ public abstract record BraretorLayer
 
     protected abstract BraretorLayer ScaleCore(double scale);
 
-    public Guid Id { get; init; } = Guid.NewGuid();
+    public Guid Id { get; set; } = Guid.NewGuid();
 
-    public string? Name { get; init; }
+    public string? Name { get; set; }
 
-    public BraretorBlendMode BlendMode { get; init; } = BraretorBlendMode.SourceOver;
+    public BraretorBlendMode BlendMode { get; set; } = BraretorBlendMode.SourceOver;
 
     public float Opacity
     {
         get;
         // NaN would survive Math.Clamp, so it is mapped to 0 first, which makes such a layer a
         // no-op.
-        init => field = Math.Clamp(float.IsNaN(value) ? 0F : value, 0F, 1F);
+        set => field = Math.Clamp(float.IsNaN(value) ? 0F : value, 0F, 1F);
     } = 1F;
 
     /// <summary>Limits where the layer is written.</summary>
-    public BraretorMask? Mask { get; init; }
+    public BraretorMask? Mask { get; set; }
 
-    public bool IsVisible { get; init; } = true;
+    public bool IsVisible { get; set; } = true;
 
-    public bool IsLocked { get; init; }
+    public bool IsLocked { get; set; }
 
     /// <summary>When true, the layer is composited within the alpha of the layer beneath it.</summary>
-    public bool ClipToLayerBelow { get; init; }
+    public bool ClipToLayerBelow { get; set; }
 
     public string DisplayName => Name ?? Kind;
 

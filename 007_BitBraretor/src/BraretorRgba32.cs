@@ -33,8 +33,9 @@ public readonly record struct BraretorRgba32(byte R, byte G, byte B, byte A = 25
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     public static byte ClampToByte(int value) => (byte)Math.Clamp(value, 0, 255);
 
-    /// <summary>Formats as #RRGGBB, or #RRGGBBAA when not opaque.</summary>
-    public string ToHex() => A == 255 ? $"#{R:X2}{G:X2}{B:X2}" : $"#{R:X2}{G:X2}{B:X2}{A:X2}";
+    /// <summary>Formats as #rrggbb, or #rrggbbaa when not opaque or when <paramref name="includeAlpha"/> is set.</summary>
+    public string ToHex(bool includeAlpha = false) =>
+        A == 255 && !includeAlpha ? $"#{R:x2}{G:x2}{B:x2}" : $"#{R:x2}{G:x2}{B:x2}{A:x2}";
 
     /// <summary>Parses #RGB, #RGBA, #RRGGBB or #RRGGBBAA (the # is optional).</summary>
     public static bool TryParseHex(string? text, out BraretorRgba32 color)
