@@ -7,9 +7,6 @@ global using Microsoft.AspNetCore.Components.Web;
 global using Microsoft.Extensions.Localization;
 
 global using Bit.BlazorUI;
-global using Bit.Strings;
-global using Bit.Essentials;
-global using Bit.PubSub.Client;
 
 global using Bit.Fabric.Shared;
 global using Bit.Fabric.Client;
