@@ -118,14 +118,14 @@ public sealed class BraretorHslAdjustment : BraretorPointOperation
     }
 }
 
-public readonly record struct BraretorHslShift(float Hue = 0, float Saturation = 0, float Lightness = 0)
+public record struct BraretorHslShift(float Hue = 0, float Saturation = 0, float Lightness = 0)
 {
     /// <summary>The hue offset in degrees, limited to ±60 so a slider cannot wrap one band into another.</summary>
-    public float Hue { get; init; } = Hue;
+    public float Hue { get; set; } = Hue;
     /// <summary>Relative saturation, limited to ±1 (i.e. desaturate fully to twice saturated).</summary>
-    public float Saturation { get; init; } = Saturation;
+    public float Saturation { get; set; } = Saturation;
     /// <summary>Relative lightness, limited to ±1.</summary>
-    public float Lightness { get; init; } = Lightness;
+    public float Lightness { get; set; } = Lightness;
 
     public bool IsZero => Hue == 0 && Saturation == 0 && Lightness == 0;
 
