@@ -17,7 +17,7 @@ namespace Bit.Fabric.Client.Core.Components.Pages.Monitoring;
 [Route("/projects/{Id:guid}")]
 [Route("{culture?}/projects/{Id:guid}")]
 [Authorize(Policy = "TENANT_SELECTED")]
-public partial class ProjectPage
+public partial class ProjectPage : AppPageBase
 {
     private bool isLoading = true;
     private bool isLoadFailed;
@@ -60,6 +60,15 @@ public partial class ProjectPage
     /// so a stale link like ?tab=foo still opens a usable page instead of an empty pivot.
     /// </summary>
     private string SelectedTab => tabs.Contains(Tab) ? Tab! : OverviewTab;
+
+    /// <summary>
+    /// Shows the tab and keeps it in the address (?tab=), replacing the history entry.
+    /// </summary>
+    private void OpenTab(string key)
+    {
+        Tab = key;
+        NavigationManager.NavigateTo(NavigationManager.GetUriWithQueryParameter("tab", key), replace: true);
+    }
 
     /// <summary>
     /// Renaming from the settings tab updates the name in place so the header and page title follow

@@ -2,7 +2,6 @@ using Bit.Butil;
 using Bit.Fabric.Client.Core.Components.Common;
 using Bit.Fabric.Client.Core.Components.Pages.NewProject.Data;
 using Bit.Fabric.Client.Core.Components.Pages.NewProject.Parts;
-using Bit.Fabric.Client.Core.Web;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
 using System.Linq;

@@ -8,6 +8,7 @@ using Bit.Belemetry;
 using Bit.BevTools;
 using Bit.Fabric.Shared.Infrastructure.Services;
 using Bit.Fabric.Client.Core;
+using Bit.Fabric.Client.Core.Infrastructure;
 using Bit.Fabric.Client.Core.Infrastructure.Services;
 using Bit.Fabric.Client.Core.Infrastructure.Services.Contracts;
 using Bit.Fabric.Client.Core.Infrastructure.Services.HttpMessageHandlers;
@@ -104,11 +105,14 @@ public static class IClientCoreServiceCollectionExtensions
         services.AddSessioned<NotificationPreferenceService>();
         services.AddSessioned<ILocalHttpServer, NoOpLocalHttpServer>();
         services.AddSessioned<ITelemetryContext, AppTelemetryContext>();
+        services.AddSessioned<ClientExceptionHandlerBase>();
+        services.AddSessioned<IStorageService, BrowserStorageService>();
+        services.AddSessioned<IPushNotificationService, WebPushNotificationService>();
         // The factory builds AuthManager with ActivatorUtilities and calls OnInit once, before the
         // framework or any consumer receives it.
         services.AddSessioned<AuthenticationStateProvider>(sp =>
         {
-            var authManager = ActivatorUtilities.CreateInstance<AuthManager>(sp);
+            var authManager = AutoInjector.Inject(ActivatorUtilities.CreateInstance<AuthManager>(sp), sp);
 
             authManager.OnInit();
 
@@ -177,6 +181,10 @@ public static class IClientCoreServiceCollectionExtensions
         // up from the container.
         services.AddScoped<IRetryPolicy, SignalRInfiniteRetryPolicy>();
         services.AddSessioned<AppHubConnection>();
+        services.AddMemoryCache();
+
+        // Fills the [AutoInject] members of the services above and of every component.
+        services.AddAutoInjection();
 
         return services;
     }
