@@ -158,7 +158,7 @@ internal static class BevToolsComponentWiringReader
             BevToolsEventBindingKind.DomEvent);
         // Set after construction because HandlerMethodOf may return null for a value that is not a
         // delegate or EventCallback.
-        binding.HandlerMethod = HandlerMethodOf(attribute.AttributeValue);
+        binding = binding with { HandlerMethod = HandlerMethodOf(attribute.AttributeValue) };
 
         return binding;
     }

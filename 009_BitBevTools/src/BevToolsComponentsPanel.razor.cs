@@ -24,7 +24,7 @@ public class BevToolsComponentsPanel : BevToolsTab
     {
         // Rebuilding on every parameter change keeps the rows in step with the session's component
         // list before the filter is applied.
-        Session.Components.Refresh(force: false);
+        Session.Components.Refresh(render: false);
         var roots = Session.Components.BuildTree(Ui.ShowHiddenComponents);
         var filter = BevToolsQueryFilter.Parse(Query);
         var rows = new List<Row>();

@@ -423,7 +423,7 @@ internal sealed class BevToolsFormTracker
             form.LastValidatedAt,
             form.LastValidationPassed,
             ValidatedMembers.GetOrAdd(context.Model.GetType(), ValidationAttributesOf));
-        info.HandlesSubmit = form.Holder.Component is EditForm ef && ef.OnSubmit.HasDelegate;
+        info = info with { HandlesSubmit = form.Holder.Component is EditForm ef && ef.OnSubmit.HasDelegate };
         return info;
     }
 

@@ -15,12 +15,12 @@ namespace Bit.BevTools;
 internal static partial class BevToolsHttpBodies
 {
     /// <summary>
-    /// A body is collected only when the session captures HTTP bodies, collects values, and allows
+    /// A body is collected only when the session captures HTTP bodies, reads values in full, and allows
     /// forced collection.
     /// </summary>
     internal static bool Allowed(BevToolsSession session)
         => session.Options.CaptureHttpBodies
-           && session.ValueAccess == BevToolsValueAccess.Collect
+           && session.ValueAccess == BevToolsValueAccess.Full
            && session.AllowsForcedCollection;
 
     /// <summary>

@@ -378,7 +378,7 @@ internal sealed class BevToolsLeakTracker(BevToolsSession session)
     public BevToolsRetainedComponents[] CollectAndCheck()
     {
         // Brings the component records up to date, so disposals not seen yet are tracked before collecting.
-        _session.Components.Refresh(record: true);
+        _session.Components.Refresh(render: true);
 
         // Taken before collecting, so probes made eligible here count the forced collections
         // towards RequiredFullCollections.
@@ -403,7 +403,7 @@ internal sealed class BevToolsLeakTracker(BevToolsSession session)
     /// </summary>
     public async Task<BevToolsRetainedComponents[]> CollectAndCheckAsync()
     {
-        _session.Components.Refresh(record: true);
+        _session.Components.Refresh(render: true);
 
         // Wait until the newest disposal is past the forced grace period, but no longer than that.
         DateTimeOffset? newest;

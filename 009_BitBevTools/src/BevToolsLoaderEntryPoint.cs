@@ -85,7 +85,7 @@ internal sealed class BevToolsLoaderEntryPoint : IBevToolsEntryPoint
     }
 
     public IBevToolsAttachment Attach(IServiceProvider services, BevToolsLoaderContext context)
-        => new Attachment(BevToolsRuntimeAttacher.Attach(services, panelType: null, context, viaLoader: true));
+        => new Attachment(BevToolsRuntimeAttacher.Attach(services, configure: null, context, openedByLoader: true));
 
     /// <summary>
     /// <see cref="BevToolsLoaderContext.StartupConfigurationsApplied"/> is how far into

@@ -37,7 +37,7 @@ public static class BevToolsProfileComparison
         return Compare(BevToolsRenderProfile.Parse(baselineJson), BevToolsRenderProfile.Of(current), options);
     }
 
-    internal static BevToolsProfileComparisonResult Compare(BevToolsRenderProfile baseline, BevToolsRenderProfile current, BevToolsProfileComparisonOptions? options)
+    internal static BevToolsProfileComparisonResult Compare(BevToolsRenderProfile baseline, BevToolsRenderProfile current, BevToolsProfileComparisonOptions? options = null)
     {
         options ??= new BevToolsProfileComparisonOptions();
 
@@ -60,7 +60,7 @@ public static class BevToolsProfileComparison
             // every type.
             var (kind, reason) = Classify(baseSide, currSide, options, sameRenderMode: SameRenderMode(baseline, current));
             changes.Add(new(
-                TypeName: typeName,
+                Type: typeName,
                 DisplayName: (currSide ?? baseSide)!.DisplayName,
                 Kind: kind,
                 BaselineInstances: baseSide?.Instances ?? 0,

@@ -220,7 +220,7 @@ internal static class BevToolsRuntimeAttacher
         if (loader is not null)
         {
             BevToolsLoaderEntryPoint.Forward(loader.Options, options);
-            BevToolsLoaderEntryPoint.Configure(loader.Options, options, pass: 0);
+            BevToolsLoaderEntryPoint.Configure(loader.Options, options, skip: 0);
         }
 
         // Runs after the loader's forwarded values, so the host's callback overrides them.

@@ -14,6 +14,7 @@ public sealed class BevToolsSocketStats
     public double? ClosedAt { get; set; }
     public int? CloseCode { get; set; }
     public string CloseReason { get; set; }
+    public bool IsClosed => ClosedAt is not null;
     /// <summary>
     /// Counters, Messages, RenderBatches and Largest start as empty instances, so a new record can
     /// be read without null checks.

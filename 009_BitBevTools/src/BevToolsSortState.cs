@@ -1,6 +1,6 @@
 namespace Bit.BevTools;
 
-internal sealed class BevToolsSortState(string key, bool ascending)
+internal sealed class BevToolsSortState(string key, bool ascending = false)
 {
     public string Key { get; private set; } = key;
     public bool Ascending { get; private set; } = ascending;

@@ -22,9 +22,9 @@ internal static class BevToolsPrerenderHandoff
     public static IDisposable? RegisterWhilePrerendering(
         BevToolsSession session, IServiceProvider services, ComponentBase host, Microsoft.AspNetCore.Components.NavigationManager navigation)
     {
-        // Nothing is registered unless values are preserved in component state and the service
+        // Nothing is registered unless values may be read in full and the service
         // exists.
-        if (session.ValueAccess != BevToolsValueAccess.PreserveInComponentState
+        if (session.ValueAccess != BevToolsValueAccess.Full
             || services.GetService(typeof(PersistentComponentState)) is not PersistentComponentState state)
         {
             return null;

@@ -37,6 +37,14 @@ public sealed class BevToolsComponentRecord
 
     public BevToolsComponentRecord? Parent { get; internal set; }
 
+    public long? ParentInstanceId => Parent?.InstanceId;
+
+    /// <summary>Errors the error store traced to this component.</summary>
+    public int ErrorCount { get; internal set; }
+
+    /// <summary>Renders noticed while capture was paused: they happened, but were not recorded.</summary>
+    public int SkippedRenders { get; internal set; }
+
     public Renderer? Renderer { get; internal set; }
 
     public string? RenderModeName { get; internal set; }
@@ -106,8 +114,9 @@ public sealed class BevToolsComponentRecord
     }
 
     /// <summary>How many of the kept renders had this cause, since <paramref name="since"/> when given.</summary>
-    public int RendersByCause(BevToolsRenderCause cause, DateTimeOffset? since = null)
+    public int RendersByCause(BevToolsRenderCause cause, bool sinceBaseline = false)
     {
+        var since = sinceBaseline ? BaselineAt : null;
         lock (_renders) return _renders.Count(r => r.Cause == cause && (since is null || r.At >= since));
     }
 

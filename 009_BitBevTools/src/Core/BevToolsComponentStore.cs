@@ -154,13 +154,19 @@ public sealed class BevToolsComponentStore(BevToolsSession session) : IDisposabl
             _lastTrees[record.InstanceId] = tree;
         }
 
+        if (!session.IsCapturing)
+        {
+            record.SkippedRenders++;
+            return;
+        }
+
         var first = !record.HasRendered;
         record.AddRender(new BevToolsRenderSample
         {
             At = DateTimeOffset.UtcNow,
             StartTicks = BevToolsComponentRecord.Now,
             Cause = first ? BevToolsRenderCause.Initial : session.CurrentTriggerEventId is not null ? BevToolsRenderCause.UiEvent : BevToolsRenderCause.StateHasChanged,
-            EventId = session.CurrentTriggerEventId,
+            EventId = session.CurrentTriggerEventId ?? 0,
         });
         if (session.Options.RecordRenderEvents && !record.IsBevTools)
         {

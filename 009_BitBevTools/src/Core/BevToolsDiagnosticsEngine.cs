@@ -13,7 +13,7 @@ public sealed class BevToolsDiagnosticsEngine(BevToolsSession session)
     public IReadOnlyList<IBevToolsDiagnosticRule> Rules { get; } =
         [.. BevToolsDiagnosticRules.BuiltIn.Concat(session.Registry.Rules).Where(r => !session.Options.Diagnostics.DisabledRules.Contains(r.Id))];
 
-    public IReadOnlyList<BevToolsDiagnosticRecord> Findings
+    public BevToolsDiagnosticRecord[] Findings
     {
         get { lock (_findings) return [.. _findings]; }
     }
@@ -21,12 +21,13 @@ public sealed class BevToolsDiagnosticsEngine(BevToolsSession session)
     /// <summary>Whether something was recorded since the last evaluation.</summary>
     public bool IsStale => _evaluatedVersion != session.Version;
 
-    /// <summary>Runs the rules, unless nothing changed since the last run and <paramref name="all"/> is false.</summary>
-    public void Evaluate(bool all)
+    /// <summary>Runs the rules, unless nothing changed since the last run and <paramref name="force"/> is false.</summary>
+    public void Evaluate(bool force)
     {
-        if (!all && !IsStale)
+        if (!force && !IsStale)
             return;
 
+        var started = System.Diagnostics.Stopwatch.GetTimestamp();
         var context = new BevToolsDiagnosticContext(session);
         var now = DateTimeOffset.UtcNow;
         foreach (var rule in Rules)
@@ -47,6 +48,7 @@ public sealed class BevToolsDiagnosticsEngine(BevToolsSession session)
         }
 
         _evaluatedVersion = session.Version;
+        session.Overhead.AddDiagnostics(System.Diagnostics.Stopwatch.GetTimestamp() - started);
     }
 
     private void Note(BevToolsDiagnostic diagnostic, DateTimeOffset now)

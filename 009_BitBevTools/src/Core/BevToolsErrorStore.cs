@@ -25,6 +25,8 @@ public sealed class BevToolsErrorStore(BevToolsSession session)
         if (!session.IsCapturing)
             return null;
 
+        if (component is not null)
+            component.ErrorCount++;
         var template = BevToolsErrorCenter.Template(exception.Message);
         var site = exception.StackTrace is { } trace ? trace.Split('\n', 2)[0].Trim() : "";
         var fingerprint = $"{exception.GetType().FullName}|{template}|{site}";

@@ -17,14 +17,60 @@ public static class BevToolsFmt
 
     public static string Num(long value) => value.ToString("N0", CultureInfo.InvariantCulture);
 
+    public static string Num(double value) => value.ToString("N0", CultureInfo.InvariantCulture);
+
     public static string Bytes(long? bytes) => bytes is { } value ? BevToolsHttpMessageHandler.FormatBytes(value) : "–";
 
     public static string Time(DateTimeOffset at) => at.ToLocalTime().ToString("HH:mm:ss.fff", CultureInfo.InvariantCulture);
+
+    public static string Time(DateTimeOffset? at) => at is { } value ? Time(value) : "–";
 
     public static string Ago(DateTimeOffset at)
     {
         var age = DateTimeOffset.UtcNow - at;
         return age.TotalSeconds < 60 ? $"{(int)age.TotalSeconds}s ago" : age.TotalMinutes < 60 ? $"{(int)age.TotalMinutes}m ago" : $"{(int)age.TotalHours}h ago";
+    }
+
+    public static string Ago(DateTimeOffset? at) => at is { } value ? Ago(value) : "never";
+
+    /// <summary>How long after <paramref name="origin"/> <paramref name="at"/> came, as "+1.2 s".</summary>
+    public static string Rel(DateTimeOffset at, DateTimeOffset origin) => "+" + Ms(Math.Max(0, (at - origin).TotalMilliseconds));
+
+    public static string SevClass(BevToolsSeverity severity) => severity switch
+    {
+        BevToolsSeverity.Error => "bev-sev-error",
+        BevToolsSeverity.Warning => "bev-sev-warning",
+        _ => "bev-sev-info",
+    };
+
+    public static string KindClass(BevToolsEventKind kind) => "bev-kind-" + kind.ToString().ToLowerInvariant();
+
+    public static string KindLabel(BevToolsEventKind kind) => kind switch
+    {
+        BevToolsEventKind.RenderBatch => "batch",
+        BevToolsEventKind.UiEvent => "event",
+        BevToolsEventKind.StateChange => "state",
+        BevToolsEventKind.Navigation => "nav",
+        BevToolsEventKind.JsInterop => "js",
+        BevToolsEventKind.Diagnostic => "finding",
+        _ => kind.ToString().ToLowerInvariant(),
+    };
+
+    public static string Lifetime(Microsoft.Extensions.DependencyInjection.ServiceLifetime lifetime) => lifetime switch
+    {
+        BevToolsLifetime.Singleton => "singleton",
+        BevToolsLifetime.Scoped => "scoped",
+        _ => "transient",
+    };
+
+    /// <summary>The .razor file a component type most likely comes from: its namespace below the assembly's name, as folders.</summary>
+    public static string ComponentFile(Type type)
+    {
+        var name = type.IsGenericType ? type.Name[..type.Name.IndexOf('`')] : type.Name;
+        var ns = type.Namespace ?? "";
+        var root = type.Assembly.GetName().Name ?? "";
+        var folder = ns.StartsWith(root, StringComparison.Ordinal) ? ns[root.Length..].TrimStart('.') : ns;
+        return (folder.Length == 0 ? "" : folder.Replace('.', '/') + "/") + name + ".razor";
     }
 }
 
@@ -103,16 +149,4 @@ internal static class BevToolsCapabilityReport
     ];
 
     public static bool MetricsAreSupported() => !OperatingSystem.IsBrowser();
-}
-
-/// <summary>Tells BevTools' own components apart by type name.</summary>
-internal static class BevToolsActivityObserver
-{
-    public static bool IsBevToolsOwnComponent(string typeName) => typeName.StartsWith("Bit.BevTools.", StringComparison.Ordinal);
-
-    /// <summary>The type name without generic arguments, as the framework's meters write it.</summary>
-    public static string TypeKey(string typeName) => typeName.IndexOf('[') is var bracket and > 0 ? typeName[..bracket] : typeName;
-
-    public static (bool HasSource, bool HasMetrics) Observed(BevToolsSession session)
-        => (session.Options.UseFrameworkInstrumentation, session.Options.UseFrameworkInstrumentation && BevToolsCapabilityReport.MetricsAreSupported());
 }

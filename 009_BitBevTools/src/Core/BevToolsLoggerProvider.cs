@@ -24,6 +24,8 @@ public sealed partial class BevToolsLoggerProvider(BevToolsRegistry registry) : 
 
     internal static string Shorten(string text, int max) => text.Length <= max ? text : text[..Math.Max(0, max - 1)] + "…";
 
+    internal static string Unquoted(BevToolsInspectedNode node) => Unquoted(node.Display);
+
     internal static string Unquoted(string text) => text.Length >= 2 && text[0] == '"' && text[^1] == '"' ? text[1..^1] : text;
 
     [GeneratedRegex(@"\{([^{}:,]+)(?:[:,][^{}]*)?\}")]

@@ -53,9 +53,9 @@ public sealed class BevToolsQueryFilter
         return filter;
     }
 
-    public IReadOnlyList<string> Terms => _terms;
+    public List<string> Terms => _terms;
 
-    public IReadOnlyDictionary<string, string> Tokens => _tokens;
+    public Dictionary<string, string> Tokens => _tokens;
 
     /// <summary>Whether the filter has words or a regex to match text against.</summary>
     public bool HasText => _terms.Count > 0 || _regex is not null;
@@ -71,6 +71,9 @@ public sealed class BevToolsQueryFilter
 
     public int? IntToken(string name)
         => int.TryParse(Token(name), NumberStyles.Integer, CultureInfo.InvariantCulture, out var value) ? value : null;
+
+    public long? LongToken(string name)
+        => long.TryParse(Token(name), NumberStyles.Integer, CultureInfo.InvariantCulture, out var value) ? value : null;
 
     public bool MatchesText(params string?[] texts) => MatchesText((IEnumerable<string?>)texts);
 

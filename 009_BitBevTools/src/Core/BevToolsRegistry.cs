@@ -39,9 +39,9 @@ public sealed class BevToolsRegistry : IBevToolsExtensionBuilder
         }
     }
 
-    /// <summary>The graph of <paramref name="services"/>, built on first use; an empty one without a collection.</summary>
+    /// <summary>The graph of <paramref name="services"/>, built on first use; one that captured nothing without a collection.</summary>
     public static Lazy<BevToolsServiceGraph> CreateGraph(IServiceCollection? services)
-        => new(() => new BevToolsServiceGraph(services is null ? [] : [.. services]));
+        => new(() => new BevToolsServiceGraph(services is null ? null : [.. services]));
 
     public BevToolsOptions Options { get; }
 
@@ -49,7 +49,8 @@ public sealed class BevToolsRegistry : IBevToolsExtensionBuilder
 
     public string EnabledReason { get; }
 
-    public BevToolsServiceGraph ServiceGraph => _graph.Value;
+    /// <summary>Null when the service collection was not captured (BevTools was attached after the container was built).</summary>
+    public BevToolsServiceGraph? ServiceGraph => _graph.Value is { IsCaptured: true } graph ? graph : null;
 
     public IReadOnlyList<BevToolsPanelDescriptor> Panels => [.. _panels.OrderBy(p => p.Order)];
 

@@ -46,6 +46,9 @@ public sealed class BevToolsSession : IDisposable
         Leaks = new BevToolsLeakTracker(this);
         Memory = new BevToolsMemoryTrend();
         Ui = new BevToolsUiState(this);
+
+        if (options.UseFrameworkInstrumentation && registry.IsEnabled)
+            BevToolsActivityObserver.Start();
     }
 
     /// <summary>Whether the service provider belongs to an ASP.NET Core server, which serves many users.</summary>
@@ -91,7 +94,8 @@ public sealed class BevToolsSession : IDisposable
     /// <summary>Changes whenever something was recorded; the panel re-renders its tabs on a change.</summary>
     public long Version => Interlocked.Read(ref _version);
 
-    public int MarkerCount { get; private set; }
+    /// <summary>Markers put down; the timeline numbers new ones from it.</summary>
+    public int MarkerCount { get; set; }
 
     /// <summary>The UI event (or navigation) being handled right now, which what happens next is attributed to.</summary>
     public long? CurrentTriggerEventId { get; internal set; }
@@ -165,14 +169,16 @@ public sealed class BevToolsSession : IDisposable
     }
 
     /// <summary>Adds a marker to the timeline, to find a moment again later.</summary>
+    /// <returns>The marker's event id; 0 while capture is paused, when nothing is recorded.</returns>
     public long AddMarker(string? title = null)
     {
-        MarkerCount++;
+        if (!IsCapturing)
+            return 0;
         var id = Timeline.Record(new BevToolsEvent
         {
             Kind = BevToolsEventKind.Custom,
             Category = "marker",
-            Title = string.IsNullOrWhiteSpace(title) ? $"Marker {MarkerCount}" : title,
+            Title = string.IsNullOrWhiteSpace(title) ? $"Marker {MarkerCount + 1}" : title,
         });
         Touch();
         return id;

@@ -1,0 +1,4 @@
+namespace Bit.BevTools.SourceMap;
+
+/// <summary>The protocol imports this namespace; nothing in it is called yet.</summary>
+internal static class BevToolsSourceMapNamespace;
