@@ -2,6 +2,9 @@ using Bit.Fabric.Web.Components;
 
 var builder = WebApplication.CreateBuilder(args);
 
+// The parts' _content/<Assembly>/ files are served from the build output in every environment.
+builder.WebHost.UseStaticWebAssets();
+
 builder.Services.AddRazorComponents().AddInteractiveServerComponents();
 
 var app = builder.Build();
