@@ -3,6 +3,7 @@ using System.Diagnostics.CodeAnalysis;
 using System.Reflection;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
+using Microsoft.AspNetCore.Components.RenderTree;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.JSInterop;
 
@@ -234,8 +235,58 @@ public partial class BevToolsPanel : ComponentBase, IBevToolsCommandContext, IAs
     {
         if (_module is null || Session.Components.Get(instanceId) is not { } record)
             return;
-        var location = BevToolsDomMap.Locate(Session, record, out _);
-        await Try(() => _module.InvokeVoidAsync("highlight", location, record.DisplayName, scroll).AsTask());
+        if (HighlightHint(record) is not { } hint)
+            return;
+        await Try(() => _module.InvokeVoidAsync("highlight", hint, record.DisplayName, scroll).AsTask());
+    }
+
+    /// <summary>
+    /// What the page's element for a component looks like: the first element it renders (through child components
+    /// it starts with), its id and classes, and the elements around it on the way from the root.
+    /// </summary>
+    private object? HighlightHint(BevToolsComponentRecord record)
+    {
+        if (record.Component is not { } component || (record.Renderer ?? Session.Components.Renderer) is not { } renderer
+            || BevToolsBlazorReflection.ComponentStates(renderer) is not { } states)
+            return null;
+        var byId = states.ToDictionary(s => s.ComponentId);
+        var state = states.FirstOrDefault(s => ReferenceEquals(s.Component, component));
+        for (var depth = 0; state is not null && depth < 32; depth++)
+        {
+            if (BevToolsBlazorReflection.CurrentFramesInPlace(state) is not { } range)
+                return null;
+            var frames = range.Array;
+            ComponentState? next = null;
+            for (var i = 0; i < range.Count; i++)
+            {
+                var frame = frames[i];
+                if (frame.FrameType == RenderTreeFrameType.Element)
+                {
+                    string? id = null, classes = null;
+                    for (var a = i + 1; a < range.Count && frames[a].FrameType == RenderTreeFrameType.Attribute; a++)
+                    {
+                        if (frames[a].AttributeName == "id") id = frames[a].AttributeValue as string;
+                        else if (frames[a].AttributeName == "class") classes = frames[a].AttributeValue as string;
+                    }
+                    var location = BevToolsDomMap.Locate(Session, record, out _);
+                    return new
+                    {
+                        tag = frame.ElementName,
+                        id,
+                        classes = (classes ?? "").Split(' ', StringSplitOptions.RemoveEmptyEntries),
+                        path = location?.Path.Where(p => p.Kind != "#c").Select(p => p.Kind).ToArray() ?? [],
+                        ordinal = 0,
+                    };
+                }
+                if (frame.FrameType == RenderTreeFrameType.Component)
+                {
+                    next = byId.GetValueOrDefault(frame.ComponentId);
+                    break;
+                }
+            }
+            state = next;
+        }
+        return null;
     }
 
     /// <summary>Outlines the element behind an accessibility finding.</summary>
