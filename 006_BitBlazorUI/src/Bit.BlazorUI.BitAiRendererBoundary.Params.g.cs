@@ -11,6 +11,6 @@ namespace Bit.BlazorUI
     {
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void UpdateParameters(BitAiRendererBoundary bitAiRendererBoundary)
-            => throw new NotSupportedException("Linked away");
+            => UpdateBaseParameters(bitAiRendererBoundary);
     }
 }

@@ -11,6 +11,6 @@ namespace Bit.BlazorUI
     {
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void UpdateParameters(BitAiScrollToLatest bitAiScrollToLatest)
-            => throw new NotSupportedException("Linked away");
+            => UpdateBaseParameters(bitAiScrollToLatest);
     }
 }

@@ -202,7 +202,7 @@ public partial class BitAiAgentRunView : BitAiComponentBase
         {
             _answering = false;
 
-            if (_subscribed?.Status is BitAiAgentRunStatus.AwaitingInput)
+            if (_subscribed?.Status is BitAiAgentRunStatus.WaitingForInput)
             {
                 _focusSteps = false;
             }

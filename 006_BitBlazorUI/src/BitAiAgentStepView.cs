@@ -68,7 +68,7 @@ public partial class BitAiAgentStepView : BitAiComponentBase
             BitAiAgentStepStatus.Blocked => "bit-aiasv-blk",
             BitAiAgentStepStatus.Completed => "bit-aiasv-cmp",
             BitAiAgentStepStatus.Failed => "bit-aiasv-fld",
-            BitAiAgentStepStatus.Cancelled => "bit-aiasv-skp",
+            BitAiAgentStepStatus.Skipped => "bit-aiasv-skp",
             _ => "bit-aiasv-pnd",
         });
     }

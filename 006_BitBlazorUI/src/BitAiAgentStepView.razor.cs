@@ -249,11 +249,11 @@ public partial class BitAiAgentStepView
 
                 // Both Requested and Running count as in progress; an unresolved id counts as
                 // neither.
-                var isRunning = toolCall?.Status is BitAiToolCallStatus.Requested or BitAiToolCallStatus.Running;
+                var isRunning = toolCall?.Status is BitAiToolCallStatus.Pending or BitAiToolCallStatus.Running;
 
                 // Only the Awaiting status colours the tag, and every other status keeps the
                 // default colour.
-                BitColor? tagColor = toolCall?.Status == BitAiToolCallStatus.Awaiting ? BitColor.Error : null;
+                BitColor? tagColor = toolCall?.Status == BitAiToolCallStatus.AwaitingApproval ? BitColor.Error : null;
 
                 __builder.OpenElement(48, "li");
                 __builder.AddAttribute(49, "style", Styles?.ToolCall);

@@ -10,7 +10,6 @@ public class BitAiAgentStepViewParams : BitComponentBaseParams
     /// <summary>
     /// NoInlining keeps this method present as a call target; the shown body always throws.
     /// </summary>
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void UpdateParameters(BitAiAgentStepView bitAiAgentStepView) => throw new NotSupportedException("Linked away");
+    public void UpdateParameters(BitAiAgentStepView bitAiAgentStepView) => UpdateBaseParameters(bitAiAgentStepView);
 #pragma warning restore 1591
 }

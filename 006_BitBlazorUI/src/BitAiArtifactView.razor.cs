@@ -620,6 +620,30 @@ public partial class BitAiArtifactView : BitAiComponentBase
     }
 
     /// <summary>
+    /// The file extension code in a language saves with: the usual one for a known language, the
+    /// language name itself when it is a plain short word, else "txt".
+    /// </summary>
+    private static string ExtensionFor(string? language)
+    {
+        var id = BitAiLanguageRegistry.Find(language?.Trim() ?? string.Empty)?.Id ?? language?.Trim().ToLowerInvariant();
+        return id switch
+        {
+            null or "" => "txt",
+            "csharp" => "cs",
+            "javascript" => "js",
+            "typescript" => "ts",
+            "python" => "py",
+            "bash" => "sh",
+            "powershell" => "ps1",
+            "markdown" => "md",
+            "yaml" => "yml",
+            "rust" => "rs",
+            _ when id.Length <= 10 && id.All(char.IsAsciiLetterOrDigit) => id,
+            _ => "txt",
+        };
+    }
+
+    /// <summary>
     /// Whether the artifact is a delimited table's TSV form.
     /// </summary>
     private static bool IsTabSeparated(string? language)

@@ -19,15 +19,10 @@ public class BitAiChatClassStyles
     /// <inheritdoc cref="BitAiChatParams.MessageListClasses" />
     public BitAiMessageListClassStyles? MessageList
     {
-        // Reads return the instance last assigned; Init is not run again on read, so it has run
-        // only once per assignment.
         get => _messageListClass;
         set
         {
-            // The backing field must be set before Init, since the call goes through the getter;
-            // assigning null skips Init.
             _messageListClass = value;
-            MessageList?.Init();
         }
     }
 
@@ -37,10 +32,7 @@ public class BitAiChatClassStyles
         get => _emptyState;
         set
         {
-            // Each assignment of a new instance runs Init on it, so sharing one instance between
-            // chats runs Init again for each.
             _emptyState = value;
-            EmptyState?.Init();
         }
     }
 
@@ -57,7 +49,6 @@ public class BitAiChatClassStyles
         set
         {
             _scrollToLatest = value;
-            ScrollToLatest?.Init();
         }
     }
 }
@@ -67,33 +58,19 @@ public class BitAiChatClassStyles
 /// </summary>
 public partial class BitAiChatParams : BitComponentBaseParams
 {
-    /// <inheritdoc cref="BitAiChat.UpdateParameters(BitAiChat)"/>
+    public BitAiChatClassStyles? Classes { get; set; }
+    public BitAiChatClassStyles? Styles { get; set; }
+    public IReadOnlyList<string>? Suggestions { get; set; }
+
+    /// <summary>Gives the chat each value it did not get from the markup.</summary>
     public void UpdateParameters(BitAiChat bitAiChat)
     {
         // A null chat is ignored rather than thrown on, so callers can pass an unset reference.
         if (bitAiChat is null) return;
 
-        // Every value is copied, including nulls, so any earlier setting on the chat is
-        // overwritten by this bundle.
-        bitAiChat.ChildContent = ChildContent;
-        bitAiChat.Classes = Classes;
-        bitAiChat.MessageListClasses = MessageListClasses;
-        bitAiChat.Blocks = Blocks;
-        bitAiChat.BlockStreams = BlockStreams;
-        bitAiChat.Context = Context;
-        bitAiChat.Disabled = Disabled;
-        bitAiChat.EmptyState = EmptyState;
-        bitAiChat.EmptyStateClasses = EmptyStateClasses;
-        bitAiChat.Footer = Footer;
-        bitAiChat.FooterColumn = FooterColumn;
-        bitAiChat.UserMessageAlign = UserMessageAlign;
-        bitAiChat.Role = Role;
-        bitAiChat.Suggestions = Suggestions;
-        bitAiChat.UsedSuggestions = UsedSuggestions;
-        bitAiChat.ScrollConfig = ScrollConfig;
-        bitAiChat.Styles = Styles;
-        bitAiChat.ScrollToLatest = ScrollToLatest;
-        bitAiChat.BlockRendererOptions = BlockRendererOptions;
-        bitAiChat.ScrollToLatestClasses = ScrollToLatestClasses;
+        UpdateBaseParameters(bitAiChat);
+        if (Classes is not null) bitAiChat.TakeFromCascade(nameof(Classes), Classes, c => c.Classes, (c, v) => c.Classes = v);
+        if (Styles is not null) bitAiChat.TakeFromCascade(nameof(Styles), Styles, c => c.Styles, (c, v) => c.Styles = v);
+        if (Suggestions is not null) bitAiChat.TakeFromCascade(nameof(Suggestions), Suggestions, c => c.Suggestions, (c, v) => c.Suggestions = v);
     }
 }

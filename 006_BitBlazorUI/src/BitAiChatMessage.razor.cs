@@ -289,7 +289,7 @@ public partial class BitAiChatMessage
 
         foreach (var part in Message.Parts)
         {
-            if (part is BitAiToolCallPart { Status: BitAiToolCallStatus.AwaitingDecision }) return true;
+            if (part is BitAiToolCallPart { Status: BitAiToolCallStatus.AwaitingApproval }) return true;
         }
 
         return false;

@@ -217,8 +217,7 @@ public class BitAiCollapsible : BitAiComponentBase
 
 public class BitAiCollapsibleParams : BitComponentBaseParams
 {
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void UpdateParameters(BitAiCollapsible bitAiCollapsible) => throw new NotSupportedException("Linked away");
+    public void UpdateParameters(BitAiCollapsible bitAiCollapsible) => UpdateBaseParameters(bitAiCollapsible);
 }
 
 /// <summary>

@@ -39,6 +39,19 @@ public sealed partial record BitAiComposerFile
         }
     }
 
+    /// <summary>The file without content (no stream): an attachment of its name, type and size.</summary>
+    public BitAiAttachment ToAttachment() => new(BitAiId.New("att"), Name)
+    {
+        ContentType = ContentType,
+        Size = Size,
+        Kind = BitAiAttachment.InferKind(ContentType, Name),
+        ThumbnailUrl = PreviewUrl,
+        Status = BitAiAttachmentStatus.Ready,
+    };
+
+    /// <summary>The file with its bytes read.</summary>
+    internal BitAiAttachment Create(byte[] bytes) => CreateAttachment(Name, ContentType ?? "application/octet-stream", bytes, PreviewUrl);
+
     /// <summary>
     /// The data URL embeds the bytes as base64, about 4/3 of their size.
     /// </summary>

@@ -261,8 +261,7 @@ public class BitAiCopyButton : BitAiComponentBase
 
 public class BitAiCopyButtonParams : BitComponentBaseParams
 {
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void UpdateParameters(BitAiCopyButton bitAiCopyButton) => throw new NotSupportedException("Linked away");
+    public void UpdateParameters(BitAiCopyButton bitAiCopyButton) => UpdateBaseParameters(bitAiCopyButton);
 }
 
 /// <summary>
@@ -273,15 +272,15 @@ public class BitAiCopyButtonClassStyles
     /// <summary>
     /// CSS classes/styles for the root element.
     /// </summary>
-    public string? Root { [MethodImpl(MethodImplOptions.NoInlining)] get => throw new NotSupportedException("Linked away"); }
+    public string? Root { get; set; }
 
     /// <summary>
     /// CSS classes/styles for the inner button.
     /// </summary>
-    public BitButtonClassStyles? Button { [MethodImpl(MethodImplOptions.NoInlining)] get => throw new NotSupportedException("Linked away"); }
+    public BitButtonClassStyles? Button { get; set; }
 
     /// <summary>
     /// CSS classes/styles for the screen-reader live region announcing copy outcome.
     /// </summary>
-    public string? LiveRegion { [MethodImpl(MethodImplOptions.NoInlining)] get => throw new NotSupportedException("Linked away"); }
+    public string? LiveRegion { get; set; }
 }

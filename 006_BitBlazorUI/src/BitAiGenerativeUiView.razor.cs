@@ -73,8 +73,6 @@ public partial class BitAiGenerativeUiView
         await base.SetParametersAsync(ParameterView.Empty);
     }
 
-    [DebuggerNonUserCode]
-    [ExcludeFromCodeCoverage]
     private readonly HashSet<string> __assignedParameters = [];
 
     [DebuggerNonUserCode]

@@ -8,30 +8,30 @@ public class BitAiGenerativeUiViewClassStyles
     /// <summary>
     /// Custom CSS classes for the root message-part element.
     /// </summary>
-    public string Root => throw new NotSupportedException("Linked away");
+    public string? Root { get; set; }
 
     /// <summary>
     /// Custom CSS classes for the registered UI host.
     /// </summary>
-    public string Content => throw new NotSupportedException("Linked away");
+    public string? Content { get; set; }
 
     /// <summary>
     /// Parameters forwarded to the nested <see cref="BitTag"/> shown when no component is registered.
     /// </summary>
-    public BitTagClassStyles Unregistered => throw new NotSupportedException("Linked away");
+    public BitTagClassStyles? Unregistered { get; set; }
 
     /// <summary>
     /// Custom CSS classes for the diagnostics host.
     /// </summary>
-    public string Diagnostics => throw new NotSupportedException("Linked away");
+    public string? Diagnostics { get; set; }
 
     /// <summary>
     /// Parameters forwarded to nested error tags.
     /// </summary>
-    public BitTagClassStyles Error => throw new NotSupportedException("Linked away");
+    public BitTagClassStyles? Error { get; set; }
 
     /// <summary>
     /// Parameters forwarded to nested ignored-property tags.
     /// </summary>
-    public BitTagClassStyles Ignored => throw new NotSupportedException("Linked away");
+    public BitTagClassStyles? Ignored { get; set; }
 }

@@ -9,5 +9,5 @@ public class BitAiGenerativeUiViewParams : BitComponentBaseParams
     /// Updates the specified BitAiGenerativeUiView component with the current parameters.
     /// </summary>
     /// <param name="bitAiGenerativeUiView">The BitAiGenerativeUiView component to update.</param>
-    public void UpdateParameters(BitAiGenerativeUiView bitAiGenerativeUiView) => throw new NotSupportedException("Linked away");
+    public void UpdateParameters(BitAiGenerativeUiView bitAiGenerativeUiView) => UpdateBaseParameters(bitAiGenerativeUiView);
 }

@@ -1,6 +1,6 @@
 namespace Bit.BlazorUI;
 
-public partial class BitAiImagePartView
+public partial class BitAiImagePartView : BitAiComponentBase
 {
     /// <summary>
     /// The URL the reader agreed to load; it lets the image show only while it still matches the

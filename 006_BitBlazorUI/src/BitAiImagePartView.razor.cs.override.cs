@@ -63,8 +63,6 @@ public partial class BitAiImagePartView
         await base.SetParametersAsync(ParameterView.Empty);
     }
 
-    [DebuggerNonUserCode]
-    [ExcludeFromCodeCoverage]
     private readonly HashSet<string> __assignedParameters = [];
 
     [DebuggerNonUserCode]

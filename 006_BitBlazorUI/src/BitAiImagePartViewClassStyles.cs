@@ -8,25 +8,25 @@ public class BitAiImagePartViewClassStyles
     /// <summary>
     /// Custom CSS classes for the root element.
     /// </summary>
-    public string Root => throw new NotSupportedException("Linked away");
+    public string? Root { get; set; }
 
     /// <summary>
     /// Custom CSS classes for the image element.
     /// </summary>
-    public string Image => throw new NotSupportedException("Linked away");
+    public string? Image { get; set; }
 
     /// <summary>
     /// Parameters forwarded to the load button that protects the reader's privacy.
     /// </summary>
-    public BitActionButtonClassStyles ImagePlaceholder => throw new NotSupportedException("Linked away");
+    public BitActionButtonClassStyles? ImagePlaceholder { get; set; }
 
     /// <summary>
     /// Custom CSS classes for alternative text shown when an unknown image is blocked.
     /// </summary>
-    public string BlockedImage => throw new NotSupportedException("Linked away");
+    public string? BlockedImage { get; set; }
 
     /// <summary>
     /// Custom CSS classes for the caption element.
     /// </summary>
-    public string Caption => throw new NotSupportedException("Linked away");
+    public string? Caption { get; set; }
 }

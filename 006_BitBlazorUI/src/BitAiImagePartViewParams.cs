@@ -9,5 +9,5 @@ public class BitAiImagePartViewParams : BitComponentBaseParams
     /// Updates the specified BitAiImagePartView component with the current parameters.
     /// </summary>
     /// <param name="bitAiImagePartView">The BitAiImagePartView component to update.</param>
-    public void UpdateParameters(BitAiImagePartView bitAiImagePartView) => throw new NotSupportedException("Linked away");
+    public void UpdateParameters(BitAiImagePartView bitAiImagePartView) => UpdateBaseParameters(bitAiImagePartView);
 }

@@ -162,7 +162,7 @@ public static partial class BitAiInlineParser
 
                     // A backslash before a line break is a hard break (CommonMark §6.12).
                     case '\\' when i + 1 < _text.Length && _text[i + 1] == '\n':
-                        Add(new BitAiLineBreakInline(hard: true));
+                        Add(new BitAiLineBreakInline(isHard: true));
                         i += 2;
                         continue;
 
@@ -205,7 +205,7 @@ public static partial class BitAiInlineParser
                         continue;
 
                     case '[' when _options.CitationMarkers && TryCitationMarker(i, out var end, out var number):
-                        Add(new BitAiCitationMarkerInline(number, source: null));
+                        Add(new BitAiCitationMarkerInline(number, citationId: null));
                         i = end;
                         _lastCitationEnd = i;
                         continue;
@@ -566,6 +566,41 @@ public static partial class BitAiInlineParser
             RemoveDelimitersAbove(floor);
         }
 
+        /// <summary>
+        /// Pairs a run that follows whitespace and precedes none, as the second <c>**</c> of
+        /// <c>**bold **</c>, which CommonMark neither opens nor closes, with the nearest open run of the
+        /// same character and length before it; the whitespace moves out of the span.
+        /// </summary>
+        private void PairLooseClosers(int floor)
+        {
+            var first = default(Delimiter?);
+            for (var limit = _delimiters; limit is not null && limit.Index > floor; limit = limit.Previous) first = limit;
+
+            for (var closer = first; closer is not null; closer = closer.Next)
+            {
+                if (closer.CanOpen || closer.CanClose || closer.Count is 0 or > 2) continue;
+
+                var opener = closer.Previous;
+                while (opener is not null && opener.Index > floor && !(opener.CanOpen && opener.Char == closer.Char && opener.Count == closer.Count)) opener = opener.Previous;
+
+                if (opener is null || opener.Index <= floor) continue;
+
+                var used = closer.Count;
+                opener.Back += used;
+                closer.Front += used;
+
+                Wrap(opener, closer, used);
+                MoveTrailingWhitespaceOut(opener.Node.Next!, closer.Node);
+
+                while (closer.Previous is { } stale && !ReferenceEquals(stale, opener)) RemoveDelimiter(stale);
+
+                RemoveNode(opener.Node);
+                RemoveDelimiter(opener);
+                RemoveNode(closer.Node);
+                RemoveDelimiter(closer);
+            }
+        }
+
         /// <summary>Moves whitespace that trails inside an emphasis span out of it, between the span and its closer.</summary>
         private void MoveTrailingWhitespaceOut(Node span, Node closerNode)
         {
@@ -642,7 +677,7 @@ public static partial class BitAiInlineParser
             }
             else
             {
-                BitAiMarkdownInline madeup = closer.Char == '~' ? new BitAiStrikethroughInline() : new BitAiEmphasisInline(strong: used == 2);
+                BitAiMarkdownInline madeup = closer.Char == '~' ? new BitAiStrikethroughInline() : new BitAiEmphasisInline(isStrong: used == 2);
                 var inlines = madeup is BitAiEmphasisInline em ? em.Inlines : ((BitAiStrikethroughInline)madeup).Inlines;
 
                 // Emit runs with topLevel false, so inner runs that never paired are written

@@ -283,7 +283,7 @@ public static class BitAiMarkdownParser
         var options = context.Options;
         var heading = new BitAiHeadingBlock(level) { IsOpen = isOpen };
         // An open heading may still be written, so its dangling delimiters are hidden like other streamed text.
-        heading.Inlines.AddRange(BitAiInlineParser.Parse(text, options, resolveReferences: !isOpen || !options.HideDanglingDelimiters, context));
+        heading.Inlines.AddRange(BitAiInlineParser.Parse(text, options, isComplete: !isOpen || !options.HideDanglingDelimiters, context));
 
         // The id is claimed from the raw heading text, and claiming records it in the context so
         // later headings get another one.
@@ -746,7 +746,7 @@ public static class BitAiMarkdownParser
         {
             // Header cells always resolve references, even while streaming, unlike row cells on
             // the last line.
-            table.Header.Add(BitAiInlineParser.Parse(cell, options, resolveReferences: true, context));
+            table.Header.Add(BitAiInlineParser.Parse(cell, options, isComplete: true, context));
         }
 
         while (table.Alignments.Count < table.Header.Count) table.Alignments.Add(BitAiColumnAlignment.None);

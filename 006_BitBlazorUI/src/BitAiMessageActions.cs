@@ -14,10 +14,10 @@ public partial class BitAiMessageActions : BitAiComponentBase
     /// One cache per icon button, so each button keeps its own class set and the caches never
     /// overwrite each other's icon choice.
     /// </summary>
-    private BitAiIconClassesCache<BitButtonClassStyles>? _readAloudButtonClasses;
-    private BitAiIconClassesCache<BitButtonClassStyles>? _regenerateButtonClasses;
-    private BitAiIconClassesCache<BitButtonClassStyles>? _positiveButtonClasses;
-    private BitAiIconClassesCache<BitButtonClassStyles>? _negativeButtonClasses;
+    private BitAiIconClassesCache<BitButtonClassStyles> _readAloudButtonClasses;
+    private BitAiIconClassesCache<BitButtonClassStyles> _regenerateButtonClasses;
+    private BitAiIconClassesCache<BitButtonClassStyles> _positiveButtonClasses;
+    private BitAiIconClassesCache<BitButtonClassStyles> _negativeButtonClasses;
 
     /// <summary>
     /// The read-aloud player whose changes this component currently listens to.
@@ -341,51 +341,19 @@ public partial class BitAiMessageActions
 /// </summary>
 public class BitAiMessageActionsClassStyles
 {
-    public string Root
-    {
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        get => throw new NotSupportedException("Linked away");
-    }
+    public string? Root { get; set; }
 
-    public string Actions
-    {
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        get => throw new NotSupportedException("Linked away");
-    }
+    public string? Actions { get; set; }
 
-    public BitButtonClassStyles ReadAloudButton
-    {
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        get => throw new NotSupportedException("Linked away");
-    }
+    public BitButtonClassStyles? ReadAloudButton { get; set; }
 
-    public string ReadAloudStatus
-    {
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        get => throw new NotSupportedException("Linked away");
-    }
+    public string? ReadAloudStatus { get; set; }
 
-    public BitButtonClassStyles RegenerateButton
-    {
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        get => throw new NotSupportedException("Linked away");
-    }
+    public BitButtonClassStyles? RegenerateButton { get; set; }
 
-    public BitButtonClassStyles FeedbackButton
-    {
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        get => throw new NotSupportedException("Linked away");
-    }
+    public BitButtonClassStyles? FeedbackButton { get; set; }
 
-    public string Model
-    {
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        get => throw new NotSupportedException("Linked away");
-    }
+    public string? Model { get; set; }
 
-    public string Time
-    {
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        get => throw new NotSupportedException("Linked away");
-    }
+    public string? Time { get; set; }
 }

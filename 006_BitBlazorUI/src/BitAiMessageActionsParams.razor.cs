@@ -11,6 +11,5 @@ public class BitAiMessageActionsParams : BitComponentBaseParams
     /// Called at the start of every parameter update, before the component computes its player
     /// state.
     /// </summary>
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void UpdateParameters(BitAiMessageActions bitAiMessageActions) => throw new NotSupportedException("Linked away");
+    public void UpdateParameters(BitAiMessageActions bitAiMessageActions) => UpdateBaseParameters(bitAiMessageActions);
 }

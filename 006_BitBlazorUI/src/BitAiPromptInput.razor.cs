@@ -466,13 +466,13 @@ public partial class BitAiPromptInput : BitAiComponentBase
     private bool ShowAttachments =>
         AllowAttachments &&
         (EffectiveCapabilities is { } capabilities
-            ? (capabilities & (BitAiModelCapabilities.ImageInput | BitAiModelCapabilities.AudioInput | BitAiModelCapabilities.PdfInput)) != 0
+            ? (capabilities & (BitAiModelCapabilities.Vision | BitAiModelCapabilities.Audio | BitAiModelCapabilities.Documents)) != 0
             : true);
 
     /// <summary>Dictation is offered when it is allowed and the model takes audio input.</summary>
     private bool ShowDictation =>
         AllowDictation &&
-        (EffectiveCapabilities is { } capabilities ? capabilities.HasFlag(BitAiModelCapabilities.AudioInput) : true);
+        (EffectiveCapabilities is { } capabilities ? capabilities.HasFlag(BitAiModelCapabilities.Audio) : true);
 
     /// <summary>Derived from the capabilities when none is given.</summary>
     private string? EffectiveAccept => Accept ?? AcceptFromCapabilities();
@@ -1229,8 +1229,8 @@ public partial class BitAiPromptInput : BitAiComponentBase
             /// upload marks the staged attachment as failed.
             var result = uploaded is null
                 ? attachment with { Status = BitAiAttachmentStatus.Failed, Progress = null }
-                : uploaded.Status is BitAiAttachmentStatus.Staged or BitAiAttachmentStatus.Uploading
-                    ? uploaded with { Status = BitAiAttachmentStatus.Uploaded, Progress = null }
+                : uploaded.Status is BitAiAttachmentStatus.Pending or BitAiAttachmentStatus.Uploading
+                    ? uploaded with { Status = BitAiAttachmentStatus.Ready, Progress = null }
                     : uploaded;
 
             ReplaceAttachment(id, result);
@@ -1744,17 +1744,17 @@ public partial class BitAiPromptInput : BitAiComponentBase
 
         List<string> patterns = new(4);
 
-        if (capabilities.HasFlag(BitAiModelCapabilities.ImageInput))
+        if (capabilities.HasFlag(BitAiModelCapabilities.Vision))
         {
             patterns.Add("image/*");
         }
 
-        if (capabilities.HasFlag(BitAiModelCapabilities.AudioInput))
+        if (capabilities.HasFlag(BitAiModelCapabilities.Audio))
         {
             patterns.Add("audio/*");
         }
 
-        if (capabilities.HasFlag(BitAiModelCapabilities.PdfInput))
+        if (capabilities.HasFlag(BitAiModelCapabilities.Documents))
         {
             patterns.Add("application/pdf");
             // The extension pattern covers PDFs whose browser media type is missing or generic.

@@ -6,6 +6,9 @@ namespace Bit.BlazorUI;
 /// </summary>
 public class BitAiTextPartViewParams : BitComponentBaseParams
 {
+    public BitAiTextPartViewClassStyles? Classes { get; set; }
+    public BitAiTextPartViewClassStyles? Styles { get; set; }
+
     /// <summary>
     /// Updates the cascading parameters for the target <see cref="BitAiTextPartView"/> instance.
     /// </summary>

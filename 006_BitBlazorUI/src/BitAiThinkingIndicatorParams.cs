@@ -6,6 +6,9 @@ namespace Bit.BlazorUI;
 /// </summary>
 public class BitAiThinkingIndicatorParams : BitComponentBaseParams
 {
+    public BitAiThinkingIndicatorClassStyles? Classes { get; set; }
+    public BitAiThinkingIndicatorClassStyles? Styles { get; set; }
+
     /// <summary>
     /// Updates the cascading parameters for the target <see cref="BitAiThinkingIndicator"/> instance.
     /// </summary>

@@ -148,6 +148,6 @@ public partial class BitAiToolApproval : BitAiComponentBase
         // Reports the decision the call actually recorded when it has one; for example, a session
         // that stores Approved for an ApprovedAlways click reports Approved. It falls back to the
         // requested decision when the call shows None.
-        await OnDecision.InvokeAsync(Call.Approval is BitAiApprovalDecision.None ? decision : Call.Approval);
+        await OnDecision.InvokeAsync(Call.Approval is BitAiApprovalDecision.Undecided ? decision : Call.Approval);
     }
 }

@@ -16,11 +16,11 @@ internal static class BitAiToolCallDisplays
         if (call.Status is BitAiToolCallStatus.AwaitingApproval or BitAiToolCallStatus.Failed)
             return BitAiToolCallDisplay.Card;
 
-        // No host callback, or a null result, falls back to Auto.
-        var display = options.ToolCallDisplay?.Invoke(call) ?? BitAiToolCallDisplay.Auto;
+        // No host callback, or a null result, falls back to Card.
+        var display = options.ToolCallDisplay?.Invoke(call) ?? BitAiToolCallDisplay.Card;
 
         // Only a hidden call with a decision is overridden; a hidden undecided call stays hidden.
-        if (display is not BitAiToolCallDisplay.Hidden || call.Approval is BitAiApprovalDecision.None)
+        if (display is not BitAiToolCallDisplay.Hidden || call.Approval is BitAiApprovalDecision.Undecided)
             return display;
 
         // A call that has been decided still shows its status, even when the host chose to hide

@@ -127,11 +127,11 @@ public partial class BitAiToolCallView : BitAiComponentBase
             // Focus moves only when the fallback widget is shown and the call has really left
             // Waiting. A renderer-owned call, or one that is still waiting, keeps focus where it
             // is.
-            if (_custom is null && Call.Status != BitAiToolCallStatus.Waiting)
+            if (_custom is null && Call.Status != BitAiToolCallStatus.AwaitingApproval)
             {
                 // A decision settled this call. Hand focus to the header, or to the status line when the
                 // display carries it.
-                if (_display is BitAiToolCallDisplay.Head)
+                if (_display is BitAiToolCallDisplay.Status)
                 {
                     await FocusAsync(_header);
                 }
@@ -167,7 +167,7 @@ public partial class BitAiToolCallView : BitAiComponentBase
 
         // Requested counts as running, so a call that has not started yet already shows the
         // spinner instead of a duration.
-        var running = Call.Status is BitAiToolCallStatus.Running or BitAiToolCallStatus.Requested;
+        var running = Call.Status is BitAiToolCallStatus.Running or BitAiToolCallStatus.Pending;
 
         builder.OpenElement(0, "div");
         // Added before id, style, class and dir, so those later attributes take precedence over
@@ -387,7 +387,7 @@ public partial class BitAiToolCallView : BitAiComponentBase
 
             // The approval actions sit outside the collapsible body, so a waiting call can be
             // decided even while it is collapsed.
-            if (Call.Status == BitAiToolCallStatus.Waiting)
+            if (Call.Status == BitAiToolCallStatus.AwaitingApproval)
             {
                 builder.OpenComponent<BitAiToolApproval>(110);
                 builder.AddComponentParameter(111, "Call", Call);
@@ -440,8 +440,8 @@ public partial class BitAiToolCallView : BitAiComponentBase
     private string _Heading => Call.Status switch
     {
         BitAiToolCallStatus.Failed => Strings.ToolFailed(_DisplayName),
-        BitAiToolCallStatus.Succeeded => Strings.CalledTool(_DisplayName),
-        BitAiToolCallStatus.Waiting => Strings.ToolAwaitingApproval(_DisplayName),
+        BitAiToolCallStatus.Completed => Strings.CalledTool(_DisplayName),
+        BitAiToolCallStatus.AwaitingApproval => Strings.ToolAwaitingApproval(_DisplayName),
         BitAiToolCallStatus.Rejected => Strings.ToolRejected(_DisplayName),
         BitAiToolCallStatus.Cancelled => Strings.ToolCancelled(_DisplayName),
         _ => Strings.CallingTool(_DisplayName)
@@ -509,7 +509,7 @@ public partial class BitAiToolCallView : BitAiComponentBase
             // never closes it, and re-rendering in the same status keeps the reader's choice.
             switch (Call.Status)
             {
-                case BitAiToolCallStatus.Waiting:
+                case BitAiToolCallStatus.AwaitingApproval:
                 case BitAiToolCallStatus.Failed:
                     _open = true;
                     break;
@@ -527,9 +527,9 @@ public partial class BitAiToolCallView : BitAiComponentBase
                 ? "bit-aitcv-lin"
                 : string.Join(' ', Call.Status switch
                 {
-                    BitAiToolCallStatus.Running or BitAiToolCallStatus.Requested => "bit-aitcv-run",
+                    BitAiToolCallStatus.Running or BitAiToolCallStatus.Pending => "bit-aitcv-run",
                     BitAiToolCallStatus.Rejected or BitAiToolCallStatus.Failed => "bit-aitcv-fld",
-                    BitAiToolCallStatus.Waiting => "bit-aitcv-apr",
+                    BitAiToolCallStatus.AwaitingApproval => "bit-aitcv-apr",
                     _ => string.Empty
                 }, _open ? "bit-aitcv-opn" : string.Empty).Trim();
         // The class builder is reset only when the folded classes actually change, so unchanged

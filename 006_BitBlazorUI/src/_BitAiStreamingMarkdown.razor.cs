@@ -4,7 +4,7 @@ using static Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers;
 namespace Bit.BlazorUI;
 
 /// <inheritdoc cref="BitAiStreamingMarkdown"/>
-public partial class BitAiStreamingMarkdown
+public partial class BitAiStreamingMarkdown : BitAiComponentBase
 {
     /// <summary>
     /// The incremental parser and the options it was built with. Rebuilt in <see cref="OnParametersSet"/>
@@ -103,7 +103,7 @@ public partial class BitAiStreamingMarkdown
             _lastStreaming = Streaming;
             // finalize is the inverse of Streaming: while text is still arriving the parser may
             // keep trailing constructs open, and the final pass closes them once streaming ends.
-            _document = _parser.Parse(Text, finalize: !Streaming);
+            _document = _parser.Parse(Text, isComplete: !Streaming);
         }
 
         base.OnParametersSet();

@@ -5,7 +5,7 @@ using static Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers;
 namespace Bit.BlazorUI;
 
 /// <inheritdoc cref="BitAiStructuredDataView"/>
-public partial class BitAiStructuredDataView
+public partial class BitAiStructuredDataView : BitAiComponentBase
 {
     /// <summary>
     /// The renderer resolved for <see cref="BitAiStructuredDataPart.SchemaName"/>, captured during
@@ -71,7 +71,7 @@ public partial class BitAiStructuredDataView
         // rendering; if no renderer matches the schema name, _custom is null and the built-in
         // views are used.
         _custom = Renderers.FindStructured(Part.SchemaName)
-            ?.Invoke(new BitAiStructuredDataContext(Part, Message ?? _fallbackMessage ??= new(BitAiRole.Assistant, (string?)null)));
+            ?.Invoke(new BitAiStructuredDataContext(Part, Message ?? (_fallbackMessage ??= new(BitAiRole.Assistant, (string?)null))));
 
         base.OnParametersSet();
     }
