@@ -4,4 +4,5 @@ public enum AttachmentKind
 {
     Icon,
     MonitoringStatus,
+    UserProfileImage,
 }

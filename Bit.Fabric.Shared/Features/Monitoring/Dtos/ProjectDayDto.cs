@@ -1,0 +1,17 @@
+using Bit.Fabric.Shared.Features.Monitoring;
+
+namespace Bit.Fabric.Shared.Features.Monitoring.Dtos;
+
+/// <summary>
+/// How a project did on one day.
+/// </summary>
+public class ProjectDayDto
+{
+    public DateOnly Date { get; set; }
+
+    public ProjectDayTone Tone { get; set; }
+
+    public double DownMinutes { get; set; }
+
+    public double DegradedMinutes { get; set; }
+}
