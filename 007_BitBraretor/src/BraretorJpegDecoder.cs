@@ -69,7 +69,7 @@ public sealed class BraretorJpegDecoder : IBraretorImageDecoder
                 {
                     var oriented = new BraretorOrientationOperation(metadata.Orientation).Apply(
                         image,
-                        new BraretorOperationContext(allocator, options.Limits, cancellationToken, null, parallel: true, options.MaxDegreeOfParallelism));
+                        new BraretorOperationContext(allocator, options.Limits, cancellationToken, null, true, options.MaxDegreeOfParallelism));
 
                     // The operation may return the same buffer, so the input is disposed only when
                     // a new buffer was produced.

@@ -22,6 +22,133 @@ internal sealed class BraretorVp8LHuffmanTable
 
     public int SingleSymbol { get; }
 
+    /// <summary>
+    /// Builds the table of a canonical prefix code from its code lengths (0 = unused), or returns
+    /// null when the lengths do not make a complete code.  A code with one symbol reads no bits.
+    /// </summary>
+    public static BraretorVp8LHuffmanTable? Build(ReadOnlySpan<int> lengths)
+    {
+        const int rootBits = 8;
+        Span<int> counts = stackalloc int[16];
+        var used = 0;
+        var last = 0;
+        for (var i = 0; i < lengths.Length; i++)
+        {
+            if (lengths[i] == 0)
+            {
+                continue;
+            }
+
+            if ((uint)lengths[i] > 15)
+            {
+                return null;
+            }
+
+            counts[lengths[i]]++;
+            used++;
+            last = i;
+        }
+
+        if (used == 0)
+        {
+            return null;
+        }
+
+        if (used == 1)
+        {
+            return new BraretorVp8LHuffmanTable([], rootBits, last);
+        }
+
+        // A complete code fills the code space exactly: the sum of 2^-length is one.
+        var space = 0;
+        for (var bits = 1; bits < 16; bits++)
+        {
+            space += counts[bits] << (15 - bits);
+        }
+
+        if (space != 1 << 15)
+        {
+            return null;
+        }
+
+        Span<int> next = stackalloc int[16];
+        var code = 0;
+        for (var bits = 1; bits < 16; bits++)
+        {
+            code = (code + counts[bits - 1]) << 1;
+            next[bits] = code;
+        }
+
+        next[1] = 0;
+        var codes = new int[lengths.Length];
+        for (var i = 0; i < lengths.Length; i++)
+        {
+            if (lengths[i] != 0)
+            {
+                codes[i] = Reverse(next[lengths[i]]++, lengths[i]);
+            }
+        }
+
+        // The longest code under each root prefix sizes the second table hanging off it.
+        var longest = new int[1 << rootBits];
+        for (var i = 0; i < lengths.Length; i++)
+        {
+            if (lengths[i] > rootBits)
+            {
+                var prefix = codes[i] & ((1 << rootBits) - 1);
+                longest[prefix] = Math.Max(longest[prefix], lengths[i]);
+            }
+        }
+
+        var size = 1 << rootBits;
+        var start = new int[1 << rootBits];
+        for (var prefix = 0; prefix < longest.Length; prefix++)
+        {
+            if (longest[prefix] != 0)
+            {
+                start[prefix] = size;
+                size += 1 << (longest[prefix] - rootBits);
+            }
+        }
+
+        var entries = new int[size];
+        for (var prefix = 0; prefix < longest.Length; prefix++)
+        {
+            if (longest[prefix] != 0)
+            {
+                entries[prefix] = (start[prefix] << 8) | (longest[prefix] << 4) | 15;
+            }
+        }
+
+        for (var i = 0; i < lengths.Length; i++)
+        {
+            var length = lengths[i];
+            if (length == 0)
+            {
+                continue;
+            }
+
+            if (length <= rootBits)
+            {
+                for (var at = codes[i]; at < 1 << rootBits; at += 1 << length)
+                {
+                    entries[at] = (i << 4) | length;
+                }
+            }
+            else
+            {
+                var prefix = codes[i] & ((1 << rootBits) - 1);
+                var subBits = longest[prefix] - rootBits;
+                for (var at = codes[i] >> rootBits; at < 1 << subBits; at += 1 << (length - rootBits))
+                {
+                    entries[start[prefix] + at] = (i << 4) | (length - rootBits);
+                }
+            }
+        }
+
+        return new BraretorVp8LHuffmanTable(entries, rootBits, -1);
+    }
+
     private static int Reverse(int code, int length)
     {
         var result = 0;

@@ -1,0 +1,109 @@
+using System.Diagnostics;
+using System.Runtime.CompilerServices;
+using System.Text;
+using Bit.Braretor;
+
+namespace Bit.Braretor.Tests;
+
+/// <summary>
+/// JPEG and WebP against Debian's tools: the files in Data/Codecs were made by cjpeg and cwebp
+/// from src (srca.pam with alpha; a 40x28 picture), the .ppm/.pam beside them are djpeg's and
+/// dwebp's decodes. The encode tests run djpeg and dwebp (libjpeg-turbo-progs, webp).
+/// </summary>
+public class JpegWebPCodecTests
+{
+    private static string DataPath(string name, [CallerFilePath] string source = "") =>
+        Path.Combine(Path.GetDirectoryName(source)!, "Data", "Codecs", name);
+
+    private static byte[] Data(string name) => File.ReadAllBytes(DataPath(name));
+
+    /// <summary>Reads a binary PPM (P6) or PAM (P7, RGB or RGB_ALPHA) into RGBA.</summary>
+    private static (int Width, int Height, byte[] Rgba) ReadNetpbm(byte[] file)
+    {
+        var text = Encoding.ASCII.GetString(file, 0, Math.Min(file.Length, 200));
+        int width, height, depth, start;
+        if (text.StartsWith("P7"))
+        {
+            start = text.IndexOf("ENDHDR\n", StringComparison.Ordinal) + 7;
+            string Field(string name) => text.Split('\n').First(l => l.StartsWith(name + " ")).Split(' ')[1];
+            (width, height, depth) = (int.Parse(Field("WIDTH")), int.Parse(Field("HEIGHT")), int.Parse(Field("DEPTH")));
+        }
+        else
+        {
+            var tokens = new List<string>();
+            start = 0;
+            while (tokens.Count < 4)
+            {
+                while (char.IsWhiteSpace(text[start])) start++;
+                var end = start;
+                while (!char.IsWhiteSpace(text[end])) end++;
+                tokens.Add(text[start..end]);
+                start = end;
+            }
+
+            start++;
+            (width, height, depth) = (int.Parse(tokens[1]), int.Parse(tokens[2]), 3);
+        }
+
+        var rgba = new byte[width * height * 4];
+        for (var i = 0; i < width * height; i++)
+        {
+            for (var c = 0; c < 3; c++) rgba[i * 4 + c] = file[start + i * depth + c];
+            rgba[i * 4 + 3] = depth == 4 ? file[start + i * depth + 3] : (byte)255;
+        }
+
+        return (width, height, rgba);
+    }
+
+    private static int MaxDifference(BraretorImageBuffer image, (int Width, int Height, byte[] Rgba) expected)
+    {
+        Assert.Equal((expected.Width, expected.Height), (image.Width, image.Height));
+        var actual = image.Bytes;
+        var max = 0;
+        for (var i = 0; i < actual.Length; i++) max = Math.Max(max, Math.Abs(actual[i] - expected.Rgba[i]));
+        return max;
+    }
+
+    private static BraretorImageBuffer Source() =>
+        ReadNetpbm(Data("srca.pam")) is var (w, h, rgba) ? BraretorImageBuffer.FromBytes(w, h, rgba) : null!;
+
+    /// <summary>Runs a decoding tool over the bytes and reads its PAM/PPM output.</summary>
+    private static (int Width, int Height, byte[] Rgba) DecodeWithTool(byte[] encoded, string tool, string arguments)
+    {
+        var input = Path.GetTempFileName();
+        var output = Path.GetTempFileName();
+        try
+        {
+            File.WriteAllBytes(input, encoded);
+            using var process = Process.Start(new ProcessStartInfo(tool, string.Format(arguments, input, output)) { RedirectStandardError = true })!;
+            var errors = process.StandardError.ReadToEnd();
+            process.WaitForExit();
+            Assert.True(process.ExitCode == 0, $"{tool} failed: {errors}");
+            return ReadNetpbm(File.ReadAllBytes(output));
+        }
+        finally
+        {
+            File.Delete(input);
+            File.Delete(output);
+        }
+    }
+
+    private static ValueTask<BraretorImageBuffer> Decode(byte[] data) => BraretorImageFormats.Detect(data) switch
+    {
+        BraretorImageFormat.Jpeg => new BraretorJpegDecoder().DecodeAsync(data, BraretorDecodeOptions.Default, BraretorPooledPixelAllocator.Shared),
+        BraretorImageFormat.WebP => new BraretorWebPDecoder().DecodeAsync(data, BraretorDecodeOptions.Default, BraretorPooledPixelAllocator.Shared),
+        _ => throw new NotSupportedException(),
+    };
+
+    [Theory]
+    [InlineData("baseline.jpg", "baseline.ppm", 2)]
+    [InlineData("progressive.jpg", "progressive.ppm", 2)]
+    [InlineData("lossy.webp", "lossy.pam", 2)]
+    [InlineData("lossya.webp", "lossya.pam", 2)]
+    [InlineData("lossless.webp", "lossless.pam", 0)]
+    public async Task ToolFilesDecodeLikeTheTools(string file, string reference, int tolerance)
+    {
+        using var image = await Decode(Data(file));
+        Assert.InRange(MaxDifference(image, ReadNetpbm(Data(reference))), 0, tolerance);
+    }
+}
