@@ -12,7 +12,7 @@ public sealed record BraretorImageExportOptions
     /// Quality is a fraction, so .85 means 85 percent.
     /// </summary>
     public double Quality { get; init; } = .85;
-    public bool Lossless { get; }
+    public bool Lossless { get; init; }
     /// <summary>
     /// Lossless has an effect only for WebP; other formats ignore it.
     /// </summary>

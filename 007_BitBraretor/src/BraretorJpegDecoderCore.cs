@@ -598,8 +598,8 @@ internal sealed class BraretorJpegDecoderCore
     }
 
     /// <summary>
-    /// The component at image size. Half width, or half width and height, use the triangle
-    /// ("fancy") filter: each output sample weighs its nearest input 3:1 against the next one,
+    /// The component at image size. Half width, half height or both use the triangle ("fancy")
+    /// filter: each output sample weighs its nearest input 3:1 against the next one,
     /// edges repeating; other factors repeat samples.
     /// </summary>
     private byte[] Upsample(Component c, byte[] samples, int stride)
@@ -611,7 +611,7 @@ internal sealed class BraretorJpegDecoderCore
         var sampledHeight = (height * c.V + _vMax - 1) / _vMax;
         var hFactor = _hMax / c.H;
         var vFactor = _vMax / c.V;
-        var fancy = _hMax % c.H == 0 && _vMax % c.V == 0 && hFactor == 2 && vFactor is 1 or 2;
+        var fancy = _hMax % c.H == 0 && _vMax % c.V == 0 && (hFactor, vFactor) is (2, 1) or (2, 2) or (1, 2);
         for (var y = 0; y < height; y++)
         {
             var row = y * width;
@@ -631,6 +631,14 @@ internal sealed class BraretorJpegDecoderCore
             {
                 column = Math.Clamp(column, 0, sampledWidth - 1);
                 return vFactor == 1 ? samples[near + column] : 3 * samples[near + column] + samples[far + column];
+            }
+
+            if (hFactor == 1)
+            {
+                // Vertical only: the row above is rounded down, the row below up.
+                for (var x = 0; x < width; x++)
+                    output[row + x] = (byte)((Sum(x) + ((y & 1) == 0 ? 1 : 2)) >> 2);
+                continue;
             }
 
             for (var x = 0; x < width; x++)

@@ -425,7 +425,7 @@ internal static class BraretorVp8LDecoder
                 {
                     var p = pixels[i];
                     var green = (p >> 8) & 0xff;
-                    pixels[i] = (p & 0xff00ff00u) | ((p + ((green << 16) | green)) & 0x00ff00ffu);
+                    pixels[i] = (p & 0xff00ff00u) | (((p & 0x00ff00ffu) + ((green << 16) | green)) & 0x00ff00ffu);
                 }
 
                 return pixels;

@@ -7,8 +7,8 @@ namespace Bit.Braretor.Tests;
 
 /// <summary>
 /// JPEG and WebP against Debian's tools: the files in Data/Codecs were made by cjpeg and cwebp
-/// from src (srca.pam with alpha; a 40x28 picture), the .ppm/.pam beside them are djpeg's and
-/// dwebp's decodes. The encode tests run djpeg and dwebp (libjpeg-turbo-progs, webp).
+/// from a 40x28 picture (srca.pam with alpha; losslessa.webp from a 40x32 cut of a noisier one,
+/// with -lossless -exact), the .ppm/.pam beside them are djpeg's and dwebp's decodes. The encode tests run djpeg and dwebp (libjpeg-turbo-progs, webp).
 /// </summary>
 public class JpegWebPCodecTests
 {
@@ -64,8 +64,19 @@ public class JpegWebPCodecTests
         return max;
     }
 
-    private static BraretorImageBuffer Source() =>
-        ReadNetpbm(Data("srca.pam")) is var (w, h, rgba) ? BraretorImageBuffer.FromBytes(w, h, rgba) : null!;
+    /// <summary>The source picture: opaque (dwebp's exact decode of the lossless file) or with
+    /// an alpha ramp on the right.</summary>
+    private static BraretorImageBuffer Source(bool alpha = false) =>
+        ReadNetpbm(Data(alpha ? "srca.pam" : "lossless.pam")) is var (w, h, rgba) ? BraretorImageBuffer.FromBytes(w, h, rgba) : null!;
+
+    private static double MeanDifference(BraretorImageBuffer image, (int Width, int Height, byte[] Rgba) decoded)
+    {
+        Assert.Equal((image.Width, image.Height), (decoded.Width, decoded.Height));
+        var bytes = image.Bytes;
+        long sum = 0;
+        for (var i = 0; i < bytes.Length; i++) sum += Math.Abs(bytes[i] - decoded.Rgba[i]);
+        return (double)sum / bytes.Length;
+    }
 
     /// <summary>Runs a decoding tool over the bytes and reads its PAM/PPM output.</summary>
     private static (int Width, int Height, byte[] Rgba) DecodeWithTool(byte[] encoded, string tool, string arguments)
@@ -101,9 +112,37 @@ public class JpegWebPCodecTests
     [InlineData("lossy.webp", "lossy.pam", 2)]
     [InlineData("lossya.webp", "lossya.pam", 2)]
     [InlineData("lossless.webp", "lossless.pam", 0)]
+    [InlineData("losslessa.webp", "losslessa.pam", 0)]
     public async Task ToolFilesDecodeLikeTheTools(string file, string reference, int tolerance)
     {
         using var image = await Decode(Data(file));
         Assert.InRange(MaxDifference(image, ReadNetpbm(Data(reference))), 0, tolerance);
+    }
+
+    [Fact]
+    public void JpegEncodeIsReadByDjpeg()
+    {
+        using var source = Source();
+        var encoded = BraretorJpegEncoder.Encode(source, BraretorImageExportOptions.Jpeg with { Quality = .9 });
+        var decoded = DecodeWithTool(encoded.Data, "djpeg", "-pnm -outfile {1} {0}");
+        Assert.InRange(MeanDifference(source, decoded), 0, 8);
+    }
+
+    [Fact]
+    public void LossyWebPEncodeIsReadByDwebp()
+    {
+        using var source = Source(alpha: true);
+        var encoded = BraretorWebPEncoder.Encode(source, BraretorImageExportOptions.WebP with { Quality = .9 });
+        var decoded = DecodeWithTool(encoded.Data, "dwebp", "-quiet {0} -pam -o {1}");
+        Assert.InRange(MeanDifference(source, decoded), 0, 8);
+    }
+
+    [Fact]
+    public void LosslessWebPEncodeIsReadByDwebpExactly()
+    {
+        using var source = Source(alpha: true);
+        var encoded = BraretorWebPEncoder.Encode(source, BraretorImageExportOptions.WebP with { Lossless = true });
+        var decoded = DecodeWithTool(encoded.Data, "dwebp", "-quiet {0} -pam -o {1}");
+        Assert.Equal(source.Bytes.ToArray(), decoded.Rgba);
     }
 }
