@@ -39,6 +39,11 @@ public sealed partial record BitAiComposerFile
         }
     }
 
+    /// <summary>A file the browser handed over (pasted or dropped), its bytes behind <paramref name="content"/>.</summary>
+    [JsonConstructor]
+    public BitAiComposerFile(string name, string? contentType, long size, IJSStreamReference content, string? previewUrl)
+        => (Name, ContentType, Size, Content, PreviewUrl) = (name, contentType, size, content, previewUrl);
+
     /// <summary>The file without content (no stream): an attachment of its name, type and size.</summary>
     public BitAiAttachment ToAttachment() => new(BitAiId.New("att"), Name)
     {

@@ -239,7 +239,8 @@ public sealed class BitAiChatSession : IAsyncDisposable
         {
             for (var roundtrip = 0; ; roundtrip++)
             {
-                var request = new BitAiRequest([.. Conversation.Messages])
+                // The reply goes to the model only once it holds something (the tool calls of a roundtrip).
+                var request = new BitAiRequest([.. Conversation.Messages.Where(m => m != message || m.Parts.Count > 0)])
                 {
                     ConversationId = Conversation.ConversationId,
                     Tools = Tools?.Tools.Select(t => t.Definition).ToArray() ?? [],
