@@ -1,4 +1,5 @@
 using System.Buffers;
+using System.Globalization;
 
 namespace Bit.Braretor;
 
@@ -57,6 +58,61 @@ public sealed class BraretorBrowserTextRasterizer(BraretorBrowserImageInterop in
         }
     }
 
+    /// <summary>
+    /// Draws text with the browser's own canvas text engine (its fonts, shaping and bidi) into an
+    /// RGBA image the size of the text box, or null when there is nothing to draw. Equal requests
+    /// are answered from the cache; the caller owns (and disposes) the returned copy.
+    /// </summary>
+    public async ValueTask<BraretorImageBuffer?> RenderAsync(string text, BraretorTextStyle style, CancellationToken cancellationToken = default)
+    {
+        ArgumentNullException.ThrowIfNull(style);
+        if (string.IsNullOrEmpty(text) || style.FillColor is not { } fill || !(style.FontSize > 0))
+        {
+            return null;
+        }
+
+        var font = string.Create(CultureInfo.InvariantCulture,
+            $"{(style.Italic ? "italic " : "")}{(style.Bold ? "bold " : "")}{style.FontSize}px {style.FontFamily}");
+        var key = new CacheKey(text, font, fill.ToHex(includeAlpha: true), style.MaxWidth ?? 0F,
+                               style.LetterSpacing, style.LineHeight, style.Alignment.ToString().ToLowerInvariant());
+        // A hit moves to the end, so the entry used longest ago is the first evicted.
+        if (_cache.Remove(key, out var entry))
+        {
+            _cache.Add(key, entry);
+            return entry.ToImage();
+        }
+
+        var drawn = await _interop.InvokeAsync<DrawnText?>("rasterizeText", cancellationToken, key.Text, key.Font, key.Color,
+                                                           key.MaxWidth, key.LetterSpacing, key.LineHeight, key.Align).ConfigureAwait(false);
+        if (drawn is not { Width: > 0, Height: > 0 } || drawn.Pixels is null)
+        {
+            return null;
+        }
+
+        _limits.Validate(drawn.Width, drawn.Height);
+        var length = drawn.Width * drawn.Height * 4;
+        if (drawn.Pixels.Length < length)
+        {
+            throw new BraretorImageDecodeException($"The browser drew {drawn.Pixels.Length} bytes for a {drawn.Width}x{drawn.Height} text image.");
+        }
+
+        var owner = MemoryPool<byte>.Shared.Rent(length);
+        drawn.Pixels.AsSpan(0, length).CopyTo(owner.Memory.Span);
+        entry = new CachedText(new BraretorPooledBytes(owner, length), drawn.Width, drawn.Height);
+        _cache.Add(key, entry);
+        _cachedBytes += length;
+        // The cache holds at most cacheLimit entries and one largest image's worth of pixels.
+        while (_cache.Count > 1 && (_cache.Count > _cacheLimit || _cachedBytes > _limits.MaxPixels * 4))
+        {
+            var (_, oldest) = _cache.GetAt(0);
+            _cache.RemoveAt(0);
+            _cachedBytes -= oldest.Bytes.Length;
+            oldest.Dispose();
+        }
+
+        return entry.ToImage();
+    }
+
     public void ClearCache()
     {
         // Entries are disposed before the dictionary drops them.
@@ -78,8 +134,15 @@ public sealed class BraretorBrowserTextRasterizer(BraretorBrowserImageInterop in
     private readonly record struct CacheKey(string Text, string Font, string Color, float MaxWidth,
                                             float LetterSpacing, float LineHeight, string Align);
 
-    private sealed class CachedText : IDisposable
+    /// <summary>What the module's <c>rasterizeText</c> returns: the text box's size and its RGBA pixels.</summary>
+    private sealed record DrawnText(int Width, int Height, byte[]? Pixels);
+
+    private sealed class CachedText(BraretorPooledBytes bytes, int width, int height) : IDisposable
     {
-        public void Dispose() => throw new NotSupportedException("Linked away");
+        public BraretorPooledBytes Bytes { get; } = bytes;
+
+        public BraretorImageBuffer ToImage() => BraretorImageBuffer.FromBytes(width, height, Bytes.Span);
+
+        public void Dispose() => Bytes.Dispose();
     }
 }
