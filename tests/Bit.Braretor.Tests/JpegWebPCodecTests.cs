@@ -145,4 +145,29 @@ public class JpegWebPCodecTests
         var decoded = DecodeWithTool(encoded.Data, "dwebp", "-quiet {0} -pam -o {1}");
         Assert.Equal(source.Bytes.ToArray(), decoded.Rgba);
     }
+
+    [Fact]
+    public void JpegExifOrientationIsReadAndApplied()
+    {
+        // baseline.jpg with an APP1 EXIF segment saying "turn 90 degrees clockwise" after SOI.
+        var jpeg = Data("baseline.jpg");
+        var tiff = BraretorExifData.FromOrientation(BraretorOrientation.Rotate90).ToTiff();
+        var app1 = new byte[4 + 6 + tiff.Length];
+        app1[0] = 0xFF;
+        app1[1] = 0xE1;
+        app1[2] = (byte)((app1.Length - 2) >> 8);
+        app1[3] = (byte)(app1.Length - 2);
+        "Exif\0\0"u8.CopyTo(app1.AsSpan(4));
+        tiff.CopyTo(app1, 10);
+        byte[] oriented = [.. jpeg[..2], .. app1, .. jpeg[2..]];
+
+        var info = new BraretorJpegDecoder().Identify(oriented)!;
+        Assert.Equal((40, 28, BraretorOrientation.Rotate90), (info.Width, info.Height, info.Orientation));
+        using var upright = BraretorJpegDecoder.Decode(oriented);
+        using var plain = BraretorJpegDecoder.Decode(jpeg);
+        Assert.Equal((28, 40), (upright.Width, upright.Height));
+        Assert.Equal(BraretorOrientation.Normal, upright.Metadata.Orientation);
+        // The top-left pixel of the turned image is the bottom-left one of the stored image.
+        Assert.Equal(plain[0, 27], upright[0, 0]);
+    }
 }
