@@ -79,7 +79,6 @@ internal sealed class BraretorVp8LHuffmanTable
             next[bits] = code;
         }
 
-        next[1] = 0;
         var codes = new int[lengths.Length];
         for (var i = 0; i < lengths.Length; i++)
         {
