@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Numerics;
 
 namespace Bit.Braretor;
@@ -17,7 +18,7 @@ public sealed class BraretorFontTextRasterizer : IBraretorTextRasterizer
     private static readonly Lazy<BraretorFontFile?> Bundled = new(LoadBundledFont);
 
     private readonly List<BraretorFontFile> _fonts = [];
-    private readonly Dictionary<(BraretorFontFile, ushort), BraretorGlyphOutline> _outlines = [];
+    private readonly ConcurrentDictionary<(BraretorFontFile Font, ushort Glyph), BraretorGlyphOutline> _outlines = [];
 
     public BraretorFontTextRasterizer()
     {
@@ -77,15 +78,9 @@ public sealed class BraretorFontTextRasterizer : IBraretorTextRasterizer
         return builder.Build();
     }
 
-    private BraretorGlyphOutline Outline(BraretorFontFile font, ushort glyph)
-    {
-        if (!_outlines.TryGetValue((font, glyph), out var outline))
-        {
-            _outlines[(font, glyph)] = outline = font.GetGlyphOutline(glyph);
-        }
-
-        return outline;
-    }
+    // Previews and full renders may draw at the same time, so the outline cache is concurrent.
+    private BraretorGlyphOutline Outline(BraretorFontFile font, ushort glyph) =>
+        _outlines.GetOrAdd((font, glyph), static key => key.Font.GetGlyphOutline(key.Glyph));
 
     /// <summary>Shapes the text into lines: one or more per paragraph, each with its paragraph's direction.</summary>
     private List<(BraretorShapedLine Shaped, bool Rtl)> Layout(string text, BraretorTextStyle style)
