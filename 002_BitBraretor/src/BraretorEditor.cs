@@ -848,7 +848,7 @@ public class BraretorEditor : ComponentBase, IAsyncDisposable
                 // A 6-pixel hit radius on screen is turned into document units. For example, at
                 // zoom 2 with a proxy scale of 0.5, it becomes 6 / 2 / 0.5 = 6 document units. The
                 // zoom is floored at 0.01 to avoid dividing by zero.
-                var hit = _session.Document.HitTest(point, hitPadding: 6f / (float)Math.Max(_zoom, 0.01) / PreviewScale);
+                var hit = _session.Document.HitTest(point, 6f / (float)Math.Max(_zoom, 0.01) / PreviewScale);
                 _selectedId = hit?.Id;
                 if (hit is not null)
                 {

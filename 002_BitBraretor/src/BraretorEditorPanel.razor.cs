@@ -121,6 +121,12 @@ public partial class BraretorEditorPanel : ComponentBase
     private BraretorImageFormat ExportFormat =>
         AvailableFormats.Contains(_exportFormat) ? _exportFormat : AvailableFormats.First();
 
+    /// <summary>
+    /// The formats the export can write here; PNG alone until the capabilities are known.
+    /// </summary>
+    private IReadOnlyList<BraretorImageFormat> AvailableFormats =>
+        Context.Capabilities?.EncodableFormats is { Count: > 0 } formats ? formats : [BraretorImageFormat.Png];
+
     private void OnTabKeyDown(KeyboardEventArgs e, PanelTab current)
     {
         var tabs = Tabs;
@@ -185,7 +191,7 @@ public partial class BraretorEditorPanel : ComponentBase
     private void UpdateColor(ChangeEventArgs e, bool stroke)
     {
         BraretorRgba32 color = default;
-        if (e.Value is not string hex || !BraretorRgba32.TryParseHex(hex, ref color))
+        if (e.Value is not string hex || !BraretorRgba32.TryParseHex(hex, out color))
         {
             return;
         }
@@ -455,7 +461,7 @@ public partial class BraretorEditorPanel : ComponentBase
     private void OnCanvasColorChanged(ChangeEventArgs e)
     {
         BraretorRgba32 color = default;
-        if (e.Value is string hex && BraretorRgba32.TryParseHex(hex, ref color))
+        if (e.Value is string hex && BraretorRgba32.TryParseHex(hex, out color))
         {
             _canvasColor = color;
         }

@@ -134,12 +134,12 @@ public sealed record BraretorImageDocument
         return this;
     }
 
-    public BraretorImageDocument WithPipeline(BraretorImagePipeline pipeline, bool keepOverlaysAttached)
+    public BraretorImageDocument WithPipeline(BraretorImagePipeline pipeline, bool replaceGeometry)
     {
         BraretorImageDocument withPipeline = WithPipeline(pipeline);
         // Returns early when nothing moved or there is nothing to carry. When the pipeline
         // reference is unchanged, the document stays the same instance and no matrix work is done.
-        if (!keepOverlaysAttached || ReferenceEquals(withPipeline, this) || (LayerList.IsEmpty && AnnotationList.IsEmpty))
+        if (!replaceGeometry || ReferenceEquals(withPipeline, this) || (LayerList.IsEmpty && AnnotationList.IsEmpty))
             return withPipeline;
         System.Numerics.Matrix3x2 transform, transform2;
         // If either set of steps has no single affine transform for this source size, the overlays
@@ -162,9 +162,9 @@ public sealed record BraretorImageDocument
         return withPipeline;
     }
 
-    public BraretorImageDocument AddOperation(IBraretorImageOperation operation, bool keepOverlaysAttached)
+    public BraretorImageDocument AddOperation(IBraretorImageOperation operation, bool replaceGeometry)
     {
-        return WithPipeline(Pipeline.Add(operation), keepOverlaysAttached);
+        return WithPipeline(Pipeline.Add(operation), replaceGeometry);
     }
 
     public BraretorImageDocument TransformOverlays(System.Numerics.Matrix3x2 matrix)

@@ -15,6 +15,7 @@ public sealed class BraretorImageEditSession : IDisposable
     private readonly BraretorDocumentRenderer _renderer;
     private BraretorImageDocument? _previewDocument;
     private bool _previewIsDraft;
+    private readonly List<BraretorImageBuffer> _owned = [];
 
     public BraretorImageEditSession(BraretorImageBuffer source, BraretorImageEditSessionOptions? options = null)
     {
@@ -67,12 +68,13 @@ public sealed class BraretorImageEditSession : IDisposable
 
     public TimeSpan LastPreviewDuration { get; private set; }
 
-    /// <summary>Applies a change as one undoable step.</summary>
+    /// <summary>Applies a change as one undoable step; after transient changes it becomes their one step.</summary>
     public void Apply(Func<BraretorImageDocument, BraretorImageDocument> change, string label)
     {
         ArgumentNullException.ThrowIfNull(change);
         var next = change(Document);
-        if (!ReferenceEquals(next, Document)) History.Push(next, label);
+        if (History.IsTransientOpen) History.CommitTransient(next, label);
+        else if (!ReferenceEquals(next, Document)) History.Push(next, label);
     }
 
     /// <summary>Applies a change that later transient changes replace, until <see cref="Commit"/>.</summary>
@@ -146,6 +148,9 @@ public sealed class BraretorImageEditSession : IDisposable
     public ValueTask<BraretorImageBuffer> GetSourcePreviewAsync(CancellationToken cancellationToken = default) =>
         ValueTask.FromResult(_proxy ?? _source);
 
+    /// <summary>Keeps a buffer the document refers to (a layer's image) until the session is disposed.</summary>
+    public void Own(BraretorImageBuffer buffer) => _owned.Add(buffer);
+
     /// <summary>Maps a point of the preview to output coordinates.</summary>
     public Vector2 PreviewToOutput(Vector2 point) => point / (float)PreviewScale;
 
@@ -186,5 +191,9 @@ public sealed class BraretorImageEditSession : IDisposable
         Preview = null;
         _proxy?.Dispose();
         _source.Dispose();
+        foreach (var buffer in _owned)
+        {
+            buffer.Dispose();
+        }
     }
 }
