@@ -170,4 +170,29 @@ public class JpegWebPCodecTests
         // The top-left pixel of the turned image is the bottom-left one of the stored image.
         Assert.Equal(plain[0, 27], upright[0, 0]);
     }
+
+    [Theory]
+    [InlineData(BraretorImageFormat.Jpeg, "djpeg", "-pnm -outfile {1} {0}")]
+    [InlineData(BraretorImageFormat.WebP, "dwebp", "-quiet {0} -pam -o {1}")]
+    public void MetadataIsWrittenAndReadBack(BraretorImageFormat format, string tool, string arguments)
+    {
+        using var source = Source();
+        // A profile longer than one JPEG segment holds.
+        var icc = new byte[70_000];
+        new Random(4).NextBytes(icc);
+        var xmp = "<x:xmpmeta xmlns:x='adobe:ns:meta/'/>"u8.ToArray();
+        source.Metadata = new BraretorImageMetadata(BraretorExifData.FromOrientation(BraretorOrientation.Rotate90), icc, xmp);
+        var options = new BraretorImageExportOptions { Format = format };
+
+        var encoded = format == BraretorImageFormat.Jpeg ? BraretorJpegEncoder.Encode(source, options) : BraretorWebPEncoder.Encode(source, options);
+        var metadata = format == BraretorImageFormat.Jpeg
+            ? BraretorJpegContainer.ReadMetadata(encoded.Data)
+            : BraretorWebPContainer.ReadMetadata(encoded.Data)!;
+
+        Assert.Equal(icc, metadata.IccProfile.ToArray());
+        Assert.Equal(xmp, metadata.Xmp.ToArray());
+        // The pixels are written upright, so the EXIF orientation is reset.
+        Assert.Equal(BraretorOrientation.Normal, metadata.Exif?.Orientation);
+        Assert.Equal(40, DecodeWithTool(encoded.Data, tool, arguments).Width);
+    }
 }
