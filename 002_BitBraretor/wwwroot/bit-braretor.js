@@ -1,6 +1,6 @@
 // Browser side of Bit.Braretor.Blazor (BraretorBrowserImageInterop imports this module):
 // canvas painting, the canvas' pointer and wheel plumbing, the capability probe, browser codecs,
-// download and clipboard. Importing it also installs globalThis.BitBraretorPixels, which the
+// download, clipboard and text drawing. Importing it also installs globalThis.BitBraretorPixels, which the
 // WebAssembly build calls through [JSImport].
 
 const toImageData = (rgba, width, height) =>
@@ -129,6 +129,47 @@ export async function readClipboardImage() {
         }
     }
     return new Uint8Array(0);
+}
+
+/**
+ * Draws text with the browser's fonts into a box just large enough for it: lines break at
+ * newlines and, with a maximum width, between words. Returns the box size and its RGBA pixels.
+ */
+export function rasterizeText(text, font, color, maxWidth, letterSpacing, lineHeight, align) {
+    const measure = canvasOf(1, 1).getContext('2d');
+    const setUp = context => {
+        context.font = font;
+        if (letterSpacing) context.letterSpacing = letterSpacing + 'px';
+    };
+    setUp(measure);
+    const lines = [];
+    for (const paragraph of String(text).split('\n')) {
+        let line = '';
+        for (const word of paragraph.split(' ')) {
+            const next = line ? line + ' ' + word : word;
+            if (maxWidth > 0 && line && measure.measureText(next).width > maxWidth) {
+                lines.push(line);
+                line = word;
+            } else {
+                line = next;
+            }
+        }
+        lines.push(line);
+    }
+    const size = parseFloat(/(\d+(\.\d+)?)px/.exec(font)?.[1] ?? '16');
+    const step = size * (lineHeight || 1.2);
+    const widest = Math.max(...lines.map(line => measure.measureText(line).width));
+    const width = Math.max(1, Math.ceil(maxWidth > 0 ? Math.max(maxWidth, widest) : widest));
+    const height = Math.max(1, Math.ceil(step * lines.length));
+    const canvas = canvasOf(width, height);
+    const context = canvas.getContext('2d');
+    setUp(context);
+    context.fillStyle = color;
+    context.textBaseline = 'middle';
+    context.textAlign = align === 'center' || align === 'right' ? align : 'left';
+    const x = align === 'center' ? width / 2 : align === 'right' ? width : 0;
+    lines.forEach((line, index) => context.fillText(line, x, step * (index + 0.5)));
+    return { width, height, pixels: new Uint8Array(context.getImageData(0, 0, width, height).data.buffer) };
 }
 
 // Pixels staged for the WebAssembly build: .NET hands over a memory view, the browser works on a
