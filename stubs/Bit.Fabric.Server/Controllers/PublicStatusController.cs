@@ -1,0 +1,25 @@
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Mvc;
+using Bit.Fabric.Shared.Features.Monitoring;
+using Bit.Fabric.Shared.Features.Monitoring.Dtos;
+using Bit.Fabric.Shared.Infrastructure.Exceptions;
+
+namespace Bit.Fabric.Server.Controllers;
+
+/// <summary>
+/// The public status pages, read by anyone by their slug.
+/// </summary>
+[AllowAnonymous]
+public class PublicStatusController : AppControllerBase, IPublicStatusController
+{
+    [HttpGet]
+    public Task<PublicStatusDto> Get(string slug, string? language, CancellationToken cancellationToken)
+    {
+        lock (Store)
+        {
+            var project = Store.Projects.Values.FirstOrDefault(p => string.Equals(p.StatusPage.Slug, slug, StringComparison.OrdinalIgnoreCase))
+                ?? throw new ResourceNotFoundException("There is no status page at this address.");
+            return Task.FromResult(StatusViews.Public(project, language));
+        }
+    }
+}
