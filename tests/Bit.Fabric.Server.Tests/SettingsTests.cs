@@ -64,6 +64,9 @@ public class SettingsTests(ServerFixture server) : IClassFixture<ServerFixture>
         Assert.Equal("Planned upgrade", Assert.Single(status.Active).Title);
         Assert.Equal("Upgrade", Assert.Single(status.Maintenance).Title);
         Assert.Equal(HttpStatusCode.NotFound, (await Send(anonymous, "PublicStatus/Get?slug=nobody-here", get: true)).StatusCode);
+        Assert.Contains("<title>Planned upgrade</title>", await anonymous.GetStringAsync($"api/v1/PublicStatus/Rss/{saved.Slug}"));
+        Assert.Contains("SUMMARY:Renamed: Upgrade", await anonymous.GetStringAsync($"api/v1/PublicStatus/Calendar/{saved.Slug}"));
+        Assert.Contains("operational", await anonymous.GetStringAsync($"api/v1/PublicStatus/Badge/{saved.Slug}"));
 
         Assert.Equal(HttpStatusCode.Conflict, (await Send(client, $"ProjectIncidents/DeleteMaintenanceWindow?id={window.Id}&version={window.Version + 1}")).StatusCode);
         Assert.True((await Send(client, $"ProjectIncidents/DeleteMaintenanceWindow?id={window.Id}&version={window.Version}")).IsSuccessStatusCode);

@@ -22,4 +22,19 @@ public class PublicStatusController : AppControllerBase, IPublicStatusController
             return Task.FromResult(StatusViews.Public(project, language));
         }
     }
+
+    /// <summary>
+    /// The page as JSON (Summary), RSS, Atom, an iCalendar of its maintenance, its badge or embed script.
+    /// </summary>
+    [HttpGet("/api/v1/PublicStatus/{kind}/{slug}")]
+    public async Task<IActionResult> Feed(string kind, string slug, string? language, CancellationToken cancellationToken)
+    {
+        var status = await Get(slug, language, cancellationToken);
+        var pageUrl = new Uri(new Uri(AppAddress), $"status/{slug}").ToString();
+        if (kind is "Summary")
+            return Ok(status);
+        return StatusFeeds.Render(kind, status, pageUrl) is { } feed
+            ? Content(feed.Content, feed.ContentType)
+            : throw new ResourceNotFoundException("There is no such feed.");
+    }
 }
