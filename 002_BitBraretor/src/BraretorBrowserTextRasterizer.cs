@@ -74,7 +74,12 @@ public sealed class BraretorBrowserTextRasterizer(BraretorBrowserImageInterop in
         var font = string.Create(CultureInfo.InvariantCulture,
             $"{(style.Italic ? "italic " : "")}{(style.Bold ? "bold " : "")}{style.FontSize}px {style.FontFamily}");
         var key = new CacheKey(text, font, fill.ToHex(includeAlpha: true), style.MaxWidth ?? 0F,
-                               style.LetterSpacing, style.LineHeight, style.Alignment.ToString().ToLowerInvariant());
+                               style.LetterSpacing, style.LineHeight, style.Alignment switch
+                               {
+                                   BraretorTextAlignment.Center => "center",
+                                   BraretorTextAlignment.End => "right",
+                                   _ => "left",
+                               });
         // A hit moves to the end, so the entry used longest ago is the first evicted.
         if (_cache.Remove(key, out var entry))
         {
