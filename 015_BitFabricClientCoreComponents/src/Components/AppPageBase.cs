@@ -11,5 +11,5 @@ public partial class AppPageBase : AppComponentBase
     /// The page's own address: absolute, without query string or fragment, as search engines and
     /// structured data should name it.
     /// </summary>
-    protected string CanonicalUrl => new Uri(NavigationManager.Uri).GetLeftPart(UriPartial.Path).TrimEnd('/');
+    protected string CanonicalUrl => new Uri(NavigationManager.Uri).GetCanonicalUrl();
 }

@@ -28,3 +28,6 @@ global using Bit.Fabric.Shared.Features.PushNotification;
 global using Bit.Fabric.Shared.Infrastructure.Services.Contracts;
 global using Bit.Fabric.Client.Core.Infrastructure.Services.Contracts;
 global using Bit.Fabric.Client.Core.Components.Pages.Identity.Components;
+global using Microsoft.Extensions.DependencyInjection;
+global using Bit.Fabric.Shared.Features.Tenants;
+global using Bit.Fabric.Shared.Features.Tenants.Dtos;

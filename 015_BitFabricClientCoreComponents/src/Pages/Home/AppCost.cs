@@ -10,4 +10,7 @@ public sealed record AppCostStep(string Icon, string Title, string Text);
 /// <summary>
 /// Share is a double used for bar length, and Figure is the preformatted label shown beside it.
 /// </summary>
-public sealed record AppCostBar(string Model, string Setting, string Figure, double Share, bool IsStronger);
+public sealed record AppCostBar(string Model, string Setting, string Figure, double Width, bool IsStronger)
+{
+    public double Share { get; init; } = Width;
+}

@@ -3,9 +3,9 @@ namespace Bit.Fabric.Client.Core.Components.Pages.Home;
 /// <summary>
 /// Optional After defaults to null, so a note can consist of just a lead and its key/value facts.
 /// </summary>
-public sealed record AppHomeNote(string Lead, (string Key, string Value)[] Facts, string? After = null);
+public sealed record AppHomeNote(string Lead, (string Term, string Detail)[] Facts, string? After = null);
 
-public sealed record AppHomeTry(string Name, string Text, (string Label, string Url)[] Links);
+public sealed record AppHomeTry(string Name, string Text, params (string Label, string Url)[] Links);
 
 public sealed record AppHomeSection(
     string Id,

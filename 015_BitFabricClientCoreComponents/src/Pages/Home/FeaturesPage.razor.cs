@@ -448,7 +448,7 @@ public partial class FeaturesPage : AppHomePageBase
                 new("concurrency", "People", Localizer["AppHomeNoLostChanges"],
                     Localizer["AppHomeWhenTwoPeopleEditTheSameThingThe"]),
                 new("database", "Database", Localizer["AppHomeYourChoiceOfDatabase"],
-                    Localizer["AppHomeSQLServerPostgreSQLMySQLOrSQLite"], note: DatabaseNote)
+                    Localizer["AppHomeSQLServerPostgreSQLMySQLOrSQLite"], Note: DatabaseNote)
             ]),
         new("windows", Localizer["AppHomeAWindowsAppForTheCounterToo"],
             Localizer["AppHomeOneFileToRunAndItKeepsItselfUpToDate"],
@@ -486,24 +486,24 @@ public partial class FeaturesPage : AppHomePageBase
             ],
             Localizer["AppHomeSeeEveryComponent"],
             "https://blazorui.norletec.dev",
-            showcase: new("scanner", Localizer["AppHomeShowcaseTitle"], Localizer["AppHomeShowcaseIntro"],
+            Showcase: new("scanner", Localizer["AppHomeShowcaseTitle"], Localizer["AppHomeShowcaseIntro"],
             [
                 new("data-grid", "Table", Localizer["AppHomeDataGrid"], Localizer["AppHomeDataGridText"],
-                    anchor: "https://blazorui.norletec.dev/components/datagrid#example2"),
+                    Url: "https://blazorui.norletec.dev/components/datagrid#example2"),
                 new("full-calendar", "Calendar", Localizer["AppHomeFullCalendar"],
                     Localizer["AppHomeFullCalendarText"],
-                    anchor: "https://blazorui.norletec.dev/components/fullcalendar#example1"),
+                    Url: "https://blazorui.norletec.dev/components/fullcalendar#example1"),
                 new("map", "MapPin", Localizer["AppHomeMap"], Localizer["AppHomeMapText"],
-                    anchor: "https://blazorui.norletec.dev/components/map#example2"),
+                    Url: "https://blazorui.norletec.dev/components/map#example2"),
                 new("pdf-viewer", "PDF", Localizer["AppHomePdfViewer"], Localizer["AppHomePdfViewerText"],
-                    anchor: "https://blazorui.norletec.dev/components/pdfviewer#example1"),
+                    Url: "https://blazorui.norletec.dev/components/pdfviewer#example1"),
                 new("charts", "PieDouble", Localizer["AppHomeCharts"], Localizer["AppHomeChartsText"],
-                    anchor: "https://blazorui.norletec.dev/components/chart#pie-pie"),
+                    Url: "https://blazorui.norletec.dev/components/chart#pie-pie"),
                 new("file-upload", "CloudUpload", Localizer["AppHomeFileUpload"], Localizer["AppHomeFileUploadText"],
-                    anchor: "https://blazorui.norletec.dev/components/fileupload#example16"),
+                    Url: "https://blazorui.norletec.dev/components/fileupload#example16"),
                 new("resource-timeline", "TimelineMatrixView", Localizer["AppHomeResourceTimeline"],
                     Localizer["AppHomeAndManyOtherComponents"],
-                    anchor: "https://blazorui.norletec.dev/components/resourcetimeline#example10")
+                    Url: "https://blazorui.norletec.dev/components/resourcetimeline#example10")
             ])),
         new("fast", Localizer["AppHomeFastAndWatchedOver"],
             Localizer["AppHomeLowerCostsFasterPagesAndErrorsYou"],
@@ -536,14 +536,14 @@ public partial class FeaturesPage : AppHomePageBase
                     Localizer["AppHomeOnYourOwnDomainSoYourCustomersSee"]),
                 new("alerts", "Ringer", Localizer["AppHomeAlertsInSlackTeamsAndDiscord"],
                     Localizer["AppHomeYourTeamHearsItWhereItAlreadyTalks"])
-            ], note: Localizer["AppHomeSelvaVexSeesEveryNewDeploymentOfYours"]),
+            ], Note: Localizer["AppHomeSelvaVexSeesEveryNewDeploymentOfYours"]),
         new("agents", Localizer["AppHomeWorksWithEveryAgentOnEveryComputer"],
             Localizer["AppHomeBringTheAIYouAlreadyPayFor"],
             [
                 new("agents", "Robot", Localizer["AppHomeGitHubCopilotClaudeGemini"],
                     Localizer["AppHomeOrAModelRunningOnYourOwnComputer2"]),
                 new("os", "ThisPC", Localizer["AppHomeMacOSWindowsAndLinux"],
-                    Localizer["AppHomeBuildOnWhicheverComputerYouHave"], note: ComputersNote)
+                    Localizer["AppHomeBuildOnWhicheverComputerYouHave"], Note: ComputersNote)
             ], Localizer["ForSeeEveryAgent"],
             CultureInfoManager.GetCurrentCultureUrl("/for"))
     ];

@@ -160,7 +160,7 @@ public partial class HomePage : AppHomePageBase
     [
         (Localizer[nameof(AppResources.AppHomeQuestionAISeesCode)], Localizer[nameof(AppResources.AppHomeAnswerAISeesCode)]),
         (Localizer[nameof(AppResources.AppHomeQuestionDeveloper)], Localizer[nameof(AppResources.AppHomeAnswerDeveloper)]),
-        (Localizer[nameof(AppResources.AppHomeQuestionBuiltOn)], Localizer[nameof(AppResources.AppHomeAnswerBuiltOn, "1.4K", "120+", "10M+")]),
+        (Localizer[nameof(AppResources.AppHomeQuestionBuiltOn)], Localizer[nameof(AppResources.AppHomeAnswerBuiltOn), "1.4K", "120+", "10M+"]),
         (Localizer[nameof(AppResources.AppHomeQuestionMac)], Localizer[nameof(AppResources.AppHomeAnswerMac)])
     ];
 
@@ -215,7 +215,7 @@ public partial class HomePage : AppHomePageBase
 
             // With culture "fr" the tour gets "/fr/" and "/fr/new". With no culture it gets "/"
             // and "/new".
-            var cultureSegment = string.IsNullOrWhiteSpace(culture) ? null : $"/{culture}";
+            var cultureSegment = string.IsNullOrWhiteSpace(Culture) ? null : $"/{Culture}";
 
             homeOnboarding.Show(onboarding, new Dictionary<string, object?>
             {

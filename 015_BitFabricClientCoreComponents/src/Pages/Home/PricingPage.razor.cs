@@ -45,9 +45,9 @@ public partial class PricingPage : AppPageBase
             AppHomeJsonLd.WebPage(
                 CanonicalUrl,
                 siteUrl,
-                Title: Localizer["PricingPageTitle"],
-                Description: Localizer["PricingPageDescription"],
-                MainEntity: AppHomeJsonLd.SoftwareId(siteUrl)),
+                name: Localizer["PricingPageTitle"],
+                description: Localizer["PricingPageDescription"],
+                aboutId: AppHomeJsonLd.SoftwareId(siteUrl)),
             AppHomeJsonLd.Breadcrumb(
                 CanonicalUrl,
                 siteUrl,

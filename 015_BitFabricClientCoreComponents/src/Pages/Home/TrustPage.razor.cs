@@ -58,9 +58,9 @@ public partial class TrustPage
     /// </summary>
     private AppHomeTile[] Check(RenderFragment installers, RenderFragment verify) =>
     [
-        new("ReportDocument", Localizer["TrustCheckScript"], Localizer["NewProjectSafeInstaller"], Actions: installers),
+        new("ReportDocument", Localizer["TrustCheckScript"], Localizer["NewProjectSafeInstaller"], More: installers),
         new("Code", Localizer["TrustCheckOpen"], Localizer["NewProjectSafeSigned"]),
-        new("Certificate", Localizer["TrustCheckSigned"], Localizer["NewProjectSafeVerify", "\u2068bit about\u2069"], Actions: verify),
+        new("Certificate", Localizer["TrustCheckSigned"], Localizer["NewProjectSafeVerify", "\u2068bit about\u2069"], More: verify),
     ];
 
     /// <summary>

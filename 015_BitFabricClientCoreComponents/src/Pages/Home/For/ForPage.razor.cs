@@ -107,11 +107,11 @@ public class ForPage : AppPageBase
 
     // The agent's own cost beside Fabric's and a server's.
     AppHomeTile[] CostTiles(AgentPage page, RenderFragment<string[]> refs) => [
-        new(icon: page.CardIcon, title: page.Name, text: page.Cost.Text, value: page.Cost.Value,
-            more: page.Cost.Sources.Length > 0 ? refs(page.Cost.Sources) : null),
-        new(icon: "Savings", title: "bit Fabric", text: Localizer["ForCostFabricText"]),
-        new(icon: "Server", title: Localizer["ForCostServerTitle"], text: Localizer["ForCostServerText"],
-            value: Localizer["ForCostServerValue"])
+        new(Icon: page.CardIcon, Title: page.Name, Text: page.Cost.Text, Value: page.Cost.Value,
+            More: page.Cost.Sources.Length > 0 ? refs(page.Cost.Sources) : null),
+        new(Icon: "Savings", Title: "bit Fabric", Text: Localizer["ForCostFabricText"]),
+        new(Icon: "Server", Title: Localizer["ForCostServerTitle"], Text: Localizer["ForCostServerText"],
+            Value: Localizer["ForCostServerValue"])
     ];
 
     // Runs at most once per page and culture.
@@ -406,12 +406,12 @@ public class ForPage : AppPageBase
 
             // The card widths differ per band (15rem agents, 18rem models) to fit their content.
             AddBand(builder, 29, "agents", Localizer["ForAgentsTitle"].Value, TextOf(Localizer["ForAgentsIntro"].Value), b =>
-                AddTiles(b, 0, [.. Agents.Select(agent => new AppHomeTile(icon: agent.CardIcon, title: agent.Name,
-                    text: agent.CardLine, more: cardLink(agent)))], "15rem"));
+                AddTiles(b, 0, [.. Agents.Select(agent => new AppHomeTile(Icon: agent.CardIcon, Title: agent.Name,
+                    Text: agent.CardLine, More: cardLink(agent)))], "15rem"));
 
             AddBand(builder, 30, "models", Localizer["ForModelsTitle"].Value, TextOf(Localizer["ForModelsIntro"].Value), b =>
-                AddTiles(b, 0, [.. ModelPages.Select(model => new AppHomeTile(icon: model.CardIcon, title: model.Name,
-                    text: model.CardLine, more: cardLink(model)))], "18rem"));
+                AddTiles(b, 0, [.. ModelPages.Select(model => new AppHomeTile(Icon: model.CardIcon, Title: model.Name,
+                    Text: model.CardLine, More: cardLink(model)))], "18rem"));
         }
         else
         {
@@ -468,13 +468,13 @@ public class ForPage : AppPageBase
             if (page.Models is { } modelBand)
             {
                 AddBand(builder, 32, "models", modelBand.Item1, TextOf(modelBand.Item2), b =>
-                    AddTiles(b, 0, [.. modelBand.Item3.Select(model => new AppHomeTile(icon: "Globe", title: model.Name,
-                        text: model.Text, value: model.Value, more: ModelMore(model, refs)))], "11rem"));
+                    AddTiles(b, 0, [.. modelBand.Item3.Select(model => new AppHomeTile(Icon: "Globe", Title: model.Name,
+                        Text: model.Text, Value: model.Value, More: ModelMore(model, refs)))], "11rem"));
             }
 
             AddBand(builder, 33, "skills", Localizer["ForSkillsTitle"].Value, Cited(page.SkillLine.Text, page.SkillLine.Sources), b =>
-                AddTiles(b, 0, [.. ForShared.Skills(Localizer).Select(skill => new AppHomeTile(icon: skill.Item2, title: skill.Item3,
-                    text: skill.Item4, more: page.SkillCall is { } call ? chip(ForShared.Call(call, skill.Item1)) : null))], "19rem"));
+                AddTiles(b, 0, [.. ForShared.Skills(Localizer).Select(skill => new AppHomeTile(Icon: skill.Item2, Title: skill.Item3,
+                    Text: skill.Item4, More: page.SkillCall is { } call ? chip(ForShared.Call(call, skill.Item1)) : null))], "19rem"));
 
             AddBand(builder, 34, "setup", Localizer["ForSetupTitle"].Value, null, b =>
             {

@@ -8,7 +8,7 @@ namespace Bit.Fabric.Client.Core.Components.Pages.Home.Compare.Data;
 public sealed record CompareSource(
     string Id,
     string Name,
-    string[] Urls);
+    params string[] Urls);
 
 /// <summary>
 /// A cell fact: the wording shown plus the
@@ -32,7 +32,7 @@ public sealed record CompareRow(
 public sealed record CompareQuestion(
     string Question,
     string Answer,
-    string[] Sources);
+    params string[] Sources);
 
 /// <summary>
 /// A subject column. <see cref="Note"/> is an optional footnote
@@ -40,4 +40,5 @@ public sealed record CompareQuestion(
 /// </summary>
 public sealed record CompareColumn(
     string Name,
-    string Note = null);
+    string Note = null,
+    string CompetitorId = null);

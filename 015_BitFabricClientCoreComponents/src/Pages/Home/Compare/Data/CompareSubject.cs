@@ -5,10 +5,10 @@ namespace Bit.Fabric.Client.Core.Components.Pages.Home.Compare.Data;
 /// <summary>One competitor we compare ourselves against.</summary>
 /// <param name="Url">The competitor's page.</param>
 /// <param name="Name">The competitor, and the page’s heading.</param>
-public sealed record CompareSubject(string Url, string Name)
+public sealed record CompareSubject(string Slug, string Name)
 {
     /// <summary>The competitor's page.</summary>
-    public string Url { get; init; } = Url;
+    public string Url { get; init; } = Slug;
 
     /// <summary>The competitor, and the page’s heading.</summary>
     public string Name { get; init; } = Name;

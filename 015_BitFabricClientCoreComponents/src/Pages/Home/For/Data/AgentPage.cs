@@ -2,8 +2,10 @@ using Bit.Fabric.Client.Core.Components.Pages.Home.Compare.Data;
 
 namespace Bit.Fabric.Client.Core.Components.Pages.Home.For.Data;
 
-public sealed record AgentPage(string Url, string Name)
+public sealed record AgentPage(string PagePath, string Name)
 {
+    public string Url { get; init; } = PagePath;
+
     public string PageTitle { get; init; } = string.Empty;
 
     public string Description { get; init; } = string.Empty;

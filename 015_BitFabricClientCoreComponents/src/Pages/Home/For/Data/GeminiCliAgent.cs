@@ -39,10 +39,10 @@ public static class GeminiCliAgent
             SkillLine = ForShared.F(l["ForGeminiSkillLine"], ["GEM-CMD"]),
             Steps =
             [
-                new AgentStep(Title: l["ForGeminiStepTitle"], Text: l["ForGeminiStepText"], Run: "gemini"),
+                new AgentStep(Title: l["ForGeminiStepTitle"], Text: l["ForGeminiStepText"], Code: "gemini"),
                 ForShared.Ask(l, "/{0}")
             ],
-            Cost = new AgentCost(l["ForGeminiCostValue"], l["ForGeminiCostText"], GreenSources: ["GEM-MOVE"]),
+            Cost = new AgentCost(l["ForGeminiCostValue"], l["ForGeminiCostText"], Sources: ["GEM-MOVE"]),
             Questions =
             [
                 new CompareQuestion(l["ForGeminiQuestionAccount"], l["ForGeminiAnswerAccount"], Sources: ["GEM-MOVE"]),

@@ -40,7 +40,7 @@ public static class JunieAgent
                 new AgentStep(Title: l["ForJunieStepTitle"], Text: l["ForJunieStepText"]),
                 ForShared.Ask(l, "/{0}")
             ],
-            Cost = new AgentCost(l["ForJunieCostValue"], l["ForJunieCostText"], GreenSources: ["JN-SKILLS"]),
+            Cost = new AgentCost(l["ForJunieCostValue"], l["ForJunieCostText"], Sources: ["JN-SKILLS"]),
             Questions =
             [
                 new CompareQuestion(l["ForJunieQuestionModels"], l["ForJunieAnswerModels"], Sources: ["JN-LLM"]),

@@ -49,7 +49,7 @@ public static class LocalModels
             Steps =
             [
                 new AgentStep(Title: l["ForLocalStepInstallTitle"], Text: l["ForLocalStepInstallText"], Sources: ["OL-CX"]),
-                new AgentStep(Title: l["ForLocalStepStartTitle"], Text: l["ForLocalStepStartText"], Sources: ["OL-CC"], Run: "ollama launch claude"),
+                new AgentStep(Title: l["ForLocalStepStartTitle"], Text: l["ForLocalStepStartText"], Sources: ["OL-CC"], Code: "ollama launch claude"),
                 ForShared.Ask(l, "/{0}")
             ],
             Cost = new AgentCost(l["ForLocalCostValue"], l["ForLocalCostText"]),

@@ -13,6 +13,11 @@ public static class AppServiceExtensions
         => (await authorizationService.AuthorizeAsync(user, policyName)).Succeeded;
 
     /// <summary>
+    /// The address a page is known by: without query string, fragment or trailing slash.
+    /// </summary>
+    public static string GetCanonicalUrl(this Uri uri) => uri.GetLeftPart(UriPartial.Path).TrimEnd('/');
+
+    /// <summary>
     /// The current address relative to the app's base, starting with '/'.
     /// </summary>
     public static string GetRelativePath(this NavigationManager navigationManager)
