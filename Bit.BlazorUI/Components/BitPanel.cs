@@ -3,6 +3,7 @@ namespace Bit.BlazorUI;
 /// <summary>A side (or bottom) sheet: a dialog with a header, content and a close button; Escape and the overlay dismiss it.</summary>
 public class BitPanel : BitComponentBase
 {
+    [Parameter] public RenderFragment? Body { get; set; }
     [Parameter] public RenderFragment? ChildContent { get; set; }
     [Parameter] public BitPanelClassStyles? Classes { get; set; }
     [Parameter] public string? CloseButtonTitle { get; set; }
@@ -96,7 +97,8 @@ public class BitPanel : BitComponentBase
         builder.OpenElement(36, "div");
         builder.AddAttribute(37, "class", Join("bit-pnl-bdy", Classes?.Body));
         builder.AddAttribute(38, "style", Styles?.Body);
-        builder.AddContent(39, ChildContent);
+        builder.AddContent(39, Body);
+        builder.AddContent(40, ChildContent);
         builder.CloseElement();
         builder.CloseElement();
         builder.CloseElement();

@@ -18,4 +18,25 @@
             delete queries[id];
         }
     };
+
+    // BitEscapeClaimWatch: tells the component whether an Escape inside its element was taken by an inner
+    // element marked data-bit-esc="claim". Listens on window in the capture phase, so the verdict is sent
+    // before the component's own keydown handler runs.
+    const watches = {};
+    BitBlazorUI.EscapeClaim = {
+        watch(id, element, dotnetObj) {
+            BitBlazorUI.EscapeClaim.unwatch(id);
+            const listener = e => {
+                if (e.key !== 'Escape' || !element.contains(e.target)) return;
+                const claimant = e.target.closest('[data-bit-esc="claim"]');
+                dotnetObj.invokeMethodAsync('OnEscapeVerdict', !!claimant && claimant !== element && element.contains(claimant));
+            };
+            window.addEventListener('keydown', listener, true);
+            watches[id] = () => window.removeEventListener('keydown', listener, true);
+        },
+        unwatch(id) {
+            watches[id]?.();
+            delete watches[id];
+        }
+    };
 })();
