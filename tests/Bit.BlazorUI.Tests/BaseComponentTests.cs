@@ -52,4 +52,47 @@ public class BaseComponentTests : BunitContext
         Assert.Equal(a, b);
         Assert.NotEqual(a, BitParamsSnapshot.Of(new Dictionary<string, object> { ["a"] = "y", ["b"] = 2 }, 0));
     }
+
+    [Fact]
+    public void GeneratedStyleOverrideLeavesTheRestToTheBase()
+    {
+        var cut = Render<TakingComponent>(p => p.Add(c => c.Label, "L").Add(c => c.Class, "c").AddUnmatched("title", "t"));
+
+        Assert.Equal("L", cut.Instance.Label);
+        Assert.True(cut.Instance.SetByMarkup("Label") && cut.Instance.SetByMarkup("Class"));
+        Assert.False(cut.Instance.SetByMarkup("Style"));
+        Assert.Equal("bit-cmp c", cut.Find("div").ClassName);
+        Assert.Equal("t", cut.Find("div").GetAttribute("title"));
+    }
+
+    /// <summary>Takes its own parameter out as the AI components' generated SetParametersAsync does.</summary>
+    private class TakingComponent : BitComponentBase
+    {
+        private readonly HashSet<string> _assigned = [];
+
+        [Parameter] public string? Label { get; set; }
+
+        public bool SetByMarkup(string name) => IsSetByMarkup(name);
+
+        public override Task SetParametersAsync(ParameterView parameters)
+        {
+            _assigned.Clear();
+            var rest = TakeParametersDictionary(parameters);
+            if (rest.Remove("Label", out var label))
+            {
+                _assigned.Add("Label");
+                Label = (string?)label;
+            }
+            ParametersCache = rest;
+            return base.SetParametersAsync(ParameterView.Empty);
+        }
+
+        private protected override bool IsSetByMarkup(string name) => _assigned.Contains(name) || base.IsSetByMarkup(name);
+
+        protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder builder)
+        {
+            OpenRoot(builder);
+            builder.CloseElement();
+        }
+    }
 }
