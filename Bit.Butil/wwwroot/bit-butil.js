@@ -35,3 +35,11 @@ export function unobserveIntersection(id) {
     observers[id]?.disconnect();
     delete observers[id];
 }
+
+export function scrollIntoView(element, options) {
+    element?.scrollIntoView({
+        behavior: options.behavior.toLowerCase(),
+        block: options.block.toLowerCase(),
+        inline: options.inline.toLowerCase()
+    });
+}

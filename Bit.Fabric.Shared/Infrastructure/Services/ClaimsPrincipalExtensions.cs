@@ -19,4 +19,10 @@ public static class ClaimsPrincipalExtensions
     /// </summary>
     public static Guid? GetTenantId(this ClaimsPrincipal principal)
         => Guid.TryParse(principal.FindFirst("t-id")?.Value, out var id) ? id : null;
+
+    /// <summary>
+    /// The e-mail address of the signed-in user; null when the token carries none.
+    /// </summary>
+    public static string? GetEmail(this ClaimsPrincipal principal)
+        => principal.FindFirst(ClaimTypes.Email)?.Value ?? principal.FindFirst("email")?.Value;
 }

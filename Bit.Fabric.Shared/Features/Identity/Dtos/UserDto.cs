@@ -21,7 +21,7 @@ public class UserDto
 
     public bool HasProfileImage { get; set; }
 
-    public long Version { get; set; }
+    public long? Version { get; set; }
 
     /// <summary>
     /// The address of the user's picture on the server, or null when there is none.
