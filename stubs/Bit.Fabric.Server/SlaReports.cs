@@ -57,7 +57,7 @@ public static class SlaReports
             {
                 Key = key,
                 Title = title,
-                Availability = counted > 0 && state.Rounds.Count > 0 ? 100 * (counted - weighted) / counted : null,
+                Availability = counted > 0 && state.Rounds.Count > 0 ? 100 - 100 * weighted / counted : null,
                 CountedMinutes = counted,
                 DownMinutes = down,
                 DegradedMinutes = degraded,

@@ -1,20 +1,26 @@
 using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
-using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Bit.Fabric.Client.Core.Infrastructure.Services;
+using Bit.Fabric.Client.Core.Infrastructure.Services.HttpMessageHandlers;
+using Bit.Fabric.Shared;
+using Bit.Fabric.Shared.Features.Identity;
 using Bit.Fabric.Shared.Features.Identity.Dtos;
+using Bit.Fabric.Shared.Features.Monitoring;
 using Bit.Fabric.Shared.Features.Monitoring.Dtos;
+using Bit.Fabric.Shared.Features.Tenants;
 using Bit.Fabric.Shared.Features.Tenants.Dtos;
 
 namespace Bit.Fabric.Server.Tests;
 
 /// <summary>
-/// The stand-in server in memory, and a small app on 127.0.0.1 for it to watch (its home page
-/// answers with the status and delay the test sets).
+/// The stand-in server in memory, called through the app's own controller proxy and exception
+/// handler; and a small app on 127.0.0.1 for it to watch (its home page answers with the status
+/// the test sets).
 /// </summary>
 public sealed class ServerFixture : WebApplicationFactory<Program>, IAsyncLifetime
 {
@@ -49,27 +55,27 @@ public sealed class ServerFixture : WebApplicationFactory<Program>, IAsyncLifeti
     }
 
     /// <summary>
-    /// Calls the server as the app's controller proxy does: POST (or GET) api/v1/{Controller}/{Action},
-    /// the class argument as the JSON body, the rest in the query string.
+    /// A client as the app's: failed answers become the exceptions the app handles.
     /// </summary>
-    public static async Task<HttpResponseMessage> Send(HttpClient client, string route, object? body = null, bool get = false)
-    {
-        var request = new HttpRequestMessage(get ? HttpMethod.Get : HttpMethod.Post, "api/v1/" + route);
-        if (get is false) request.Content = JsonContent.Create(body, options: JsonSerializerOptions.Web);
-        return await client.SendAsync(request);
-    }
+    public HttpClient NewClient() => new(new ExceptionDelegatingHandler(Server.CreateHandler())) { BaseAddress = Server.BaseAddress };
 
-    public static async Task<T> Call<T>(HttpClient client, string route, object? body = null, bool get = false)
-    {
-        using var response = await Send(client, route, body, get);
-        Assert.True(response.IsSuccessStatusCode, $"{route}: {(int)response.StatusCode} {await response.Content.ReadAsStringAsync()}");
-        return (await response.Content.ReadFromJsonAsync<T>(JsonSerializerOptions.Web))!;
-    }
+    /// <summary>
+    /// The app's proxy of a controller interface over the client.
+    /// </summary>
+    public static T Api<T>(HttpClient client) where T : IAppController => (T)AppControllerProxy.Create(typeof(T), client);
 
-    public async Task<TokenResponseDto> SignIn(HttpClient client)
+    public static void UseToken(HttpClient client, string? accessToken)
+        => client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
+
+    /// <summary>
+    /// Signs the test user in. The server's answer carries the tokens (read here as the app's
+    /// TokenResponseDto, since SignInResponseDto does not name them).
+    /// </summary>
+    public async Task<TokenResponseDto> SignIn(HttpClient client, string password = "Test-1234")
     {
-        var tokens = await Call<TokenResponseDto>(client, "Identity/SignIn", new SignInRequestDto { UserName = "test@example.com", Password = "Test-1234" });
-        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", tokens.AccessToken);
+        using var response = await client.PostAsJsonAsync("api/v1/Identity/SignIn", new SignInRequestDto { UserName = "test@example.com", Password = password }, AppControllerProxy.JsonOptions);
+        var tokens = (await response.Content.ReadFromJsonAsync<TokenResponseDto>(AppControllerProxy.JsonOptions))!;
+        UseToken(client, tokens.AccessToken);
         return tokens;
     }
 
@@ -78,11 +84,11 @@ public sealed class ServerFixture : WebApplicationFactory<Program>, IAsyncLifeti
     /// </summary>
     public async Task<HttpClient> TeamClient()
     {
-        var client = CreateClient();
+        var client = NewClient();
         var tokens = await SignIn(client);
-        var tenant = await Call<TenantDto>(client, "Tenant/Create", new TenantDto { Name = "team" + Guid.NewGuid().ToString("N")[..8], Title = "Team" });
-        tokens = await Call<TokenResponseDto>(client, "Identity/Refresh", new RefreshTokenRequestDto { RefreshToken = tokens.RefreshToken, RequestedTenantId = tenant.Id });
-        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", tokens.AccessToken);
+        var tenant = await Api<ITenantController>(client).Create(new TenantDto { Name = "team" + Guid.NewGuid().ToString("N")[..8], Title = "Team" }, default);
+        tokens = await Api<IIdentityController>(client).Refresh(new RefreshTokenRequestDto { RefreshToken = tokens.RefreshToken, RequestedTenantId = tenant.Id }, default);
+        UseToken(client, tokens.AccessToken);
         return client;
     }
 
@@ -91,9 +97,10 @@ public sealed class ServerFixture : WebApplicationFactory<Program>, IAsyncLifeti
     /// </summary>
     public async Task<ProjectDto> AddWatched(HttpClient client)
     {
-        var probe = await Call<AddressProbeResultDto>(client, "Projects/ProbeAddress", new ProbeAddressRequestDto { Address = WatchedAddress });
-        var start = await Call<StartConnectResponseDto>(client, "Projects/StartConnect", new StartConnectRequestDto { Address = probe.Address, Name = probe.AppTitle });
+        var projects = Api<IProjectsController>(client);
+        var probe = await projects.ProbeAddress(new() { Address = WatchedAddress }, default);
+        var start = await projects.StartConnect(new() { Address = probe.Address, Name = probe.AppTitle }, default);
         var query = System.Web.HttpUtility.ParseQueryString(new Uri(start.AuthorizeUrl).Query);
-        return await Call<ProjectDto>(client, "Projects/CompleteConnect", new CompleteConnectRequestDto { State = query["state"], Code = query["code"], TimeZoneId = "UTC" });
+        return await projects.CompleteConnect(new() { State = query["state"], Code = query["code"], TimeZoneId = "UTC" }, default);
     }
 }
