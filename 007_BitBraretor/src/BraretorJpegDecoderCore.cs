@@ -270,7 +270,8 @@ internal sealed class BraretorJpegDecoderCore
 
         foreach (var c in components)
         {
-            if (spectralStart == 0 && approximationHigh == 0 && _dcTables[c.DcTable] is null
+            if (c.DcTable > 3 || c.AcTable > 3
+                || spectralStart == 0 && approximationHigh == 0 && _dcTables[c.DcTable] is null
                 || spectralEnd > 0 && _acTables[c.AcTable] is null)
                 throw new BraretorImageDecodeException("A JPEG scan uses an undefined Huffman table.");
         }

@@ -195,4 +195,24 @@ public class JpegWebPCodecTests
         Assert.Equal(BraretorOrientation.Normal, metadata.Exif?.Orientation);
         Assert.Equal(40, DecodeWithTool(encoded.Data, tool, arguments).Width);
     }
+
+    [Theory]
+    [InlineData("baseline.jpg")]
+    [InlineData("lossy.webp")]
+    [InlineData("lossless.webp")]
+    public void DamagedFilesAreRejected(string file)
+    {
+        var data = Data(file);
+        if (file.EndsWith(".jpg"))
+        {
+            // The scan names Huffman table 15 for its first component.
+            var sos = data.AsSpan().IndexOf([(byte)0xFF, (byte)0xDA]);
+            data[sos + 6] = 0xFF;
+        }
+        else
+            data = data[..(data.Length / 2)];
+
+        Assert.ThrowsAny<BraretorImageDecodeException>(() =>
+            file.EndsWith(".jpg") ? BraretorJpegDecoder.Decode(data) : BraretorWebPDecoder.Decode(data));
+    }
 }
