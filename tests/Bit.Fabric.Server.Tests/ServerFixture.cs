@@ -26,6 +26,8 @@ public sealed class ServerFixture : WebApplicationFactory<Program>, IAsyncLifeti
 {
     private WebApplication? watched;
 
+    public static readonly byte[] Icon = [0, 0, 1, 0, 1, 0];
+
     public HttpStatusCode WatchedStatus { get; set; } = HttpStatusCode.OK;
 
     public string WatchedAddress { get; private set; } = "";
@@ -44,6 +46,7 @@ public sealed class ServerFixture : WebApplicationFactory<Program>, IAsyncLifeti
         watched.MapGet("/", (HttpContext context) => Results.Content(
             "<!DOCTYPE html><html lang=\"en\"><head><title>Watched &amp; Co</title></head><body><img src=\"a.png\"><script src=\"_framework/blazor.web.js\"></script></body></html>",
             "text/html", statusCode: (int)WatchedStatus));
+        watched.MapGet("/favicon.ico", () => Results.Bytes(Icon, "image/x-icon"));
         await watched.StartAsync();
         WatchedAddress = watched.Urls.First() + "/";
     }

@@ -97,7 +97,13 @@ public class SettingsTests(ServerFixture server) : IClassFixture<ServerFixture>
         var pdf = await client.GetByteArrayAsync($"api/v1/ProjectSla/ExportPdf/{project.Id}/{now.Year}/{now.Month}");
         Assert.StartsWith("%PDF-1.4", System.Text.Encoding.Latin1.GetString(pdf));
 
+        // The icon is the app's favicon; an uploaded image is kept under its id and kind.
+        Assert.Equal(Icon, await client.GetByteArrayAsync($"api/v1/Attachment/GetAttachment/{project.IconId}/Icon"));
+        Assert.Equal(Icon, await client.GetByteArrayAsync($"api/v1/Attachment/GetAttachment/{project.IconId}/MonitoringStatus"));
         await Assert.ThrowsAsync<ResourceNotFoundException>(() => client.GetAsync($"api/v1/Attachment/GetAttachment/{Guid.NewGuid()}/Icon"));
+        using var upload = new MultipartFormDataContent { { new ByteArrayContent([1, 2, 3]) { Headers = { ContentType = new("image/png") } }, "file", "me.png" } };
+        (await client.PostAsync($"api/v1/Attachment/UploadAttachment/{project.Id}/MonitoringStatus", upload)).Dispose();
+        Assert.Equal([1, 2, 3], await client.GetByteArrayAsync($"api/v1/Attachment/GetAttachment/{project.Id}/MonitoringStatus"));
     }
 
     [Fact]

@@ -114,7 +114,8 @@ public class ProjectsController : AppControllerBase, IProjectsController
             };
             if (icon.IsSuccess && icon.Headers.TryGetValue("Content-Type", out var type) && type.StartsWith("image/"))
             {
-                Store.Attachments[(id, AttachmentKind.Icon)] = (icon.Body, type);
+                // The status page shows the same icon until another is uploaded for it.
+                Store.Attachments[(id, AttachmentKind.Icon)] = Store.Attachments[(id, AttachmentKind.MonitoringStatus)] = (icon.Body, type);
                 project.Project.IconId = id;
             }
             Store.Projects[id] = project;
