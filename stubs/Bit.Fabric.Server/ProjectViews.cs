@@ -96,6 +96,8 @@ public static class ProjectViews
             HomePageMs = last?.DurationMs,
             Checks = Checks(state),
             Regions = state.Project.Locations,
+            // The stand-in has one vantage point: each picked location reads what this machine measured.
+            NetworkReadings = last is null ? [] : [.. state.Project.Locations.Select(code => new ProjectNetworkReadingDto { Location = code, ResponseMs = last.DurationMs })],
         };
     }
 
