@@ -31,3 +31,8 @@ global using Bit.Fabric.Client.Core.Components.Pages.Identity.Components;
 global using Microsoft.Extensions.DependencyInjection;
 global using Bit.Fabric.Shared.Features.Tenants;
 global using Bit.Fabric.Shared.Features.Tenants.Dtos;
+global using Microsoft.AspNetCore.Components.WebAssembly.Services;
+global using Bit.Fabric.Client.Core.Components.Layout.AiChat;
+global using Bit.Fabric.Shared.Features.Monitoring;
+global using Bit.Fabric.Shared.Features.Monitoring.Dtos;
+global using Bit.Butil;
