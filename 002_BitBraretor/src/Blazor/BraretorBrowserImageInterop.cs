@@ -18,9 +18,10 @@ public sealed class BraretorBrowserImageInterop(IJSRuntime js)
     /// </summary>
     public async ValueTask<IJSObjectReference> GetModuleAsync(CancellationToken cancellationToken = default)
     {
-        var module = _module ??= js.InvokeAsync<IJSObjectReference>("import", ModulePath).AsTask();
         try
         {
+            // Inside the try: a runtime without a browser (static rendering) throws on the call itself.
+            var module = _module ??= js.InvokeAsync<IJSObjectReference>("import", ModulePath).AsTask();
             return await module.WaitAsync(cancellationToken).ConfigureAwait(false);
         }
         catch (Exception exception) when (exception is InvalidOperationException or JSException or NotSupportedException)
