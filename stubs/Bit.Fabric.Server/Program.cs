@@ -51,9 +51,8 @@ app.UseAuthentication();
 app.UseAuthorization();
 app.MapControllers();
 
-// The app's AppHubConnection connects to api/v1/app-hub; AiChatHub.cs names /hubs/ai-chat.
+// The app's hub (AppHubConnection), over which the AI chat streams.
 app.MapHub<AiChatHub>("/api/v1/app-hub");
-app.MapHub<AiChatHub>("/hubs/ai-chat");
 
 app.Run();
 

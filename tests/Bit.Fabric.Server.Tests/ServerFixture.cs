@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.Http.Headers;
-using System.Net.Http.Json;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
@@ -70,14 +69,9 @@ public sealed class ServerFixture : WebApplicationFactory<Program>, IAsyncLifeti
     public static void UseToken(HttpClient client, string? accessToken)
         => client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
 
-    /// <summary>
-    /// Signs the test user in. The server's answer carries the tokens (read here as the app's
-    /// TokenResponseDto, since SignInResponseDto does not name them).
-    /// </summary>
-    public async Task<TokenResponseDto> SignIn(HttpClient client, string password = "Test-1234")
+    public async Task<TokenResponseDto> SignIn(HttpClient client)
     {
-        using var response = await client.PostAsJsonAsync("api/v1/Identity/SignIn", new SignInRequestDto { UserName = "test@example.com", Password = password }, AppControllerProxy.JsonOptions);
-        var tokens = (await response.Content.ReadFromJsonAsync<TokenResponseDto>(AppControllerProxy.JsonOptions))!;
+        var tokens = await Api<IIdentityController>(client).SignIn(new SignInRequestDto { UserName = "test@example.com", Password = "Test-1234" }, default);
         UseToken(client, tokens.AccessToken);
         return tokens;
     }

@@ -8,15 +8,6 @@ using Bit.Fabric.Shared.Infrastructure.Exceptions;
 namespace Bit.Fabric.Server.Controllers;
 
 /// <summary>
-/// The answer to a sign-in, with the tokens AuthManager stores (SignInResponseDto names only RequiresTwoFactor).
-/// </summary>
-public class SignInTokensDto : SignInResponseDto
-{
-    public string? AccessToken { get; set; }
-    public string? RefreshToken { get; set; }
-}
-
-/// <summary>
 /// Sign-in of the one configured test user; the tokens of its sessions.
 /// </summary>
 [AllowAnonymous]
@@ -34,7 +25,7 @@ public class IdentityController(AppTokens tokens) : AppControllerBase, IIdentity
         lock (Store)
         {
             var issued = tokens.StartSession(user, Store.TenantsOf(user.Id).FirstOrDefault()?.Id);
-            return Task.FromResult<SignInResponseDto>(new SignInTokensDto { AccessToken = issued.AccessToken, RefreshToken = issued.RefreshToken });
+            return Task.FromResult(new SignInResponseDto { AccessToken = issued.AccessToken, RefreshToken = issued.RefreshToken });
         }
     }
 
