@@ -18,7 +18,10 @@
                 if (element.scrollTop < 8 && !pinned) safe(dotnetObj.invokeMethodAsync('OnStartReached'));
             };
             element.addEventListener('scroll', state.onScroll, { passive: true });
-            state.observer = new MutationObserver(() => {
+            state.observer = new MutationObserver((mutations) => {
+                // A message the user just sent brings the list back to the latest.
+                const sent = mutations.some(m => Array.from(m.addedNodes).some(n => n.classList && n.classList.contains('bit-aicms-usr')));
+                if (sent && !state.pinned) { state.pinned = true; safe(dotnetObj.invokeMethodAsync('OnPinnedChange', true)); }
                 if (state.autoScroll && state.pinned) element.scrollTop = element.scrollHeight;
             });
             state.observer.observe(element, { childList: true, subtree: true, characterData: true });
