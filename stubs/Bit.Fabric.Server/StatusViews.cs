@@ -63,12 +63,19 @@ public static partial class StatusViews
             Updates = [.. incident.Dto.Updates.OrderByDescending(u => u.At).Select(u => new PublicIncidentUpdateDto { Phase = u.Phase, Text = u.Text, At = u.At })],
         };
 
+        // A part is as bad as its check or the worst incident still open on it.
+        var active = state.Incidents.Where(i => i.Dto.EndedAt is null && i.Kind is ProjectIncidentKind.Incident).ToArray();
+        var checkState = last is null ? ProjectHealth.NoData : HealthOf(last.Status);
+        ProjectHealth StateOf(StatusComponentDto component) => active
+            .Where(i => (i.IsAutomatic ? watchesHome : i.ComponentIds).Contains(component.Id)).Select(i => i.Dto.Impact)
+            .Append(component.CheckKeys.Contains(HomeCheckKey) ? checkState : ProjectHealth.NoData).Max();
+
         return new()
         {
             Name = state.Settings.Name,
             IconId = state.Project.IconId,
             AppAddress = state.Project.Address,
-            State = last is null ? ProjectHealth.NoData : HealthOf(last.Status),
+            State = active.Select(i => i.Dto.Impact).Append(checkState).Max(),
             InMaintenance = InMaintenance(state, now),
             CheckedAt = last?.At,
             WatchedSince = state.Project.CreatedOn,
@@ -78,7 +85,7 @@ public static partial class StatusViews
             {
                 Id = c.Id,
                 Name = NameIn(c.Name, language),
-                State = c.CheckKeys.Contains(HomeCheckKey) && last is not null ? HealthOf(last.Status) : ProjectHealth.NoData,
+                State = StateOf(c),
                 Stretches = c.CheckKeys.Contains(HomeCheckKey) ? [.. periods.Select(p => new PublicStretchDto { From = p.StartedAt, To = p.EndedAt, Impact = p.Health })] : [],
             })],
             Active = [.. state.Incidents.Where(i => i.Dto.EndedAt is null).Select(ToPublic)],

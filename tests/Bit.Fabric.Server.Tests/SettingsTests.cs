@@ -64,11 +64,14 @@ public class SettingsTests(ServerFixture server) : IClassFixture<ServerFixture>
         var status = await Api<IPublicStatusController>(anonymous).Get(saved.Slug!, "fa-IR", default);
         Assert.Equal(("Renamed", ProjectHealth.Healthy, "برنامه"), (status.Name, status.State, status.Components.Single().Name));
         Assert.Equal("Planned upgrade", Assert.Single(status.Active).Title);
+        await pages.Post(new() { ProjectId = id, Kind = ProjectIncidentKind.Incident, Impact = ProjectHealth.Degraded, Title = "Slow checkout", ComponentIds = [page.Components[0].Id] }, default);
+        status = await Api<IPublicStatusController>(anonymous).Get(saved.Slug!, null, default);
+        Assert.Equal((ProjectHealth.Degraded, ProjectHealth.Degraded), (status.State, status.Components.Single().State));
         Assert.Equal("Upgrade", Assert.Single(status.Maintenance).Title);
         await Assert.ThrowsAsync<ResourceNotFoundException>(() => Api<IPublicStatusController>(anonymous).Get("nobody-here", null, default));
         Assert.Contains("<title>Planned upgrade</title>", await anonymous.GetStringAsync($"api/v1/PublicStatus/Rss/{saved.Slug}"));
         Assert.Contains("SUMMARY:Renamed: Upgrade", await anonymous.GetStringAsync($"api/v1/PublicStatus/Calendar/{saved.Slug}"));
-        Assert.Contains("operational", await anonymous.GetStringAsync($"api/v1/PublicStatus/Badge/{saved.Slug}"));
+        Assert.Contains("degraded", await anonymous.GetStringAsync($"api/v1/PublicStatus/Badge/{saved.Slug}"));
 
         await Assert.ThrowsAsync<KnownException>(() => incidents.DeleteMaintenanceWindow(window.Id, window.Version + 1, default));
         await incidents.DeleteMaintenanceWindow(window.Id, window.Version, default);
