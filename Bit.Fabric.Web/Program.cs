@@ -1,3 +1,4 @@
+using Bit.Fabric.Client.Core.Infrastructure.Services.HttpMessageHandlers;
 using Bit.Fabric.Web.Components;
 
 var builder = WebApplication.CreateBuilder(args);
@@ -6,6 +7,15 @@ var builder = WebApplication.CreateBuilder(args);
 builder.WebHost.UseStaticWebAssets();
 
 builder.Services.AddRazorComponents().AddInteractiveServerComponents();
+builder.Services.AddCascadingAuthenticationState();
+
+builder.Services.AddClientCoreProjectServices(builder.Configuration);
+
+// The app's calls go to the Fabric server (ServerAddress) through the app's handler chain.
+builder.Services.AddScoped(sp => new HttpClient(sp.GetRequiredService<HttpMessageHandlersChainFactory>().Invoke(null))
+{
+    BaseAddress = new Uri(builder.Configuration.GetServerAddress() ?? "http://127.0.0.1:5100/")
+});
 
 var app = builder.Build();
 
