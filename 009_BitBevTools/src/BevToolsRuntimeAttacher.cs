@@ -417,7 +417,7 @@ internal static class BevToolsRuntimeAttacher
         }
     }
 
-    private static BevToolsHttpClientAttachment AttachHttpClient(IServiceProvider services, BevToolsOptions options, BevToolsLoaderContext? loader)
+    internal static BevToolsHttpClientAttachment AttachHttpClient(IServiceProvider services, BevToolsOptions options, BevToolsLoaderContext? loader)
     {
         // Null when HttpMessageInvoker has no such field, and then no client is ever wrapped.
         if (HttpHandlerField is null)

@@ -73,56 +73,64 @@ internal static class BevToolsActivityObserver
         }
     }
 
-    private static BevToolsSession? SessionOf() => BevToolsSessionResolver.Resolve() is { IsEnabled: true, IsCapturing: true } session && !session.IsOwnWork ? session : null;
+    private static BevToolsSession? SessionOf(string? circuitId = null)
+        => BevToolsSessionResolver.Resolve(circuitId) is { IsEnabled: true, IsCapturing: true } session && !session.IsOwnWork ? session : null;
 
     private static void OnStarted(Activity activity)
     {
-        if (SessionOf() is not { } session)
-            return;
+        // The framework sets the tags as the event is dispatched, so what it was is read when it stops.
+    }
+
+    private static void OnStopped(Activity activity)
+    {
         var kind = activity.OperationName switch
         {
             SourceName + ".HandleEvent" => BevToolsEventKind.UiEvent,
-            SourceName + ".Navigate" => BevToolsEventKind.Navigation,
+            SourceName + ".Navigate" or SourceName + ".RouteChange" => BevToolsEventKind.Navigation,
             _ => (BevToolsEventKind?)null,
         };
         if (kind is null)
             return;
         if (kind == BevToolsEventKind.UiEvent)
             HandleEventActivitiesObserved = true;
+        if (SessionOf(activity.GetTagItem("aspnetcore.components.circuit.id") as string) is not { } session)
+            return;
         var typeName = activity.GetTagItem(TypeTag) as string;
+        // The panel's own controls are BevTools' work, not the app's.
+        if (typeName is not null && IsBevToolsOwnComponent(typeName))
+            return;
         var attribute = activity.GetTagItem("aspnetcore.components.attribute.name") as string;
+        var method = activity.GetTagItem("code.function.name") as string ?? activity.GetTagItem("aspnetcore.components.method") as string;
         var route = activity.GetTagItem("aspnetcore.components.route") as string;
         var record = typeName is null ? null : session.Components.All.LastOrDefault(r => !r.IsDisposed && r.TypeName == TypeKey(typeName));
-        if (record?.IsBevTools == true || typeName is not null && IsBevToolsOwnComponent(typeName))
+        if (record?.IsBevTools == true)
             return;
         var id = session.Timeline.Record(new BevToolsEvent
         {
             Kind = kind.Value,
             Category = kind == BevToolsEventKind.UiEvent ? "event" : "navigation",
             Title = kind == BevToolsEventKind.UiEvent
-                ? (attribute ?? "event") + (typeName is null ? "" : " on " + Shorten(typeName))
+                ? (attribute ?? "event") + (method is null ? "" : " → " + method)
                 : "Navigate to " + session.Redactor.RedactUrl(route ?? activity.DisplayName),
+            Timestamp = activity.StartTimeUtc,
+            DurationMs = activity.Duration.TotalMilliseconds,
+            Severity = activity.Status == ActivityStatusCode.Error ? BevToolsSeverity.Error : BevToolsSeverity.Info,
             ComponentInstanceId = record?.InstanceId,
             ComponentName = record?.DisplayName ?? (typeName is null ? null : Shorten(typeName)),
         });
-        activity.SetCustomProperty("bev-event", id);
-        session.CurrentTriggerEventId = id;
-    }
-
-    private static void OnStopped(Activity activity)
-    {
-        if (activity.GetCustomProperty("bev-event") is not long id || BevToolsSessionResolver.Resolve() is not { } session)
+        if (id == 0)
             return;
-        if (session.Timeline.Find(id) is { } recorded)
+        // Renders the event caused are noticed now, with the event as their trigger.
+        var previous = session.CurrentTriggerEventId;
+        session.CurrentTriggerEventId = id;
+        try
         {
-            recorded.DurationMs = activity.Duration.TotalMilliseconds;
-            if (activity.Status == ActivityStatusCode.Error)
-                recorded.Severity = BevToolsSeverity.Error;
+            session.Components.Refresh(render: false);
         }
-        // Renders the event caused are noticed now, while it is still the trigger.
-        session.Components.Refresh(render: false);
-        if (session.CurrentTriggerEventId == id)
-            session.CurrentTriggerEventId = null;
+        finally
+        {
+            session.CurrentTriggerEventId = previous;
+        }
         session.Touch();
     }
 

@@ -5,6 +5,7 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.RenderTree;
 using Microsoft.AspNetCore.Components.Web;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.JSInterop;
 
 namespace Bit.BevTools;
@@ -89,7 +90,10 @@ public partial class BevToolsPanel : ComponentBase, IBevToolsCommandContext, IAs
             return;
         if (firstRender)
         {
-            BevToolsRuntimeAttacher.AttachToRenderer(Session, this);
+            if (Session.IsAttachedAtRuntime)
+                BevToolsRuntimeAttacher.AttachToRenderer(Session, this);
+            else
+                AttachRegistered();
             BevToolsSessionResolver.NoteCurrentContext(Session);
             Session.RenderModeName ??= RendererInfo.IsInteractive ? RendererInfo.Name : null;
             if (RendererInfo.IsInteractive)
@@ -104,6 +108,27 @@ public partial class BevToolsPanel : ComponentBase, IBevToolsCommandContext, IAs
             _focusSelector = null;
             await Try(() => _module.InvokeVoidAsync("focus", selector, _focusPreferOpener).AsTask());
         }
+    }
+
+    /// <summary>
+    /// A session registered at startup has no runtime attachment: the panel claims its renderer, puts the tracking
+    /// activator into the scope's activator hook, and tracks the components already alive.
+    /// </summary>
+    private void AttachRegistered()
+    {
+        if (BevToolsBlazorReflection.ResolveRenderer(this, out _) is not { } renderer || Session.Components.Renderers.Contains(renderer))
+            return;
+        Session.Components.NoteRenderer(renderer);
+        var hook = Services.GetService<IComponentActivator>() as BevToolsActivatorHook;
+        var activator = new BevToolsComponentActivator(Services, Session, Session.Options, hook is null ? null : new BevToolsInnerActivator(hook.Untracked));
+        if (hook is not null)
+            hook.Interceptor = activator;
+        foreach (var state in BevToolsBlazorReflection.ComponentStates(renderer) ?? [])
+            activator.TrackExisting(state.Component);
+        // The scope's HttpClient, when the app builds it by hand, gets the recording handler in front of its own.
+        if (Session.Options.TrackHttp)
+            BevToolsRuntimeAttacher.AttachHttpClient(Services, Session.Options, null);
+        Session.Components.Refresh(render: true);
     }
 
     private async Task StartBridgeAsync()

@@ -41,6 +41,22 @@ internal static class BevToolsSessionResolver
         }
     }
 
+    private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, WeakReference<BevToolsSession>> Circuits = new(StringComparer.Ordinal);
+
+    /// <summary>The session of a Blazor Server circuit, else whatever <see cref="Resolve()"/> finds.</summary>
+    public static BevToolsSession? Resolve(string? circuitId)
+        => circuitId is not null && Circuits.TryGetValue(circuitId, out var reference) && reference.TryGetTarget(out var session) && !session.IsDisposed
+            ? session
+            : Resolve();
+
+    public static void NoteCircuit(string circuitId, BevToolsSession session)
+    {
+        Circuits[circuitId] = new WeakReference<BevToolsSession>(session);
+        NoteCurrentContext(session);
+    }
+
+    public static void ForgetCircuit(string circuitId) => Circuits.TryRemove(circuitId, out _);
+
     public static void Forget(BevToolsSession session)
     {
         lock (Live) Live.RemoveAll(r => !r.TryGetTarget(out var s) || ReferenceEquals(s, session));

@@ -37,7 +37,15 @@ public static class BitBevTools
         services.TryAddScoped(sp => new BevToolsSession(sp, options, sp.GetRequiredService<BevToolsRegistry>()));
         if (enabled)
         {
+            if (options.UseFrameworkInstrumentation)
+            {
+                // The framework's component activities and meters are what the timeline's UI events
+                // and the lifecycle timings are read from.
+                Microsoft.AspNetCore.Components.Infrastructure.ComponentsMetricsServiceCollectionExtensions.AddComponentsTracing(services);
+                Microsoft.AspNetCore.Components.Infrastructure.ComponentsMetricsServiceCollectionExtensions.AddComponentsMetrics(services);
+            }
             BevToolsActivatorHook.Register(services);
+            services.TryAddEnumerable(ServiceDescriptor.Scoped<Microsoft.AspNetCore.Components.Server.Circuits.CircuitHandler, BevToolsCircuitHandler>());
             services.TryAddEnumerable(ServiceDescriptor.Singleton<ILoggerProvider, BevToolsLoggerProvider>(sp => new BevToolsLoggerProvider(sp.GetRequiredService<BevToolsRegistry>())));
             if (options.TrackHttp)
                 BevToolsHooks.Http = BevToolsHttpRecorder.Instance;
