@@ -19,7 +19,7 @@ public class ProjectsTests(ServerFixture server) : IClassFixture<ServerFixture>
 
         client = await server.TeamClient();
         var projects = Api<IProjectsController>(client);
-        foreach (var bad in new[] { "", "ftp://127.0.0.1/", "http://192.0.2.1/", "http://127.0.0.1:1/" })
+        foreach (var bad in new[] { "", "ftp://127.0.0.1/", "http://app.example/", "http://127.0.0.1:1/" })
             await Assert.ThrowsAsync<KnownException>(() => projects.ProbeAddress(new() { Address = bad }, default));
 
         var probe = await projects.ProbeAddress(new() { Address = server.WatchedAddress }, default);

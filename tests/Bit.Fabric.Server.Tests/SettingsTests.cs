@@ -37,7 +37,7 @@ public class SettingsTests(ServerFixture server) : IClassFixture<ServerFixture>
         await incidents.SaveAlertSettings(new()
         {
             ProjectId = id,
-            Routes = [new() { Step = 1, DelayMinutes = 5, Channel = ProjectAlertChannel.Sms, UserId = member.UserId }, new() { Step = 0, Channel = ProjectAlertChannel.Webhook, Address = "http://192.0.2.1/hook" }],
+            Routes = [new() { Step = 1, DelayMinutes = 5, Channel = ProjectAlertChannel.Sms, UserId = member.UserId }, new() { Step = 0, Channel = ProjectAlertChannel.Webhook, Address = "http://hooks.example/alert" }],
         }, default);
         Assert.Equal([ProjectAlertChannel.Webhook, ProjectAlertChannel.Sms], (await incidents.GetAlertSettings(id, default)).Routes.Select(r => r.Channel));
         var sent = await incidents.SendTestAlert(id, default);
