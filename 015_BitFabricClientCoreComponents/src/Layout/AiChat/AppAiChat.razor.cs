@@ -1,15 +1,20 @@
 using Bit.BlazorUI;
 using Bit.Fabric.Client.Core.Infrastructure.Services;
+using Bit.Fabric.Shared.Infrastructure.Services.Contracts;
 
 namespace Bit.Fabric.Client.Core.Components.Layout.AiChat;
 
 /// <summary>
 /// The app's AI chat: a <see cref="BitAiChat"/> over the server's hub (<see cref="AppHubConnection"/>),
-/// shown in <see cref="AppAiChatPanel"/>. A prompt is sent only once the user is signed in.
+/// shown in <see cref="AppAiChatPanel"/>. A prompt is sent only once the user is signed in; the
+/// conversation is kept in the browser's storage after each reply and comes back on the next visit.
 /// </summary>
 public partial class AppAiChat : AppComponentBase, IAppAiChat
 {
+    private const string StorageKey = "ai-chat-conversation";
+
     [AutoInject] private AppHubConnection hubConnection = default!;
+    [AutoInject] private IStorageService storageService = default!;
 
     /// <summary>A prompt to send once the chat is shown (set when the panel is opened to ask something).</summary>
     [Parameter] public string? InitialPrompt { get; set; }
@@ -45,6 +50,19 @@ public partial class AppAiChat : AppComponentBase, IAppAiChat
     {
         await base.OnAfterRenderAsync(firstRender);
 
+        if (firstRender && await storageService.GetItem(StorageKey) is { Length: > 0 } saved && conversation.Messages.Count == 0)
+        {
+            try
+            {
+                conversation = BitAiConversationSerializer.FromJson(saved);
+                StateHasChanged();
+            }
+            catch (System.Text.Json.JsonException)
+            {
+                await storageService.RemoveItem(StorageKey);
+            }
+        }
+
         Observe();
 
         if (InitialPrompt is { Length: > 0 } prompt && prompt != sentInitialPrompt)
@@ -61,6 +79,7 @@ public partial class AppAiChat : AppComponentBase, IAppAiChat
             chat.ActiveSession.Stop();
         }
         conversation = new();
+        await storageService.RemoveItem(StorageKey);
         await InvokeAsync(StateHasChanged);
     }
 
@@ -96,9 +115,23 @@ public partial class AppAiChat : AppComponentBase, IAppAiChat
         var session = chat?.ActiveSession;
         if (session is null || ReferenceEquals(session, observed)) return;
 
-        if (observed is not null) observed.StateChanged -= HandleSessionStateChanged;
+        if (observed is not null)
+        {
+            observed.StateChanged -= HandleSessionStateChanged;
+            observed.TurnCompleted -= HandleTurnCompleted;
+        }
         observed = session;
         observed.StateChanged += HandleSessionStateChanged;
+        observed.TurnCompleted += HandleTurnCompleted;
+    }
+
+    private void HandleTurnCompleted(BitAiMessage reply)
+    {
+        var conversation = observed?.Conversation;
+        if (conversation is null) return;
+
+        var json = BitAiConversationSerializer.ToJson(BitAiConversationSerializer.ToSnapshot(conversation));
+        _ = InvokeAsync(async () => await storageService.SetItem(StorageKey, json));
     }
 
     private void HandleSessionStateChanged()
@@ -114,7 +147,11 @@ public partial class AppAiChat : AppComponentBase, IAppAiChat
 
     protected override async ValueTask DisposeAsync(bool disposing)
     {
-        if (observed is not null) observed.StateChanged -= HandleSessionStateChanged;
+        if (observed is not null)
+        {
+            observed.StateChanged -= HandleSessionStateChanged;
+            observed.TurnCompleted -= HandleTurnCompleted;
+        }
 
         await base.DisposeAsync(disposing);
     }
