@@ -14,7 +14,7 @@ public class BitAiTextPartViewParams : BitComponentBaseParams
     /// </summary>
     public void UpdateParameters(BitAiTextPartView bitAiTextPartView)
     {
-        if (bitAiTextPartView.Classes is not null) bitAiTextPartView.Classes = this.Classes;
-        if (bitAiTextPartView.Styles is not null) bitAiTextPartView.Styles = this.Styles;
+        if (this.Classes is not null && bitAiTextPartView.Classes is null) bitAiTextPartView.Classes = this.Classes;
+        if (this.Styles is not null && bitAiTextPartView.Styles is null) bitAiTextPartView.Styles = this.Styles;
     }
 }

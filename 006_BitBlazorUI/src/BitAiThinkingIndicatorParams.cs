@@ -14,7 +14,7 @@ public class BitAiThinkingIndicatorParams : BitComponentBaseParams
     /// </summary>
     public void UpdateParameters(BitAiThinkingIndicator bitAiThinkingIndicator)
     {
-        if (bitAiThinkingIndicator.Classes is not null) bitAiThinkingIndicator.Classes = this.Classes;
-        if (bitAiThinkingIndicator.Styles is not null) bitAiThinkingIndicator.Styles = this.Styles;
+        if (this.Classes is not null && bitAiThinkingIndicator.Classes is null) bitAiThinkingIndicator.Classes = this.Classes;
+        if (this.Styles is not null && bitAiThinkingIndicator.Styles is null) bitAiThinkingIndicator.Styles = this.Styles;
     }
 }
