@@ -182,6 +182,8 @@ public static class IClientCoreServiceCollectionExtensions
         services.AddScoped<IRetryPolicy, SignalRInfiniteRetryPolicy>();
         services.AddSessioned<AppHubConnection>();
         services.AddMemoryCache();
+        // Every render root (the layout, the head outlet, the pages' sections) sees the auth state.
+        services.AddCascadingAuthenticationState();
 
         // Fills the [AutoInject] members of the services above and of every component.
         services.AddAutoInjection();
