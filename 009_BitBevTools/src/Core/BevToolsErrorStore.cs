@@ -27,7 +27,7 @@ public sealed class BevToolsErrorStore(BevToolsSession session)
 
         if (component is not null)
             component.ErrorCount++;
-        var template = BevToolsErrorCenter.Template(exception.Message);
+        var template = BevToolsErrorCenter.Template(BevToolsRedactor.RedactText(exception.Message));
         var site = exception.StackTrace is { } trace ? trace.Split('\n', 2)[0].Trim() : "";
         var fingerprint = $"{exception.GetType().FullName}|{template}|{site}";
         if (_records.FindLast(r => r.Fingerprint == fingerprint) is { } seen)

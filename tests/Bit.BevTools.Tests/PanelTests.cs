@@ -1,0 +1,59 @@
+using System.Text.Json;
+using Bunit;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+
+namespace Bit.BevTools.Tests;
+
+/// <summary>The panel as the loader renders it: the shortcut opens it, every tab draws, a session exports.</summary>
+public class PanelTests : BunitContext
+{
+    private BevToolsSession Arrange()
+    {
+        JSInterop.Mode = JSRuntimeMode.Loose;
+        Services.AddSingleton<IHostEnvironment>(new Microsoft.Extensions.Hosting.Internal.HostingEnvironment { EnvironmentName = Environments.Development });
+        Services.AddBitBevToolsLoaderServices(o => o.ShowBadge = true);
+        SetRendererInfo(new Microsoft.AspNetCore.Components.RendererInfo("Server", true));
+        return Services.GetRequiredService<BevToolsSession>();
+    }
+
+    [Fact]
+    public void Toggle_opens_the_panel_and_every_tab_renders()
+    {
+        var session = Arrange();
+        session.Errors.Add(TestHost.Thrown("boom"), "test");
+        var panel = Render<BevToolsPanel>();
+        Assert.Contains("bev-badge", panel.Markup);
+        Assert.DoesNotContain("bev-panel", panel.Markup);
+
+        panel.InvokeAsync(panel.Instance.Toggle);
+        panel.WaitForAssertion(() => Assert.Contains("bev-panel", panel.Markup));
+
+        foreach (var id in BevToolsPanel.BuiltInPanelIds)
+        {
+            panel.InvokeAsync(() => panel.Instance.ShowPanel(id));
+            panel.WaitForAssertion(() => Assert.Contains("bev-tab bev-active", panel.Markup));
+            Assert.Equal(id, session.Ui.ActivePanel);
+        }
+
+        panel.InvokeAsync(() => panel.Instance.SelectError(session.Errors.Snapshot()[0].Id));
+        panel.WaitForAssertion(() => Assert.Contains("boom", panel.Markup));
+        Assert.True(session.Components.TrackedCount > 0);
+    }
+
+    [Fact]
+    public void A_session_exports_as_json_with_its_records_redacted()
+    {
+        var session = Arrange();
+        session.Errors.Add(TestHost.Thrown("token=abc123 rejected"), "test");
+        session.AddMarker("checkpoint");
+
+        using var json = JsonDocument.Parse(BevToolsSessionExporter.ToJson(session));
+        var root = json.RootElement;
+        Assert.True(root.TryGetProperty("logs", out _));
+        Assert.Contains(root.EnumerateObject(), p => p.Value.ToString().Contains("checkpoint"));
+        Assert.DoesNotContain("abc123", root.ToString());
+        Assert.Contains("InvalidOperationException", root.ToString());
+        Assert.Contains("InvalidOperationException", BevToolsSessionExporter.ToMarkdownReport(session));
+    }
+}
