@@ -137,8 +137,9 @@ public partial class BevToolsPanel : ComponentBase, IBevToolsCommandContext, IAs
         try
         {
             _module = await JS.InvokeAsync<IJSObjectReference>("import", ModulePath);
-            if (!StylesheetInPage)
-                StylesheetInPage = await _module.InvokeAsync<bool>("prefetchStylesheet", StylesheetPath);
+            // Every page needs the stylesheet (on Server, StylesheetInPage speaks for the first page only); adding it is idempotent.
+            if (await _module.InvokeAsync<bool>("prefetchStylesheet", StylesheetPath))
+                StylesheetInPage = true;
             _self = DotNetObjectReference.Create(this);
             var options = Session.Options;
             Session.Browser.TargetId = await _module.InvokeAsync<string?>("attach", _self, new
