@@ -139,6 +139,7 @@ public sealed class BevToolsComponentStore(BevToolsSession session) : IDisposabl
                 Gone(record);
         }
 
+        session.RenderTracker.CloseBatch();
         if (render)
             session.Touch();
     }
@@ -161,14 +162,27 @@ public sealed class BevToolsComponentStore(BevToolsSession session) : IDisposabl
         }
 
         var first = !record.HasRendered;
+        // The renders one refresh notices go out as one batch on the timeline.
+        // The panel's own tree (framework components inside it included) is BevTools' work, not the app's.
+        var own = record.IsBevTools || Ancestors(record).Any(a => a.IsBevTools);
+        var batch = own ? 0 : session.RenderTracker.CurrentBatch();
+        if (session.Timeline.Find(batch) is { Data: { } data } batchEvent)
+        {
+            var count = (data.GetValueOrDefault("count") as int? ?? 0) + 1;
+            data["count"] = count;
+            batchEvent.Title = $"Render batch · {count} component{(count == 1 ? "" : "s")}";
+            if (!record.IsHidden)
+                batchEvent.Detail = batchEvent.Detail is null ? record.DisplayName : batchEvent.Detail.Length < 300 ? batchEvent.Detail + ", " + record.DisplayName : batchEvent.Detail;
+        }
         record.AddRender(new BevToolsRenderSample
         {
+            BatchId = batch,
             At = DateTimeOffset.UtcNow,
             StartTicks = BevToolsComponentRecord.Now,
             Cause = first ? BevToolsRenderCause.Initial : session.CurrentTriggerEventId is not null ? BevToolsRenderCause.UiEvent : BevToolsRenderCause.StateHasChanged,
             EventId = session.CurrentTriggerEventId ?? 0,
         });
-        if (session.Options.RecordRenderEvents && !record.IsBevTools)
+        if (session.Options.RecordRenderEvents && !own)
         {
             session.Timeline.Record(new BevToolsEvent
             {

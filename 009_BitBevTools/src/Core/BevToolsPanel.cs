@@ -164,17 +164,23 @@ public partial class BevToolsPanel : ComponentBase, IBevToolsCommandContext, IAs
     {
         if (_disposed || !Session.IsEnabled)
             return;
-        if (Ui.IsOpen)
+        // On the renderer's dispatcher, so the component states are read between renders, not during one.
+        _ = InvokeAsync(() =>
         {
-            using (BevToolsSessionResolver.BeginBevToolsWork())
+            if (_disposed)
+                return;
+            if (Ui.IsOpen)
             {
-                var started = Stopwatch.GetTimestamp();
-                Session.Components.Refresh(render: false);
-                Session.Overhead.AddTreeRefresh(Stopwatch.GetTimestamp() - started);
+                using (BevToolsSessionResolver.BeginBevToolsWork())
+                {
+                    var started = Stopwatch.GetTimestamp();
+                    Session.Components.Refresh(render: false);
+                    Session.Overhead.AddTreeRefresh(Stopwatch.GetTimestamp() - started);
+                }
             }
-        }
-        if (Interlocked.Exchange(ref _dirty, 0) == 1 || _notice is not null && DateTimeOffset.UtcNow > _noticeUntil)
-            _ = InvokeAsync(StateHasChanged);
+            if (Interlocked.Exchange(ref _dirty, 0) == 1 || _notice is not null && DateTimeOffset.UtcNow > _noticeUntil)
+                StateHasChanged();
+        });
     }
 
     // ---- what the tabs and commands call ----
