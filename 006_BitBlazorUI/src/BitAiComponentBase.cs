@@ -1,3 +1,6 @@
+using System.Collections.Concurrent;
+using System.Reflection;
+
 namespace Bit.BlazorUI;
 
 /// <summary>
@@ -9,6 +12,7 @@ public abstract class BitAiComponentBase : BitComponentBase
     private static long _uniqueCounter;
     private string? _uniqueId;
     private BitAiRenderScheduler? _renderScheduler;
+    private static readonly ConcurrentDictionary<Type, Dictionary<string, PropertyInfo>> _cascadingProperties = new();
 
     [Inject] private IServiceProvider _aiServiceProvider { get; set; } = default!;
     [Inject] private NavigationManager _aiNavigation { get; set; } = default!;
@@ -67,6 +71,42 @@ public abstract class BitAiComponentBase : BitComponentBase
 
     /// <summary>Passes a value through unchanged (the type check of generated render code).</summary>
     protected static T TypeCheck<T>(T value) => value;
+
+    /// <summary>
+    /// Assigns the cascading values (the chat's options, services, read-aloud player, cascaded params)
+    /// itself: the base hands its parameters on as plain ones, which would put those values among the
+    /// unmatched attributes.
+    /// </summary>
+    public override Task SetParametersAsync(ParameterView parameters)
+    {
+        var dictionary = ParametersCache ?? TakeParametersDictionary(parameters);
+        var cascading = _cascadingProperties.GetOrAdd(GetType(), static type =>
+        {
+            var map = new Dictionary<string, PropertyInfo>();
+            for (var t = type; t is not null && t != typeof(object); t = t.BaseType)
+            {
+                foreach (var property in t.GetProperties(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                {
+                    if (property.CanWrite && property.IsDefined(typeof(CascadingParameterAttribute)) && property.IsDefined(typeof(ParameterAttribute)) is false)
+                    {
+                        map.TryAdd(property.Name, property);
+                    }
+                }
+            }
+            return map;
+        });
+
+        foreach (var (name, property) in cascading)
+        {
+            if (dictionary.Remove(name, out var value))
+            {
+                property.SetValue(this, value);
+            }
+        }
+
+        ParametersCache = dictionary;
+        return base.SetParametersAsync(ParameterView.Empty);
+    }
 
     /// <summary>An AI service from the cascaded <see cref="BitAiServices"/>, else from DI.</summary>
     internal T? GetAiService<T>() where T : class

@@ -34,4 +34,36 @@ public class ChatComponentTests : BunitContext
         });
         Assert.Single(_transport.Requests);
     }
+
+    [Fact]
+    public void Every_kind_of_part_renders_under_the_chats_options()
+    {
+        _transport.Turns.Enqueue((_, _) => ScriptedTransport.Events([
+            """{"type":"message.started","role":"assistant"}""",
+            """{"type":"artifact.created","artifactId":"a1","kind":"code","title":"Sample","language":"js","content":"const a = 1;"}""",
+            """{"type":"artifact.completed","artifactId":"a1"}""",
+            """{"type":"artifact.created","artifactId":"a2","kind":"table","title":"T","content":"[{\"a\":1,\"b\":2}]"}""",
+            """{"type":"artifact.completed","artifactId":"a2"}""",
+            """{"type":"structured","partId":"s1","schemaName":"x","value":{"rows":[{"a":1}],"n":2}}""",
+            """{"type":"agent.run.started","runId":"r1","agentName":"Agent","goal":"Do it"}""",
+            """{"type":"agent.step.started","runId":"r1","stepId":"s1","title":"Step one"}""",
+            """{"type":"agent.step.completed","runId":"r1","stepId":"s1"}""",
+            """{"type":"agent.run.completed","runId":"r1"}""",
+            """{"type":"image","partId":"i1","url":"https://example.invalid/x.png","alt":"pic"}""",
+            """{"type":"citation","citation":{"citationId":"c1","number":1,"source":{"sourceId":"s","title":"Src","url":"https://example.invalid/"}}}""",
+            """{"type":"text.delta","partId":"t","delta":"See [1] and $x^2$ and a footnote[^1].\n\n[^1]: note\n\n> quote\n\n---\n\n~~gone~~ <b>x</b>"}""",
+            """{"type":"error","error":{"message":"boom","isRetryable":true},"isTerminal":false}""",
+            """{"type":"usage.updated","usage":{"inputTokens":3,"outputTokens":5}}""",
+            """{"type":"message.completed","finishReason":"stop"}""",
+        ]));
+        var chat = Render<BitAiChat>(p => p.Add(c => c.UiOptions, new BitAiUiOptions { ShowUsage = true }));
+
+        chat.Find("textarea").Input("go");
+        chat.Find(".bit-aipri-snd").Click();
+
+        chat.WaitForAssertion(() => Assert.Contains("boom", chat.Find(".bit-aicms-ast").TextContent));
+        var reply = chat.Find(".bit-aicms-ast").TextContent;
+        foreach (var shown in new[] { "Step one", "Sample", "const a = 1", "quote", "Src", "8 tokens" }) Assert.Contains(shown, reply);
+        Assert.DoesNotContain("CascadedOptions", chat.Markup);
+    }
 }
