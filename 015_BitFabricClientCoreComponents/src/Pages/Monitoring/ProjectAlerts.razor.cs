@@ -86,6 +86,13 @@ public partial class ProjectAlerts : AppComponentBase
         isDirty = true;
     }
 
+    /// <summary>
+    /// A webhook needs an absolute http(s) address; the other channels a member to reach.
+    /// </summary>
+    bool CanAdd => newChannel is ProjectAlertChannel.Webhook
+        ? Uri.TryCreate(newAddress?.Trim(), UriKind.Absolute, out var address) && address.Scheme is "https" or "http"
+        : newUserId is not null;
+
     void Add()
     {
         if (CanAdd is false)

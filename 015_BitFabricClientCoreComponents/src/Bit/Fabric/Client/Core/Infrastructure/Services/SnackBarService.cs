@@ -23,6 +23,8 @@ public class SnackBarService
 
     public void Info(string text) => Show(text, "info");
 
+    public void Info(string title, string text) => Show(title + ": " + text, "info");
+
     public void Error(string text, bool persistent = false) => Show(text, "error", persistent);
 
     public void Show(string text, string kind, bool persistent = false)
