@@ -6,6 +6,7 @@ using static Bit.Braretor.BraretorAv1Tables;
 
 namespace Bit.Braretor;
 
+#if BRARETOR_AV1_FILMGRAIN_SECOND_COPY // second copy: the fuller BraretorAv1FilmGrain is in BraretorAv1FilmGrainSynthesis.cs
 /// <summary>Film grain parameters (Section 5.9.30) — carried through the parser; the grain
 /// pattern synthesis itself is not part of this type.</summary>
 internal sealed class BraretorAv1FilmGrain
@@ -21,6 +22,7 @@ internal sealed class BraretorAv1FilmGrain
     public int CbMult, CbLumaMult, CbOffset, CrMult, CrLumaMult, CrOffset;
     public bool ChromaScalingFromLuma, OverlapFlag, ClipToRestrictedRange;
 }
+#endif
 
 internal sealed class BraretorAv1FrameHeader
 {

@@ -21,7 +21,7 @@ public sealed class BraretorAvifDecoder : IBraretorImageDecoder
             return null;
         }
 
-        return new BraretorImageInfo(width, height, BraretorImageFormat.Avif, BraretorOrientation.Normal, hasAlpha: hasAlpha);
+        return new BraretorImageInfo(width, height, BraretorImageFormat.Avif, BraretorOrientation.Normal, HasAlpha: hasAlpha);
     }
 
     /// <summary>

@@ -19,7 +19,7 @@ internal sealed class BraretorHeifItem
     public readonly List<BraretorHeifProperty> Properties = [];
 
     /// <summary>The item ids an <c>iref</c> entry names as references from this one.</summary>
-    public readonly List<(uint Type, uint Target)> References = [];
+    public readonly List<(uint Type, uint ToItemId)> References = [];
 
     public bool HasLocation;
 }
