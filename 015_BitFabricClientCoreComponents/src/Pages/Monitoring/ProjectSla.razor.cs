@@ -6,6 +6,7 @@ using Bit.BlazorUI;
 using Bit.Fabric.Client.Core.Infrastructure.Services;
 using Bit.Fabric.Shared.Features.Monitoring;
 using Bit.Fabric.Shared.Features.Monitoring.Dtos;
+using static Bit.Fabric.Shared.Resources.AppStrings;
 
 namespace Bit.Fabric.Client.Core.Components.Pages.Monitoring;
 
