@@ -43,7 +43,7 @@ public sealed class BraretorImageProcessorFactory
             if (format == BraretorImageFormat.Avif)
             {
                 ReadOnlyMemory<byte> avifProfile = default;
-                if (BraretorAvifDecoder.HasNonSrgbColors(data, ref avifProfile))
+                if (BraretorAvifDecoder.HasNonSrgbColors(data, out avifProfile))
                 {
                     return true;
                 }
