@@ -161,6 +161,7 @@ public sealed class BevToolsComponentStore(BevToolsSession session) : IDisposabl
             return;
         }
 
+        var started = BevToolsComponentRecord.Now;
         var first = !record.HasRendered;
         // The renders one refresh notices go out as one batch on the timeline.
         // The panel's own tree (framework components inside it included) is BevTools' work, not the app's.
@@ -194,6 +195,9 @@ public sealed class BevToolsComponentStore(BevToolsSession session) : IDisposabl
                 ParentEventId = session.CurrentTriggerEventId,
             });
         }
+
+        if (!own)
+            session.Overhead.AddInstrumentation(BevToolsComponentRecord.Now - started);
     }
 
     private void Gone(BevToolsComponentRecord record)
