@@ -99,13 +99,6 @@ public class JpegWebPCodecTests
         }
     }
 
-    private static ValueTask<BraretorImageBuffer> Decode(byte[] data) => BraretorImageFormats.Detect(data) switch
-    {
-        BraretorImageFormat.Jpeg => new BraretorJpegDecoder().DecodeAsync(data, BraretorDecodeOptions.Default, BraretorPooledPixelAllocator.Shared),
-        BraretorImageFormat.WebP => new BraretorWebPDecoder().DecodeAsync(data, BraretorDecodeOptions.Default, BraretorPooledPixelAllocator.Shared),
-        _ => throw new NotSupportedException(),
-    };
-
     [Theory]
     [InlineData("baseline.jpg", "baseline.ppm", 2)]
     [InlineData("progressive.jpg", "progressive.ppm", 2)]
@@ -115,7 +108,8 @@ public class JpegWebPCodecTests
     [InlineData("losslessa.webp", "losslessa.pam", 0)]
     public async Task ToolFilesDecodeLikeTheTools(string file, string reference, int tolerance)
     {
-        using var image = await Decode(Data(file));
+        var processor = new BraretorImageProcessor(BraretorImageCodecRegistry.CreateDefault());
+        using var image = await processor.DecodeAsync(Data(file));
         Assert.InRange(MaxDifference(image, ReadNetpbm(Data(reference))), 0, tolerance);
     }
 
@@ -214,5 +208,19 @@ public class JpegWebPCodecTests
 
         Assert.ThrowsAny<BraretorImageDecodeException>(() =>
             file.EndsWith(".jpg") ? BraretorJpegDecoder.Decode(data) : BraretorWebPDecoder.Decode(data));
+    }
+
+    [Theory]
+    [InlineData("progressive.jpg", BraretorImageFormat.Jpeg)]
+    [InlineData("lossy.webp", BraretorImageFormat.WebP)]
+    public async Task RegistryPicksTheCodecByContent(string file, BraretorImageFormat format)
+    {
+        var processor = new BraretorImageProcessor(BraretorImageCodecRegistry.CreateDefault());
+        var data = Data(file);
+        Assert.Equal(format, processor.Identify(data)?.Format);
+        using var image = await processor.DecodeAsync(data);
+        var encoded = await processor.EncodeAsync(image, new BraretorImageExportOptions { Format = format });
+        Assert.Equal(format, BraretorImageFormats.Detect(encoded.Data));
+        Assert.Equal((40, 28), (encoded.Width, encoded.Height));
     }
 }
