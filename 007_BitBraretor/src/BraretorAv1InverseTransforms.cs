@@ -75,13 +75,13 @@ internal static class BraretorAv1InverseTransforms
         t[..n0].CopyTo(copy);
         for (int i = 0; i < n0; i++) t[i] = copy[Brev(n, i)];
 
-        if (n == 6) for (int i = 0; i < 16; i++) B(t, 32 + i, 63 - i, 63 - 4 * Brev(4, i), true);
-        if (n >= 5) for (int i = 0; i < 8; i++) B(t, 16 + i, 31 - i, 6 + (Brev(3, 7 - i) << 3), true);
+        if (n == 6) for (int i = 0; i < 16; i++) B(t, 32 + i, 63 - i, 63 - 4 * Brev(4, i), false);
+        if (n >= 5) for (int i = 0; i < 8; i++) B(t, 16 + i, 31 - i, 6 + (Brev(3, 7 - i) << 3), false);
         if (n == 6) for (int i = 0; i < 16; i++) H(t, 32 + i * 2, 33 + i * 2, (i & 1) != 0, min, max);
-        if (n >= 4) for (int i = 0; i < 4; i++) B(t, 8 + i, 15 - i, 12 + (Brev(2, 3 - i) << 4), true);
+        if (n >= 4) for (int i = 0; i < 4; i++) B(t, 8 + i, 15 - i, 12 + (Brev(2, 3 - i) << 4), false);
         if (n >= 5) for (int i = 0; i < 8; i++) H(t, 16 + 2 * i, 17 + 2 * i, (i & 1) != 0, min, max);
         if (n == 6) for (int i = 0; i < 4; i++) for (int j = 0; j < 2; j++) B(t, 62 - i * 4 - j, 33 + i * 4 + j, 60 - 16 * Brev(2, i) + 64 * j, true);
-        if (n >= 3) for (int i = 0; i < 2; i++) B(t, 4 + i, 7 - i, 56 - 32 * i, true);
+        if (n >= 3) for (int i = 0; i < 2; i++) B(t, 4 + i, 7 - i, 56 - 32 * i, false);
         if (n >= 4) for (int i = 0; i < 4; i++) H(t, 8 + 2 * i, 9 + 2 * i, (i & 1) != 0, min, max);
         if (n >= 5) for (int i = 0; i < 2; i++) for (int j = 0; j < 2; j++) B(t, 30 - 4 * i - j, 17 + 4 * i + j, 24 + (j << 6) + ((1 - i) << 5), true);
         if (n == 6) for (int i = 0; i < 8; i++) for (int j = 0; j < 2; j++) H(t, 32 + i * 4 + j, 35 + i * 4 - j, (i & 1) != 0, min, max);

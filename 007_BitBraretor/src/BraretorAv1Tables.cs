@@ -45,12 +45,12 @@ internal static class BraretorAv1Tables
     /// <summary>Subsampled_Size[BLOCK_SIZES][subX][subY].</summary>
     public static ReadOnlySpan<byte> SubsampledSize =>
     [
-        0, 22, 22, 22,   1, 0, 22, 22,   2, 22, 0, 22,   3, 2, 1, 0,
+        0, 0, 0, 0,   1, 0, 22, 0,   2, 22, 0, 0,   3, 2, 1, 0,
         4, 3, 22, 1,   5, 22, 3, 2,   6, 5, 4, 3,   7, 6, 22, 4,
         8, 22, 6, 5,   9, 8, 7, 6,   10, 9, 22, 7,   11, 22, 9, 8,
         12, 11, 10, 9,   13, 12, 22, 10,   14, 22, 12, 11,   15, 14, 13, 12,
-        16, 1, 22, 1,   17, 22, 2, 2,   18, 4, 22, 4,   19, 22, 5, 5,
-        20, 7, 22, 7,   21, 22, 8, 8,
+        16, 1, 22, 1,   17, 22, 2, 2,   18, 4, 22, 16,   19, 22, 5, 17,
+        20, 7, 22, 18,   21, 22, 8, 19,
     ];
 
     public static ReadOnlySpan<byte> IntraModeContext => [0, 1, 2, 3, 4, 4, 4, 4, 3, 0, 1, 2, 0];
@@ -67,9 +67,9 @@ internal static class BraretorAv1Tables
     public static ReadOnlySpan<byte> TxSizeSqr => [0, 1, 2, 3, 4, 0, 0, 1, 1, 2, 2, 3, 3, 0, 0, 1, 1, 2, 2];
     public static ReadOnlySpan<byte> TxSizeSqrUp => [0, 1, 2, 3, 4, 1, 1, 2, 2, 3, 3, 4, 4, 2, 2, 3, 3, 4, 4];
     /// <summary>Split_Tx_Size[TX_SIZES_ALL].</summary>
-    public static ReadOnlySpan<byte> SplitTxSize => [0, 0, 1, 2, 3, 0, 0, 5, 6, 7, 8, 9, 10, 5, 6, 7, 8, 9, 10];
+    public static ReadOnlySpan<byte> SplitTxSize => [0, 0, 1, 2, 3, 0, 0, 1, 1, 2, 2, 3, 3, 5, 6, 7, 8, 9, 10];
     /// <summary>Adjusted_Tx_Size: 64-sized transforms code only their 32-sized top-left part.</summary>
-    public static ReadOnlySpan<byte> AdjustedTxSize => [0, 1, 2, 3, 3, 5, 6, 7, 8, 9, 10, 9, 10, 13, 14, 15, 16, 9, 10];
+    public static ReadOnlySpan<byte> AdjustedTxSize => [0, 1, 2, 3, 3, 5, 6, 7, 8, 9, 10, 3, 3, 13, 14, 15, 16, 9, 10];
     /// <summary>Transform_Row_Shift[TX_SIZES_ALL].</summary>
     public static ReadOnlySpan<byte> TransformRowShift => [0, 1, 2, 2, 2, 0, 0, 1, 1, 1, 1, 1, 1, 1, 1, 2, 2, 2, 2];
 
