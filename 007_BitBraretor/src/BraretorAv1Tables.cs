@@ -169,7 +169,7 @@ internal static class BraretorAv1Tables
     /// <summary>Div_Table[9].</summary>
     public static ReadOnlySpan<int> DivTable => [0, 840, 420, 280, 210, 168, 140, 120, 105];
 
-    /// <summary>Sgr_Params[16][4]: radius and e of the two passes.</summary>
+    /// <summary>Sgr_Params[16][4]: radius and scale s of the two passes.</summary>
     /// <summary>Cos128_Lookup[65]: 4096 cos(i pi / 128), rounded.</summary>
     public static ReadOnlySpan<short> Cos128Lookup =>
     [
