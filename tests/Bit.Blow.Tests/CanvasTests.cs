@@ -53,4 +53,21 @@ public class CanvasTests
         Assert.Equal(3, BlowSerializer.Deserialize(json).Document!.Nodes.Count);
         Assert.Contains("<svg", flow.ToSvg());
     }
+
+    [Fact]
+    public void Canvas_connects_a_drag_from_a_source_handle_to_a_target_handle_through_the_pane()
+    {
+        var edges = new List<BlowEdge>();
+        var nodes = new List<BlowNode> { new() { Id = "a" }, new() { Id = "b", Position = new(0, 100) } };
+        var (context, canvas) = Render(nodes, edges);
+        using var _ = context;
+
+        canvas.Find(".bit-blow-handle[data-id='a'][data-handle-type='source']").PointerDown(new PointerEventArgs { PointerId = 1, Buttons = 1 });
+        // The pane's own move handler carries the line; it exists only if the pane's events are bound.
+        canvas.Find(".bit-blow").PointerMove(new PointerEventArgs { PointerId = 1, Buttons = 1, PointerType = "mouse", ClientX = 40, ClientY = 90 });
+        Assert.NotEmpty(canvas.FindAll(".bit-blow-connectionline"));
+        canvas.Find(".bit-blow-handle[data-id='b'][data-handle-type='target']").PointerUp(new PointerEventArgs { PointerId = 1 });
+
+        Assert.Contains(canvas.Instance.Edges, e => e.Source == "a" && e.Target == "b");
+    }
 }
