@@ -50,7 +50,8 @@ internal static class BevToolsActivityObserver
                 return;
             _activities = new ActivityListener
             {
-                ShouldListenTo = source => source.Name == SourceName,
+                // The circuits' source too: with its activities on, the component activities name their circuit.
+                ShouldListenTo = source => source.Name.StartsWith(SourceName, StringComparison.Ordinal),
                 Sample = (ref ActivityCreationOptions<ActivityContext> _) => ActivitySamplingResult.AllData,
                 ActivityStarted = OnStarted,
                 ActivityStopped = OnStopped,

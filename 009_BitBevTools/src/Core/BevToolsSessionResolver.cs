@@ -22,6 +22,13 @@ internal static class BevToolsSessionResolver
     {
         if (Current.Value is { IsDisposed: false } current)
             return current;
+        // Work a UI event or navigation started runs under the framework's activity, which names its circuit.
+        for (var activity = System.Diagnostics.Activity.Current; activity is not null; activity = activity.Parent)
+        {
+            if (activity.GetTagItem("aspnetcore.components.circuit.id") is string circuitId
+                && Circuits.TryGetValue(circuitId, out var reference) && reference.TryGetTarget(out var byCircuit) && !byCircuit.IsDisposed)
+                return byCircuit;
+        }
         lock (Live)
         {
             var live = Live.Select(r => r.TryGetTarget(out var s) ? s : null).Where(s => s is { IsDisposed: false }).ToArray();
