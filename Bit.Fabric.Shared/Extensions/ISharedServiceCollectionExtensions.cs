@@ -18,6 +18,8 @@ public static class ISharedServiceCollectionExtensions
             options.AddPolicy("TENANT_SELECTED", policy => policy.RequireClaim("t-id"));
             // Given for a short while after the user confirmed who they are (e.g. by a second factor).
             options.AddPolicy("ELEVATED_ACCESS", policy => policy.RequireClaim("elevated-access"));
+            // Feature "1.4": managing every tenant (the global admin's), held as a "feat" claim of the access token.
+            options.AddPolicy("1.4", policy => policy.RequireClaim("feat", "1.4"));
         });
 
         return services;

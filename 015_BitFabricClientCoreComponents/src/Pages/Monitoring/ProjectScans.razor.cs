@@ -226,7 +226,7 @@ public partial class ProjectScans : AppComponentBase
         (ScanFindingSeverity.Urgent, scan.UrgentCount),
         (ScanFindingSeverity.Important, scan.ImportantCount),
         (ScanFindingSeverity.Improvement, scan.ImprovementCount),
-    }.Where(item => item.Count > 0);
+    }.Where(item => item.Item2 > 0);
 
     private string ValueHelp(ProjectScanKind kind) => kind switch
     {

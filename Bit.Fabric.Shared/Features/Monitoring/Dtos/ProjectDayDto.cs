@@ -11,7 +11,7 @@ public class ProjectDayDto
 
     public ProjectDayTone Tone { get; set; }
 
-    public double DownMinutes { get; set; }
+    public int DownMinutes { get; set; }
 
-    public double DegradedMinutes { get; set; }
+    public int DegradedMinutes { get; set; }
 }

@@ -9,7 +9,7 @@ public class ProjectHistoryDto
 {
     public DateTimeOffset WatchedSince { get; set; }
 
-    public string[] Parts { get; set; } = [];
+    public ProjectCheckDto[] Parts { get; set; } = [];
 
     public ProjectIncidentDto[] Incidents { get; set; } = [];
 

@@ -12,4 +12,6 @@ public class ProjectNetworkReadingDto
     public string? Colo { get; set; }
 
     public int? ResponseMs { get; set; }
+
+    public DateTimeOffset At { get; set; }
 }

@@ -8,4 +8,10 @@ namespace Bit.Fabric.Shared.Features.Monitoring.Dtos;
 public class ProjectScanSettingsDto
 {
     public Guid ProjectId { get; set; }
+
+    public bool ScanAfterDeployments { get; set; }
+
+    public bool WeeklyScans { get; set; }
+
+    public bool WeeklyEmail { get; set; }
 }

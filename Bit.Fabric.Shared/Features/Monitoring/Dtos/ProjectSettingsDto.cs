@@ -16,4 +16,6 @@ public class ProjectSettingsDto
     public DateTimeOffset? ApprovedOn { get; set; }
 
     public string? Reads { get; set; }
+
+    public string? TimeZoneId { get; set; }
 }

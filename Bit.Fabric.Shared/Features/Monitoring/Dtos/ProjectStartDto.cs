@@ -10,4 +10,6 @@ public class ProjectStartDto
     public DateTimeOffset At { get; set; }
 
     public string? ApplicationVersion { get; set; }
+
+    public bool IsDeploy { get; set; }
 }

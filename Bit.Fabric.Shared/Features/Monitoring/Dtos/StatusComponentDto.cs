@@ -12,4 +12,6 @@ public class StatusComponentDto
     public Dictionary<string,string> Name { get; set; } = [];
 
     public string[] CheckKeys { get; set; } = [];
+
+    public bool IsShown { get; set; }
 }

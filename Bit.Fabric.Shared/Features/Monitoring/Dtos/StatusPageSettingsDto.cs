@@ -13,6 +13,12 @@ public class StatusPageSettingsDto
 
     public string? PublicUrl { get; set; }
 
+    public bool IsPublished { get; set; }
+
+    public bool ShowsResponseTime { get; set; }
+
+    public string? SupportAddress { get; set; }
+
     public string[] Languages { get; set; } = [];
 
     public StatusComponentDto[] Components { get; set; } = [];

@@ -19,9 +19,9 @@ public class StatusPostRequestDto
 
     public ProjectHealth Impact { get; set; }
 
-    public string? Title { get; set; }
+    public Dictionary<string, string> Title { get; set; } = [];
 
-    public string? Text { get; set; }
+    public Dictionary<string, string> Text { get; set; } = [];
 
     public Guid[] ComponentIds { get; set; } = [];
 
