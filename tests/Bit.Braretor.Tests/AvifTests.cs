@@ -5,7 +5,8 @@ namespace Bit.Braretor.Tests;
 
 /// <summary>
 /// AVIF against Debian's libavif-bin: the files in Data/Avif were made from one 64x64 picture by
-/// avifenc (4:2:0 and 4:4:4 lossy, and 4:2:0 with alpha), each beside avifdec's PNG of it.
+/// avifenc (4:2:0 and 4:4:4 lossy, 4:2:0 with alpha, and 4:2:0 with CDEF and loop restoration
+/// turned on), each beside avifdec's PNG of it.
 /// </summary>
 public class AvifTests
 {
@@ -29,11 +30,12 @@ public class AvifTests
     [InlineData("av420")]
     [InlineData("av444")]
     [InlineData("alpha")]
+    [InlineData("filters")]
     public async Task Decodes_like_avifdec(string name)
     {
         using var image = await Processor.DecodeAsync(Data(name + ".avif"));
         using var reference = await Processor.DecodeAsync(Data(name + ".png"));
-        Assert.InRange(MaxDifference(image, reference), 0, 3);
+        Assert.InRange(MaxDifference(image, reference), 0, 2);
     }
 
     [Theory]
