@@ -930,6 +930,7 @@ namespace Bit.Blow
             {
                 ClearSelection();
                 await NotifySelectionChangedAsync();
+                StateHasChanged();
             }
             await OnPaneClick.InvokeAsync(e);
         }

@@ -70,4 +70,18 @@ public class CanvasTests
 
         Assert.Contains(canvas.Instance.Edges, e => e.Source == "a" && e.Target == "b");
     }
+
+    [Fact]
+    public void Canvas_clears_the_drawn_selection_on_a_click_on_the_empty_pane()
+    {
+        var (context, canvas) = Render([new() { Id = "a", Selected = true }], []);
+        using var _ = context;
+        Assert.Single(canvas.FindAll(".bit-blow-node.selected"));
+
+        canvas.Find(".bit-blow").PointerDown(new PointerEventArgs { PointerId = 1 });
+        canvas.Find(".bit-blow").PointerUp(new PointerEventArgs { PointerId = 1 });
+        canvas.Find(".bit-blow").Click();
+
+        Assert.Empty(canvas.FindAll(".bit-blow-node.selected"));
+    }
 }
