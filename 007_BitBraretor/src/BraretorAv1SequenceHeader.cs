@@ -6,7 +6,7 @@ internal sealed class BraretorAv1SequenceHeader
     public int SeqProfile;
     public bool StillPicture, ReducedStillPictureHeader;
     public bool DecoderModelInfoPresent, EqualPictureInterval;
-    public int BufferRemovalTimeLength, FramePresentationTimeLength;
+    public int BufferDelayLength, BufferRemovalTimeLength, FramePresentationTimeLength;
     public int OperatingPointsCount;
     public readonly int[] OperatingPointIdcs = new int[32];
     public readonly bool[] DecoderModelPresentForOp = new bool[32];
@@ -56,12 +56,10 @@ internal sealed class BraretorAv1SequenceHeader
                 s.DecoderModelInfoPresent = r.ReadFlag();
                 if (s.DecoderModelInfoPresent)
                 {
-                    s.BufferRemovalTimeLength = 0;
-                    int bufferDelayLength = r.Read(5) + 1;
+                    s.BufferDelayLength = r.Read(5) + 1;
                     r.ReadBits(32); // num_units_in_decoding_tick
                     s.BufferRemovalTimeLength = r.Read(5) + 1;
                     s.FramePresentationTimeLength = r.Read(5) + 1;
-                    s.BufferDelayLength = bufferDelayLength;
                 }
             }
 
@@ -129,8 +127,6 @@ internal sealed class BraretorAv1SequenceHeader
         s.FilmGrainParamsPresent = r.ReadFlag();
         return s;
     }
-
-    private int BufferDelayLength;
 
     /// <summary>Section 5.5.2 color_config.</summary>
     private static void ParseColorConfig(ref BraretorAv1BitReader r, BraretorAv1SequenceHeader s)
