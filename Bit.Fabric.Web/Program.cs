@@ -17,6 +17,18 @@ builder.Services.AddScoped(sp => new HttpClient(sp.GetRequiredService<HttpMessag
     BaseAddress = new Uri(builder.Configuration.GetServerAddress() ?? "http://127.0.0.1:5100/")
 });
 
+// Belemetry:Receivers points the telemetry exporters at the stand-in receivers (stubs/Bit.Belemetry.Receivers).
+if (builder.Configuration["Belemetry:Receivers"] is { Length: > 0 } receivers)
+{
+    builder.Services.Configure<Bit.Belemetry.BelemetryOptions>(o =>
+    {
+        o.Server.CollectDotnetTelemetry = true;
+        o.AddOtlpExporter(receivers, e => e.Protocol = Bit.Belemetry.BelemetryOtlpProtocol.HttpJson);
+        o.AzureMonitorExporters.Add(new() { ConnectionString = $"InstrumentationKey=00000000-0000-0000-0000-000000000001;IngestionEndpoint={receivers}/" });
+        o.AddSentryExporter(receivers.Replace("http://", "http://publickey@") + "/1");
+    });
+}
+
 var app = builder.Build();
 
 if (!app.Environment.IsDevelopment())
