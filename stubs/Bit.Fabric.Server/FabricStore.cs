@@ -46,13 +46,16 @@ public sealed class IncidentState
     /// <summary>Started by a failed check (and ended by a good one), not posted by a person.</summary>
     public bool IsAutomatic { get; init; }
     public Guid[] ComponentIds { get; set; } = [];
+    /// <summary>The title of a post in each language it was written in.</summary>
+    public Dictionary<string, string> Titles { get; set; } = [];
+    /// <summary>The text of each update of a post in each language it was written in.</summary>
+    public Dictionary<ProjectIncidentUpdateDto, Dictionary<string, string>> Texts { get; } = new(ReferenceEqualityComparer.Instance);
 }
 
 public sealed class ProjectState
 {
     public Guid TenantId { get; init; }
     public ProjectDto Project { get; init; } = new();
-    public string? TimeZoneId { get; set; }
     public List<CheckRound> Rounds { get; } = [];
     public List<IncidentState> Incidents { get; } = [];
     public List<ProjectScanDto> Scans { get; } = [];

@@ -230,7 +230,7 @@ public sealed partial class ProjectMonitor(FabricStore store, IHttpClientFactory
             }
             if (open is null && health is not ProjectHealth.Healthy)
             {
-                open = new() { Part = HomeCheckTitle, Health = health, StartedAt = round.At };
+                open = new() { Part = HomeCheckTitle, CheckKey = HomeCheckKey, Title = HomeCheckTitle, Description = project.Project.Address, Health = health, Status = round.Status, StartedAt = round.At };
                 periods.Add(open);
             }
         }

@@ -65,7 +65,7 @@ public static class ProjectViews
             : degraded > 0 ? ProjectDayTone.Degraded
             : state.Windows.Any(w => w.StartsAt < to && w.EndsAt > from) ? ProjectDayTone.Maintenance
             : ProjectDayTone.Healthy;
-        return new() { Date = date, Tone = tone, DownMinutes = down, DegradedMinutes = degraded };
+        return new() { Date = date, Tone = tone, DownMinutes = (int)Math.Round(down), DegradedMinutes = (int)Math.Round(degraded) };
     }
 
     private static int? Percentile(CheckRound[] rounds, double share)
@@ -97,7 +97,7 @@ public static class ProjectViews
             Checks = Checks(state),
             Regions = state.Project.Locations,
             // The stand-in has one vantage point: each picked location reads what this machine measured.
-            NetworkReadings = last is null ? [] : [.. state.Project.Locations.Select(code => new ProjectNetworkReadingDto { Location = code, ResponseMs = last.DurationMs })],
+            NetworkReadings = last is null ? [] : [.. state.Project.Locations.Select(code => new ProjectNetworkReadingDto { Location = code, ResponseMs = last.DurationMs, At = last.At })],
         };
     }
 
@@ -133,7 +133,7 @@ public static class ProjectViews
     public static ProjectHistoryDto History(ProjectState state, DateTimeOffset from, DateTimeOffset to) => new()
     {
         WatchedSince = state.Project.CreatedOn,
-        Parts = [HomeCheckTitle],
+        Parts = Checks(state),
         Incidents = [.. state.Incidents.Where(i => i.Dto.StartedAt < to && (i.Dto.EndedAt ?? DateTimeOffset.MaxValue) > from).Select(i => i.Dto).OrderByDescending(i => i.StartedAt)],
         Periods = [.. PeriodsOf(state).Where(p => p.StartedAt < to && (p.EndedAt ?? DateTimeOffset.MaxValue) > from)],
     };

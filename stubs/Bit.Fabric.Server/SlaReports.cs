@@ -14,7 +14,7 @@ public static class SlaReports
 {
     public static ProjectSlaReportDto Report(ProjectState state, int? year, int? month)
     {
-        var zone = TimeZoneInfo.TryFindSystemTimeZoneById(state.TimeZoneId ?? "", out var found) ? found : TimeZoneInfo.Utc;
+        var zone = TimeZoneInfo.TryFindSystemTimeZoneById(state.Settings.TimeZoneId ?? "", out var found) ? found : TimeZoneInfo.Utc;
         var now = DateTimeOffset.UtcNow;
         var local = TimeZoneInfo.ConvertTime(now, zone);
         int y = year ?? local.Year, m = month ?? local.Month;

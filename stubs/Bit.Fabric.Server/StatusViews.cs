@@ -27,7 +27,7 @@ public static partial class StatusViews
             ProjectId = projectId,
             Slug = unique,
             Languages = [DefaultLanguage],
-            Components = [new() { Id = Guid.NewGuid(), Name = new() { [DefaultLanguage] = name ?? "App" }, CheckKeys = [HomeCheckKey] }],
+            Components = [new() { Id = Guid.NewGuid(), Name = new() { [DefaultLanguage] = name ?? "App" }, CheckKeys = [HomeCheckKey], IsShown = true }],
         };
     }
 
@@ -51,16 +51,24 @@ public static partial class StatusViews
         var watchesHome = page.Components.Where(c => c.CheckKeys.Contains(HomeCheckKey)).Select(c => c.Id).ToArray();
         var day = state.Rounds.Where(r => r.At > now.AddDays(-1) && r.DurationMs is not null).Select(r => r.DurationMs!.Value).Order().ToArray();
 
+        // A post is read in the visitor's language, else in the page's main one (a fallback).
+        PublicIncidentUpdateDto ToPublicUpdate(IncidentState incident, ProjectIncidentUpdateDto update)
+        {
+            var texts = incident.Texts.GetValueOrDefault(update);
+            var exact = language is not null ? texts?.GetValueOrDefault(language) : null;
+            return new() { Phase = update.Phase, Text = exact ?? update.Text, IsFallback = texts is not null && exact is null, At = update.At };
+        }
+
         PublicIncidentDto ToPublic(IncidentState incident) => new()
         {
             Id = incident.Dto.Id,
             Kind = incident.Kind,
-            Title = incident.Dto.Title,
+            Title = (incident.Titles.Count > 0 ? NameIn(incident.Titles, language) : null) ?? incident.Dto.Title,
             Impact = incident.Dto.Impact,
             StartedAt = incident.Dto.StartedAt,
             EndedAt = incident.Dto.EndedAt,
             ComponentIds = incident.IsAutomatic ? watchesHome : incident.ComponentIds,
-            Updates = [.. incident.Dto.Updates.OrderByDescending(u => u.At).Select(u => new PublicIncidentUpdateDto { Phase = u.Phase, Text = u.Text, At = u.At })],
+            Updates = [.. incident.Dto.Updates.OrderByDescending(u => u.At).Select(u => ToPublicUpdate(incident, u))],
         };
 
         // A part is as bad as its check or the worst incident still open on it.
@@ -75,13 +83,14 @@ public static partial class StatusViews
             Name = state.Settings.Name,
             IconId = state.Project.IconId,
             AppAddress = state.Project.Address,
+            SupportAddress = page.SupportAddress,
             State = active.Select(i => i.Dto.Impact).Append(checkState).Max(),
             InMaintenance = InMaintenance(state, now),
             CheckedAt = last?.At,
             WatchedSince = state.Project.CreatedOn,
-            MedianResponseMs = day.Length == 0 ? null : day[day.Length / 2],
+            MedianResponseMs = page.ShowsResponseTime && day.Length > 0 ? day[day.Length / 2] : null,
             Languages = page.Languages,
-            Components = [.. page.Components.Select(c => new PublicComponentDto
+            Components = [.. page.Components.Where(c => c.IsShown).Select(c => new PublicComponentDto
             {
                 Id = c.Id,
                 Name = NameIn(c.Name, language),

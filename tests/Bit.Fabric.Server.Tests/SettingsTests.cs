@@ -46,6 +46,7 @@ public class SettingsTests(ServerFixture server) : IClassFixture<ServerFixture>
         var page = await pages.GetStatusPage(id, default);
         page.Slug = "watched-" + Guid.NewGuid().ToString("N")[..6];
         page.Languages = ["en-US", "fa-IR"];
+        page.ShowsResponseTime = true;
         page.Components[0].Name["fa-IR"] = "برنامه";
         await pages.SaveStatusPage(page, default);
         var saved = await pages.GetStatusPage(id, default);
@@ -58,13 +59,18 @@ public class SettingsTests(ServerFixture server) : IClassFixture<ServerFixture>
         await Assert.ThrowsAsync<KnownException>(() => incidents.AddMaintenanceWindow(new() { ProjectId = id, StartsAt = DateTimeOffset.UtcNow, EndsAt = DateTimeOffset.UtcNow.AddHours(-1) }, default));
         Assert.Equal(window.Id, Assert.Single(await incidents.GetMaintenanceWindows(id, default)).Id);
 
-        // The public page, read without signing in, in the visitor's language.
+        // The public page, read without signing in once published, in the visitor's language.
         var anonymous = server.NewClient();
-        await pages.Post(new() { ProjectId = id, Kind = ProjectIncidentKind.Announcement, Title = "Planned upgrade", Text = "Tonight.", ComponentIds = [page.Components[0].Id] }, default);
+        await Assert.ThrowsAsync<ResourceNotFoundException>(() => Api<IPublicStatusController>(anonymous).Get(saved.Slug!, null, default));
+        saved.IsPublished = true;
+        await pages.SaveStatusPage(saved, default);
+        await pages.Post(new() { ProjectId = id, Kind = ProjectIncidentKind.Announcement, Title = new() { ["en-US"] = "Planned upgrade", ["fa-IR"] = "ارتقا" }, Text = new() { ["en-US"] = "Tonight." }, ComponentIds = [page.Components[0].Id] }, default);
         var status = await Api<IPublicStatusController>(anonymous).Get(saved.Slug!, "fa-IR", default);
         Assert.Equal(("Renamed", ProjectHealth.Healthy, "برنامه"), (status.Name, status.State, status.Components.Single().Name));
-        Assert.Equal("Planned upgrade", Assert.Single(status.Active).Title);
-        await pages.Post(new() { ProjectId = id, Kind = ProjectIncidentKind.Incident, Impact = ProjectHealth.Degraded, Title = "Slow checkout", ComponentIds = [page.Components[0].Id] }, default);
+        var announcement = Assert.Single(status.Active);
+        Assert.Equal(("ارتقا", "Tonight.", true), (announcement.Title, announcement.Updates.Single().Text, announcement.Updates.Single().IsFallback));
+        Assert.NotNull(status.MedianResponseMs);
+        await pages.Post(new() { ProjectId = id, Kind = ProjectIncidentKind.Incident, Impact = ProjectHealth.Degraded, Title = new() { ["en-US"] = "Slow checkout" }, ComponentIds = [page.Components[0].Id] }, default);
         status = await Api<IPublicStatusController>(anonymous).Get(saved.Slug!, null, default);
         Assert.Equal((ProjectHealth.Degraded, ProjectHealth.Degraded), (status.State, status.Components.Single().State));
         Assert.Equal("Upgrade", Assert.Single(status.Maintenance).Title);

@@ -51,12 +51,15 @@ public class ProjectIncidentsController : AppControllerBase, IProjectIncidentsCo
     /// Adds a note in the given phase (Resolved ends the incident). The version is the one the
     /// sender last saw; a changed incident is not overwritten. Call with the store locked.
     /// </summary>
-    public static void AddUpdate(IncidentState incident, int version, ProjectIncidentPhase phase, string? text, string author)
+    public static void AddUpdate(IncidentState incident, int version, ProjectIncidentPhase phase, string? text, string author, Dictionary<string, string>? texts = null)
     {
         if (version != incident.Dto.Version)
             throw new ConflictException("The incident was changed meanwhile; reload it and post again.");
         var now = DateTimeOffset.UtcNow;
-        incident.Dto.Updates = [.. incident.Dto.Updates, new() { Phase = phase, Text = text?.Trim(), Author = author, At = now }];
+        var update = new ProjectIncidentUpdateDto { Phase = phase, Text = text?.Trim(), Author = author, At = now };
+        incident.Dto.Updates = [.. incident.Dto.Updates, update];
+        if (texts is { Count: > 0 })
+            incident.Texts[update] = texts;
         if (phase is ProjectIncidentPhase.Resolved)
             incident.Dto.EndedAt ??= now;
         incident.Dto.Version++;

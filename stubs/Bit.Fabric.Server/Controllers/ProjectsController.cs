@@ -97,7 +97,6 @@ public class ProjectsController : AppControllerBase, IProjectsController
             project = new ProjectState
             {
                 TenantId = pending.TenantId,
-                TimeZoneId = request.TimeZoneId,
                 Project = new()
                 {
                     Id = id,
@@ -106,7 +105,7 @@ public class ProjectsController : AppControllerBase, IProjectsController
                     CreatedOn = DateTimeOffset.UtcNow,
                     ConnectionStatus = ProjectConnectionStatus.Connected,
                 },
-                Settings = new() { ProjectId = id, Name = name, ApprovedBy = Store.User.FullName ?? Store.User.UserName, ApprovedOn = DateTimeOffset.UtcNow },
+                Settings = new() { ProjectId = id, Name = name, TimeZoneId = request.TimeZoneId, ApprovedBy = Store.User.FullName ?? Store.User.UserName, ApprovedOn = DateTimeOffset.UtcNow },
                 ScanSettings = new() { ProjectId = id },
                 Sla = new() { ProjectId = id },
                 AlertRoutes = [new() { Step = 0, Channel = ProjectAlertChannel.Email, UserId = pending.ApprovedBy, UserName = Store.User.FullName ?? Store.User.UserName }],

@@ -17,7 +17,7 @@ public class PublicStatusController : AppControllerBase, IPublicStatusController
     {
         lock (Store)
         {
-            var project = Store.Projects.Values.FirstOrDefault(p => string.Equals(p.StatusPage.Slug, slug, StringComparison.OrdinalIgnoreCase))
+            var project = Store.Projects.Values.FirstOrDefault(p => p.StatusPage.IsPublished && string.Equals(p.StatusPage.Slug, slug, StringComparison.OrdinalIgnoreCase))
                 ?? throw new ResourceNotFoundException("There is no status page at this address.");
             return Task.FromResult(StatusViews.Public(project, language));
         }

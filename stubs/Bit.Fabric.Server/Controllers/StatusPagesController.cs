@@ -35,6 +35,7 @@ public class StatusPagesController : AppControllerBase, IStatusPagesController
             foreach (var component in statusPage.Components.Where(c => c.Id == Guid.Empty))
                 component.Id = Guid.NewGuid();
             statusPage.Slug = slug;
+            statusPage.SupportAddress = string.IsNullOrWhiteSpace(statusPage.SupportAddress) ? null : statusPage.SupportAddress.Trim();
             // The host name and followers change only through their own calls.
             statusPage.CustomHostname = project.StatusPage.CustomHostname;
             statusPage.CustomHostnameState = project.StatusPage.CustomHostnameState;
@@ -98,23 +99,26 @@ public class StatusPagesController : AppControllerBase, IStatusPagesController
         lock (Store)
         {
             var project = ProjectOf(request.ProjectId);
+            // The page's first language is its main one: the post is read in it where a visitor's language is missing.
+            var main = project.StatusPage.Languages.FirstOrDefault() ?? StatusViews.DefaultLanguage;
+            var (title, text) = (StatusViews.NameIn(request.Title, main), StatusViews.NameIn(request.Text, main));
             if (request.IncidentId is { } incidentId)
             {
                 var incident = project.Incidents.FirstOrDefault(i => i.Dto.Id == incidentId)
                     ?? throw new ResourceNotFoundException("The incident was not found.");
-                ProjectIncidentsController.AddUpdate(incident, request.Version, request.Phase, request.Text, author);
+                ProjectIncidentsController.AddUpdate(incident, request.Version, request.Phase, text, author, request.Text);
                 return Task.CompletedTask;
             }
 
-            if (string.IsNullOrWhiteSpace(request.Title))
+            if (string.IsNullOrWhiteSpace(title))
                 throw new KnownException("Give the post a title.");
-            var posted = new IncidentState { Kind = request.Kind, ComponentIds = request.ComponentIds };
-            posted.Dto.Title = request.Title.Trim();
+            var posted = new IncidentState { Kind = request.Kind, ComponentIds = request.ComponentIds, Titles = request.Title };
+            posted.Dto.Title = title.Trim();
             posted.Dto.Impact = request.Impact;
             posted.Dto.StartedAt = DateTimeOffset.UtcNow;
             posted.Dto.DuringMaintenance = ProjectMonitor.InMaintenance(project, posted.Dto.StartedAt);
             posted.Dto.Version = 0;
-            ProjectIncidentsController.AddUpdate(posted, 0, request.Phase, request.Text, author);
+            ProjectIncidentsController.AddUpdate(posted, 0, request.Phase, text, author, request.Text);
             project.Incidents.Add(posted);
         }
         return Task.CompletedTask;
