@@ -17,6 +17,7 @@ public partial class MainLayout
     private BitDir? currentDir = CultureInfo.CurrentUICulture.TextInfo.IsRightToLeft ? BitDir.Rtl : null;
     private UserDto? currentUser;
     private bool? isOnline = true;
+    private Action? unsubscribeSoftRestart;
 
     protected override async Task OnInitAsync()
     {
@@ -25,6 +26,8 @@ public partial class MainLayout
         themeService.ThemeChanged += OnThemeChanged;
         TimeZoneService.TimeZoneChanged += OnTimeZoneChanged;
         AuthManager.AuthenticationStateChanged += OnAuthenticationStateChanged;
+        // SOFT_RESTART (another account or team taken into use) reloads the app under the new session.
+        unsubscribeSoftRestart = PubSubService.Subscribe("SOFT_RESTART", _ => InvokeAsync(() => NavigationManager.Refresh(forceReload: true)));
     }
 
     protected override async Task OnAfterFirstRenderAsync()
@@ -73,6 +76,7 @@ public partial class MainLayout
         themeService.ThemeChanged -= OnThemeChanged;
         TimeZoneService.TimeZoneChanged -= OnTimeZoneChanged;
         AuthManager.AuthenticationStateChanged -= OnAuthenticationStateChanged;
+        unsubscribeSoftRestart?.Invoke();
         await base.DisposeAsync(disposing);
     }
 }

@@ -80,7 +80,9 @@ public partial class ProjectsPage : AppPageBase
         // them instead.
         if (authState.User.Identity?.IsAuthenticated is not true) return;
 
-        projects = await projectsController.GetCurrentTenantProjects(CurrentCancellationToken);
+        // Without a team (no tenant in the session) the team form is shown instead of asking for projects.
+        hasTeam = authState.User.GetTenantId() is not null;
+        if (hasTeam) projects = await projectsController.GetCurrentTenantProjects(CurrentCancellationToken);
         isLoading = false;
     }
 
