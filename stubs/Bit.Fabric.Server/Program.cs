@@ -19,7 +19,8 @@ builder.Services.AddSingleton<FabricStore>();
 builder.Services.AddSingleton<AppTokens>();
 builder.Services.AddSingleton<ProjectMonitor>();
 builder.Services.AddHostedService(sp => sp.GetRequiredService<ProjectMonitor>());
-builder.Services.AddSignalR();
+// The chat's attachments travel inline in the request (up to 10 MB a file, base64).
+builder.Services.AddSignalR(o => o.MaximumReceiveMessageSize = 64 * 1024 * 1024);
 // The AI chat's stand-in model (AiChatHub.cs).
 builder.Services.AddSingleton<AiChatStandIn>();
 
