@@ -66,4 +66,41 @@ public class ChatComponentTests : BunitContext
         foreach (var shown in new[] { "Step one", "Sample", "const a = 1", "quote", "Src", "8 tokens" }) Assert.Contains(shown, reply);
         Assert.DoesNotContain("CascadedOptions", chat.Markup);
     }
+
+    [Fact]
+    public void A_slash_command_inserts_its_template_or_runs_its_handler()
+    {
+        var cleared = false;
+        BitAiSlashCommand[] commands =
+        [
+            new() { Name = "summarize", Template = "Summarize " },
+            new() { Name = "clear", Handler = () => { cleared = true; return Task.CompletedTask; } },
+        ];
+        var chat = Render<BitAiChat>(p => p.Add(c => c.Commands, commands));
+
+        chat.Find("textarea").Input("/sum");
+        Assert.Equal("/summarize", chat.Find("[role=option]").TextContent.Trim());
+        chat.Find("textarea").KeyDown("Enter");
+        Assert.Equal("Summarize ", chat.Find("textarea").GetAttribute("value"));
+
+        chat.Find("textarea").Input("/cle");
+        chat.Find("textarea").KeyDown("Enter");
+        Assert.True(cleared);
+        Assert.Empty(_transport.Requests);
+    }
+
+    [Fact]
+    public void Copy_puts_the_replys_markdown_on_the_clipboard()
+    {
+        _transport.Reply("Use **this**:\n\n- one\n");
+        var chat = Render<BitAiChat>();
+        chat.Find("textarea").Input("Tell me");
+        chat.Find(".bit-aipri-snd").Click();
+        chat.WaitForAssertion(() => Assert.NotEmpty(chat.FindAll(".bit-aicms-ast button[aria-label=Copy]")));
+
+        chat.Find(".bit-aicms-ast button[aria-label=Copy]").Click();
+
+        var copied = JSInterop.Invocations["BitBlazorUI.AiCopyButton.copy"].Single();
+        Assert.Equal("Use **this**:\n\n- one\n", copied.Arguments[0]);
+    }
 }
