@@ -73,10 +73,10 @@ namespace Bit.Braretor
             return Convert(name, value.GetInt32);
         }
 
-        /// <summary>Reads an integer, which is <see langword="null"/> when absent.</summary>
+        /// <summary>Reads an integer, which is <see langword="null"/> when absent or written as null (as the writer writes a missing value).</summary>
         public int? GetNullableInt32(string name)
         {
-            if (Optional(name) is not { } value)
+            if (Optional(name) is not { ValueKind: not JsonValueKind.Null } value)
                 return null;
             return Convert(name, value.GetInt32);
         }
@@ -100,7 +100,7 @@ namespace Bit.Braretor
         /// <summary>Reads a floating point number, which is <see langword="null"/> when absent.</summary>
         public float? GetNullableSingle(string name)
         {
-            if (Optional(name) is not { } value)
+            if (Optional(name) is not { ValueKind: not JsonValueKind.Null } value)
                 return null;
             return Convert(name, () => ReadSingle(value));
         }
@@ -395,7 +395,7 @@ namespace Bit.Braretor
 
         private float[]? Numbers(string name, int count)
         {
-            if (Optional(name) is not { } array)
+            if (Optional(name) is not { ValueKind: not JsonValueKind.Null } array)
                 return null;
             // The length must be exactly count, so a point given as [1, 2, 3] is an error rather
             // than being cut short.
@@ -410,7 +410,7 @@ namespace Bit.Braretor
 
         private int[]? Integers(string name, int count)
         {
-            if (Optional(name) is not { } array)
+            if (Optional(name) is not { ValueKind: not JsonValueKind.Null } array)
                 return null;
             if (array.ValueKind is not JsonValueKind.Array || array.GetArrayLength() != count)
                 throw Invalid(name, $"expected {count} whole numbers");

@@ -61,7 +61,8 @@ public class DocumentTests
         var document = BraretorImageDocument.Create(source)
             .AddOperation(new BraretorCropOperation(new Rectangle(1, 1, 6, 4)))
             .AddLayer(new BraretorImageLayer { Image = picture, Bounds = new RectangleF(1, 1, 3, 3), Name = "pic" })
-            .AddAnnotation(new BraretorArrowAnnotation { Start = new Vector2(1, 1), End = new Vector2(5, 3) });
+            .AddAnnotation(new BraretorArrowAnnotation { Start = new Vector2(1, 1), End = new Vector2(5, 3) })
+            .AddAnnotation(new BraretorTextAnnotation { Text = "a", Position = new Vector2(1, 1) });   // its style's MaxWidth is written as null
         using var stream = new MemoryStream();
         await BraretorProject.SaveAsync(stream, source, document);
         stream.Position = 0;
@@ -71,7 +72,7 @@ public class DocumentTests
         Assert.Equal(source.ToArray(), project.Original!.ToArray());
         Assert.Equal(document.Pipeline.Count, project.Document.Pipeline.Count);
         Assert.Equal("pic", Assert.Single(project.Document.Layers).Name);
-        Assert.IsType<BraretorArrowAnnotation>(Assert.Single(project.Document.GetRenderOrder()));
+        Assert.Collection(project.Document.GetRenderOrder(), a => Assert.IsType<BraretorArrowAnnotation>(a), a => Assert.IsType<BraretorTextAnnotation>(a));
         using var before = await new BraretorDocumentRenderer().RenderAsync(document, source);
         using var after = await new BraretorDocumentRenderer().RenderAsync(project.Document, project.Original!);
         Assert.Equal(before.ToArray(), after.ToArray());
