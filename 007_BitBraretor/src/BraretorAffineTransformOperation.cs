@@ -61,18 +61,7 @@ public sealed class BraretorAffineTransformOperation : BraretorImageOperation, I
     {
         var (forward, output) = Resolve(source.Size);
         Matrix3x2.Invert(forward, out var inverse);
-        var target = context.Allocate(output.Width, output.Height);
-        target.Metadata = source.Metadata;
-        try
-        {
-            BraretorWarp.RunAffine(source, target, inverse, Sampling, Background, context);
-            return target;
-        }
-        catch
-        {
-            target.Dispose();
-            throw;
-        }
+        return BraretorWarp.Into(source, output, context, target => BraretorWarp.RunAffine(source, target, inverse, Sampling, Background, context));
     }
 
     public override IBraretorImageOperation ForScale(double scale)

@@ -69,18 +69,7 @@ public sealed class BraretorPerspectiveTransformOperation : BraretorImageOperati
         var inverse = IsStraightening
             ? BraretorHomography.Compute(Rectangle(output), DestinationCorners)
             : BraretorHomography.Compute(DestinationCorners, Rectangle(source.Size));
-        var target = context.Allocate(output.Width, output.Height);
-        target.Metadata = source.Metadata;
-        try
-        {
-            BraretorWarp.RunProjective(source, target, inverse, Sampling, Background, context);
-            return target;
-        }
-        catch
-        {
-            target.Dispose();
-            throw;
-        }
+        return BraretorWarp.Into(source, output, context, target => BraretorWarp.RunProjective(source, target, inverse, Sampling, Background, context));
     }
 
     public override IBraretorImageOperation ForScale(double scale)

@@ -27,6 +27,26 @@ internal static class BraretorWarp
         BraretorOperationContext context) =>
         Run(source, target, inverse.Transform, sampling, background, context);
 
+    /// <summary>
+    /// A new image of <paramref name="output"/> size, with the source's metadata, filled by
+    /// <paramref name="run"/>; it is disposed if the warp fails and passes to the caller otherwise.
+    /// </summary>
+    public static BraretorImageBuffer Into(BraretorImageBuffer source, System.Drawing.Size output, BraretorOperationContext context, Action<BraretorImageBuffer> run)
+    {
+        var target = context.Allocate(output.Width, output.Height);
+        target.Metadata = source.Metadata;
+        try
+        {
+            run(target);
+            return target;
+        }
+        catch
+        {
+            target.Dispose();
+            throw;
+        }
+    }
+
     private static void Run(
         BraretorImageBuffer source,
         BraretorImageBuffer target,
