@@ -4,14 +4,18 @@ using Microsoft.AspNetCore.Components.Rendering;
 namespace Bit.Fabric.Client.Core.Components.Pages.Identity.Components;
 
 /// <summary>
-/// The product's mark as shown on the sign-in form and in the films.
+/// The product's mark as shown on the sign-in form.
 /// </summary>
 public class SignInLogo : ComponentBase
 {
-    public static RenderFragment Fragment { get; } = builder =>
+    /// <summary>A sign-in provider's mark (google, apple, github, ...), as the films' sign-in scenes draw it.</summary>
+    public static RenderFragment<string> Fragment { get; } = brand => builder =>
     {
-        builder.OpenComponent<SignInLogo>(0);
-        builder.CloseComponent();
+        builder.OpenElement(0, "b");
+        builder.AddAttribute(1, "class", "app-signin-brand is-" + brand);
+        builder.AddAttribute(2, "title", brand);
+        builder.AddContent(3, char.ToUpperInvariant(brand[0]));
+        builder.CloseElement();
     };
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
