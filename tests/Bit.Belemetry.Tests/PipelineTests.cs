@@ -44,6 +44,28 @@ public class PipelineTests
     }
 
     [Fact]
+    public async Task A_send_that_keeps_failing_is_kept_and_sent_by_a_later_retry()
+    {
+        var folder = Directory.CreateTempSubdirectory("belemetry-store").FullName;
+        await using var app = await Harness.StartAsync((o, url) =>
+        {
+            o.Persistence.Enabled = true;
+            o.Persistence.Directory = folder;
+            o.Persistence.RetryInterval = TimeSpan.FromMilliseconds(200);
+            o.AddOtlpExporter(url, e => { e.Protocol = BelemetryOtlpProtocol.HttpJson; e.Signals = BelemetrySignals.Logs; });
+        });
+        await app.FailNextAsync(3);
+        app.Logger.LogError("kept error");
+        for (var i = 0; i < 160 && Directory.GetFiles(folder).Length == 0; i++) await Task.Delay(50);
+        Assert.NotEmpty(Directory.GetFiles(folder));
+
+        var requests = await app.ReceivedAsync("otlp-logs", timeoutMs: 20000);
+        Assert.Contains("kept error", string.Join("", requests.Select(r => r.GetProperty("text").GetString())));
+        for (var i = 0; i < 40 && Directory.GetFiles(folder).Length > 0; i++) await Task.Delay(50);
+        Assert.Empty(Directory.GetFiles(folder));
+    }
+
+    [Fact]
     public void Sampling_is_deterministic_per_trace_and_session()
     {
         var trace = ActivityTraceId.CreateRandom();
