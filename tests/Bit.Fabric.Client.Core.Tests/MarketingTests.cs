@@ -1,0 +1,119 @@
+using System.Net;
+using Bit.Brouter;
+using Bit.Fabric.Client.Core.Infrastructure.Services;
+using Bit.Fabric.Shared.Infrastructure.Services.Contracts;
+using Bit.Fabric.Client.Core.Components;
+using Bit.Fabric.Client.Core.Components.Pages.Home;
+using Bit.Fabric.Client.Core.Components.Pages.Home.Parts;
+using Microsoft.AspNetCore.Components;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace Bit.Fabric.Client.Core.Tests;
+
+public class MarketingTests : BunitContext
+{
+    public MarketingTests()
+    {
+        JSInterop.Mode = JSRuntimeMode.Loose;
+    }
+
+    [Fact]
+    public void CostCalculatorAddsTheLinesSwitchedOn()
+    {
+        Services.AddLocalization();
+        var calculator = Render<AppHomeCostCalculator>();
+        string Total() => calculator.Find(".ahc-total-number").TextContent;
+        void Switch(string line) => calculator.Find($"button[role=switch][aria-label='{line}']").Click();
+
+        Assert.Equal("€11", Total());
+        Switch("OpenAI");
+        Assert.Equal("€8", Total());
+        Switch(calculator.FindAll(".ahc-tile strong")[^1].TextContent); // app stores, off at the start
+        Assert.Equal("€16", Total());
+    }
+
+    [Theory]
+    [InlineData("/pricing", typeof(PricingPage))]
+    [InlineData("/fa-IR/for/codex", typeof(Components.Pages.Home.For.ForPage))]
+    [InlineData("/fa-IR/cost.md", null)]
+    [InlineData("/a/b/c", null)]
+    public void EachAddressFindsItsPageWithOrWithoutCulture(string address, Type? page)
+    {
+        Services.GetRequiredService<NavigationManager>().NavigateTo(address);
+
+        var router = Render<Brouter.Brouter>(p => p
+            .Add(r => r.AppAssembly, typeof(AppRoutes).Assembly)
+            .Add(r => r.Found, route => builder => builder.AddContent(0, route.PageType.Name))
+            .Add(r => r.NotFound, location => builder => builder.AddContent(0, "not found")));
+
+        Assert.Equal(page?.Name ?? "not found", router.Markup);
+    }
+}
+
+/// <summary>The app's services as the start registers them (they hold AuthManager, disposed only asynchronously).</summary>
+public class AppTests : BunitContext, IAsyncLifetime
+{
+    private readonly List<string> calls = [];
+
+    public AppTests()
+    {
+        JSInterop.Mode = JSRuntimeMode.Loose;
+        Services.AddClientCoreProjectServices(new ConfigurationBuilder().Build());
+        Services.AddSingleton(new HttpClient(new Server(calls)) { BaseAddress = new Uri("http://127.0.0.1:5100/") });
+        Services.AddSingleton<IStorageService>(new MemoryStorage());
+    }
+
+    [Fact]
+    public async Task SignInAndSignOut()
+    {
+        var auth = Services.GetRequiredService<AuthManager>();
+
+        Assert.False(await auth.SignIn(new() { UserName = "test@example.com", Password = "Test-1234", RememberMe = true }, default));
+        Assert.Equal("test@example.com", (await auth.GetAuthenticationStateAsync()).User.FindFirst("email")?.Value);
+
+        await auth.SignOut(default);
+        Assert.False((await auth.GetAuthenticationStateAsync()).User.Identity?.IsAuthenticated);
+        Assert.Equal(["/api/v1/Identity/SignIn", "/api/v1/User/SignOut"], calls);
+    }
+
+    [Fact]
+    public void AnUnknownAddressShowsTheNotFoundPage()
+    {
+        Services.GetRequiredService<NavigationManager>().NavigateTo("/a/b/c");
+
+        var routes = Render<AppRoutes>();
+
+        Assert.Contains("404", routes.Find("h1").TextContent);
+    }
+
+    public Task InitializeAsync() => Task.CompletedTask;
+
+    Task IAsyncLifetime.DisposeAsync() => DisposeAsync().AsTask();
+
+    /// <summary>Signs in anyone with a token for test@example.com; answers every other call with no content.</summary>
+    private sealed class Server(List<string> calls) : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            calls.Add(request.RequestUri!.AbsolutePath);
+            var payload = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes($$"""{"nameid":"{{Guid.NewGuid()}}","email":"test@example.com","exp":{{DateTimeOffset.UtcNow.AddHours(1).ToUnixTimeSeconds()}}}""")).TrimEnd('=');
+            return Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK)
+            {
+                Content = new StringContent(request.RequestUri.AbsolutePath.EndsWith("SignIn") ? $$"""{"accessToken":"e30.{{payload}}.x","refreshToken":"r"}""" : "")
+            });
+        }
+    }
+}
+
+public class WindowsSettingsTests
+{
+    [Fact]
+    public void WindowsSettingsAreValidatedWithTheCoreOnes()
+    {
+        var validator = new Bit.Fabric.Client.Windows.ClientWindowsSettingsValidator();
+
+        Assert.True(validator.Validate(null, new() { WindowsDownloadUrl = "https://example.com/app.msix" }).Succeeded);
+        Assert.True(validator.Validate(null, new() { WindowsDownloadUrl = "not an address" }).Failed);
+    }
+}
