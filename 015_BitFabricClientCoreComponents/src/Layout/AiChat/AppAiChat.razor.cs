@@ -127,8 +127,9 @@ public partial class AppAiChat : AppComponentBase, IAppAiChat
 
     private void HandleTurnCompleted(BitAiMessage reply)
     {
+        // A reply that ends after the chat was cleared belongs to a conversation no longer shown: not kept.
         var conversation = observed?.Conversation;
-        if (conversation is null) return;
+        if (conversation is null || ReferenceEquals(conversation, this.conversation) is false) return;
 
         var json = BitAiConversationSerializer.ToJson(BitAiConversationSerializer.ToSnapshot(conversation));
         _ = InvokeAsync(async () => await storageService.SetItem(StorageKey, json));
