@@ -23,6 +23,8 @@ if (builder.Configuration["Belemetry:Receivers"] is { Length: > 0 } receivers)
     builder.Services.Configure<Bit.Belemetry.BelemetryOptions>(o =>
     {
         o.Server.CollectDotnetTelemetry = true;
+        // A send that fails is kept on disk and retried.
+        o.Server.Features |= Bit.Belemetry.BelemetryFeatures.Persistence;
         o.AddOtlpExporter(receivers, e => e.Protocol = Bit.Belemetry.BelemetryOtlpProtocol.HttpJson);
         o.AzureMonitorExporters.Add(new() { ConnectionString = $"InstrumentationKey=00000000-0000-0000-0000-000000000001;IngestionEndpoint={receivers}/" });
         o.AddSentryExporter(receivers.Replace("http://", "http://publickey@") + "/1");
