@@ -96,11 +96,11 @@ public class ChatComponentTests : BunitContext
         var chat = Render<BitAiChat>();
         chat.Find("textarea").Input("Tell me");
         chat.Find(".bit-aipri-snd").Click();
-        chat.WaitForAssertion(() => Assert.NotEmpty(chat.FindAll(".bit-aicms-ast button[aria-label=Copy]")));
+        chat.WaitForAssertion(() => Assert.NotEmpty(chat.FindAll(".bit-aicms-ast button[aria-label=Regenerate]")));
 
         chat.Find(".bit-aicms-ast button[aria-label=Copy]").Click();
 
-        var copied = JSInterop.Invocations["BitBlazorUI.AiCopyButton.copy"].Single();
-        Assert.Equal("Use **this**:\n\n- one\n", copied.Arguments[0]);
+        chat.WaitForAssertion(() =>
+            Assert.Equal("Use **this**:\n\n- one\n", Assert.Single(JSInterop.Invocations["BitBlazorUI.AiCopyButton.copy"]).Arguments[0]));
     }
 }

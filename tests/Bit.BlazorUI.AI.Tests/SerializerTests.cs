@@ -37,4 +37,20 @@ public class SerializerTests
         Assert.Null(BitAiWireSerializer.Deserialize("""{"type":"from.the.future"}"""));
         Assert.Throws<JsonException>(() => BitAiWireSerializer.Deserialize("""{"delta":"no type"}"""));
     }
+
+    [Fact]
+    public async Task A_file_attached_to_a_prompt_is_sent_with_its_bytes()
+    {
+        byte[] bytes = [1, 2, 3, 250];
+        var file = new BitAiAttachment("a1", "data.bin") { ContentFactory = _ => ValueTask.FromResult<Stream>(new MemoryStream(bytes)) };
+        var transport = new ScriptedTransport().Reply("Got it");
+        await using var session = new BitAiChatSession(transport, null, new BitAiChatSessionOptions { Pacing = null! });
+        await session.SubmitAsync("Read this", [file]);
+
+        var request = BitAiWireSerializer.SerializeRequestToElement(await BitAiWireSerializer.ToSnapshotAsync(transport.Requests.Single()));
+
+        var sent = request.GetProperty("messages")[0].GetProperty("attachments")[0];
+        Assert.Equal("data.bin", sent.GetProperty("name").GetString());
+        Assert.Equal(bytes, sent.GetProperty("data").GetBytesFromBase64());
+    }
 }
