@@ -37,7 +37,7 @@ public class BitResourceTimeline : BitComponentBase
         _config = Config;
         if (Config is null) return;
 
-        if (first || ViewEnd <= ViewStart) SetView(TimeSpan.FromDays(7), TheOptions.AutoScrollToNow ? DateTimeOffset.UtcNow : Config.EndDate);
+        if (first || ViewEnd <= ViewStart) SetView(TimeSpan.FromDays(1), TheOptions.AutoScrollToNow ? DateTimeOffset.UtcNow : Config.EndDate);
         _loaded = [];
         await ViewChangedAsync();
     }

@@ -14,7 +14,7 @@ public static partial class ProjectScanner
     public static readonly ProjectScanKind[] Kinds = [ProjectScanKind.Performance, ProjectScanKind.Security, ProjectScanKind.Seo, ProjectScanKind.Accessibility, ProjectScanKind.DomainAndCertificate];
 
     public static IEnumerable<ProjectScanDto> Latest(ProjectState state)
-        => state.Scans.GroupBy(s => s.Kind).Select(g => g.MaxBy(s => s.RequestedAt)!);
+        => state.Scans.Where(s => s.FinishedAt is not null).GroupBy(s => s.Kind).Select(g => g.MaxBy(s => s.RequestedAt)!);
 
     public static ProjectScanDto[] Run(ProjectMonitor.Fetched page, ProjectScanTrigger trigger, DateTimeOffset requestedAt, int slowMs)
         => [.. Kinds.Select(kind => Scan(kind, page, trigger, requestedAt, slowMs))];
@@ -38,7 +38,7 @@ public static partial class ProjectScanner
         {
             case ProjectScanKind.Performance:
                 scan.Score = Math.Clamp(100 - (page.Ms - 200) * 100 / 4800, 0, 100);
-                if (page.Ms > slowMs) Find("SlowHomePage", ScanFindingSeverity.Major, path);
+                if (page.Ms > slowMs) Find("SlowHomePage", ScanFindingSeverity.Important, path);
                 scan.Pages = [new() { Path = path, Device = ProjectScanDevice.Desktop, Score = scan.Score }];
                 break;
             case ProjectScanKind.Security:
@@ -46,32 +46,32 @@ public static partial class ProjectScanner
                     ? ["Content-Security-Policy", "Strict-Transport-Security", "X-Content-Type-Options", "X-Frame-Options", "Referrer-Policy"]
                     : ["Content-Security-Policy", "X-Content-Type-Options", "X-Frame-Options", "Referrer-Policy"];
                 foreach (var header in headers.Where(h => page.Headers.ContainsKey(h) is false))
-                    Find("Missing" + header.Replace("-", ""), header is "Content-Security-Policy" or "Strict-Transport-Security" ? ScanFindingSeverity.Major : ScanFindingSeverity.Improvement, header);
+                    Find("Missing" + header.Replace("-", ""), header is "Content-Security-Policy" or "Strict-Transport-Security" ? ScanFindingSeverity.Important : ScanFindingSeverity.Improvement, header);
                 scan.Score = 100 * (headers.Length - findings.Count) / headers.Length;
                 scan.Grade = scan.Score switch { 100 => "A", >= 75 => "B", >= 50 => "C", >= 25 => "D", _ => "F" };
                 break;
             case ProjectScanKind.Seo:
-                if (ProjectMonitor.TitleOf(html) is null) Find("MissingTitle", ScanFindingSeverity.Major, path);
+                if (ProjectMonitor.TitleOf(html) is null) Find("MissingTitle", ScanFindingSeverity.Important, path);
                 if (Regex.IsMatch(html, """<meta[^>]+name=["']description["']""", RegexOptions.IgnoreCase) is false) Find("MissingMetaDescription", ScanFindingSeverity.Improvement, path);
                 if (HtmlLangRegex().IsMatch(html) is false) Find("MissingHtmlLang", ScanFindingSeverity.Improvement, path);
                 if (Regex.IsMatch(html, "<h1[\\s>]", RegexOptions.IgnoreCase) is false) Find("MissingH1", ScanFindingSeverity.Improvement, path);
                 scan.Score = 100 - 25 * findings.Count;
                 break;
             case ProjectScanKind.Accessibility:
-                if (HtmlLangRegex().IsMatch(html) is false) Find("MissingHtmlLang", ScanFindingSeverity.Major, path);
+                if (HtmlLangRegex().IsMatch(html) is false) Find("MissingHtmlLang", ScanFindingSeverity.Important, path);
                 var images = Regex.Matches(html, "<img\\b[^>]*>", RegexOptions.IgnoreCase).Select(m => m.Value).Where(img => Regex.IsMatch(img, "\\balt=", RegexOptions.IgnoreCase) is false).ToArray();
-                if (images.Length > 0) Find("ImageWithoutAlt", ScanFindingSeverity.Major, [.. images.Take(5)]);
+                if (images.Length > 0) Find("ImageWithoutAlt", ScanFindingSeverity.Important, [.. images.Take(5)]);
                 scan.Score = Math.Max(0, 100 - (findings.Any(f => f.Key == "MissingHtmlLang") ? 30 : 0) - Math.Min(70, 10 * images.Length));
                 break;
             default:
-                if (page.Address.Scheme != "https") Find("NoHttps", ScanFindingSeverity.Critical, page.Address.GetLeftPart(UriPartial.Authority));
+                if (page.Address.Scheme != "https") Find("NoHttps", ScanFindingSeverity.Urgent, page.Address.GetLeftPart(UriPartial.Authority));
                 scan.Score = findings.Count == 0 ? 100 : 0;
                 break;
         }
 
         scan.Findings = [.. findings];
-        scan.UrgentCount = findings.Count(f => f.Severity >= ScanFindingSeverity.Urgent);
-        scan.ImportantCount = findings.Count(f => f.Severity is ScanFindingSeverity.Important or ScanFindingSeverity.Major);
+        scan.UrgentCount = findings.Count(f => f.Severity is ScanFindingSeverity.Urgent);
+        scan.ImportantCount = findings.Count(f => f.Severity is ScanFindingSeverity.Important);
         scan.ImprovementCount = findings.Count(f => f.Severity is ScanFindingSeverity.Improvement);
         scan.Outcome = ProjectScanOutcome.Success;
         scan.Verdict = scan.Score >= 90 && scan.UrgentCount == 0 ? ProjectScanVerdict.Healthy

@@ -46,7 +46,7 @@ public static class ProjectViews
                 return ms.Length == 0 ? 0 : (int)ms.Average();
             })],
             Last30Days = [.. Enumerable.Range(0, 30).Select(i => DayOf(state, periods, now, DateOnly.FromDateTime(now.UtcDateTime).AddDays(i - 29)))],
-            OngoingIncident = ongoing?.Dto,
+            OngoingIncident = ongoing?.Dto.Title,
             OngoingIncidentSince = ongoing?.Dto.StartedAt,
             Scans = [.. ProjectScanner.Latest(state).Select(Summary)],
             Locations = p.Locations,
@@ -146,6 +146,8 @@ public static class ProjectViews
         {
             var end = start.AddMinutes(step);
             var rounds = state.Rounds.Where(r => r.At >= start && r.At < end).ToArray();
+            // Spans without a check (before the project was watched, or while the stand-in was down) have no bar.
+            if (rounds.Length == 0) continue;
             var ms = rounds.Where(r => r.DurationMs is not null).Select(r => r.DurationMs!.Value).ToArray();
             points.Add(new()
             {

@@ -122,10 +122,10 @@ public class DisplayTests : BunitContext
             {
                 asked = window;
                 return Task.FromResult<IReadOnlyList<BitResourceTimelineAllocation>>(
-                    [new() { Id = "x", ResourceId = "b", StartTime = end.AddDays(-7).AddHours(42), EndTime = end.AddDays(-7).AddHours(84) }]);
+                    [new() { Id = "x", ResourceId = "b", StartTime = end.AddDays(-1).AddHours(6), EndTime = end.AddDays(-1).AddHours(12) }]);
             }));
 
-        Assert.Equal(end.AddDays(-7), asked!.Start);
+        Assert.Equal(end.AddDays(-1), asked!.Start);
         var bar = cut.Find("[data-resource=b] [data-allocation=x]");
         Assert.StartsWith("left:25%;width:max(25%,", bar.GetAttribute("style"));
         Assert.Empty(cut.FindAll("[data-resource=a] .bit-rtl-bar"));

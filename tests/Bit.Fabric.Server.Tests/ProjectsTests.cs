@@ -19,8 +19,9 @@ public class ProjectsTests(ServerFixture server) : IClassFixture<ServerFixture>
 
         client = await server.TeamClient();
         var projects = Api<IProjectsController>(client);
-        foreach (var bad in new[] { "", "ftp://127.0.0.1/", "http://app.example/", "http://127.0.0.1:1/" })
+        foreach (var bad in new[] { "", "ftp://127.0.0.1/", "http://app.example/" })
             await Assert.ThrowsAsync<KnownException>(() => projects.ProbeAddress(new() { Address = bad }, default));
+        Assert.Equal(AddressProbeOutcome.NoAnswer, (await projects.ProbeAddress(new() { Address = "http://127.0.0.1:1/" }, default)).Outcome);
 
         var probe = await projects.ProbeAddress(new() { Address = server.WatchedAddress }, default);
         Assert.Equal((AddressProbeOutcome.Found, "Watched & Co", false), (probe.Outcome, probe.AppTitle, probe.IsAlreadyAdded));
@@ -53,7 +54,7 @@ public class ProjectsTests(ServerFixture server) : IClassFixture<ServerFixture>
         var scansApi = Api<IProjectScansController>(client);
         var incidentsApi = Api<IProjectIncidentsController>(client);
 
-        var scans = await scansApi.RunNow(new() { ProjectId = project.Id }, default);
+        var scans = await Finished(scansApi, project.Id, await scansApi.RunNow(new() { ProjectId = project.Id }, default));
         var seo = Assert.Single(scans.Latest, s => s.Kind == ProjectScanKind.Seo);
         Assert.Equal((ProjectScanOutcome.Success, 50), (seo.Outcome, seo.Score));
         Assert.Equal(["MissingMetaDescription", "MissingH1"], seo.Findings.Select(f => f.Key));
@@ -64,13 +65,13 @@ public class ProjectsTests(ServerFixture server) : IClassFixture<ServerFixture>
         Assert.True((await scansApi.GetScan(seo.Id, default)).Findings[0].IsReportedWrong);
 
         server.WatchedStatus = HttpStatusCode.InternalServerError;
-        scans = await scansApi.RunNow(new() { ProjectId = project.Id }, default);
+        scans = await Finished(scansApi, project.Id, await scansApi.RunNow(new() { ProjectId = project.Id }, default));
         Assert.All(scans.Latest, s => Assert.Equal(ProjectScanOutcome.Unreachable, s.Outcome));
 
         var incident = Assert.Single(await incidentsApi.GetIncidents(project.Id, default));
         Assert.Equal((ProjectHealth.Down, (DateTimeOffset?)null), (incident.Impact, incident.EndedAt));
         Assert.True(Assert.Single(incident.Alerts).Succeeded);
-        Assert.Equal(incident.Id, (await Api<IProjectsController>(client).GetCurrentTenantProjects(default)).Single().OngoingIncident?.Id);
+        Assert.Equal(incident.Title, (await Api<IProjectsController>(client).GetCurrentTenantProjects(default)).Single().OngoingIncident);
 
         var acknowledged = await incidentsApi.Acknowledge(incident.Id, default);
         Assert.NotNull(acknowledged.AcknowledgedAt);
@@ -85,5 +86,17 @@ public class ProjectsTests(ServerFixture server) : IClassFixture<ServerFixture>
         Assert.Equal(ProjectHealth.Down, Assert.Single(past.Periods).Health);
         var performance = await Api<IProjectsController>(client).GetPerformance(new() { ProjectId = project.Id, From = DateTimeOffset.UtcNow.AddHours(-1), To = DateTimeOffset.UtcNow.AddMinutes(1), StepMinutes = 61 }, default);
         Assert.Equal((3, 1), (performance.Series.Single().Points.Sum(p => p.Count), performance.Series.Single().Points.Sum(p => p.Failed)));
+    }
+
+    /// <summary>A run answers with its scans pending, as the scans page polls them.</summary>
+    private static async Task<ProjectScansDto> Finished(IProjectScansController scansApi, Guid projectId, ProjectScansDto scans)
+    {
+        Assert.Equal(ProjectScanner.Kinds.Length, scans.Pending.Length);
+        while (scans.Pending.Length > 0)
+        {
+            await Task.Delay(50);
+            scans = await scansApi.GetScans(projectId, default);
+        }
+        return scans;
     }
 }

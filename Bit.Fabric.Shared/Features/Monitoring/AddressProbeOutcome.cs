@@ -4,4 +4,5 @@ public enum AddressProbeOutcome
 {
     Found,
     NotABitApp,
+    NoAnswer,
 }

@@ -3,7 +3,6 @@ namespace Bit.Fabric.Shared.Features.Monitoring;
 public enum ProjectScanOutcome
 {
     Success,
-    Done,
     Failed,
     Unreachable,
 }

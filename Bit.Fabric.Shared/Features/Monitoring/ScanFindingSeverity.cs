@@ -2,9 +2,7 @@ namespace Bit.Fabric.Shared.Features.Monitoring;
 
 public enum ScanFindingSeverity
 {
-    Improvement,
-    Important,
-    Major,
     Urgent,
-    Critical,
+    Important,
+    Improvement,
 }

@@ -50,26 +50,34 @@ public class ProjectScansController : AppControllerBase, IProjectScansController
     }
 
     [HttpPost]
-    public async Task<ProjectScansDto> RunNow(ProjectScanRequestDto request, CancellationToken cancellationToken)
+    public Task<ProjectScansDto> RunNow(ProjectScanRequestDto request, CancellationToken cancellationToken)
     {
+        var requestedAt = DateTimeOffset.UtcNow;
+        var queued = ProjectScanner.Kinds.Select(kind => new ProjectScanDto { Id = Guid.NewGuid(), Kind = kind, Trigger = ProjectScanTrigger.Manual, RequestedAt = requestedAt }).ToArray();
         ProjectState project;
         lock (Store)
         {
             project = ProjectOf(request.ProjectId);
             if (CanRunAgainAt(project) is { } at && at > DateTimeOffset.UtcNow)
                 throw new ConflictException($"The scans ran a moment ago; run them again after {at:t} UTC.");
+            project.Scans.AddRange(queued);
         }
 
-        var requestedAt = DateTimeOffset.UtcNow;
-        var page = await Monitor.Fetch(new Uri(project.Project.Address!), cancellationToken);
-        await Monitor.Record(project, page, cancellationToken);
-        var scans = ProjectScanner.Run(page, ProjectScanTrigger.Manual, requestedAt, Configuration.GetValue("Monitoring:SlowMs", 2000));
-
-        lock (Store)
+        // The scans run after the answer: the app shows them as pending and polls until they are done.
+        var (store, monitor, slowMs) = (Store, Monitor, Configuration.GetValue("Monitoring:SlowMs", 2000));
+        _ = Task.Run(async () =>
         {
-            project.Scans.AddRange(scans);
-            return ScansOf(project);
-        }
+            var page = await monitor.Fetch(new Uri(project.Project.Address!), CancellationToken.None);
+            await monitor.Record(project, page, CancellationToken.None);
+            var scans = ProjectScanner.Run(page, ProjectScanTrigger.Manual, requestedAt, slowMs);
+            lock (store)
+            {
+                project.Scans.RemoveAll(queued.Contains);
+                project.Scans.AddRange(scans);
+            }
+        });
+
+        lock (Store) return Task.FromResult(ScansOf(project));
     }
 
     [HttpGet]
@@ -108,6 +116,7 @@ public class ProjectScansController : AppControllerBase, IProjectScansController
         Address = project.Project.Address,
         CanRunAgainAt = CanRunAgainAt(project),
         Latest = [.. ProjectScanner.Latest(project)],
+        Pending = [.. project.Scans.Where(s => s.FinishedAt is null)],
         Settings = project.ScanSettings,
     };
 }

@@ -35,15 +35,12 @@ public class ProjectsController : AppControllerBase, IProjectsController
     {
         var address = ProjectMonitor.ParseAddress(request.Address);
         var page = await Monitor.Fetch(address, cancellationToken);
-        if (page.Error is not null)
-            throw new KnownException($"Nothing answered at {address}: {page.Error}");
-
         lock (Store)
         {
             return new()
             {
                 // A Blazor app loads the framework's script from _framework/.
-                Outcome = page.IsSuccess && page.Html.Contains("_framework/blazor", StringComparison.OrdinalIgnoreCase) ? AddressProbeOutcome.Found : AddressProbeOutcome.NotABitApp,
+                Outcome = page.Error is not null ? AddressProbeOutcome.NoAnswer : page.IsSuccess && page.Html.Contains("_framework/blazor", StringComparison.OrdinalIgnoreCase) ? AddressProbeOutcome.Found : AddressProbeOutcome.NotABitApp,
                 Address = address.ToString(),
                 ServerAddress = address.GetLeftPart(UriPartial.Authority) + "/",
                 AppTitle = ProjectMonitor.TitleOf(page.Html),

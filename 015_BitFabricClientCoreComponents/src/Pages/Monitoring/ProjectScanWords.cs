@@ -41,22 +41,22 @@ public static class ProjectScanWords
 
     public static string SeverityName(IStringLocalizer localizer, ScanFindingSeverity severity) => localizer[severity switch
     {
-        ScanFindingSeverity.Critical => "MonitoringScanUrgent",
-        ScanFindingSeverity.Major => "MonitoringScanImportant",
+        ScanFindingSeverity.Urgent => "MonitoringScanUrgent",
+        ScanFindingSeverity.Important => "MonitoringScanImportant",
         _ => "MonitoringScanImprovement"
     }];
 
     public static BitColor SeverityColor(ScanFindingSeverity severity) => severity switch
     {
-        ScanFindingSeverity.Critical => BitColor.Error,
-        ScanFindingSeverity.Major => BitColor.Warning,
+        ScanFindingSeverity.Urgent => BitColor.Error,
+        ScanFindingSeverity.Important => BitColor.Warning,
         _ => BitColor.Info
     };
 
     public static string SeverityIcon(ScanFindingSeverity severity) => severity switch
     {
-        ScanFindingSeverity.Critical => "StatusErrorFull",
-        ScanFindingSeverity.Major => "WarningSolid",
+        ScanFindingSeverity.Urgent => "StatusErrorFull",
+        ScanFindingSeverity.Important => "WarningSolid",
         _ => "Lightbulb"
     };
 

@@ -213,7 +213,7 @@ public partial class ProjectScans : AppComponentBase
     /// AvailableKinds, so the list and the combined prompt read most urgent first.
     /// </summary>
     private IEnumerable<(ProjectScanKind Kind, ProjectScanFindingDto Finding)> AllFindings() => (scans?.Latest ?? [])
-        .Where(scan => scan.Outcome == ProjectScanOutcome.Done)
+        .Where(scan => scan.Outcome == ProjectScanOutcome.Success)
         .SelectMany(scan => scan.Findings.Select(finding => (scan.Kind, finding)))
         .OrderBy(item => item.finding.Severity)
         .ThenBy(item => Array.IndexOf(ScanFindings.AvailableKinds, item.Kind));

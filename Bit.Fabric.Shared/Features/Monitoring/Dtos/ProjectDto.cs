@@ -43,7 +43,8 @@ public class ProjectDto
 
     public ProjectDayDto[] Last30Days { get; set; } = [];
 
-    public ProjectIncidentDto? OngoingIncident { get; set; }
+    /// <summary>The title of the incident going on now.</summary>
+    public string? OngoingIncident { get; set; }
 
     public DateTimeOffset? OngoingIncidentSince { get; set; }
 
