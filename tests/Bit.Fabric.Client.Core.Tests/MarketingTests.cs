@@ -6,6 +6,7 @@ using Bit.Fabric.Client.Core.Components;
 using Bit.Fabric.Client.Core.Components.Pages.Home;
 using Bit.Fabric.Client.Core.Components.Pages.Home.Parts;
 using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Authorization;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -85,6 +86,30 @@ public class AppTests : BunitContext, IAsyncLifetime
         var routes = Render<AppRoutes>();
 
         Assert.Contains("404", routes.Find("h1").TextContent);
+    }
+
+    [Fact]
+    public async Task ProfilePictureIsEditedInTheEditorAndUploaded()
+    {
+        Services.AddAuthorizationCore().AddSingleton<Microsoft.AspNetCore.Authorization.IAuthorizationService, Microsoft.AspNetCore.Authorization.DefaultAuthorizationService>();
+        await Services.GetRequiredService<AuthManager>().SignIn(new() { UserName = "test@example.com", Password = "Test-1234", RememberMe = true }, default);
+        var page = Render<CascadingAuthenticationState>(p => p.AddChildContent(b =>
+        {
+            b.OpenComponent<Bit.BlazorUI.BitModalContainer>(0);
+            b.CloseComponent();
+            b.OpenComponent<Components.Pages.Settings.SettingsPage>(1);
+            b.AddComponentParameter(2, "Section", PageUrls.SettingsSections.Profile);
+            b.CloseComponent();
+        }));
+
+        _ = page.FindAll("button").First(b => b.TextContent.Contains("Change the picture")).ClickAsync(new());
+        page.WaitForAssertion(() => Assert.NotEmpty(page.FindAll(".bmg-dropzone")));   // no picture yet: the editor offers its drop zone
+        var rgba = Enumerable.Range(0, 8 * 6 * 4).Select(i => (byte)(i * 5)).ToArray();
+        await page.InvokeAsync(() => page.FindComponent<Bit.Braretor.BraretorEditor>().Instance.LoadImageAsync(Bit.Braretor.BraretorImageBuffer.FromBytes(8, 6, rgba)));
+        page.FindAll("button").First(b => b.TextContent == "Save").Click();
+
+        page.WaitForAssertion(() => Assert.EndsWith("/UserProfileImage?v=1", page.Find(".bit-prs img").GetAttribute("src")), TimeSpan.FromSeconds(10));
+        Assert.Matches("^/api/v1/Attachment/UploadAttachment/[0-9a-f-]{36}/UserProfileImage$", calls[^1]);
     }
 
     public Task InitializeAsync() => Task.CompletedTask;
