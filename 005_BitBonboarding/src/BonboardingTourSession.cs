@@ -332,7 +332,9 @@ internal sealed class BonboardingTourSession : IBonboardingTourSession, IBonboar
             return;
         }
 
-        _geometry = geometry;
+        // A measurement reported while this answer was on its way (the popover's, once rendered) is newer.
+        _geometry = _geometry is { } newer && newer.Sequence > geometry.Sequence ? newer : geometry;
+        geometry = _geometry;
 
         if (step.Target.IsNone || geometry.Found)
         {

@@ -15,24 +15,33 @@ internal sealed class FakeInterop : IBonboardingInterop
     public List<string> Activated { get; } = [];
     public bool IsAvailable => true;
 
-    public ValueTask<BonboardingStepGeometry> ActivateStepAsync(BonboardingStepActivation activation, CancellationToken cancellationToken = default)
+    /// <summary>Measured before the activation's own answer, as a popover rendered meanwhile is.</summary>
+    public BonboardingStepGeometry? ReportedFirst { get; set; }
+    private IBonboardingInteropCallbacks? _callbacks;
+
+    public async ValueTask<BonboardingStepGeometry> ActivateStepAsync(BonboardingStepActivation activation, CancellationToken cancellationToken = default)
     {
         Activated.Add(activation.Target.Selector ?? "none");
         var found = activation.Target.Kind != BonboardingTargetKind.None && !Missing.Contains(activation.Target.Selector!);
-        return ValueTask.FromResult(new BonboardingStepGeometry
+        if (ReportedFirst is { } first)
+        {
+            await _callbacks!.OnGeometryChangedAsync(first);
+            return first with { Popover = default, Sequence = first.Sequence - 1 };
+        }
+        return new BonboardingStepGeometry
         {
             Found = found,
             Target = found ? new BonboardingRect(100, 100, 50, 20) : default,
             Viewport = new BonboardingRect(0, 0, 1000, 800),
             Popover = new BonboardingSize(200, 100),
             TargetIssue = found ? null : "none"
-        });
+        };
     }
 
     public ValueTask<string?> GetStorageAsync(string key, CancellationToken cancellationToken = default) => ValueTask.FromResult(Storage.GetValueOrDefault(key));
     public ValueTask SetStorageAsync(string key, string value, CancellationToken cancellationToken = default) { Storage[key] = value; return default; }
     public ValueTask<BonboardingBrowserEnvironment> InitializeAsync(CancellationToken cancellationToken = default) => ValueTask.FromResult(BonboardingBrowserEnvironment.Unknown);
-    public ValueTask AttachAsync(string sessionId, IBonboardingInteropCallbacks callbacks, CancellationToken cancellationToken = default) => default;
+    public ValueTask AttachAsync(string sessionId, IBonboardingInteropCallbacks callbacks, CancellationToken cancellationToken = default) { _callbacks = callbacks; return default; }
     public ValueTask DetachAsync(string sessionId, CancellationToken cancellationToken = default) => default;
     public ValueTask DeactivateStepAsync(string sessionId, CancellationToken cancellationToken = default) => default;
     public ValueTask<BonboardingStepGeometry> MeasureAsync(string sessionId, CancellationToken cancellationToken = default) => ValueTask.FromResult(BonboardingStepGeometry.Missing);
@@ -180,6 +189,16 @@ public class TourSessionTests
 
         var failed = (await Service().StartOnceAsync(Tour(BonboardingMissingTargetBehavior.Fail, ".b"), new() { Force = true }))!;
         Assert.Equal(BonboardingTourEndReason.Failed, failed.EndReason);
+    }
+
+    [Fact]
+    public async Task A_measurement_reported_before_the_activations_answer_places_the_popover()
+    {
+        _interop.ReportedFirst = new BonboardingStepGeometry { Found = true, Target = new(10, 10, 5, 5), Viewport = new(0, 0, 1000, 800), Popover = new(200, 100), Sequence = 2 };
+
+        var session = (BonboardingTourSession)(await Service().StartOnceAsync(Tour(null, ".a")))!;
+
+        Assert.NotNull(session.Placement);
     }
 
     [Fact]
