@@ -139,6 +139,7 @@ public class AppHomeFilm : FilmComponentBase
         {
             __builder2.OpenElement(5, "figure");
             __builder2.AddAttribute(6, "class", "ah-film");
+            __builder2.AddMarkupContent(7, "<link rel=\"stylesheet\" href=\"_content/Bit.Fabric.Client.Films/film.css\">");
             __builder2.OpenElement(8, "div");
             __builder2.AddAttribute(9, "class", "ah-film-head");
             __builder2.OpenComponent<Bit.BlazorUI.BitText>(11);
