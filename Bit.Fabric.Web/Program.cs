@@ -42,6 +42,8 @@ if (!app.Environment.IsDevelopment())
 app.UseAppCulture();
 app.UseAntiforgery();
 app.MapStaticAssets();
+// The Markdown copies of the pages (/pricing.md, /cost.md, /cli.md) that the pages link in their head.
+app.MapAppMarkdown();
 app.MapRazorComponents<App>().AddInteractiveServerRenderMode();
 
 app.Run();
