@@ -21,7 +21,8 @@ public class BitDateRangePicker : BitComponentBase
     /// <summary>The moment a date (and time) entered in the picker's zone stands for.</summary>
     public DateTimeOffset? Parse(string? text)
     {
-        if (DateTime.TryParseExact(text, Format, CultureInfo.InvariantCulture, DateTimeStyles.None, out var local) is false) return null;
+        // The browser hands a datetime-local value on with its seconds.
+        if (DateTime.TryParseExact(text, [Format, Format + ":ss"], CultureInfo.InvariantCulture, DateTimeStyles.None, out var local) is false) return null;
 
         var zone = TimeZone ?? TimeZoneInfo.Local;
         return new DateTimeOffset(local, zone.GetUtcOffset(DateTime.SpecifyKind(local, DateTimeKind.Unspecified)));

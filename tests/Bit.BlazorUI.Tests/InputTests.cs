@@ -107,7 +107,7 @@ public class InputTests : BunitContext
         var cut = Render<BitDateRangePicker>(p => p.Add(c => c.ShowTimePicker, true).Add(c => c.TimeZone, zone)
                                                    .Add(c => c.ValueChanged, v => value = v));
         cut.FindAll("input")[0].Change("2026-03-01T10:00");
-        cut.FindAll("input")[1].Change("2026-03-02T12:30");
+        cut.FindAll("input")[1].Change("2026-03-02T12:30:00");
 
         Assert.Equal(new DateTimeOffset(2026, 3, 1, 8, 0, 0, TimeSpan.Zero), value!.StartDate);
         Assert.Equal(new DateTimeOffset(2026, 3, 2, 10, 30, 0, TimeSpan.Zero), value.EndDate);
