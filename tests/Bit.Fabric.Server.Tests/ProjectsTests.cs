@@ -3,6 +3,7 @@ using Bit.Fabric.Shared.Features.Diagnostic;
 using Bit.Fabric.Shared.Features.Monitoring;
 using Bit.Fabric.Shared.Features.Monitoring.Dtos;
 using Bit.Fabric.Shared.Infrastructure.Exceptions;
+using Bit.Fabric.Client.Core.Components.Pages.Monitoring;
 using static Bit.Fabric.Server.Tests.ServerFixture;
 
 namespace Bit.Fabric.Server.Tests;
@@ -57,6 +58,8 @@ public class ProjectsTests(ServerFixture server) : IClassFixture<ServerFixture>
         var scans = await Finished(scansApi, project.Id, await scansApi.RunNow(new() { ProjectId = project.Id }, default));
         var seo = Assert.Single(scans.Latest, s => s.Kind == ProjectScanKind.Seo);
         Assert.Equal((ProjectScanOutcome.Success, 50), (seo.Outcome, seo.Score));
+        // The scans page shows the score and tone of a finished scan.
+        Assert.Equal(("50", "tone-ok"), (ProjectScanWords.Value(null!, seo, DateTimeOffset.UtcNow), ProjectScanWords.Tone(seo.Outcome, ProjectScanVerdict.Healthy)));
         Assert.Equal(["MissingMetaDescription", "MissingH1"], seo.Findings.Select(f => f.Key));
         Assert.Contains("<img src=\"a.png\">", scans.Latest.Single(s => s.Kind == ProjectScanKind.Accessibility).Findings.Single().Where);
         Assert.Equal("F", scans.Latest.Single(s => s.Kind == ProjectScanKind.Security).Grade);
