@@ -63,7 +63,12 @@ public partial class MainLayout
         try
         {
             var user = (await task).User;
-            currentUser = user.IsAuthenticated() ? (await AuthManager.GetStoredActiveAccount(user)).user : null;
+            // When no profile was stored on this device, the one the access token names.
+            currentUser = user.IsAuthenticated() is false ? null
+                : (await AuthManager.GetStoredActiveAccount(user)).user
+                  ?? (Guid.TryParse(user.FindFirst("nameid")?.Value, out var id)
+                      ? new UserDto { Id = id, UserName = user.Identity?.Name, DisplayName = user.Identity?.Name, Email = user.GetEmail() }
+                      : null);
         }
         catch (Exception exp)
         {
