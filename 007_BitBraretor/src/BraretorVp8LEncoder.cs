@@ -697,7 +697,7 @@ internal static partial class BraretorVp8LEncoder
             _symbolCount = symbolCount;
             _firstSymbol = firstSymbol;
             _secondSymbol = secondSymbol;
-            _codes = CanonicalCodes(lengths);
+            _codes = BraretorVp8LHuffmanTable.CanonicalCodes(Array.ConvertAll(lengths, length => (int)length));
         }
 
         public static PrefixCode Build(int[] histogram, int maxLength)

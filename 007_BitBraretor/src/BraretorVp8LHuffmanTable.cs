@@ -71,22 +71,7 @@ internal sealed class BraretorVp8LHuffmanTable
             return null;
         }
 
-        Span<int> next = stackalloc int[16];
-        var code = 0;
-        for (var bits = 1; bits < 16; bits++)
-        {
-            code = (code + counts[bits - 1]) << 1;
-            next[bits] = code;
-        }
-
-        var codes = new int[lengths.Length];
-        for (var i = 0; i < lengths.Length; i++)
-        {
-            if (lengths[i] != 0)
-            {
-                codes[i] = Reverse(next[lengths[i]]++, lengths[i]);
-            }
-        }
+        var codes = CanonicalCodes(lengths);
 
         // The longest code under each root prefix sizes the second table hanging off it.
         var longest = new int[1 << rootBits];
@@ -146,6 +131,40 @@ internal sealed class BraretorVp8LHuffmanTable
         }
 
         return new BraretorVp8LHuffmanTable(entries, rootBits, -1);
+    }
+
+    /// <summary>
+    /// The canonical code of each symbol from the code lengths (shorter codes first, equal lengths
+    /// in symbol order), bit-reversed because the stream is read least significant bit first while
+    /// a prefix code starts at its first bit. The encoder writes the same codes.
+    /// </summary>
+    internal static int[] CanonicalCodes(ReadOnlySpan<int> lengths)
+    {
+        Span<int> counts = stackalloc int[16];
+        foreach (var length in lengths)
+        {
+            counts[length]++;
+        }
+
+        counts[0] = 0;
+        Span<int> next = stackalloc int[16];
+        var code = 0;
+        for (var bits = 1; bits < 16; bits++)
+        {
+            code = (code + counts[bits - 1]) << 1;
+            next[bits] = code;
+        }
+
+        var codes = new int[lengths.Length];
+        for (var i = 0; i < lengths.Length; i++)
+        {
+            if (lengths[i] != 0)
+            {
+                codes[i] = Reverse(next[lengths[i]]++, lengths[i]);
+            }
+        }
+
+        return codes;
     }
 
     private static int Reverse(int code, int length)
