@@ -174,13 +174,17 @@ public sealed class BraretorPngDecoder : IBraretorImageDecoder
     }
 
     /// <summary>Turns the pixels as the EXIF orientation says and records the result as upright.</summary>
-    internal static BraretorImageBuffer AutoOrient(BraretorImageBuffer image, BraretorDecodeOptions options, IBraretorPixelAllocator allocator)
+    internal static BraretorImageBuffer AutoOrient(BraretorImageBuffer image, BraretorDecodeOptions options, IBraretorPixelAllocator allocator, CancellationToken cancellationToken = default)
     {
         var orientation = image.Metadata.Orientation;
         if (!options.AutoOrient || orientation is BraretorOrientation.Normal or BraretorOrientation.Undefined) return image;
-        var oriented = new BraretorOrientationOperation(orientation).Apply(image, new BraretorOperationContext(allocator, BraretorImageLimits.Unrestricted));
+        var oriented = new BraretorOrientationOperation(orientation).Apply(
+            image,
+            new BraretorOperationContext(allocator, BraretorImageLimits.Unrestricted, cancellationToken, null, true, options.MaxDegreeOfParallelism));
         oriented.Metadata = image.Metadata.WithOrientation(BraretorOrientation.Normal);
-        image.Dispose();
+        // The operation may hand back the same buffer.
+        if (!ReferenceEquals(oriented, image))
+            image.Dispose();
         return oriented;
     }
 

@@ -109,26 +109,10 @@ public sealed class BraretorWebPDecoder : IBraretorImageDecoder
 
         try
         {
-            if (options.ReadMetadata)
-            {
-                var metadata = BraretorWebPContainer.ReadMetadata(data.Span, options.FileName)!;
-                image.Metadata = metadata;
-                if (options.AutoOrient && metadata.Orientation != default && metadata.Orientation != BraretorOrientation.Normal)
-                {
-                    var oriented = new BraretorOrientationOperation(metadata.Orientation).Apply(
-                        image,
-                        new BraretorOperationContext(allocator, options.Limits, cancellationToken, null, true, options.MaxDegreeOfParallelism));
-                    if (!ReferenceEquals(oriented, image))
-                        image.Dispose();
-
-                    image = oriented;
-                    image.Metadata = metadata.WithOrientation(BraretorOrientation.Normal);
-                }
-            }
-            else
-                image.Metadata = new BraretorImageMetadata(format: BraretorImageFormat.WebP, fileName: options.FileName);
-
-            return image;
+            image.Metadata = options.ReadMetadata
+                ? BraretorWebPContainer.ReadMetadata(data.Span, options.FileName)!
+                : new BraretorImageMetadata(format: BraretorImageFormat.WebP, fileName: options.FileName);
+            return BraretorPngDecoder.AutoOrient(image, options, allocator, cancellationToken);
         }
         catch
         {
