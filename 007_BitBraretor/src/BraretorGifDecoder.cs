@@ -106,6 +106,7 @@ public sealed class BraretorGifDecoder : IBraretorImageDecoder
             var length = data[position++];
             if (length == 0) return;
             position += length;
+            if (position > data.Length) throw new BraretorImageDecodeException("Truncated GIF sub-block.");
         }
     }
 

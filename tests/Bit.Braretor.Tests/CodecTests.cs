@@ -95,6 +95,15 @@ public class CodecTests
     }
 
     [Fact]
+    public async Task DamagedGifIsRejected()
+    {
+        var gif = BraretorGifEncoder.Encode(Gradient(16, 16)).Data;
+        var processor = new BraretorImageProcessor(BraretorImageCodecRegistry.CreateDefault());
+        // Cut inside the last sub-block of the image data.
+        await Assert.ThrowsAsync<BraretorImageDecodeException>(async () => await processor.DecodeAsync(gif[..^4]));
+    }
+
+    [Fact]
     public void IcoRoundTripKeepsPixels()
     {
         using var image = Gradient();
