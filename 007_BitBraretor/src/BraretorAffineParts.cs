@@ -67,4 +67,14 @@ internal readonly record struct BraretorAffineParts(float Scale, float Angle, bo
         var q = Vector2.Transform(new Vector2(rectangle.Right, rectangle.Bottom), m);
         return RectangleF.FromLTRB(MathF.Min(p.X, q.X), MathF.Min(p.Y, q.Y), MathF.Max(p.X, q.X), MathF.Max(p.Y, q.Y));
     }
+
+    /// <summary>The upright bounds of <paramref name="rectangle"/> under <paramref name="m"/>, for any matrix.</summary>
+    public static RectangleF MapBounds(RectangleF rectangle, Matrix3x2 m)
+    {
+        if (PreservesAxes(m)) return MapRectangle(rectangle, m);
+        // A rotated rectangle: bound all four corners.
+        var corners = new[] { new Vector2(rectangle.Left, rectangle.Top), new Vector2(rectangle.Right, rectangle.Top), new Vector2(rectangle.Right, rectangle.Bottom), new Vector2(rectangle.Left, rectangle.Bottom) }
+            .Select(p => Vector2.Transform(p, m));
+        return BraretorMaskRasterizer.BoundsOf(corners);
+    }
 }

@@ -43,7 +43,7 @@ public sealed class BraretorAffineTransformOperation : BraretorImageOperation, I
     private (Matrix3x2 Forward, Size Output) Resolve(Size input)
     {
         if (OutputSize is { } size) return (Matrix, size);
-        var bounds = BraretorAffineParts.MapRectangle(new RectangleF(0, 0, input.Width, input.Height), Matrix);
+        var bounds = BraretorAffineParts.MapBounds(new RectangleF(0, 0, input.Width, input.Height), Matrix);
         // Rounding absorbs float noise, so a quarter turn of 100×50 stays 50×100.
         var left = MathF.Floor(bounds.Left + 1e-3F);
         var top = MathF.Floor(bounds.Top + 1e-3F);

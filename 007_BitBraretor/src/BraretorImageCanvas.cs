@@ -73,14 +73,7 @@ public sealed class BraretorImageCanvas : IDisposable
         var toCanvas = Matrix3x2.CreateScale(destination.Width / image.Width, destination.Height / image.Height)
             * Matrix3x2.CreateTranslation(destination.X, destination.Y) * Transform;
         if (!Matrix3x2.Invert(toCanvas, out var inverse)) return;
-        var bounds = BraretorAffineParts.MapRectangle(new RectangleF(0, 0, image.Width, image.Height), toCanvas);
-        if (!BraretorAffineParts.PreservesAxes(toCanvas))
-        {
-            // A rotated image: bound all four corners.
-            var corners = new[] { new Vector2(0, 0), new Vector2(image.Width, 0), new Vector2(image.Width, image.Height), new Vector2(0, image.Height) }
-                .Select(p => Vector2.Transform(p, toCanvas)).ToArray();
-            bounds = BraretorMaskRasterizer.BoundsOf(corners);
-        }
+        var bounds = BraretorAffineParts.MapBounds(new RectangleF(0, 0, image.Width, image.Height), toCanvas);
 
         var area = Rectangle.FromLTRB((int)MathF.Floor(bounds.Left), (int)MathF.Floor(bounds.Top), (int)MathF.Ceiling(bounds.Right), (int)MathF.Ceiling(bounds.Bottom));
         area.Intersect(Buffer.Bounds);

@@ -39,6 +39,28 @@ public class OperationTests
     }
 
     [Fact]
+    public void RotationByThirtyDegreesKeepsTheWholeImage()
+    {
+        using var source = BraretorImageBuffer.Create(96, 64);
+        source.Fill(BraretorRgba32.White);
+        BraretorRgba32[] corners = [new(255, 0, 0), new(0, 255, 0), new(0, 0, 255), new(255, 255, 0)];
+        Point[] at = [new(0, 0), new(80, 0), new(80, 48), new(0, 48)];
+        for (var i = 0; i < 4; i++)
+            for (var y = 0; y < 16; y++)
+                for (var x = 0; x < 16; x++) source[at[i].X + x, at[i].Y + y] = corners[i];
+
+        var rotate = new BraretorRotateOperation(30);
+        using var turned = Run(source, rotate);
+        Assert.Equal(new Size(116, 104), turned.Size);
+        var forward = rotate.GetTransform(source.Size)!.Value;
+        for (var i = 0; i < 4; i++)
+        {
+            var centre = Vector2.Transform(new Vector2(at[i].X + 8, at[i].Y + 8), forward);
+            Assert.Equal(corners[i], turned[(int)centre.X, (int)centre.Y]);
+        }
+    }
+
+    [Fact]
     public void ColourOperationsChangeChannels()
     {
         using var source = BraretorImageBuffer.Create(2, 1);
