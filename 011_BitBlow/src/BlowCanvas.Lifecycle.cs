@@ -87,6 +87,11 @@ public partial class BlowCanvas
             }
             await InstallGuardsAsync();
             if (_needsMeasure) await MeasureNodesAsync();
+            if (_keepFocusInPane)
+            {
+                _keepFocusInPane = false;
+                await _interop!.KeepFocusAsync(_paneRef);
+            }
             if (_initialFitPending && _paneRect is { Width: > 0, Height: > 0 } && Nodes.All(n => !n.Measured.IsEmpty || n.Hidden))
             {
                 _initialFitPending = false;

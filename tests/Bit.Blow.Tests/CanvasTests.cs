@@ -84,4 +84,17 @@ public class CanvasTests
 
         Assert.Empty(canvas.FindAll(".bit-blow-node.selected"));
     }
+
+    [Fact]
+    public void Canvas_keeps_the_focus_in_the_pane_after_delete_removes_the_focused_node()
+    {
+        var nodes = new List<BlowNode> { new() { Id = "a", Selected = true }, new() { Id = "b", Position = new(0, 100) } };
+        var (context, canvas) = Render(nodes, []);
+        using var _ = context;
+
+        canvas.Find(".bit-blow").KeyDown(new KeyboardEventArgs { Key = "Delete" });
+
+        Assert.Equal(["b"], canvas.Instance.Nodes.Select(n => n.Id));
+        Assert.Single(context.JSInterop.Invocations, i => i.Identifier == "keepFocus");
+    }
 }
