@@ -9,6 +9,7 @@ public class BitToggle : BitComponentBase
     [Parameter] public BitColor? Color { get; set; }
     [Parameter] public bool? DefaultValue { get; set; }
     [Parameter] public string? Description { get; set; }
+    [Parameter] public RenderFragment? DescriptionTemplate { get; set; }
     [Parameter] public bool FullWidth { get; set; }
     [Parameter] public bool Inline { get; set; }
     [Parameter] public string? Label { get; set; }
@@ -22,6 +23,8 @@ public class BitToggle : BitComponentBase
     [Parameter] public EventCallback<bool> ValueChanged { get; set; }
 
     private bool IsLoading => Loading || _autoLoading;
+
+    private bool HasDescription => DescriptionTemplate is not null || Description.HasValue(true);
 
     protected override string RootElementClass => "bit-tgl";
 
@@ -76,7 +79,7 @@ public class BitToggle : BitComponentBase
         builder.AddAttribute(19, "aria-label", Label.HasValue(true) ? null : AriaLabel);
         builder.AddAttribute(20, "aria-readonly", ReadOnly ? "true" : null);
         builder.AddAttribute(21, "aria-busy", IsLoading ? "true" : null);
-        builder.AddAttribute(22, "aria-describedby", Description.HasValue(true) ? $"{_Id}-desc" : null);
+        builder.AddAttribute(22, "aria-describedby", HasDescription ? $"{_Id}-desc" : null);
         builder.AddAttribute(23, "disabled", Disabled);
         builder.AddAttribute(24, "onclick", EventCallback.Factory.Create(this, HandleOnClick));
         builder.AddMarkupContent(25, "<span class=\"bit-tgl-thm\"></span>");
@@ -88,12 +91,13 @@ public class BitToggle : BitComponentBase
             builder.AddContent(28, stateText);
             builder.CloseElement();
         }
-        if (Description.HasValue(true))
+        if (HasDescription)
         {
             builder.OpenElement(29, "div");
             builder.AddAttribute(30, "id", $"{_Id}-desc");
             builder.AddAttribute(31, "class", "bit-tgl-dsc");
-            builder.AddContent(32, Description);
+            if (DescriptionTemplate is not null) builder.AddContent(32, DescriptionTemplate);
+            else builder.AddContent(33, Description);
             builder.CloseElement();
         }
         builder.CloseElement();

@@ -48,6 +48,18 @@ public class InputTests : BunitContext
     }
 
     [Fact]
+    public void ToggleDrawsItsDescriptionTemplate()
+    {
+        var cut = Render<BitToggle>(p => p.Add(c => c.Label, "Android").Add(c => c.DescriptionTemplate,
+            (RenderFragment)(b => { b.AddContent(0, "Needs a phone "); b.AddMarkupContent(1, "<a href=\"/setup\">later</a>"); })));
+
+        var description = cut.Find(".bit-tgl-dsc");
+        Assert.Equal("Needs a phone later", description.TextContent);
+        Assert.Equal("/setup", description.QuerySelector("a")!.GetAttribute("href"));
+        Assert.Equal(description.Id, cut.Find("button").GetAttribute("aria-describedby"));
+    }
+
+    [Fact]
     public void DropdownRaisesTheChosenItemsValue()
     {
         int changed = -1;
