@@ -112,6 +112,22 @@ public class AppTests : BunitContext, IAsyncLifetime
         Assert.Matches("^/api/v1/Attachment/UploadAttachment/[0-9a-f-]{36}/UserProfileImage$", calls[^1]);
     }
 
+    [Fact]
+    public async Task SaveAppliesTheCropThePopupStarted()
+    {
+        ImageEditorResult? result = null;
+        var popup = Render<Components.Common.ImageEditorModal>(p => p
+            .Add(m => m.FileName, "profile.png")
+            .Add(m => m.CropAspectRatio, 1)
+            .Add(m => m.OnResult, r => result = r));
+        await popup.InvokeAsync(() => popup.FindComponent<Bit.Braretor.BraretorEditor>().Instance.LoadImageAsync(Bit.Braretor.BraretorImageBuffer.FromBytes(8, 6, new byte[8 * 6 * 4])));
+        popup.FindAll("button").First(b => b.TextContent == "Save").Click();   // without "Apply crop"
+
+        popup.WaitForAssertion(() => Assert.NotNull(result), TimeSpan.FromSeconds(10));
+        using var saved = Bit.Braretor.BraretorPngDecoder.Decode(result!.Content);
+        Assert.Equal((6, 6), (saved.Width, saved.Height));
+    }
+
     public Task InitializeAsync() => Task.CompletedTask;
 
     Task IAsyncLifetime.DisposeAsync() => DisposeAsync().AsTask();
