@@ -1,6 +1,7 @@
 using System.Globalization;
 using Microsoft.AspNetCore.Components.Authorization;
 using Bit.Fabric.Shared.Features.Identity.Dtos;
+using Bit.Fabric.Client.Core.Components.Pages.Settings;
 
 namespace Bit.Fabric.Client.Core.Components.Layout;
 
@@ -18,6 +19,7 @@ public partial class MainLayout
     private UserDto? currentUser;
     private bool? isOnline = true;
     private Action? unsubscribeSoftRestart;
+    private Action? unsubscribeProfileUpdated;
 
     protected override async Task OnInitAsync()
     {
@@ -28,6 +30,12 @@ public partial class MainLayout
         AuthManager.AuthenticationStateChanged += OnAuthenticationStateChanged;
         // SOFT_RESTART (another account or team taken into use) reloads the app under the new session.
         unsubscribeSoftRestart = PubSubService.Subscribe("SOFT_RESTART", _ => InvokeAsync(() => NavigationManager.Refresh(forceReload: true)));
+        // A profile saved (e.g. a new picture) shows in the menu at once.
+        unsubscribeProfileUpdated = PubSubService.Subscribe(SettingsPage.PROFILE_UPDATED, payload => InvokeAsync(() =>
+        {
+            currentUser = (UserDto?)payload;
+            StateHasChanged();
+        }));
     }
 
     protected override async Task OnAfterFirstRenderAsync()
@@ -82,6 +90,7 @@ public partial class MainLayout
         TimeZoneService.TimeZoneChanged -= OnTimeZoneChanged;
         AuthManager.AuthenticationStateChanged -= OnAuthenticationStateChanged;
         unsubscribeSoftRestart?.Invoke();
+        unsubscribeProfileUpdated?.Invoke();
         await base.DisposeAsync(disposing);
     }
 }

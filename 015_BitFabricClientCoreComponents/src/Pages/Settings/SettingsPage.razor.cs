@@ -13,6 +13,8 @@ namespace Bit.Fabric.Client.Core.Components.Pages.Settings;
 [Route("/settings/{Section}"), Route("{culture?}/settings/{Section}")]
 public partial class SettingsPage
 {
+    public const string PROFILE_UPDATED = nameof(PROFILE_UPDATED);
+
     [AutoInject] private ImageEditorService imageEditorService = default!;
     [AutoInject] private ConsentService consentService = default!;
 
@@ -35,7 +37,7 @@ public partial class SettingsPage
         user = authUser.IsAuthenticated() is false ? null
             : CurrentUser ?? (await AuthManager.GetStoredActiveAccount(authUser)).user
               ?? (Guid.TryParse(authUser.FindFirst("nameid")?.Value, out var id)
-                  ? new UserDto { Id = id, UserName = authUser.Identity?.Name, Email = authUser.GetEmail() }
+                  ? new UserDto { Id = id, UserName = authUser.Identity?.Name, DisplayName = authUser.Identity?.Name, Email = authUser.GetEmail() }
                   : null);
     }
 
@@ -61,6 +63,7 @@ public partial class SettingsPage
             user.HasProfileImage = true;
             user.Version = (user.Version ?? 0) + 1;
             await AuthManager.StoreActiveAccount(user, (await AuthManager.GetStoredActiveAccount((await AuthenticationStateTask).User)).tenant);
+            PubSubService.Publish(PROFILE_UPDATED, user);
         }
         finally
         {
