@@ -4,6 +4,7 @@ using Bit.Fabric.Shared.Features.Attachments;
 using Bit.Fabric.Shared.Features.Diagnostic;
 using Bit.Fabric.Shared.Features.Monitoring;
 using Bit.Fabric.Shared.Features.Monitoring.Dtos;
+using Bit.Fabric.Shared.Features.PushNotification;
 using Bit.Fabric.Shared.Features.Tenants.Dtos;
 using Bit.Fabric.Shared.Infrastructure.Exceptions;
 
@@ -65,6 +66,10 @@ public sealed class ProjectState
     public ProjectSlaSettingsDto Sla { get; set; } = new();
     public ProjectAlertRouteDto[] AlertRoutes { get; set; } = [];
     public StatusPageSettingsDto StatusPage { get; set; } = new();
+    /// <summary>The browsers following the status page ("Get notified"), by their push endpoint, with the language they read it in.</summary>
+    public Dictionary<string, (PushNotificationSubscriptionDto Subscription, string? Language)> Followers { get; } = [];
+    /// <summary>What posts told the followers (endpoint, title, text in the follower's language): the stand-in pushes nothing.</summary>
+    public List<(string Endpoint, string? Title, string? Text)> ToldFollowers { get; } = [];
 
     public Guid Id => Project.Id;
 }
@@ -84,6 +89,21 @@ public sealed class FabricStore(IConfiguration configuration)
     public Dictionary<string, PendingConnect> PendingConnects { get; } = [];
     public Dictionary<(Guid Id, AttachmentKind Kind), (byte[] Content, string ContentType)> Attachments { get; } = [];
     public Dictionary<Guid, bool> NotificationsEnabled { get; } = [];
+
+    /// <summary>
+    /// The key pair (P-256, made at start) browsers subscribe to the status pages' pushes with; the public
+    /// key is the uncompressed point 0x04||X||Y in URL-safe base64, as the push manager takes it.
+    /// </summary>
+    public ECDsa PushKey { get; } = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+
+    public string PushPublicKey
+    {
+        get
+        {
+            var point = PushKey.ExportParameters(false).Q;
+            return System.Buffers.Text.Base64Url.EncodeToString([0x04, .. point.X!, .. point.Y!]);
+        }
+    }
 
     public bool IsSessionLive(Guid sessionId)
     {

@@ -3,7 +3,9 @@
 // the attachments, the exports and the SignalR hub, keeping everything in memory and computing each
 // answer from what it was sent: projects it watches are fetched over HTTP (addresses on this machine
 // only), sign-in knows one configured test user (TestUser in appsettings.json), and the licence
-// endpoint always refuses. Start: dotnet run --project stubs/Bit.Fabric.Server (listens on Urls,
+// endpoint always refuses. Status pages are followed by web push (PublicStatus/Follow): the followers
+// are kept and what posts tell them is recorded, but no push is sent, as the browsers' push services
+// are outside this project. Start: dotnet run --project stubs/Bit.Fabric.Server (listens on Urls,
 // http://127.0.0.1:5100 by default); point the app at it with ServerAddress=http://127.0.0.1:5100/.
 using Bit.Fabric.Server;
 using Bit.Fabric.Shared.Infrastructure.Exceptions;
@@ -14,6 +16,7 @@ builder.Services.AddSharedProjectServices(builder.Configuration);
 builder.Services.AddAuthentication(BearerHandler.SchemeName)
     .AddScheme<Microsoft.AspNetCore.Authentication.AuthenticationSchemeOptions, BearerHandler>(BearerHandler.SchemeName, null);
 builder.Services.AddControllers();
+builder.Services.AddCors(o => o.AddPolicy(Bit.Fabric.Server.Controllers.PublicStatusController.PolicyName, p => p.AllowAnyOrigin().AllowAnyHeader().AllowAnyMethod()));
 builder.Services.AddHttpClient(ProjectMonitor.ClientName, client => client.Timeout = TimeSpan.FromSeconds(10));
 builder.Services.AddSingleton<FabricStore>();
 builder.Services.AddSingleton<AppTokens>();
@@ -48,6 +51,7 @@ app.Use(async (context, next) =>
     }
 });
 
+app.UseCors();
 app.UseAuthentication();
 app.UseAuthorization();
 app.MapControllers();

@@ -36,6 +36,7 @@ public static partial class StatusViews
         var page = state.StatusPage;
         page.PublicUrl = new Uri(new Uri(appAddress), $"status/{page.Slug}").ToString();
         page.Checks = ProjectViews.Checks(state);
+        page.FollowerCount = state.Followers.Count;
         return page;
     }
 

@@ -1,9 +1,12 @@
+using System.Buffers.Text;
 using System.Net;
+using System.Net.Http.Json;
 using System.Text.Json;
 using Microsoft.AspNetCore.Http.Connections;
 using Microsoft.AspNetCore.SignalR.Client;
 using Bit.Fabric.Shared.Features.Monitoring;
 using Bit.Fabric.Shared.Features.Monitoring.Dtos;
+using Bit.Fabric.Shared.Features.PushNotification;
 using Bit.Fabric.Shared.Infrastructure.Exceptions;
 using static Bit.Fabric.Server.Tests.ServerFixture;
 
@@ -82,6 +85,27 @@ public class SettingsTests(ServerFixture server) : IClassFixture<ServerFixture>
         await Assert.ThrowsAsync<KnownException>(() => incidents.DeleteMaintenanceWindow(window.Id, window.Version + 1, default));
         await incidents.DeleteMaintenanceWindow(window.Id, window.Version, default);
         Assert.Empty(await incidents.GetMaintenanceWindows(id, default));
+    }
+
+    [Fact]
+    public async Task A_browser_following_the_public_page_moves_its_follower_count()
+    {
+        var client = await server.TeamClient();
+        var id = (await server.AddWatched(client)).Id;
+        var pages = Api<IStatusPagesController>(client);
+        var page = await pages.GetStatusPage(id, default);
+        page.IsPublished = true;
+        await pages.SaveStatusPage(page, default);
+
+        // The page's script subscribes with the status's key (a P-256 point) and posts the subscription with the slug.
+        var anonymous = server.NewClient();
+        var key = Base64Url.DecodeFromChars((await Api<IPublicStatusController>(anonymous).Get(page.Slug!, null, default)).PushPublicKey);
+        Assert.Equal((65, 4), (key.Length, key[0]));
+        var subscription = new PushNotificationSubscriptionDto { Endpoint = "https://push.example/1", P256dh = "p256dh", Auth = "auth" };
+        (await anonymous.PostAsJsonAsync($"api/v1/PublicStatus/Follow?slug={page.Slug}&language=en-US", subscription)).Dispose();
+        Assert.Equal(1, (await pages.GetStatusPage(id, default)).FollowerCount);
+        (await anonymous.PostAsJsonAsync($"api/v1/PublicStatus/Unfollow?slug={page.Slug}", subscription)).Dispose();
+        Assert.Equal(0, (await pages.GetStatusPage(id, default)).FollowerCount);
     }
 
     [Fact]

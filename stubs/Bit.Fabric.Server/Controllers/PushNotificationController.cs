@@ -14,8 +14,13 @@ public class PushNotificationController : AppControllerBase, IPushNotificationCo
     [HttpPost]
     public Task TestPushNotificationSetup(PushNotificationSubscriptionDto subscription, CancellationToken cancellationToken)
     {
+        EnsureWhole(subscription);
+        return Task.CompletedTask;
+    }
+
+    public static void EnsureWhole(PushNotificationSubscriptionDto subscription)
+    {
         if (string.IsNullOrEmpty(subscription.Endpoint) || string.IsNullOrEmpty(subscription.P256dh) || string.IsNullOrEmpty(subscription.Auth))
             throw new KnownException("The push subscription is incomplete.");
-        return Task.CompletedTask;
     }
 }

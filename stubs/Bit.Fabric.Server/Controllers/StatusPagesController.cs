@@ -107,6 +107,7 @@ public class StatusPagesController : AppControllerBase, IStatusPagesController
                 var incident = project.Incidents.FirstOrDefault(i => i.Dto.Id == incidentId)
                     ?? throw new ResourceNotFoundException("The incident was not found.");
                 ProjectIncidentsController.AddUpdate(incident, request.Version, request.Phase, text, author, request.Text);
+                TellFollowers(project, incident, request);
                 return Task.CompletedTask;
             }
 
@@ -120,7 +121,20 @@ public class StatusPagesController : AppControllerBase, IStatusPagesController
             posted.Dto.Version = 0;
             ProjectIncidentsController.AddUpdate(posted, 0, request.Phase, text, author, request.Text);
             project.Incidents.Add(posted);
+            TellFollowers(project, posted, request);
         }
         return Task.CompletedTask;
+    }
+
+    /// <summary>
+    /// A post that notifies followers is recorded for each of them, in their language: the stand-in does
+    /// not reach the browsers' push services.
+    /// </summary>
+    private static void TellFollowers(ProjectState project, IncidentState incident, StatusPostRequestDto request)
+    {
+        if (request.NotifiesFollowers is false)
+            return;
+        foreach (var (endpoint, (_, language)) in project.Followers)
+            project.ToldFollowers.Add((endpoint, StatusViews.NameIn(incident.Titles, language) ?? incident.Dto.Title, StatusViews.NameIn(request.Text, language)));
     }
 }
