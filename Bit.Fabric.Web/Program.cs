@@ -1,5 +1,6 @@
 using Bit.Fabric.Client.Core.Infrastructure.Services.HttpMessageHandlers;
 using Bit.Fabric.Web.Components;
+using Microsoft.AspNetCore.Rewrite;
 
 var builder = WebApplication.CreateBuilder(args);
 
@@ -41,6 +42,8 @@ if (!app.Environment.IsDevelopment())
 // The request culture follows the culture prefix of the address.
 app.UseAppCulture();
 app.UseAntiforgery();
+// The public status page loads /status-follow.js (015's wwwroot) and registers its service worker beside it, at the root.
+app.UseRewriter(new RewriteOptions().AddRewrite(@"^(status-follow(-sw)?\.js)$", "_content/Bit.Fabric.Client.Core/$1", skipRemainingRules: true));
 app.MapStaticAssets();
 // The Markdown copies of the pages (/pricing.md, /cost.md, /cli.md) that the pages link in their head.
 app.MapAppMarkdown();
