@@ -1,10 +1,14 @@
 using System.Net;
+using System.Net.Http.Json;
 using Bit.Brouter;
 using Bit.Fabric.Client.Core.Infrastructure.Services;
+using Bit.Fabric.Client.Core.Infrastructure.Services.HttpMessageHandlers;
 using Bit.Fabric.Shared.Infrastructure.Services.Contracts;
 using Bit.Fabric.Client.Core.Components;
 using Bit.Fabric.Client.Core.Components.Pages.Home;
 using Bit.Fabric.Client.Core.Components.Pages.Home.Parts;
+using Bit.Fabric.Client.Core.Components.Pages.Monitoring;
+using Bit.Fabric.Shared.Features.Monitoring.Dtos;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Authorization;
 using Microsoft.Extensions.Configuration;
@@ -56,12 +60,13 @@ public class MarketingTests : BunitContext
 public class AppTests : BunitContext, IAsyncLifetime
 {
     private readonly List<string> calls = [];
+    private Func<string, HttpResponseMessage?> answer = _ => null;
 
     public AppTests()
     {
         JSInterop.Mode = JSRuntimeMode.Loose;
         Services.AddClientCoreProjectServices(new ConfigurationBuilder().Build());
-        Services.AddSingleton(new HttpClient(new Server(calls)) { BaseAddress = new Uri("http://127.0.0.1:5100/") });
+        Services.AddSingleton(new HttpClient(new ExceptionDelegatingHandler(new Server(calls, path => answer(path)))) { BaseAddress = new Uri("http://127.0.0.1:5100/") });
         Services.AddSingleton<IStorageService>(new MemoryStorage());
     }
 
@@ -112,16 +117,37 @@ public class AppTests : BunitContext, IAsyncLifetime
         Assert.Matches("^/api/v1/Attachment/UploadAttachment/[0-9a-f-]{36}/UserProfileImage$", calls[^1]);
     }
 
+    [Fact]
+    public void ARefusedIncidentUpdateShowsItsMessageAndTheFormStays()
+    {
+        var incident = new ProjectIncidentDto { Id = Guid.NewGuid(), Title = "Home page does not answer", StartedAt = DateTimeOffset.UtcNow };
+        answer = path => path.EndsWith("GetIncidents") ? new(HttpStatusCode.OK) { Content = JsonContent.Create(new[] { incident }) }
+            : path.EndsWith("PostUpdate") && calls.Count(call => call.EndsWith("PostUpdate")) == 1 ? new(HttpStatusCode.BadRequest) { Content = JsonContent.Create(new { detail = "Write what changed." }) }
+            : path.EndsWith("PostUpdate") ? new(HttpStatusCode.OK) { Content = JsonContent.Create(incident) } : null;
+        var page = Render<ProjectIncidents>(p => p.Add(c => c.ProjectId, Guid.NewGuid()));
+        page.WaitForElement("form.post-update").QuerySelectorAll("input[type=radio]")[1].Change(true);   // Identified, no text
+
+        page.Find("form.post-update").Submit();
+        page.WaitForAssertion(() => Assert.Equal("Write what changed.", Services.GetRequiredService<SnackBarService>().Messages.Single().Text));
+        Assert.True(page.FindAll("form.post-update input[type=radio]")[1].HasAttribute("checked"));
+
+        page.Find("form.post-update textarea").Input("Restarting the server.");
+        page.Find("form.post-update").Submit();
+        page.WaitForAssertion(() => Assert.Equal(2, calls.Count(call => call.EndsWith("PostUpdate"))));
+    }
+
     public Task InitializeAsync() => Task.CompletedTask;
 
     Task IAsyncLifetime.DisposeAsync() => DisposeAsync().AsTask();
 
-    /// <summary>Signs in anyone with a token for test@example.com; answers every other call with no content.</summary>
-    private sealed class Server(List<string> calls) : HttpMessageHandler
+    /// <summary>Signs in anyone with a token for test@example.com; answers the calls the test answers, every other with no content.</summary>
+    private sealed class Server(List<string> calls, Func<string, HttpResponseMessage?> answer) : HttpMessageHandler
     {
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
         {
             calls.Add(request.RequestUri!.AbsolutePath);
+            if (answer(request.RequestUri.AbsolutePath) is { } answered)
+                return Task.FromResult(answered);
             var payload = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes($$"""{"nameid":"{{Guid.NewGuid()}}","email":"test@example.com","exp":{{DateTimeOffset.UtcNow.AddHours(1).ToUnixTimeSeconds()}}}""")).TrimEnd('=');
             return Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK)
             {

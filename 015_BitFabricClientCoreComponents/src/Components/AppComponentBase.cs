@@ -12,9 +12,10 @@ namespace Bit.Fabric.Client.Core.Components;
 /// <summary>
 /// The base of the app's components: the services most of them use, a cancellation token that ends
 /// with the component, simpler lifecycle methods and <see cref="WrapHandled(Func{Task})"/>, which
-/// hands any exception of an event handler to the <see cref="ClientExceptionHandlerBase"/>.
+/// hands any exception of an event handler to the <see cref="ClientExceptionHandlerBase"/>; the
+/// component's own events are handled the same way, wrapped or not.
 /// </summary>
-public partial class AppComponentBase : ComponentBase, IAsyncDisposable
+public partial class AppComponentBase : ComponentBase, IHandleEvent, IAsyncDisposable
 {
     [Inject] protected IStringLocalizer<AppStrings> Localizer { get; set; } = default!;
 
@@ -213,6 +214,22 @@ public partial class AppComponentBase : ComponentBase, IAsyncDisposable
                 HandleException(exp);
             }
         };
+    }
+
+    /// <summary>
+    /// Runs an event of the component's markup as <see cref="ComponentBase"/> does (a render after
+    /// its synchronous part, another when it ends), through <see cref="WrapHandled(Func{Task})"/>:
+    /// a refused action shows its message and the page, with what was typed, stays.
+    /// </summary>
+    async Task IHandleEvent.HandleEventAsync(EventCallbackWorkItem callback, object? arg)
+    {
+        var task = WrapHandled(() => callback.InvokeAsync(arg))();
+        StateHasChanged();
+        if (task.IsCompleted)
+            return;
+
+        await task;
+        StateHasChanged();
     }
 
     private void HandleException(Exception exp)
