@@ -1899,8 +1899,16 @@ public partial class AppStrings
     public const string MonitoringLoadingTheSettings = nameof(MonitoringLoadingTheSettings);
     public const string MonitoringLoadingTheStatusPage = nameof(MonitoringLoadingTheStatusPage);
     public const string MonitoringLoadingYourProjects = nameof(MonitoringLoadingYourProjects);
+    public const string MonitoringLocationAustralia = nameof(MonitoringLocationAustralia);
+    public const string MonitoringLocationBrazil = nameof(MonitoringLocationBrazil);
     public const string MonitoringLocationGermany = nameof(MonitoringLocationGermany);
     public const string MonitoringLocationHelp = nameof(MonitoringLocationHelp);
+    public const string MonitoringLocationIndia = nameof(MonitoringLocationIndia);
+    public const string MonitoringLocationJapan = nameof(MonitoringLocationJapan);
+    public const string MonitoringLocationSingapore = nameof(MonitoringLocationSingapore);
+    public const string MonitoringLocationUk = nameof(MonitoringLocationUk);
+    public const string MonitoringLocationUsEast = nameof(MonitoringLocationUsEast);
+    public const string MonitoringLocationUsWest = nameof(MonitoringLocationUsWest);
     public const string MonitoringLocations = nameof(MonitoringLocations);
     public const string MonitoringLocationsSaved = nameof(MonitoringLocationsSaved);
     public const string MonitoringMadeOf = nameof(MonitoringMadeOf);
