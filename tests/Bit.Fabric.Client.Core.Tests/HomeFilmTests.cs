@@ -35,6 +35,6 @@ public class HomeFilmTests : BunitContext
         var film = Render<DynamicComponent>(p => p.Add(d => d.Type, typeof(AppHomeFilm)).Add(d => d.Parameters, parameters));
         film.FindAll(".ah-dots button")[^1].Click();
 
-        Assert.Equal(["G", "A", "G", "T", "F"], film.FindAll(".app-signin-brand").Select(mark => mark.TextContent));
+        film.WaitForAssertion(() => Assert.Equal(["G", "A", "G", "T", "F"], film.FindAll(".app-signin-brand").Select(mark => mark.TextContent)));
     }
 }
