@@ -164,7 +164,7 @@ internal static class BevToolsRuntimeAttacher
             {
                 // The recorder is process-global; the handler is attached per provider.
                 BevToolsHooks.Http = BevToolsHttpRecorder.Instance;
-                attachment.HttpClient = AttachHttpClient(services, session.Options, loader);
+                attachment.HttpClient = AttachHttpClient(services, session, loader);
             }
         }
         return session;
@@ -417,7 +417,7 @@ internal static class BevToolsRuntimeAttacher
         }
     }
 
-    internal static BevToolsHttpClientAttachment AttachHttpClient(IServiceProvider services, BevToolsOptions options, BevToolsLoaderContext? loader)
+    internal static BevToolsHttpClientAttachment AttachHttpClient(IServiceProvider services, BevToolsSession session, BevToolsLoaderContext? loader)
     {
         // Null when HttpMessageInvoker has no such field, and then no client is ever wrapped.
         if (HttpHandlerField is null)
@@ -450,7 +450,7 @@ internal static class BevToolsRuntimeAttacher
                 }
                 // The existing handler becomes the inner handler, so requests still go through the
                 // original pipeline.
-                HttpHandlerField.SetValue(client, new BevToolsHttpMessageHandler(options) { InnerHandler = handler });
+                HttpHandlerField.SetValue(client, new BevToolsHttpMessageHandler(session.Options, session) { InnerHandler = handler });
                 return BevToolsHttpClientAttachment.Wrapped;
             }
         }

@@ -1,5 +1,7 @@
+using System.Net;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
 
 namespace Bit.BevTools.Tests;
 
@@ -59,5 +61,39 @@ public class AttachPolicyTests
 
         Assert.False(session.IsEnabled);
         Assert.Contains("Production", session.Registry.EnabledReason);
+    }
+
+    [Fact]
+    public async Task With_two_circuits_open_each_records_its_own_logs_errors_and_requests()
+    {
+        var services = TestHost.Services(Environments.Development);
+        services.AddBitBevToolsServices(o => o.Enabled = true);
+        services.AddScoped(_ => new HttpClient(new Answer()));
+        var root = services.BuildServiceProvider();
+        var (a, b) = (root.CreateScope().ServiceProvider, root.CreateScope().ServiceProvider);
+        var (sessionA, sessionB) = (a.GetRequiredService<BevToolsSession>(), b.GetRequiredService<BevToolsSession>());
+        await Task.Run(() => BevToolsSessionResolver.NoteCurrentContext(sessionA));
+        await Task.Run(() => BevToolsSessionResolver.NoteCurrentContext(sessionB));
+        BevToolsRuntimeAttacher.AttachHttpClient(a, sessionA, null);
+
+        // A UI event of circuit A: the app logs the exception its handler caught.
+        var inbound = new BevToolsCircuitHandler(a).CreateInboundActivityHandler(_ =>
+        {
+            a.GetRequiredService<ILogger<AttachPolicyTests>>().LogError(TestHost.Thrown("wrong password"), "Sign-in failed");
+            return Task.CompletedTask;
+        });
+        await inbound(null!);
+        await a.GetRequiredService<HttpClient>().GetAsync("http://127.0.0.1/api/v1/Identity/SignIn");
+
+        Assert.Single(sessionA.Logs.Snapshot());
+        Assert.Single(sessionA.Errors.Snapshot());
+        Assert.Single(sessionA.Http.Snapshot());
+        Assert.Empty(sessionB.Logs.Snapshot());
+    }
+
+    private sealed class Answer : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+            => Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK));
     }
 }

@@ -21,6 +21,18 @@ internal sealed class BevToolsCircuitHandler(IServiceProvider services) : Circui
         return Task.CompletedTask;
     }
 
+    /// <summary>
+    /// Each inbound activity (a UI event, a JS call, a navigation) runs in a flow that resolves to this circuit's
+    /// session: the framework's activities name their circuit only once they stop.
+    /// </summary>
+    public override Func<CircuitInboundActivityContext, Task> CreateInboundActivityHandler(Func<CircuitInboundActivityContext, Task> next)
+        => async context =>
+        {
+            if (services.GetService<BevToolsSession>() is { IsEnabled: true } session)
+                BevToolsSessionResolver.NoteCurrentContext(session);
+            await next(context);
+        };
+
     public override Task OnCircuitClosedAsync(Circuit circuit, CancellationToken cancellationToken)
     {
         if (_circuitId is not null)

@@ -3,11 +3,14 @@ using System.Text.RegularExpressions;
 
 namespace Bit.BevTools;
 
-/// <summary>Records each request it passes on in the session the request belongs to.</summary>
-internal sealed class BevToolsHttpMessageHandler(BevToolsOptions options) : DelegatingHandler
+/// <summary>
+/// Records each request it passes on in the session the request belongs to; the handler put on a scope's
+/// HttpClient knows that scope's session.
+/// </summary>
+internal sealed class BevToolsHttpMessageHandler(BevToolsOptions options, BevToolsSession? own = null) : DelegatingHandler
 {
     protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
-        => ResolveSession(request) is { IsEnabled: true } session && !BevToolsSessionResolver.IsBevToolsWork
+        => (ResolveSession(request) ?? own) is { IsEnabled: true } session && !BevToolsSessionResolver.IsBevToolsWork
             ? RecordAsync(session, options, request, base.SendAsync, cancellationToken)
             : base.SendAsync(request, cancellationToken);
 

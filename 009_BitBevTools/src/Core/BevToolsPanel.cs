@@ -127,7 +127,7 @@ public partial class BevToolsPanel : ComponentBase, IBevToolsCommandContext, IAs
             activator.TrackExisting(state.Component);
         // The scope's HttpClient, when the app builds it by hand, gets the recording handler in front of its own.
         if (Session.Options.TrackHttp)
-            BevToolsRuntimeAttacher.AttachHttpClient(Services, Session.Options, null);
+            BevToolsRuntimeAttacher.AttachHttpClient(Services, Session, null);
         Session.Components.Refresh(render: true);
     }
 
