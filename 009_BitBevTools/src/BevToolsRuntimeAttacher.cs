@@ -299,15 +299,7 @@ internal static class BevToolsRuntimeAttacher
         }
         else
         {
-            attachment.ActivatorAttached = BevToolsBlazorReflection.TryWrapComponentActivator(renderer, current =>
-            {
-                if (current is BevToolsComponentActivator)
-                {
-                    // Avoids nesting a second tracking activator around one already in place.
-                    return null;
-                }
-                return activator = new BevToolsComponentActivator(session.Services, session, session.Options, new BevToolsInnerActivator(current));
-            });
+            attachment.ActivatorAttached = WrapRendererActivator(session, renderer, out activator);
         }
 
         // Components that rendered before the attach are tracked as they stand.
@@ -325,6 +317,26 @@ internal static class BevToolsRuntimeAttacher
             }
         }
         session.Touch();
+    }
+
+    /// <summary>
+    /// Wraps the activator the renderer creates components with in a tracking one; false when it could not be
+    /// reached.
+    /// </summary>
+    internal static bool WrapRendererActivator(BevToolsSession session, Renderer renderer, out BevToolsComponentActivator? activator)
+    {
+        BevToolsComponentActivator? wrapped = null;
+        bool attached = BevToolsBlazorReflection.TryWrapComponentActivator(renderer, current =>
+        {
+            if (current is BevToolsComponentActivator)
+            {
+                // Avoids nesting a second tracking activator around one already in place.
+                return null;
+            }
+            return wrapped = new BevToolsComponentActivator(session.Services, session, session.Options, new BevToolsInnerActivator(current));
+        });
+        activator = wrapped;
+        return attached;
     }
 
     /// <summary>

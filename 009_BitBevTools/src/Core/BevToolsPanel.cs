@@ -112,7 +112,8 @@ public partial class BevToolsPanel : ComponentBase, IBevToolsCommandContext, IAs
 
     /// <summary>
     /// A session registered at startup has no runtime attachment: the panel claims its renderer, puts the tracking
-    /// activator into the scope's activator hook, and tracks the components already alive.
+    /// activator into the scope's activator hook (or around the renderer's own activator), and tracks the components
+    /// already alive.
     /// </summary>
     private void AttachRegistered()
     {
@@ -123,6 +124,9 @@ public partial class BevToolsPanel : ComponentBase, IBevToolsCommandContext, IAs
         var activator = new BevToolsComponentActivator(Services, Session, Session.Options, hook is null ? null : new BevToolsInnerActivator(hook.Untracked));
         if (hook is not null)
             hook.Interceptor = activator;
+        // An activator the app registered after BevTools' hook is the one the renderer creates components with.
+        else
+            BevToolsRuntimeAttacher.WrapRendererActivator(Session, renderer, out _);
         foreach (var state in BevToolsBlazorReflection.ComponentStates(renderer) ?? [])
             activator.TrackExisting(state.Component);
         // The scope's HttpClient, when the app builds it by hand, gets the recording handler in front of its own.
