@@ -26,6 +26,7 @@ internal static class BevToolsBlazorReflection
     private static readonly FieldInfo? InitializedField = typeof(ComponentBase).GetField("_initialized", Private);
     private static readonly FieldInfo? AfterRenderField = typeof(ComponentBase).GetField("_hasCalledOnAfterRender", Private);
     private static readonly PropertyInfo? AssignedRenderModeProperty = typeof(ComponentBase).GetProperty("AssignedRenderMode", Private | BindingFlags.Public);
+    private static readonly FieldInfo? RenderFragmentField = typeof(ComponentBase).GetField("_renderFragment", Private);
 
     /// <summary>Whether a component's current render tree can be read on this framework version.</summary>
     public static bool CanReadRenderTree => CurrentTreeProperty is not null;
@@ -40,6 +41,28 @@ internal static class BevToolsBlazorReflection
     public static readonly FieldInfo? HasPendingQueuedRenderField = typeof(ComponentBase).GetField("_hasPendingQueuedRender", Private);
 
     public static bool? HasCalledOnAfterRender(ComponentBase component) => AfterRenderField?.GetValue(component) as bool?;
+
+    /// <summary>
+    /// Times each render of <paramref name="component"/>: the render fragment it hands the renderer is replaced by
+    /// one that measures the original.
+    /// </summary>
+    public static void TimeRenders(ComponentBase component, BevToolsComponentRecord record)
+    {
+        if (RenderFragmentField?.GetValue(component) is not RenderFragment render)
+            return;
+        RenderFragmentField.SetValue(component, (RenderFragment)(builder =>
+        {
+            var started = BevToolsComponentRecord.Now;
+            try
+            {
+                render(builder);
+            }
+            finally
+            {
+                record.NoteRenderTime(started, BevToolsComponentRecord.Now);
+            }
+        }));
+    }
 
     /// <summary>The renderer <paramref name="component"/> is attached to, and its id there.</summary>
     public static Renderer? ResolveRenderer(ComponentBase component, out int componentId)

@@ -11,8 +11,9 @@ internal sealed class BevToolsComponentActivator(IServiceProvider services, BevT
         var component = inner is not null
             ? inner.Activator.CreateInstance(componentType)
             : BevToolsActivatorHook.CreateDefault(services, componentType);
-        if (session.IsEnabled && !options.IgnoreComponentPredicates.Any(p => p(componentType)))
-            session.Components.Track(component, instrumented: true);
+        if (session.IsEnabled && !options.IgnoreComponentPredicates.Any(p => p(componentType))
+            && session.Components.Track(component, instrumented: true) is { } record && component is ComponentBase timed)
+            BevToolsBlazorReflection.TimeRenders(timed, record);
         return component;
     }
 

@@ -120,6 +120,33 @@ public sealed class BevToolsComponentRecord
         lock (_renders) return _renders.Count(r => r.Cause == cause && (since is null || r.At >= since));
     }
 
+    private long _measuredStart;
+    private long _measuredTicks;
+
+    /// <summary>A render the renderer ran, timed around the component's render fragment.</summary>
+    internal void NoteRenderTime(long from, long to)
+    {
+        lock (_renders)
+        {
+            if (_measuredTicks == 0)
+                _measuredStart = from;
+            _measuredTicks += to - from;
+        }
+    }
+
+    /// <summary>When the renders timed since the last call started, and how long they took in all.</summary>
+    internal (long StartTicks, double Ms)? TakeRenderTime()
+    {
+        lock (_renders)
+        {
+            if (_measuredTicks == 0)
+                return null;
+            var taken = (_measuredStart, _measuredTicks * 1000d / Stopwatch.Frequency);
+            _measuredTicks = 0;
+            return taken;
+        }
+    }
+
     internal void AddRender(BevToolsRenderSample sample)
     {
         lock (_renders)

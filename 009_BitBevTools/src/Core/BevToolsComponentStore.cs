@@ -175,11 +175,13 @@ public sealed class BevToolsComponentStore(BevToolsSession session) : IDisposabl
             if (!record.IsHidden)
                 batchEvent.Detail = batchEvent.Detail is null ? record.DisplayName : batchEvent.Detail.Length < 300 ? batchEvent.Detail + ", " + record.DisplayName : batchEvent.Detail;
         }
+        var measured = record.TakeRenderTime();
         record.AddRender(new BevToolsRenderSample
         {
             BatchId = batch,
             At = DateTimeOffset.UtcNow,
-            StartTicks = BevToolsComponentRecord.Now,
+            StartTicks = measured?.StartTicks ?? BevToolsComponentRecord.Now,
+            DurationMs = measured?.Ms ?? 0,
             Cause = first ? BevToolsRenderCause.Initial : session.CurrentTriggerEventId is not null ? BevToolsRenderCause.UiEvent : BevToolsRenderCause.StateHasChanged,
             EventId = session.CurrentTriggerEventId ?? 0,
         });

@@ -142,7 +142,6 @@ internal static class BevToolsCapabilityReport
     [
         new("Components", "Component tree", session.IsInteractive ? BevToolsCapabilityStatus.Available : BevToolsCapabilityStatus.RequiresIntegration,
             session.IsInteractive ? "Read from the renderer's component states." : "Shown once the panel renders in an interactive tree."),
-        new("Components", "Render timings", BevToolsCapabilityStatus.Partial, "Renders are noticed when the tree is refreshed; their durations are not measured."),
         new("Network", "HTTP requests", session.Options.TrackHttp ? BevToolsCapabilityStatus.Available : BevToolsCapabilityStatus.NotAvailable, "Requests sent through IHttpClientFactory clients and the scope's HttpClient."),
         new("Logs", "ILogger entries", session.Options.TrackLogs ? BevToolsCapabilityStatus.Available : BevToolsCapabilityStatus.NotAvailable, "Entries of this circuit's flows."),
         new("Interop", "JS interop", BevToolsCapabilityStatus.RequiresIntegration, "Calls through a runtime wrapped with WithBevToolsTracking."),
