@@ -144,7 +144,7 @@ internal static class BevToolsCapabilityReport
             session.IsInteractive ? "Read from the renderer's component states." : "Shown once the panel renders in an interactive tree."),
         new("Network", "HTTP requests", session.Options.TrackHttp ? BevToolsCapabilityStatus.Available : BevToolsCapabilityStatus.NotAvailable, "Requests sent through IHttpClientFactory clients and the scope's HttpClient."),
         new("Logs", "ILogger entries", session.Options.TrackLogs ? BevToolsCapabilityStatus.Available : BevToolsCapabilityStatus.NotAvailable, "Entries of this circuit's flows."),
-        new("Interop", "JS interop", BevToolsCapabilityStatus.RequiresIntegration, "Calls through a runtime wrapped with WithBevToolsTracking."),
+        new("Interop", "JS interop", BevToolsCapabilityStatus.Partial, "Calls through the IJSRuntime of components created while BevTools is attached, and of services that wrap theirs with WithBevToolsTracking."),
     ];
 
     public static bool MetricsAreSupported() => !OperatingSystem.IsBrowser();
