@@ -1,5 +1,6 @@
 using System.Text.Json;
 using Bunit;
+using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 
@@ -56,4 +57,24 @@ public class PanelTests : BunitContext
         Assert.Contains("InvalidOperationException", root.ToString());
         Assert.Contains("InvalidOperationException", BevToolsSessionExporter.ToMarkdownReport(session));
     }
+
+    [Fact]
+    public void Routing_names_the_rendered_page_and_lists_the_apps_navigations()
+    {
+        var session = Arrange();
+        Render<BevToolsPanel>();
+        Services.GetRequiredService<NavigationManager>().NavigateTo("/sign-in");
+        session.Components.Track(new SignInPage(), instrumented: false);
+
+        Assert.Equal(typeof(SignInPage).FullName, BevToolsRoutingReader.Read(session).Current.PageType);
+        Assert.Contains(session.Timeline.Snapshot(), e => e.Kind == BevToolsEventKind.Navigation && e.Title == "Navigate to /sign-in");
+    }
+
+    [Route("/")]
+    [Route("{culture?}/")]
+    public sealed class HomePage : ComponentBase;
+
+    [Route("/sign-in")]
+    [Route("{culture?}/sign-in")]
+    public sealed class SignInPage : ComponentBase;
 }

@@ -4,6 +4,7 @@ using System.Reflection;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.RenderTree;
+using Microsoft.AspNetCore.Components.Routing;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.JSInterop;
@@ -51,6 +52,8 @@ public partial class BevToolsPanel : ComponentBase, IBevToolsCommandContext, IAs
 
     [Inject] private IJSRuntime JS { get; set; } = default!;
 
+    [Inject] private NavigationManager Navigation { get; set; } = default!;
+
     IServiceProvider IBevToolsCommandContext.Services => Services;
 
     public BevToolsSession Session { get; private set; } = default!;
@@ -95,6 +98,7 @@ public partial class BevToolsPanel : ComponentBase, IBevToolsCommandContext, IAs
             else
                 AttachRegistered();
             BevToolsSessionResolver.NoteCurrentContext(Session);
+            Navigation.LocationChanged += OnLocationChanged;
             Session.RenderModeName ??= RendererInfo.IsInteractive ? RendererInfo.Name : null;
             if (RendererInfo.IsInteractive)
             {
@@ -133,6 +137,23 @@ public partial class BevToolsPanel : ComponentBase, IBevToolsCommandContext, IAs
         if (Session.Options.TrackHttp)
             BevToolsRuntimeAttacher.AttachHttpClient(Services, Session, null);
         Session.Components.Refresh(render: true);
+    }
+
+    /// <summary>
+    /// Records the app's navigations. A framework Router's come from its route activity; an app's own router
+    /// raises none.
+    /// </summary>
+    private void OnLocationChanged(object? sender, LocationChangedEventArgs e)
+    {
+        if (Session.Components.All.Any(c => !c.IsDisposed && c.Component is Router))
+            return;
+        Session.Timeline.Record(new BevToolsEvent
+        {
+            Kind = BevToolsEventKind.Navigation,
+            Category = "navigation",
+            Title = "Navigate to " + Session.Redactor.RedactUrl("/" + Navigation.ToBaseRelativePath(e.Location)),
+        });
+        Session.Touch();
     }
 
     private async Task StartBridgeAsync()
@@ -664,6 +685,7 @@ public partial class BevToolsPanel : ComponentBase, IBevToolsCommandContext, IAs
         _timer?.Dispose();
         Session.Changed -= OnSessionChanged;
         Session.Ui.Changed -= OnSessionChanged;
+        Navigation.LocationChanged -= OnLocationChanged;
         if (ReferenceEquals(Session.PanelComponent, this))
             Session.PanelComponent = null;
         if (_module is not null)

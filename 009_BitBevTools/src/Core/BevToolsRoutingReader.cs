@@ -95,16 +95,19 @@ internal static class BevToolsRoutingReader
         var path = "/" + (queryAt < 0 ? relative : relative[..queryAt]);
         var query = queryAt >= 0 && relative[queryAt] == '?' ? ParseQuery(relative[(queryAt + 1)..].Split('#')[0]) : [];
 
-        foreach (var route in routes)
+        // As the router picks: the page that renders wins, then the template with the most literal segments.
+        var live = session.Components.All.Where(c => !c.IsDisposed).ToList();
+        var match = routes
+            .SelectMany(route => (route.Templates ?? []).Select(template => (Route: route, Template: template, Values: Match(template, path))))
+            .Where(m => m.Values is not null)
+            .OrderByDescending(m => live.Any(c => c.Type.FullName == m.Route.PageType))
+            .ThenBy(m => m.Values!.Count)
+            .FirstOrDefault();
+        if (match.Values is { } values)
         {
-            foreach (var template in route.Templates ?? [])
-            {
-                if (Match(template, path) is not { } values)
-                    continue;
-                var instance = session.Components.All.LastOrDefault(c => !c.IsDisposed && c.Type.FullName == route.PageType);
-                return new BevToolsCurrentRoute(session.Redactor.RedactUrl(uri ?? path), route.PageType, route.PageDisplayName, instance?.InstanceId,
-                    template, false, values, query, route.Layout, "the route table, matched against the current path");
-            }
+            var instance = live.LastOrDefault(c => c.Type.FullName == match.Route.PageType);
+            return new BevToolsCurrentRoute(session.Redactor.RedactUrl(uri ?? path), match.Route.PageType, match.Route.PageDisplayName, instance?.InstanceId,
+                match.Template, false, values, query, match.Route.Layout, "the route table, matched against the current path");
         }
 
         // No template matched: the page that renders, if any, still tells which page this is.
