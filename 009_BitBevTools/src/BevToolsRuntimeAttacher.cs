@@ -164,7 +164,7 @@ internal static class BevToolsRuntimeAttacher
             {
                 // The recorder is process-global; the handler is attached per provider.
                 BevToolsHooks.Http = BevToolsHttpRecorder.Instance;
-                attachment.HttpClient = AttachHttpClient(services, session.Options, loader);
+                attachment.HttpClient = AttachHttpClient(services, session, loader);
             }
         }
         return session;
@@ -299,15 +299,7 @@ internal static class BevToolsRuntimeAttacher
         }
         else
         {
-            attachment.ActivatorAttached = BevToolsBlazorReflection.TryWrapComponentActivator(renderer, current =>
-            {
-                if (current is BevToolsComponentActivator)
-                {
-                    // Avoids nesting a second tracking activator around one already in place.
-                    return null;
-                }
-                return activator = new BevToolsComponentActivator(session.Services, session, session.Options, new BevToolsInnerActivator(current));
-            });
+            attachment.ActivatorAttached = WrapRendererActivator(session, renderer, out activator);
         }
 
         // Components that rendered before the attach are tracked as they stand.
@@ -325,6 +317,26 @@ internal static class BevToolsRuntimeAttacher
             }
         }
         session.Touch();
+    }
+
+    /// <summary>
+    /// Wraps the activator the renderer creates components with in a tracking one; false when it could not be
+    /// reached.
+    /// </summary>
+    internal static bool WrapRendererActivator(BevToolsSession session, Renderer renderer, out BevToolsComponentActivator? activator)
+    {
+        BevToolsComponentActivator? wrapped = null;
+        bool attached = BevToolsBlazorReflection.TryWrapComponentActivator(renderer, current =>
+        {
+            if (current is BevToolsComponentActivator)
+            {
+                // Avoids nesting a second tracking activator around one already in place.
+                return null;
+            }
+            return wrapped = new BevToolsComponentActivator(session.Services, session, session.Options, new BevToolsInnerActivator(current));
+        });
+        activator = wrapped;
+        return attached;
     }
 
     /// <summary>
@@ -417,7 +429,7 @@ internal static class BevToolsRuntimeAttacher
         }
     }
 
-    internal static BevToolsHttpClientAttachment AttachHttpClient(IServiceProvider services, BevToolsOptions options, BevToolsLoaderContext? loader)
+    internal static BevToolsHttpClientAttachment AttachHttpClient(IServiceProvider services, BevToolsSession session, BevToolsLoaderContext? loader)
     {
         // Null when HttpMessageInvoker has no such field, and then no client is ever wrapped.
         if (HttpHandlerField is null)
@@ -450,7 +462,7 @@ internal static class BevToolsRuntimeAttacher
                 }
                 // The existing handler becomes the inner handler, so requests still go through the
                 // original pipeline.
-                HttpHandlerField.SetValue(client, new BevToolsHttpMessageHandler(options) { InnerHandler = handler });
+                HttpHandlerField.SetValue(client, new BevToolsHttpMessageHandler(session.Options, session) { InnerHandler = handler });
                 return BevToolsHttpClientAttachment.Wrapped;
             }
         }

@@ -4,6 +4,7 @@ using System.Reflection;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.RenderTree;
+using Microsoft.AspNetCore.Components.Routing;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.JSInterop;
@@ -51,6 +52,8 @@ public partial class BevToolsPanel : ComponentBase, IBevToolsCommandContext, IAs
 
     [Inject] private IJSRuntime JS { get; set; } = default!;
 
+    [Inject] private NavigationManager Navigation { get; set; } = default!;
+
     IServiceProvider IBevToolsCommandContext.Services => Services;
 
     public BevToolsSession Session { get; private set; } = default!;
@@ -95,6 +98,7 @@ public partial class BevToolsPanel : ComponentBase, IBevToolsCommandContext, IAs
             else
                 AttachRegistered();
             BevToolsSessionResolver.NoteCurrentContext(Session);
+            Navigation.LocationChanged += OnLocationChanged;
             Session.RenderModeName ??= RendererInfo.IsInteractive ? RendererInfo.Name : null;
             if (RendererInfo.IsInteractive)
             {
@@ -112,7 +116,8 @@ public partial class BevToolsPanel : ComponentBase, IBevToolsCommandContext, IAs
 
     /// <summary>
     /// A session registered at startup has no runtime attachment: the panel claims its renderer, puts the tracking
-    /// activator into the scope's activator hook, and tracks the components already alive.
+    /// activator into the scope's activator hook (or around the renderer's own activator), and tracks the components
+    /// already alive.
     /// </summary>
     private void AttachRegistered()
     {
@@ -123,12 +128,32 @@ public partial class BevToolsPanel : ComponentBase, IBevToolsCommandContext, IAs
         var activator = new BevToolsComponentActivator(Services, Session, Session.Options, hook is null ? null : new BevToolsInnerActivator(hook.Untracked));
         if (hook is not null)
             hook.Interceptor = activator;
+        // An activator the app registered after BevTools' hook is the one the renderer creates components with.
+        else
+            BevToolsRuntimeAttacher.WrapRendererActivator(Session, renderer, out _);
         foreach (var state in BevToolsBlazorReflection.ComponentStates(renderer) ?? [])
             activator.TrackExisting(state.Component);
         // The scope's HttpClient, when the app builds it by hand, gets the recording handler in front of its own.
         if (Session.Options.TrackHttp)
-            BevToolsRuntimeAttacher.AttachHttpClient(Services, Session.Options, null);
+            BevToolsRuntimeAttacher.AttachHttpClient(Services, Session, null);
         Session.Components.Refresh(render: true);
+    }
+
+    /// <summary>
+    /// Records the app's navigations. A framework Router's come from its route activity; an app's own router
+    /// raises none.
+    /// </summary>
+    private void OnLocationChanged(object? sender, LocationChangedEventArgs e)
+    {
+        if (Session.Components.All.Any(c => !c.IsDisposed && c.Component is Router))
+            return;
+        Session.Timeline.Record(new BevToolsEvent
+        {
+            Kind = BevToolsEventKind.Navigation,
+            Category = "navigation",
+            Title = "Navigate to " + Session.Redactor.RedactUrl("/" + Navigation.ToBaseRelativePath(e.Location)),
+        });
+        Session.Touch();
     }
 
     private async Task StartBridgeAsync()
@@ -660,6 +685,7 @@ public partial class BevToolsPanel : ComponentBase, IBevToolsCommandContext, IAs
         _timer?.Dispose();
         Session.Changed -= OnSessionChanged;
         Session.Ui.Changed -= OnSessionChanged;
+        Navigation.LocationChanged -= OnLocationChanged;
         if (ReferenceEquals(Session.PanelComponent, this))
             Session.PanelComponent = null;
         if (_module is not null)
