@@ -1,4 +1,5 @@
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.JSInterop;
 
 namespace Bit.BevTools.Tests;
 
@@ -40,6 +41,32 @@ public class StoreTests
         session.Diagnostics.Evaluate(force: true);
         var repeated = Assert.Single(session.Diagnostics.Findings, f => f.Diagnostic.RuleId == "repeated-error");
         Assert.Contains("InvalidOperationException", repeated.Diagnostic.Title + repeated.Diagnostic.Evidence);
+    }
+
+    [Fact]
+    public async Task Tracked_runtime_records_its_calls_and_hands_a_stream_reference_back_as_one()
+    {
+        var session = TestHost.Session();
+        var runtime = new FileRuntime().WithBevToolsTracking(session);
+
+        // A picked file's bytes come as a stream reference (in the framework, also an object reference).
+        Assert.IsType<FileData>(await runtime.InvokeAsync<IJSStreamReference>("readFileData", ["file-1"]));
+        Assert.Equal("readFileData", Assert.Single(session.Interop.Snapshot()).Identifier);
+    }
+
+    private sealed class FileRuntime : IJSRuntime
+    {
+        public ValueTask<TValue> InvokeAsync<TValue>(string identifier, object?[]? args) => ValueTask.FromResult((TValue)(object)new FileData());
+        public ValueTask<TValue> InvokeAsync<TValue>(string identifier, CancellationToken cancellationToken, object?[]? args) => InvokeAsync<TValue>(identifier, args);
+    }
+
+    private sealed class FileData : IJSObjectReference, IJSStreamReference
+    {
+        public long Length => 0;
+        public ValueTask<Stream> OpenReadStreamAsync(long maxAllowedSize = 512000, CancellationToken cancellationToken = default) => ValueTask.FromResult<Stream>(new MemoryStream());
+        public ValueTask<TValue> InvokeAsync<TValue>(string identifier, object?[]? args) => throw new NotSupportedException();
+        public ValueTask<TValue> InvokeAsync<TValue>(string identifier, CancellationToken cancellationToken, object?[]? args) => throw new NotSupportedException();
+        public ValueTask DisposeAsync() => ValueTask.CompletedTask;
     }
 
     private sealed class Cart : IBevToolsStateProvider

@@ -128,6 +128,8 @@ public class BevToolsTrackingJSRuntime : IJSRuntime
     internal TValue Wrap<TValue>(TValue value) => value switch
     {
         BevToolsTrackingJSObjectReference => value,
+        // A stream reference is read as one (a picked file's bytes), not called: the wrapper is no IJSStreamReference.
+        IJSStreamReference => value,
         IJSInProcessObjectReference inProcess when Session.Options.TrackJsModuleReferences => (TValue)(object)new BevToolsTrackingInProcessJSObjectReference(inProcess, this),
         IJSObjectReference reference when Session.Options.TrackJsModuleReferences => (TValue)(object)new BevToolsTrackingJSObjectReference(reference, this),
         _ => value,
