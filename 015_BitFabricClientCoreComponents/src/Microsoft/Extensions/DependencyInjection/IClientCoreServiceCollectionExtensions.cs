@@ -17,6 +17,7 @@ using Microsoft.AspNetCore.Components.WebAssembly.Services;
 using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Options;
+using Microsoft.JSInterop;
 using Bit.Fabric.Shared.Infrastructure.Services.Contracts;
 using Bit.Fabric.Shared.Apis;
 
@@ -38,15 +39,16 @@ public static class IClientCoreServiceCollectionExtensions
         services.AddSharedProjectServices(configuration);
 
         services.AddTransient<IPrerenderStateService, NoOpPrerenderStateService>();
-        services.AddScoped<ThemeService>();
-        services.AddScoped<CultureService>();
-        services.AddScoped<TimeZoneService>();
-        // Microsoft's lazy assembly loader for on-demand .NET component bundles.
-        services.AddScoped<LazyAssemblyLoader>();
 
         // Development builds and hybrid hosts register BevTools at startup. The same flag also
         // switches on Belemetry diagnostics and BevTools telemetry.
         bool bevToolsAtStartup = AppEnvironment.IsDevelopment() || AppPlatform.IsBlazorHybrid;
+
+        services.AddScoped(sp => ActivatorUtilities.CreateInstance<ThemeService>(sp, sp.GetAppJSRuntime(bevToolsAtStartup)));
+        services.AddScoped<CultureService>();
+        services.AddScoped(sp => ActivatorUtilities.CreateInstance<TimeZoneService>(sp, sp.GetAppJSRuntime(bevToolsAtStartup)));
+        // Microsoft's lazy assembly loader for on-demand .NET component bundles.
+        services.AddScoped<LazyAssemblyLoader>();
 
         services.AddBitBevToolsLoaderServices(options =>
         {
@@ -106,7 +108,7 @@ public static class IClientCoreServiceCollectionExtensions
         services.AddSessioned<ILocalHttpServer, NoOpLocalHttpServer>();
         services.AddSessioned<ITelemetryContext, AppTelemetryContext>();
         services.AddSessioned<ClientExceptionHandlerBase>();
-        services.AddSessioned<IStorageService, BrowserStorageService>();
+        services.AddSessioned<IStorageService>(sp => ActivatorUtilities.CreateInstance<BrowserStorageService>(sp, sp.GetAppJSRuntime(bevToolsAtStartup)));
         services.AddSessioned<IPushNotificationService, WebPushNotificationService>();
         // The factory builds AuthManager with ActivatorUtilities and calls OnInit once, before the
         // framework or any consumer receives it.
@@ -199,6 +201,26 @@ public static class IClientCoreServiceCollectionExtensions
     private static void AddBevToolsBelemetry(this IServiceCollection services)
     {
         services.AddBitBevToolsBelemetry();
+    }
+
+    /// <summary>
+    /// The scope's IJSRuntime for the app's services that call JS. With BevTools registered at
+    /// startup it is wrapped with the scope's session, so their calls show in the panel's JS interop tab.
+    /// </summary>
+    private static IJSRuntime GetAppJSRuntime(this IServiceProvider sp, bool bevToolsAtStartup)
+    {
+        var jsRuntime = sp.GetRequiredService<IJSRuntime>();
+        return bevToolsAtStartup ? jsRuntime.TrackedByBevTools(sp) : jsRuntime;
+    }
+
+    /// <summary>
+    /// NoInlining keeps BevToolsSession in its own method, so it is reached only when
+    /// bevToolsAtStartup is true.
+    /// </summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private static IJSRuntime TrackedByBevTools(this IJSRuntime jsRuntime, IServiceProvider sp)
+    {
+        return sp.GetService<BevToolsSession>() is { } session ? jsRuntime.WithBevToolsTracking(session) : jsRuntime;
     }
 
     /// <summary>
