@@ -8,6 +8,7 @@ using Bit.Fabric.Client.Core.Components;
 using Bit.Fabric.Client.Core.Components.Pages.Home;
 using Bit.Fabric.Client.Core.Components.Pages.Home.Parts;
 using Bit.Fabric.Client.Core.Components.Pages.Monitoring;
+using Bit.Fabric.Shared.Features.Monitoring;
 using Bit.Fabric.Shared.Features.Monitoring.Dtos;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Authorization;
@@ -134,6 +135,21 @@ public class AppTests : BunitContext, IAsyncLifetime
     }
 
     [Fact]
+    public async Task AProjectThatIsDownNeedsYou()
+    {
+        Services.AddAuthorizationCore().AddSingleton<Microsoft.AspNetCore.Authorization.IAuthorizationService, Microsoft.AspNetCore.Authorization.DefaultAuthorizationService>();
+        await Services.GetRequiredService<AuthManager>().SignIn(new() { UserName = "test@example.com", Password = "Test-1234", RememberMe = true }, default);
+        answer = path => path.EndsWith("GetCurrentTenantProjects") ? new(HttpStatusCode.OK)
+        {
+            Content = JsonContent.Create(new ProjectDto[] { new() { Name = "Shop", Health = ProjectHealth.Healthy }, new() { Name = "Blog", Health = ProjectHealth.Down } })
+        } : null;
+
+        var page = Render<CascadingAuthenticationState>(p => p.AddChildContent<ProjectsPage>());
+
+        page.WaitForAssertion(() => Assert.Contains("1 of 2 projects need you", page.Markup));
+    }
+
+    [Fact]
     public void ARefusedIncidentUpdateShowsItsMessageAndTheFormStays()
     {
         var incident = new ProjectIncidentDto { Id = Guid.NewGuid(), Title = "Home page does not answer", StartedAt = DateTimeOffset.UtcNow };
@@ -164,7 +180,7 @@ public class AppTests : BunitContext, IAsyncLifetime
             calls.Add(request.RequestUri!.AbsolutePath);
             if (answer(request.RequestUri.AbsolutePath) is { } answered)
                 return Task.FromResult(answered);
-            var payload = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes($$"""{"nameid":"{{Guid.NewGuid()}}","email":"test@example.com","exp":{{DateTimeOffset.UtcNow.AddHours(1).ToUnixTimeSeconds()}}}""")).TrimEnd('=');
+            var payload = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes($$"""{"nameid":"{{Guid.NewGuid()}}","t-id":"{{Guid.NewGuid()}}","email":"test@example.com","exp":{{DateTimeOffset.UtcNow.AddHours(1).ToUnixTimeSeconds()}}}""")).TrimEnd('=');
             return Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK)
             {
                 Content = new StringContent(request.RequestUri.AbsolutePath.EndsWith("SignIn") ? $$"""{"accessToken":"e30.{{payload}}.x","refreshToken":"r"}""" : "")

@@ -48,7 +48,7 @@ public partial class ProjectsPage : AppPageBase
     /// </summary>
     private int NeedsAttention => projects.Count(NeedsYou);
     private static bool NeedsYou(ProjectDto project) =>
-        project.Health is ProjectHealth.Degraded or ProjectHealth.Failing
+        project.Health is ProjectHealth.Degraded or ProjectHealth.Down
         || project.ConnectionStatus is ProjectConnectionStatus.Blocked;
 
     /// <summary>
