@@ -60,7 +60,7 @@ public static class ProjectViews
         var down = MinutesOf(periods, ProjectHealth.Down, from, to, now);
         var degraded = MinutesOf(periods, ProjectHealth.Degraded, from, to, now);
         var tone = state.Rounds.Any(r => r.At >= from && r.At < to) is false && down + degraded == 0
-                ? (to <= state.Project.CreatedOn ? ProjectDayTone.Unknown : ProjectDayTone.NoData)
+                ? ProjectDayTone.NoData
             : down > 0 ? ProjectDayTone.Down
             : degraded > 0 ? ProjectDayTone.Degraded
             : state.Windows.Any(w => w.StartsAt < to && w.EndsAt > from) ? ProjectDayTone.Maintenance
