@@ -1,7 +1,7 @@
 // bit-bevtools.js: the browser side of BevTools. BevToolsPanel imports it and calls attach() once it is
 // interactive; from then on this module reports what only the browser knows (page health, sockets,
-// responsiveness, errors) to the panel's [JSInvokable] methods, and answers its requests (copy,
-// download, highlight, accessibility check, storage read).
+// responsiveness, errors, calls from JS into .NET) to the panel's [JSInvokable] methods, and answers
+// its requests (copy, download, highlight, accessibility check, storage read).
 
 const state = {
     dotnet: null,
@@ -22,6 +22,9 @@ const state = {
     listeners: [],
     sockets: new Map(),
     nextSocketId: 1,
+    dotNetCalls: [],
+    dotNetCallCount: 0,
+    dotNetUnlisted: 0,
     findings: [],
     highlight: null,
 };
@@ -76,6 +79,7 @@ export function attach(dotnet, options) {
         if (state.options.sockets !== false) {
             watchSockets();
         }
+        watchDotNetCalls();
         if (state.options.responsiveness !== false) {
             watchResponsiveness();
         }
@@ -170,8 +174,9 @@ function report() {
         reconnectCount: state.reconnectCount,
         jsErrorCount: state.jsErrorCount,
         jsErrors: errors,
-        jsToDotNetCalls: 0,
-        jsToDotNetUnlisted: 0,
+        jsToDotNetCalls: state.dotNetCallCount,
+        jsToDotNetUnlisted: state.dotNetUnlisted,
+        jsToDotNet: state.dotNetCalls.splice(0).map(c => ({ ...c, ageMs: performance.now() - c.end })),
         enhancedNavigations: state.enhancedNavigations,
         resourceLoadErrors: state.resourceLoadErrors,
         cspViolations: state.cspViolations,
@@ -269,6 +274,52 @@ function add(stat, bytes) {
     stat.count++;
     stat.bytes += bytes;
     stat.maxBytes = Math.max(stat.maxBytes, bytes);
+}
+
+// ---- calls from JS into .NET: through DotNet and the DotNetObjectReferences scripts hold (not the bridge's own) ----
+
+let dotNetPatched = false;
+
+function watchDotNetCalls() {
+    const dotNet = window.DotNet;
+    if (dotNetPatched || !dotNet || !dotNet.DotNetObject) {
+        return;
+    }
+    dotNetPatched = true;
+    const wrap = (target, name, isStatic) => {
+        const inner = target[name];
+        target[name] = function (...args) {
+            if (this === state.dotnet) {
+                return inner.apply(this, args);
+            }
+            const start = performance.now();
+            const done = success => {
+                state.dotNetCallCount++;
+                if (state.dotNetCalls.length >= 200) {
+                    state.dotNetUnlisted++;
+                    return;
+                }
+                const end = performance.now();
+                state.dotNetCalls.push({ method: String(isStatic ? args[0] + '.' + args[1] : args[0]), args: Math.max(0, args.length - (isStatic ? 2 : 1)), durationMs: end - start, success, end });
+            };
+            try {
+                const result = inner.apply(this, args);
+                if (result && typeof result.then === 'function') {
+                    result.then(() => done(true), () => done(false));
+                } else {
+                    done(true);
+                }
+                return result;
+            } catch (e) {
+                done(false);
+                throw e;
+            }
+        };
+    };
+    for (const name of ['invokeMethod', 'invokeMethodAsync']) {
+        wrap(dotNet.DotNetObject.prototype, name, false);
+        wrap(dotNet, name, true);
+    }
 }
 
 // ---- responsiveness: long frames and slow interactions ----

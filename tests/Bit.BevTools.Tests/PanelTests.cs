@@ -70,6 +70,26 @@ public class PanelTests : BunitContext
         Assert.Contains(session.Timeline.Snapshot(), e => e.Kind == BevToolsEventKind.Navigation && e.Title == "Navigate to /sign-in");
     }
 
+    [Fact]
+    public void The_bridges_calls_from_js_into_dotnet_are_listed_in_the_sessions_interop()
+    {
+        var session = Arrange();
+        var panel = Render<BevToolsPanel>();
+        var report = JsonSerializer.Deserialize<BevToolsPanel.BrowserReport>("""
+            {"jsToDotNetCalls":3,"jsToDotNetUnlisted":1,"jsToDotNet":[
+              {"method":"NotifyChange","args":1,"durationMs":4.5,"success":true,"ageMs":10},
+              {"method":"OnPaneResized","args":1,"durationMs":2,"success":false,"ageMs":5}]}
+            """, JsonSerializerOptions.Web)!;
+        panel.InvokeAsync(() => panel.Instance.ReportBrowser(report));
+
+        Assert.Equal(3, session.Browser.JsToDotNetCalls);
+        var calls = session.Interop.Snapshot();
+        Assert.All(calls, c => Assert.Equal(BevToolsJsInteropDirection.JsToDotNet, c.Direction));
+        Assert.Equal(["NotifyChange", "OnPaneResized"], calls.Select(c => c.Identifier));
+        Assert.Equal(4.5, calls[0].DurationMs);
+        Assert.False(calls[1].Succeeded);
+    }
+
     [Route("/")]
     [Route("{culture?}/")]
     public sealed class HomePage : ComponentBase;

@@ -455,6 +455,21 @@ public partial class BevToolsPanel : ComponentBase, IBevToolsCommandContext, IAs
         browser.JsErrorCount = report.JsErrorCount;
         browser.JsToDotNetCalls = report.JsToDotNetCalls;
         browser.JsToDotNetUnlisted = report.JsToDotNetUnlisted;
+        // The bridge runs in this tab's page, so the calls it lists are this session's.
+        foreach (var call in report.JsToDotNet ?? [])
+        {
+            Session.Interop.Add(Session, new BevToolsJsInteropRecord
+            {
+                Id = Session.Interop.NextId(),
+                At = DateTimeOffset.UtcNow.AddMilliseconds(-call.AgeMs),
+                Direction = BevToolsJsInteropDirection.JsToDotNet,
+                Identifier = call.Method,
+                ArgumentCount = call.Args,
+                DurationMs = call.DurationMs,
+                TotalDurationMs = call.DurationMs,
+                Succeeded = call.Success,
+            });
+        }
         browser.EnhancedNavigations = report.EnhancedNavigations;
         browser.ResourceLoadErrors = report.ResourceLoadErrors;
         browser.CspViolations = report.CspViolations;
@@ -707,10 +722,21 @@ public partial class BevToolsPanel : ComponentBase, IBevToolsCommandContext, IAs
         public string[]? JsErrors { get; set; }
         public int JsToDotNetCalls { get; set; }
         public int JsToDotNetUnlisted { get; set; }
+        public JsToDotNetCall[]? JsToDotNet { get; set; }
         public int EnhancedNavigations { get; set; }
         public int ResourceLoadErrors { get; set; }
         public int CspViolations { get; set; }
         public BevToolsSocketStats[]? Sockets { get; set; }
+    }
+
+    /// <summary>One call from JS into .NET the bridge listed.</summary>
+    public sealed class JsToDotNetCall
+    {
+        public string Method { get; set; } = "";
+        public int Args { get; set; }
+        public double DurationMs { get; set; }
+        public bool Success { get; set; }
+        public double AgeMs { get; set; }
     }
 
     private sealed class StorageRead
