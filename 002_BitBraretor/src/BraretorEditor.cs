@@ -2076,11 +2076,16 @@ public class BraretorEditor : ComponentBase, IAsyncDisposable
     }
 
     /// <summary>Rotates the image by the specified number of degrees (multiples of 90 are lossless).</summary>
-    public Task RotateAsync(int degrees)
+    public async Task RotateAsync(int degrees)
     {
         var rotation = BraretorOrientationOperation.FromRotation(degrees);
         MoveSelectionWith(rotation);
-        return ApplyAndRenderAsync(doc => doc.AddOperation(rotation, replaceGeometry: true), degrees > 0 ? Strings.RotateRight : Strings.RotateLeft);
+        await ApplyAndRenderAsync(doc => doc.AddOperation(rotation, replaceGeometry: true), degrees > 0 ? Strings.RotateRight : Strings.RotateLeft);
+        // A pending crop was measured on the unturned image; it starts again on the turned one.
+        if (_cropRectangle is not null)
+        {
+            BeginCrop(_cropAspect);
+        }
     }
 
     /// <summary>Flips the image horizontally or vertically.</summary>

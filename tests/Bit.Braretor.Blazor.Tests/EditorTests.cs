@@ -111,6 +111,20 @@ public class EditorTests : BunitContext
     }
 
     [Fact]
+    public async Task RotatingDuringACropKeepsTheFrameOnTheTurnedImage()
+    {
+        var cut = Open();
+        await cut.InvokeAsync(() => cut.Instance.BeginCrop(new BraretorAspectRatio(1, 1)));
+        await cut.InvokeAsync(() => cut.Instance.RotateAsync(90));
+        using var turned = await cut.Instance.Session!.RenderFullAsync();
+
+        Click(cut, "Apply crop");
+        await Until(cut, () => Assert.Equal(new System.Drawing.Size(H, H), Output(cut)));
+        using var cropped = await cut.Instance.Session!.RenderFullAsync();
+        Assert.Equal(turned[0, (W - H) / 2], cropped[0, 0]);
+    }
+
+    [Fact]
     public async Task BrightnessSliderBrightensTheCanvas()
     {
         var cut = Open();
