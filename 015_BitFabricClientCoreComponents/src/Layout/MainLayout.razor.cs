@@ -73,10 +73,7 @@ public partial class MainLayout
             var user = (await task).User;
             // When no profile was stored on this device, the one the access token names.
             currentUser = user.IsAuthenticated() is false ? null
-                : (await AuthManager.GetStoredActiveAccount(user)).user
-                  ?? (Guid.TryParse(user.FindFirst("nameid")?.Value, out var id)
-                      ? new UserDto { Id = id, UserName = user.Identity?.Name, DisplayName = user.Identity?.Name, Email = user.GetEmail() }
-                      : null);
+                : (await AuthManager.GetStoredActiveAccount(user)).user ?? SettingsPage.TokenUser(user);
         }
         catch (Exception exp)
         {

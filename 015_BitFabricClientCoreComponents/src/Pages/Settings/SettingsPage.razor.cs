@@ -35,11 +35,14 @@ public partial class SettingsPage
 
         var authUser = (await AuthenticationStateTask).User;
         user = authUser.IsAuthenticated() is false ? null
-            : CurrentUser ?? (await AuthManager.GetStoredActiveAccount(authUser)).user
-              ?? (Guid.TryParse(authUser.FindFirst("nameid")?.Value, out var id)
-                  ? new UserDto { Id = id, UserName = authUser.Identity?.Name, DisplayName = authUser.Identity?.Name, Email = authUser.GetEmail() }
-                  : null);
+            : CurrentUser ?? (await AuthManager.GetStoredActiveAccount(authUser)).user ?? TokenUser(authUser);
     }
+
+    /// <summary>The user the access token names, for when no profile was stored on this device.</summary>
+    internal static UserDto? TokenUser(System.Security.Claims.ClaimsPrincipal authUser)
+        => Guid.TryParse(authUser.FindFirst("nameid")?.Value, out var id)
+            ? new UserDto { Id = id, UserName = authUser.Identity?.Name, DisplayName = authUser.Identity?.Name, Email = authUser.GetEmail() }
+            : null;
 
     protected override async Task OnAfterFirstRenderAsync()
     {
