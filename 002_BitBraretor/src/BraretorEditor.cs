@@ -2530,7 +2530,15 @@ public class BraretorEditor : ComponentBase, IAsyncDisposable
     /// Redo, GoTo and Reset.</summary>
     private async Task RenderAndNotifyAsync()
     {
+        var size = PreviewDisplaySize;
         await RenderPreviewAsync();
+        // As after a turn, a pending crop measured on a picture of another size starts again on
+        // the one the move brings back.
+        if (_cropRectangle is not null && PreviewDisplaySize != size)
+        {
+            BeginCrop(_cropAspect);
+        }
+
         if (_selection is not null)
         {
             _ = UpdateSelectionOutlineAsync();

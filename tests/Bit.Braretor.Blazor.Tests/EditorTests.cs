@@ -125,6 +125,18 @@ public class EditorTests : BunitContext
     }
 
     [Fact]
+    public async Task GoingBackBeforeATurnDuringACropKeepsTheFrameOnThePicture()
+    {
+        var cut = Open();
+        await cut.InvokeAsync(() => cut.Instance.BeginCrop(new BraretorAspectRatio(1, 1)));
+        await cut.InvokeAsync(() => cut.Instance.RotateAsync(90));
+        await cut.InvokeAsync(() => cut.Instance.GoToHistoryAsync(0));
+
+        Click(cut, "Apply crop");
+        await Until(cut, () => Assert.Equal(new System.Drawing.Size(H, H), Output(cut)));
+    }
+
+    [Fact]
     public async Task BrightnessSliderBrightensTheCanvas()
     {
         var cut = Open();
