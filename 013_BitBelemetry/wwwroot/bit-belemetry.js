@@ -190,12 +190,23 @@ async function flush() {
     if (targets.length === 0 || state.logs.length === 0) return;
     const logs = state.logs.filter(l => granted(l.feature) || (l.feature === ERRORS && granted(LOGS)));
     state.logs = [];
-    if (logs.length === 0) return;
-    try {
-        await targets[0].ref.invokeMethodAsync('Belemetry.Relay', { logs, resource: { 'session.id': state.sessionId } });
-    } catch {
-        count('relay_failed');
+    // Relayed in pieces of at most batch.maxBatchSize logs and the bridge's maxRelayBytes; a log
+    // over that cap alone is dropped and counted.
+    const resource = { 'session.id': state.sessionId };
+    const maxLogs = Math.max(1, (state.config.batch && state.config.batch.maxBatchSize) || 100);
+    const maxBytes = targets[0].caps.maxRelayBytes || Infinity;
+    const size = value => new TextEncoder().encode(JSON.stringify(value)).length + 1;
+    const base = size({ logs: [], resource });
+    const send = piece => targets[0].ref.invokeMethodAsync('Belemetry.Relay', { logs: piece, resource }).catch(() => count('relay_failed'));
+    let piece = [], bytes = base;
+    for (const log of logs) {
+        const logBytes = size(log);
+        if (base + logBytes > maxBytes) { count('relay_too_large'); continue; }
+        if (piece.length === maxLogs || bytes + logBytes > maxBytes) { send(piece); piece = []; bytes = base; }
+        piece.push(log);
+        bytes += logBytes;
     }
+    if (piece.length) send(piece);
 }
 
 function drainForUnload() {

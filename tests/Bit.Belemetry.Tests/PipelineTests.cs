@@ -1,4 +1,6 @@
 using System.Diagnostics;
+using System.Runtime.CompilerServices;
+using System.Text.Json;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 
@@ -102,5 +104,31 @@ public class PipelineTests
         now = 6000;
         Assert.True(limiter.ShouldRecord(Error("a")));
         Assert.False(limiter.ShouldRecord(Error("b")));
+    }
+
+    private static string Script([CallerFilePath] string source = "") =>
+        new Uri(Path.GetFullPath(Path.Combine(Path.GetDirectoryName(source)!, "../../013_BitBelemetry/wwwroot/bit-belemetry.js"))).AbsoluteUri;
+
+    [Fact]
+    public void The_page_script_relays_a_burst_of_errors_in_pieces_within_the_bridge_cap()
+    {
+        // The page script runs in node with the page's globals stood in; error 0 alone is over the bridge's cap.
+        var code = $$"""
+            const on = {}; let flush;
+            Object.assign(globalThis, { navigator: {}, location: { pathname: '/' }, sessionStorage: { getItem: () => null, setItem() { } },
+                addEventListener: (name, f) => on[name] = f, setInterval: f => flush = f });
+            const m = await import('{{Script()}}'), calls = [];
+            m.start({ consent: { default: 1 } });
+            m.attachDotNet({ invokeMethodAsync: (_, p) => (calls.push([p.logs.length, JSON.stringify(p).length]), Promise.resolve()) }, { relay: true, maxRelayBytes: 16384 });
+            for (let i = 0; i < 40; i++) on.error({ error: { name: 'Error', message: 'e' + i, stack: 'x'.repeat(i ? 6000 : 20000) } });
+            await flush();
+            console.log(JSON.stringify({ calls, dropped: m.getDiagnostics().dropped }));
+            """;
+        using var node = Process.Start(new ProcessStartInfo("node", ["--input-type=module", "-e", code]) { RedirectStandardOutput = true })!;
+        using var result = JsonDocument.Parse(node.StandardOutput.ReadToEnd());
+        var calls = result.RootElement.GetProperty("calls").EnumerateArray().Select(c => (Logs: c[0].GetInt32(), Bytes: c[1].GetInt32())).ToList();
+        Assert.All(calls, c => Assert.True(c.Bytes <= 16384, $"{c.Bytes} bytes"));
+        Assert.Equal(39, calls.Sum(c => c.Logs));
+        Assert.Equal(1, result.RootElement.GetProperty("dropped").GetProperty("relay_too_large").GetInt32());
     }
 }
