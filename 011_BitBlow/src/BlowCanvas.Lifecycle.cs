@@ -103,7 +103,7 @@ public partial class BlowCanvas
                 await OnInit.InvokeAsync(this);
             }
         }
-        catch (Exception e) when (IsInteropTeardown(e))
+        catch (Exception e) when (IsInteropTeardown(e) || _disposed)
         {
             return;
         }

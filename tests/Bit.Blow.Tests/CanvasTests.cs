@@ -1,6 +1,7 @@
 using Bit.Blow;
 using Bunit;
 using Microsoft.AspNetCore.Components.Web;
+using Microsoft.JSInterop;
 
 namespace Bit.Blow.Tests;
 
@@ -96,5 +97,21 @@ public class CanvasTests
 
         Assert.Equal(["b"], canvas.Instance.Nodes.Select(n => n.Id));
         Assert.Single(context.JSInterop.Invocations, i => i.Identifier == "keepFocus");
+    }
+
+    [Fact]
+    public async Task Canvas_removed_while_it_starts_up_ends_its_start_quietly()
+    {
+        using var context = new BunitContext();
+        context.JSInterop.Mode = JSRuntimeMode.Loose;
+        var motion = context.JSInterop.SetupModule("./_content/Bit.Blow/bit-blow.js").Setup<bool>("prefersReducedMotion");
+        context.Render<BlowCanvas>(p => p.Add(c => c.Nodes, [new BlowNode { Id = "a" }]));
+
+        // The pane is gone by the time the browser answers the start-up's next call on it.
+        await context.DisposeComponentsAsync();
+        motion.SetException(new JSException("Cannot read properties of null"));
+
+        await context.Renderer.Dispatcher.InvokeAsync(() => { });
+        Assert.False(context.Renderer.UnhandledException.IsCompleted);
     }
 }
