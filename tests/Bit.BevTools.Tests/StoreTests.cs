@@ -152,10 +152,52 @@ public class StoreTests
 
         var cache = graph.Services.Single(s => s.ServiceType == typeof(Cache));
         Assert.Equal(["IMissing"], cache.UnresolvedDependencies);
-        Assert.Contains(graph.Findings, f => f.RuleId == "captive-dependency" && f.Title.Contains("IClock"));
-        Assert.Contains(graph.Findings, f => f.RuleId == "dependency-cycle");
+        Assert.Contains(graph.Findings, f => f.RuleId == "di.captive-dependency" && f.Title.Contains("IClock"));
+        Assert.Contains(graph.Findings, f => f.RuleId == "di.dependency-cycle");
         Assert.Single(graph.Services, s => s.ServiceType == typeof(IB) && s.IsShadowed);
         Assert.Null(BevToolsRegistry.CreateGraph(null).Value is { IsCaptured: true } ? "captured" : null);
+    }
+
+    private static BevToolsDiagnostic Found(BevToolsSession session, string ruleId)
+    {
+        session.Diagnostics.Evaluate(force: true);
+        return Assert.Single(session.Diagnostics.Findings, f => f.Diagnostic.RuleId == ruleId).Diagnostic;
+    }
+
+    [Fact]
+    public void Diagnostics_report_a_render_batch_of_the_cascade_size()
+    {
+        var session = TestHost.Session();
+        session.Timeline.Record(new BevToolsEvent { Kind = BevToolsEventKind.RenderBatch, Data = new() { ["count"] = 25 } });
+        Assert.Contains("threshold 25", Found(session, "render-cascade").Evidence);
+    }
+
+    [Fact]
+    public void Diagnostics_report_a_slow_event_handler()
+    {
+        var session = TestHost.Session();
+        session.Timeline.Record(new BevToolsEvent { Kind = BevToolsEventKind.UiEvent, Title = "onclick → Save", DurationMs = 150 });
+        Assert.Contains("threshold 100", Found(session, "slow-event-handler").Evidence);
+    }
+
+    [Fact]
+    public void Diagnostics_report_excessive_js_interop_to_one_identifier()
+    {
+        var session = TestHost.Session();
+        for (var i = 0; i < 50; i++)
+            session.Interop.Add(session, new() { Id = i, At = DateTimeOffset.UtcNow, Direction = BevToolsJsInteropDirection.JsToDotNet, Identifier = "OnScroll" });
+        Assert.Contains("threshold 50 calls/s", Found(session, "excessive-js-interop").Evidence);
+    }
+
+    [Fact]
+    public void Diagnostics_report_the_service_graphs_lifetime_findings()
+    {
+        var services = TestHost.Services(Microsoft.Extensions.Hosting.Environments.Development);
+        services.AddScoped<IClock, Clock>();
+        services.AddSingleton<Cache>();
+        services.AddBitBevToolsServices(o => o.Enabled = true);
+        var session = services.BuildServiceProvider().CreateScope().ServiceProvider.GetRequiredService<BevToolsSession>();
+        Assert.Contains("IClock", Found(session, "di.captive-dependency").Title);
     }
 
     [Theory]

@@ -6,13 +6,17 @@ internal static class BevToolsDiagnosticRules
     public static readonly IReadOnlyList<IBevToolsDiagnosticRule> BuiltIn =
     [
         new Rule("render-storm", "Render storm", "A component rendered many times within a short window.", RenderStorm),
+        new Rule("render-cascade", "Render cascade", "Very many components rendered in one batch.", RenderCascade),
         new Rule("wasted-renders", "Renders with unchanged parameters", "A component re-rendered because its parent did, with no parameter changed.", WastedRenders),
         new Rule("slow-render", "Slow render", "A component took longer than a frame to render.", SlowRender),
+        new Rule("slow-event-handler", "Slow event handler", "An event handler took longer than the threshold.", SlowEventHandler),
         new Rule("duplicate-http", "Duplicate requests", "The same request was sent several times within a short window.", DuplicateHttp),
         new Rule("slow-http", "Slow request", "A request took longer than the threshold.", SlowHttp),
         new Rule("slow-js-interop", "Slow JS interop", "A JS interop call took longer than the threshold.", SlowInterop),
+        new Rule("excessive-js-interop", "Excessive JS interop", "One identifier was called very many times within a second.", ExcessiveInterop),
         new Rule("repeated-error", "Repeated error", "The same error happened several times.", RepeatedError),
         new Rule("log-flood", "Log flood", "One log category wrote very many entries.", LogFlood),
+        new Rule("di.lifetimes", "DI lifetime problems", "A singleton holds a scoped service, or services depend on themselves.", ServiceLifetimes),
     ];
 
     private static BevToolsDiagnosticsOptions Options(IBevToolsDiagnosticContext context) => context.GetOptions<BevToolsDiagnosticsOptions>();
@@ -148,6 +152,74 @@ internal static class BevToolsDiagnosticRules
             Fingerprint = "log-flood:" + g.Key,
         });
     }
+
+    private static IEnumerable<BevToolsDiagnostic> RenderCascade(IBevToolsDiagnosticContext context)
+    {
+        var options = Options(context);
+        foreach (var batch in context.Events.Where(e => e.Kind == BevToolsEventKind.RenderBatch))
+        {
+            if (batch.TryGetData("count", out var value) && value is int count && count >= options.RenderCascadeSize)
+            {
+                yield return new BevToolsDiagnostic
+                {
+                    RuleId = "render-cascade",
+                    Title = $"{count} components rendered in one batch",
+                    Evidence = $"{count} components in one batch (threshold {options.RenderCascadeSize}): {batch.Detail}",
+                    Suggestion = "Look for a cascading value or a parent state that changes for the whole page, or override ShouldRender below it.",
+                    RelatedEventIds = [batch.Id],
+                    Fingerprint = "render-cascade:" + batch.Id,
+                };
+            }
+        }
+    }
+
+    private static IEnumerable<BevToolsDiagnostic> SlowEventHandler(IBevToolsDiagnosticContext context)
+    {
+        var options = Options(context);
+        return context.Events.Where(e => e.Kind == BevToolsEventKind.UiEvent && e.DurationMs >= options.SlowEventHandlerMs).Select(e => new BevToolsDiagnostic
+        {
+            RuleId = "slow-event-handler",
+            Title = $"Slow event handler: {e.Title}",
+            Evidence = $"{BevToolsFmt.Ms(e.DurationMs ?? 0)} (threshold {BevToolsFmt.Ms(options.SlowEventHandlerMs)}).",
+            Suggestion = "Await the slow work after a first render, or move it off the handler.",
+            ComponentInstanceId = e.ComponentInstanceId,
+            RelatedEventIds = [e.Id],
+            Fingerprint = "slow-event-handler:" + e.Id,
+        });
+    }
+
+    private static IEnumerable<BevToolsDiagnostic> ExcessiveInterop(IBevToolsDiagnosticContext context)
+    {
+        var options = Options(context);
+        var session = (context as BevToolsDiagnosticContext)?.Session;
+        foreach (var group in (session?.Interop.Snapshot() ?? []).GroupBy(r => r.Identifier, StringComparer.Ordinal))
+        {
+            // The most calls within any one second.
+            var calls = group.OrderBy(r => r.At).ToArray();
+            int peak = 0, sum = 0;
+            for (int from = 0, to = 0; to < calls.Length; to++)
+            {
+                sum += calls[to].CallCount;
+                while (calls[to].At - calls[from].At >= TimeSpan.FromSeconds(1))
+                    sum -= calls[from++].CallCount;
+                peak = Math.Max(peak, sum);
+            }
+            if (peak >= options.ExcessiveJsInteropCount)
+            {
+                yield return new BevToolsDiagnostic
+                {
+                    RuleId = "excessive-js-interop",
+                    Title = $"{group.Key} called {peak} times in one second",
+                    Evidence = $"{peak} calls/s, {group.Sum(r => r.CallCount)} kept in all (threshold {options.ExcessiveJsInteropCount} calls/s to one identifier).",
+                    Suggestion = "Batch the calls into one, or throttle the code that makes them.",
+                    Fingerprint = "excessive-js-interop:" + group.Key,
+                };
+            }
+        }
+    }
+
+    private static IEnumerable<BevToolsDiagnostic> ServiceLifetimes(IBevToolsDiagnosticContext context)
+        => (context as BevToolsDiagnosticContext)?.Session.Registry.ServiceGraph?.Findings ?? [];
 
     private static BevToolsHttpRecord[] Http(IBevToolsDiagnosticContext context)
         => (context as BevToolsDiagnosticContext)?.Session.Http.Snapshot() ?? [];

@@ -54,7 +54,7 @@ public sealed class BevToolsServiceGraph
             {
                 findings.Add(new BevToolsDiagnostic
                 {
-                    RuleId = "captive-dependency",
+                    RuleId = "di.captive-dependency",
                     Title = $"Singleton {service.ServiceTypeName} holds scoped {dependency.ServiceTypeName}",
                     Evidence = $"{service.ImplementationName} takes {dependency.ServiceTypeName} in its constructor; the first scope's instance lives as long as the process.",
                     Suggestion = "Make the consumer scoped, or resolve the dependency per use from an IServiceScopeFactory.",
@@ -65,7 +65,7 @@ public sealed class BevToolsServiceGraph
             {
                 findings.Add(new BevToolsDiagnostic
                 {
-                    RuleId = "dependency-cycle",
+                    RuleId = "di.dependency-cycle",
                     Severity = BevToolsDiagnosticSeverity.Error,
                     Title = $"{service.ServiceTypeName} depends on itself",
                     Evidence = string.Join(" → ", cycle.Select(s => s.ServiceTypeName)),
