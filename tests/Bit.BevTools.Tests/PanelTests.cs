@@ -43,6 +43,18 @@ public class PanelTests : BunitContext
     }
 
     [Fact]
+    public void The_open_panel_runs_the_diagnostic_rules_each_second()
+    {
+        var session = Arrange();
+        var panel = Render<BevToolsPanel>();
+        panel.InvokeAsync(panel.Instance.Toggle);
+        panel.InvokeAsync(() => panel.Instance.ShowPanel("diagnostics"));
+
+        session.Timeline.Record(new BevToolsEvent { Kind = BevToolsEventKind.UiEvent, Title = "onclick Save", DurationMs = 150 });
+        panel.WaitForAssertion(() => Assert.Contains("Slow event handler: onclick Save", panel.Markup), TimeSpan.FromSeconds(5));
+    }
+
+    [Fact]
     public void A_session_exports_as_json_with_its_records_redacted()
     {
         var session = Arrange();

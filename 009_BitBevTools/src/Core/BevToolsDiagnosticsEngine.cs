@@ -30,6 +30,7 @@ public sealed class BevToolsDiagnosticsEngine(BevToolsSession session)
         var started = System.Diagnostics.Stopwatch.GetTimestamp();
         var context = new BevToolsDiagnosticContext(session);
         var now = DateTimeOffset.UtcNow;
+        var added = false;
         foreach (var rule in Rules)
         {
             IEnumerable<BevToolsDiagnostic> found;
@@ -44,14 +45,17 @@ public sealed class BevToolsDiagnosticsEngine(BevToolsSession session)
             }
 
             foreach (var diagnostic in found)
-                Note(diagnostic, now);
+                added |= Note(diagnostic, now);
         }
 
+        // A new finding redraws the panel; the version it brings is already evaluated.
+        if (added)
+            session.Touch();
         _evaluatedVersion = session.Version;
         session.Overhead.AddDiagnostics(System.Diagnostics.Stopwatch.GetTimestamp() - started);
     }
 
-    private void Note(BevToolsDiagnostic diagnostic, DateTimeOffset now)
+    private bool Note(BevToolsDiagnostic diagnostic, DateTimeOffset now)
     {
         lock (_findings)
         {
@@ -62,7 +66,7 @@ public sealed class BevToolsDiagnosticsEngine(BevToolsSession session)
                 known.LastSeen = now;
                 if (diagnostic.Severity > known.HighestSeverity)
                     known.HighestSeverity = diagnostic.Severity;
-                return;
+                return false;
             }
 
             _findings.Add(new BevToolsDiagnosticRecord
@@ -76,6 +80,7 @@ public sealed class BevToolsDiagnosticsEngine(BevToolsSession session)
             if (_findings.Count > Math.Max(1, session.Options.MaxFindings))
                 _findings.RemoveAt(0);
         }
+        return true;
     }
 
     /// <summary>Hides the finding with this fingerprint, now and when it is found again.</summary>

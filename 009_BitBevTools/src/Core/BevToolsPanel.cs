@@ -76,6 +76,7 @@ public partial class BevToolsPanel : ComponentBase, IBevToolsCommandContext, IAs
     private bool _focusPreferOpener;
     private long _renderedVersion = -1;
     private int _dirty;
+    private int _ticks;
     private bool _disposed;
 
     protected override void OnInitialized()
@@ -201,6 +202,9 @@ public partial class BevToolsPanel : ComponentBase, IBevToolsCommandContext, IAs
                     var started = Stopwatch.GetTimestamp();
                     Session.Components.Refresh(render: false);
                     Session.Overhead.AddTreeRefresh(Stopwatch.GetTimestamp() - started);
+                    // The rules run every second on what was recorded since their last run.
+                    if (++_ticks % 4 == 0)
+                        Session.Diagnostics.Evaluate(false);
                 }
             }
             if (Interlocked.Exchange(ref _dirty, 0) == 1 || _notice is not null && DateTimeOffset.UtcNow > _noticeUntil)
