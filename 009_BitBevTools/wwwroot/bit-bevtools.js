@@ -293,25 +293,25 @@ function watchDotNetCalls() {
                 return inner.apply(this, args);
             }
             const start = performance.now();
-            const done = success => {
+            const done = error => {
                 state.dotNetCallCount++;
                 if (state.dotNetCalls.length >= 200) {
                     state.dotNetUnlisted++;
                     return;
                 }
                 const end = performance.now();
-                state.dotNetCalls.push({ method: String(isStatic ? args[0] + '.' + args[1] : args[0]), args: Math.max(0, args.length - (isStatic ? 2 : 1)), durationMs: end - start, success, end });
+                state.dotNetCalls.push({ method: String(isStatic ? args[0] + '.' + args[1] : args[0]), args: Math.max(0, args.length - (isStatic ? 2 : 1)), durationMs: end - start, success: error === undefined, error, end });
             };
             try {
                 const result = inner.apply(this, args);
                 if (result && typeof result.then === 'function') {
-                    result.then(() => done(true), () => done(false));
+                    result.then(() => done(), e => done(String(e && e.message || e)));
                 } else {
-                    done(true);
+                    done();
                 }
                 return result;
             } catch (e) {
-                done(false);
+                done(String(e && e.message || e));
                 throw e;
             }
         };

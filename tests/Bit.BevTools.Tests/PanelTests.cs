@@ -3,6 +3,7 @@ using Bunit;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
+using Microsoft.JSInterop;
 
 namespace Bit.BevTools.Tests;
 
@@ -88,6 +89,25 @@ public class PanelTests : BunitContext
         Assert.Equal(["NotifyChange", "OnPaneResized"], calls.Select(c => c.Identifier));
         Assert.Equal(4.5, calls[0].DurationMs);
         Assert.False(calls[1].Succeeded);
+    }
+
+    [Fact]
+    public async Task Interop_calls_of_both_directions_are_on_the_timeline_and_a_failed_js_call_keeps_its_error()
+    {
+        var session = Arrange();
+        var panel = Render<BevToolsPanel>();
+        await JSInterop.JSRuntime.WithBevToolsTracking(session).InvokeVoidAsync("App.setTheme", "dark");
+        var report = JsonSerializer.Deserialize<BevToolsPanel.BrowserReport>("""
+            {"jsToDotNet":[{"method":"App.NoSuchMethod","args":0,"durationMs":3,"success":false,"error":"no such method","ageMs":5}]}
+            """, JsonSerializerOptions.Web)!;
+        await panel.InvokeAsync(() => panel.Instance.ReportBrowser(report));
+
+        var calls = session.Interop.Snapshot();
+        Assert.Equal("no such method", calls[1].Error);
+        var events = calls.Select(c => session.Timeline.Find(c.TimelineEventId)).ToArray();
+        Assert.Equal(["App.setTheme", "App.NoSuchMethod"], events.Select(e => e?.Title));
+        Assert.All(events, e => Assert.Equal(BevToolsEventKind.JsInterop, e?.Kind));
+        Assert.Equal(BevToolsSeverity.Error, events[1]?.Severity);
     }
 
     [Route("/")]

@@ -18,6 +18,19 @@ public sealed class BevToolsInteropStore(BevToolsSession session)
         if (!owner.IsCapturing || !owner.Options.TrackJsInterop)
             return;
 
+        record.TimelineEventId = owner.Timeline.Record(new BevToolsEvent
+        {
+            Kind = BevToolsEventKind.JsInterop,
+            Category = record.Direction.ToString(),
+            Title = record.Identifier,
+            Detail = record.Error,
+            Severity = record.Succeeded ? BevToolsSeverity.Info : BevToolsSeverity.Error,
+            Timestamp = record.At,
+            StartTicks = record.StartTicks,
+            DurationMs = record.DurationMs,
+            ComponentInstanceId = record.ComponentInstanceId,
+            ComponentName = record.ComponentName,
+        });
         _records.Add(record);
         Interlocked.Increment(ref _callCount);
         lock (_aggregates)

@@ -468,6 +468,8 @@ public partial class BevToolsPanel : ComponentBase, IBevToolsCommandContext, IAs
                 DurationMs = call.DurationMs,
                 TotalDurationMs = call.DurationMs,
                 Succeeded = call.Success,
+                Error = call.Error,
+                StartTicks = Stopwatch.GetTimestamp() - (long)(call.AgeMs * Stopwatch.Frequency / 1000),
             });
         }
         browser.EnhancedNavigations = report.EnhancedNavigations;
@@ -736,6 +738,7 @@ public partial class BevToolsPanel : ComponentBase, IBevToolsCommandContext, IAs
         public int Args { get; set; }
         public double DurationMs { get; set; }
         public bool Success { get; set; }
+        public string? Error { get; set; }
         public double AgeMs { get; set; }
     }
 
