@@ -66,11 +66,11 @@ export function attach(dotnet, options) {
                 return;
             }
             state.jsErrorCount++;
-            state.jsErrors.push(String(e.message || e.error || 'error'));
+            state.jsErrors.push(cut(String(e.message || e.error || 'error')));
         }, true);
         listen(window, 'unhandledrejection', e => {
             state.jsErrorCount++;
-            state.jsErrors.push('Unhandled rejection: ' + String(e.reason && e.reason.message || e.reason));
+            state.jsErrors.push(cut('Unhandled rejection: ' + String(e.reason && e.reason.message || e.reason)));
         });
         listen(document, 'securitypolicyviolation', () => state.cspViolations++);
         if (window.Blazor && typeof window.Blazor.addEventListener === 'function') {
@@ -156,8 +156,11 @@ function report() {
         }
         state.lastReconnect = reconnectState;
     }
-    const errors = state.jsErrors.splice(0, state.jsErrors.length).slice(0, 20);
-    invoke('ReportBrowser', {
+    const now = performance.now();
+    const sockets = state.options.sockets === false ? null : [...state.sockets.values()].map(s => s.stats);
+    // A closed socket is reported and then let go, but for the last few.
+    [...state.sockets].filter(([, s]) => s.stats.closedAt).slice(0, -3).forEach(([socket]) => state.sockets.delete(socket));
+    const report = {
         snapshot: {
             online: navigator.onLine,
             visibility: document.visibilityState,
@@ -173,21 +176,40 @@ function report() {
         reconnectState,
         reconnectCount: state.reconnectCount,
         jsErrorCount: state.jsErrorCount,
-        jsErrors: errors,
+        jsErrors: [],
         jsToDotNetCalls: state.dotNetCallCount,
         jsToDotNetUnlisted: state.dotNetUnlisted,
-        jsToDotNet: state.dotNetCalls.splice(0).map(c => ({ ...c, ageMs: performance.now() - c.end })),
+        jsToDotNet: [],
         enhancedNavigations: state.enhancedNavigations,
         resourceLoadErrors: state.resourceLoadErrors,
         cspViolations: state.cspViolations,
-        sockets: state.options.sockets === false ? null : [...state.sockets.values()].map(s => s.stats),
-    });
+        sockets,
+    };
+    // One report stays within the 32 KB a message the app's hub takes: the errors and calls that do not fit wait for the next.
+    const room = { left: 30 * 1024 - sizeOf(JSON.stringify(report)) };
+    state.jsErrors.splice(20);
+    report.jsErrors = fit(state.jsErrors, room);
+    state.dotNetCalls.forEach(c => c.ageMs = now - c.end);
+    report.jsToDotNet = fit(state.dotNetCalls, room);
+    invoke('ReportBrowser', report);
     if (state.frames.length || state.interactions.length) {
-        const now = performance.now();
         const frames = state.frames.splice(0).map(f => ({ ...f, ageMs: now - f.start }));
         const interactions = state.interactions.splice(0).map(i => ({ ...i, ageMs: now - i.start, processingStartAgeMs: now - i.processingStart, processingEndAgeMs: now - i.processingEnd }));
         invoke('ReportResponsiveness', frames, interactions, state.support);
     }
+}
+
+/** Takes from the front of list the items that fit in room.left bytes, leaving the rest in it. */
+function fit(list, room) {
+    let n = 0;
+    while (n < list.length && (room.left -= sizeOf(JSON.stringify(list[n])) + 1) >= 0) n++;
+    return list.splice(0, n);
+}
+
+/** Cuts a text to the panel's MaxStringLength, as its other texts are. */
+function cut(text) {
+    const max = state.options.maxStringLength || 2000;
+    return text.length > max ? text.slice(0, max) + '…' : text;
 }
 
 // ---- WebSockets: a socket is seen from its first send after the bridge started ----
@@ -300,7 +322,7 @@ function watchDotNetCalls() {
                     return;
                 }
                 const end = performance.now();
-                state.dotNetCalls.push({ method: String(isStatic ? args[0] + '.' + args[1] : args[0]), args: Math.max(0, args.length - (isStatic ? 2 : 1)), durationMs: end - start, success: error === undefined, error, end });
+                state.dotNetCalls.push({ method: String(isStatic ? args[0] + '.' + args[1] : args[0]), args: Math.max(0, args.length - (isStatic ? 2 : 1)), durationMs: end - start, success: error === undefined, error: error && cut(error), end });
             };
             try {
                 const result = inner.apply(this, args);

@@ -173,6 +173,7 @@ public partial class BevToolsPanel : ComponentBase, IBevToolsCommandContext, IAs
                 bridge = options.EnableBrowserBridge,
                 sockets = options.TrackWebSockets,
                 responsiveness = options.TrackResponsiveness,
+                maxStringLength = options.MaxStringLength,
             });
             Session.Browser.BridgeAttached = options.EnableBrowserBridge;
         }
