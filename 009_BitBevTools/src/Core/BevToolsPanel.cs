@@ -174,6 +174,7 @@ public partial class BevToolsPanel : ComponentBase, IBevToolsCommandContext, IAs
                 bridge = options.EnableBrowserBridge,
                 sockets = options.TrackWebSockets,
                 responsiveness = options.TrackResponsiveness,
+                maxStringLength = options.MaxStringLength,
             });
             Session.Browser.BridgeAttached = options.EnableBrowserBridge;
         }
@@ -472,6 +473,8 @@ public partial class BevToolsPanel : ComponentBase, IBevToolsCommandContext, IAs
                 DurationMs = call.DurationMs,
                 TotalDurationMs = call.DurationMs,
                 Succeeded = call.Success,
+                Error = call.Error,
+                StartTicks = Stopwatch.GetTimestamp() - (long)(call.AgeMs * Stopwatch.Frequency / 1000),
             });
         }
         browser.EnhancedNavigations = report.EnhancedNavigations;
@@ -740,6 +743,7 @@ public partial class BevToolsPanel : ComponentBase, IBevToolsCommandContext, IAs
         public int Args { get; set; }
         public double DurationMs { get; set; }
         public bool Success { get; set; }
+        public string? Error { get; set; }
         public double AgeMs { get; set; }
     }
 
