@@ -766,6 +766,7 @@ public class BraretorEditor : ComponentBase, IAsyncDisposable
             _comparing = false;
         }
 
+        var size = PreviewDisplaySize;
         if (transient)
         {
             _session.ApplyTransient(change, label);
@@ -778,6 +779,13 @@ public class BraretorEditor : ComponentBase, IAsyncDisposable
         // Only a transient change, such as a slider scrub or a selection drag, may render as a
         // draft, and only when drafts are expected to be faster than the budget.
         await RenderPreviewAsync(draft: transient && DraftsHelp);
+        // A pending crop was measured on a picture of the old size (before a turn, a resize, a
+        // canvas size or a trim); it starts again on the new one.
+        if (_cropRectangle is not null && PreviewDisplaySize != size)
+        {
+            BeginCrop(_cropAspect);
+        }
+
         // The outline is traced from the preview. It is refreshed only on a committed change,
         // because recomputing it on every transient step of a drag would repeat the work for each
         // move.
@@ -2081,11 +2089,6 @@ public class BraretorEditor : ComponentBase, IAsyncDisposable
         var rotation = BraretorOrientationOperation.FromRotation(degrees);
         MoveSelectionWith(rotation);
         await ApplyAndRenderAsync(doc => doc.AddOperation(rotation, replaceGeometry: true), degrees > 0 ? Strings.RotateRight : Strings.RotateLeft);
-        // A pending crop was measured on the unturned image; it starts again on the turned one.
-        if (_cropRectangle is not null)
-        {
-            BeginCrop(_cropAspect);
-        }
     }
 
     /// <summary>Flips the image horizontally or vertically.</summary>
@@ -2532,8 +2535,8 @@ public class BraretorEditor : ComponentBase, IAsyncDisposable
     {
         var size = PreviewDisplaySize;
         await RenderPreviewAsync();
-        // As after a turn, a pending crop measured on a picture of another size starts again on
-        // the one the move brings back.
+        // As after an editing step, a pending crop measured on a picture of another size starts
+        // again on the one the move brings back.
         if (_cropRectangle is not null && PreviewDisplaySize != size)
         {
             BeginCrop(_cropAspect);

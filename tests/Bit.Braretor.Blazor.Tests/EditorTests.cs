@@ -111,17 +111,17 @@ public class EditorTests : BunitContext
     }
 
     [Fact]
-    public async Task RotatingDuringACropKeepsTheFrameOnTheTurnedImage()
+    public async Task ResizingDuringACropKeepsTheFrameOnTheResizedImage()
     {
         var cut = Open();
         await cut.InvokeAsync(() => cut.Instance.BeginCrop(new BraretorAspectRatio(1, 1)));
-        await cut.InvokeAsync(() => cut.Instance.RotateAsync(90));
-        using var turned = await cut.Instance.Session!.RenderFullAsync();
+        await cut.InvokeAsync(() => cut.Instance.ResizeAsync(W / 2, H / 2));
+        using var resized = await cut.Instance.Session!.RenderFullAsync();
 
         Click(cut, "Apply crop");
-        await Until(cut, () => Assert.Equal(new System.Drawing.Size(H, H), Output(cut)));
+        await Until(cut, () => Assert.Equal(new System.Drawing.Size(H / 2, H / 2), Output(cut)));
         using var cropped = await cut.Instance.Session!.RenderFullAsync();
-        Assert.Equal(turned[0, (W - H) / 2], cropped[0, 0]);
+        Assert.Equal(resized[(W - H) / 4, 0], cropped[0, 0]);
     }
 
     [Fact]
