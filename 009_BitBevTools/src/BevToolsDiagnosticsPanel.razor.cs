@@ -74,8 +74,8 @@ public class BevToolsDiagnosticsPanel : BevToolsTab
         builder.AddMarkupContent(21, "\r\n            ");
         builder.OpenElement(22, "button");
         builder.AddAttribute(23, "type", "button");
-        // Passes true to Evaluate. The visible list is rebuilt only when OnParametersSet runs.
-        builder.AddAttribute(24, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => Session.Diagnostics.Evaluate(true)));
+        // Runs the rules and brings back what Clear removed. The visible list is rebuilt only when OnParametersSet runs.
+        builder.AddAttribute(24, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => Session.Diagnostics.Rerun()));
         builder.AddContent(25, "Re-run");
         builder.CloseElement();
         builder.AddMarkupContent(26, "\r\n            ");

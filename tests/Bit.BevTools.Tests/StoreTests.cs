@@ -181,6 +181,23 @@ public class StoreTests
     }
 
     [Fact]
+    public void Diagnostics_cleared_stay_away_from_later_runs_but_new_findings_show_and_rerun_brings_them_back()
+    {
+        var session = TestHost.Session();
+        session.Timeline.Record(new BevToolsEvent { Kind = BevToolsEventKind.UiEvent, Title = "onclick → Save", DurationMs = 150 });
+        Found(session, "slow-event-handler");
+        session.Diagnostics.Clear();
+        session.Diagnostics.Evaluate(false);
+        Assert.Empty(session.Diagnostics.Findings);
+
+        session.Timeline.Record(new BevToolsEvent { Kind = BevToolsEventKind.UiEvent, Title = "onclick → Load", DurationMs = 150 });
+        session.Diagnostics.Evaluate(false);
+        Assert.EndsWith("Load", Assert.Single(session.Diagnostics.Findings).Diagnostic.Title);
+        session.Diagnostics.Rerun();
+        Assert.Equal(2, session.Diagnostics.Findings.Length);
+    }
+
+    [Fact]
     public void Diagnostics_report_excessive_js_interop_to_one_identifier()
     {
         var session = TestHost.Session();

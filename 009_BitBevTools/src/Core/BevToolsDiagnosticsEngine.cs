@@ -8,6 +8,7 @@ public sealed class BevToolsDiagnosticsEngine(BevToolsSession session)
 {
     private readonly List<BevToolsDiagnosticRecord> _findings = [];
     private readonly HashSet<string> _dismissed = new(StringComparer.Ordinal);
+    private readonly HashSet<string> _cleared = new(StringComparer.Ordinal);
     private long _evaluatedVersion = -1;
 
     public IReadOnlyList<IBevToolsDiagnosticRule> Rules { get; } =
@@ -60,6 +61,8 @@ public sealed class BevToolsDiagnosticsEngine(BevToolsSession session)
         lock (_findings)
         {
             var key = diagnostic.EffectiveFingerprint;
+            if (_cleared.Contains(key))
+                return false;
             if (_findings.FirstOrDefault(f => f.Diagnostic.EffectiveFingerprint == key) is { } known)
             {
                 known.Diagnostic = diagnostic;
@@ -95,10 +98,22 @@ public sealed class BevToolsDiagnosticsEngine(BevToolsSession session)
         session.Touch();
     }
 
+    /// <summary>Empties the list; what it held is not listed again when found again, until <see cref="Rerun"/>.</summary>
     public void Clear()
     {
-        lock (_findings) _findings.Clear();
+        lock (_findings)
+        {
+            _cleared.UnionWith(_findings.Select(f => f.Diagnostic.EffectiveFingerprint));
+            _findings.Clear();
+        }
         _evaluatedVersion = -1;
+    }
+
+    /// <summary>Runs the rules now, bringing back what <see cref="Clear"/> removed (the Re-run button).</summary>
+    public void Rerun()
+    {
+        lock (_findings) _cleared.Clear();
+        Evaluate(true);
     }
 }
 

@@ -203,7 +203,8 @@ public partial class BevToolsPanel : ComponentBase, IBevToolsCommandContext, IAs
                     var started = Stopwatch.GetTimestamp();
                     Session.Components.Refresh(render: false);
                     Session.Overhead.AddTreeRefresh(Stopwatch.GetTimestamp() - started);
-                    // The rules run every second on what was recorded since their last run.
+                    // The rules run every second, if something was recorded since their last run, over all that is
+                    // recorded; a finding Clear removed is not listed again until Re-run.
                     if (++_ticks % 4 == 0)
                         Session.Diagnostics.Evaluate(false);
                 }
@@ -466,7 +467,8 @@ public partial class BevToolsPanel : ComponentBase, IBevToolsCommandContext, IAs
             Session.Interop.Add(Session, new BevToolsJsInteropRecord
             {
                 Id = Session.Interop.NextId(),
-                At = DateTimeOffset.UtcNow.AddMilliseconds(-call.AgeMs),
+                // The bridge measures the age from the call's end; the record marks its start, as a .NET → JS one does.
+                At = DateTimeOffset.UtcNow.AddMilliseconds(-call.AgeMs - call.DurationMs),
                 Direction = BevToolsJsInteropDirection.JsToDotNet,
                 Identifier = call.Method,
                 ArgumentCount = call.Args,
@@ -474,7 +476,7 @@ public partial class BevToolsPanel : ComponentBase, IBevToolsCommandContext, IAs
                 TotalDurationMs = call.DurationMs,
                 Succeeded = call.Success,
                 Error = call.Error,
-                StartTicks = Stopwatch.GetTimestamp() - (long)(call.AgeMs * Stopwatch.Frequency / 1000),
+                StartTicks = Stopwatch.GetTimestamp() - (long)((call.AgeMs + call.DurationMs) * Stopwatch.Frequency / 1000),
             });
         }
         browser.EnhancedNavigations = report.EnhancedNavigations;
