@@ -49,6 +49,10 @@ public class BraretorEditorCanvas : ComponentBase, IAsyncDisposable, IHandleEven
     private BraretorCropHandle? _activeHandle;
     private BraretorCropHandle? _pendingHandle;
     private PointF _hostOrigin;
+    /// <summary>True while a press waits for its host origin, before its start event is raised.</summary>
+    private bool _dragPending;
+    /// <summary>A release that arrived while its press was pending; it ends the drag after the start event.</summary>
+    private PointerEventArgs? _pendingRelease;
 
     [Inject]
     private IServiceProvider Services { get; set; } = default!;
@@ -417,9 +421,14 @@ public class BraretorEditorCanvas : ComponentBase, IAsyncDisposable, IHandleEven
         // during the JS round trip is rejected by the check above.
         _activePointerId = (int)e.PointerId;
         _activeHandle = handle;
+        _dragPending = true;
         // The host origin is measured once per press and reused by every move and the end event.
         // If it cannot be measured, the claim is rolled back so the next press can start.
-        if (!await UpdateHostOriginAsync())
+        var measured = await UpdateHostOriginAsync();
+        _dragPending = false;
+        var release = _pendingRelease;
+        _pendingRelease = null;
+        if (!measured)
         {
             _activePointerId = -1;
             _activeHandle = null;
@@ -434,6 +443,10 @@ public class BraretorEditorCanvas : ComponentBase, IAsyncDisposable, IHandleEven
         {
             await OnDragStart.InvokeAsync(args);
         }
+        if (release is not null)
+        {
+            await OnPointerUp(release);
+        }
     }
 
     /// <summary>
@@ -443,7 +456,7 @@ public class BraretorEditorCanvas : ComponentBase, IAsyncDisposable, IHandleEven
     [JSInvokable]
     public Task OnDragPointerMove(long pointerId, double clientX, double clientY, bool shiftKey, bool altKey, bool ctrlKey, string? pointerType, double pressure)
     {
-        if (Image is null || _activePointerId != (int)pointerId)
+        if (Image is null || _dragPending || _activePointerId != (int)pointerId)
         {
             return Task.CompletedTask;
         }
@@ -454,6 +467,13 @@ public class BraretorEditorCanvas : ComponentBase, IAsyncDisposable, IHandleEven
     {
         if (_activePointerId != (int)e.PointerId)
         {
+            return;
+        }
+        if (_dragPending)
+        {
+            // The drag has not started yet: the pointer stays claimed and the press raises the end
+            // event after its start event.
+            _pendingRelease = e;
             return;
         }
         // The pointer is released before the callback, so a new press is accepted even while

@@ -22,8 +22,9 @@ public class EditorTests : BunitContext
         ReportHostMetrics(400, 300);
     }
 
-    /// <summary>getElementMetrics answers with the canvas' own (private) metrics type.</summary>
-    private void ReportHostMetrics(double width, double height)
+    /// <summary>getElementMetrics answers with the canvas' own (private) metrics type; with answer
+    /// false, only once the returned action runs.</summary>
+    private Action ReportHostMetrics(double width, double height, bool answer = true)
     {
         var type = typeof(BraretorEditorCanvas).GetNestedType("ElementMetrics", BindingFlags.NonPublic)!;
         var metrics = Activator.CreateInstance(type)!;
@@ -31,7 +32,9 @@ public class EditorTests : BunitContext
         type.GetProperty("Height")!.SetValue(metrics, height);
         var setup = typeof(BunitJSInteropSetupExtensions).GetMethod("Setup", [typeof(BunitJSInterop), typeof(string), typeof(InvocationMatcher)])!.MakeGenericMethod(type);
         var handler = setup.Invoke(null, [_module, "getElementMetrics", (InvocationMatcher)(_ => true)])!;
-        handler.GetType().GetMethod("SetResult")!.Invoke(handler, [metrics]);
+        void Answer() => handler.GetType().GetMethod("SetResult")!.Invoke(handler, [metrics]);
+        if (answer) Answer();
+        return Answer;
     }
 
     private static BraretorImageBuffer Gradient()
@@ -175,6 +178,25 @@ public class EditorTests : BunitContext
 
         await Until(cut, () => Assert.Equal(kind, Assert.Single(cut.Instance.Document!.Annotations).Kind));
         await Until(cut, () => Assert.False(before.Bytes.SequenceEqual(cut.Instance.Session!.Preview!.Bytes)));
+    }
+
+    [Fact]
+    public async Task ADragReleasedBeforeTheCanvasIsMeasuredStillAddsItsAnnotation()
+    {
+        var cut = Open();
+        Click(cut, "Rectangle");
+        var canvas = cut.FindComponent<BraretorEditorCanvas>();
+        var start = canvas.Instance.Pan + new Vector2(10, 10) * (float)canvas.Instance.Zoom;
+        var end = canvas.Instance.Pan + new Vector2(60, 45) * (float)canvas.Instance.Zoom;
+        var answer = ReportHostMetrics(400, 300, answer: false);
+
+        var press = cut.Find(".bmg-canvas-host").PointerDownAsync(new PointerEventArgs { PointerId = 1, Button = 0, ClientX = start.X, ClientY = start.Y, PointerType = "mouse" });
+        await cut.InvokeAsync(() => canvas.Instance.OnDragPointerMove(1, end.X, end.Y, false, false, false, "mouse", 0.5));
+        await cut.Find(".bmg-canvas-host").PointerUpAsync(new PointerEventArgs { PointerId = 1, ClientX = end.X, ClientY = end.Y, PointerType = "mouse" });
+        await cut.InvokeAsync(answer);
+        await press;
+
+        await Until(cut, () => Assert.Equal("Rectangle", Assert.Single(cut.Instance.Document!.Annotations).Kind));
     }
 
     [Fact]
