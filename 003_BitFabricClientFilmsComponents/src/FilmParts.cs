@@ -25,9 +25,9 @@ public sealed record FilmCalendar(string Month, FilmEvent[] Events, int Moving =
 {
     /// <summary>
     /// With no event moving (Moving below zero) the scene ends at At; otherwise it ends 1.2 after
-    /// MoveAt.
+    /// MoveAt, or at At if that is later.
     /// </summary>
-    public override double Ends => Moving >= 0 ? MoveAt + 1.200 : At;
+    public override double Ends => Moving >= 0 ? Math.Max(At, MoveAt + 1.200) : At;
 }
 
 public sealed record FilmTools(string[] Icons, int Picked = -1, int More = 3)
