@@ -153,6 +153,7 @@ public sealed partial class BonboardingRoot : ComponentBase, IAsyncDisposable
             _announcement = null;
             _announcedKey = null;
             _focusedStepId = null;
+            _popoverElement = null;
             return;
         }
         _step = session.CurrentStep;
