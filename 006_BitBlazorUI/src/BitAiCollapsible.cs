@@ -228,7 +228,7 @@ public class BitAiCollapsibleClassStyles
     /// <summary>
     /// CSS classes/styles for the root element.
     /// </summary>
-    public string? Root { get; }
+    public string? Root { get; set; }
 
     /// <summary>
     /// CSS classes/styles for the disclosure accordion.
