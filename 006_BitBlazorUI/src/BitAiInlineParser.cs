@@ -1035,7 +1035,8 @@ public static partial class BitAiInlineParser
             while ((i = _text.IndexOf('`', i)) >= 0)
             {
                 var run = RunLength(_text, i, '`');
-                (_lastTickRun ??= new Dictionary<int, int>())[run] = i;
+                var runs = _lastTickRun ??= new Dictionary<int, int>();
+                if (!runs.TryGetValue(run, out var last) || last < i) runs[run] = i;
 
                 if (run == ticks)
                 {

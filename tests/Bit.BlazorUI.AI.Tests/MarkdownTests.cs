@@ -72,6 +72,14 @@ public class MarkdownTests
     }
 
     [Fact]
+    public void Code_spans_after_an_unmatched_double_tick_run_still_close()
+    {
+        var paragraph = Assert.IsType<BitAiParagraphBlock>(BitAiMarkdownParser.Parse("``a `b` and `c`").Blocks.Single());
+
+        Assert.Equal(["b", "c"], paragraph.Inlines.OfType<BitAiCodeInline>().Select(c => c.Code));
+    }
+
+    [Fact]
     public void Code_is_highlighted_by_its_language()
     {
         const string code = "var s = \"hi\"; // note\nreturn 42;";
