@@ -343,9 +343,9 @@ public partial class BitAiVoiceInput : BitAiComponentBase
 
             // Disabled is re-read after the await. A handle that arrives after disabling is
             // stopped and cleared, and the button never shows as listening.
-            if (_handle > 0 && Disabled && !IsDisposing)
+            if (_handle > 0 && (Disabled || IsDisposing))
             {
-                // The author disabled the component while the wrapper was waiting for the mic.
+                // The component was disabled or disposed while the wrapper was waiting for the mic.
                 var h = _handle;
                 // Zero the field before the stop call, so a callback that arrives meanwhile finds
                 // no handle in progress.
