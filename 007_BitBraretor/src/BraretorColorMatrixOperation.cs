@@ -60,7 +60,8 @@ public class BraretorColorMatrixOperation : BraretorPointOperation
     {
         // Fusion requires this matrix to preserve range. Otherwise null keeps the two steps
         // separate.
-        if (next is not BraretorColorMatrixOperation matrixOperation || !Matrix.PreservesRange)
+        if (next is not BraretorColorMatrixOperation matrixOperation || !Matrix.PreservesRange
+            || !IsBuiltIn || !matrixOperation.IsBuiltIn)
         {
             return null;
         }
