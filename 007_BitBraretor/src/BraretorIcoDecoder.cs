@@ -21,8 +21,8 @@ public sealed class BraretorIcoDecoder : IBraretorImageDecoder
         try
         {
             var entry = Largest(data);
-            // Reports IsAnimated as true even though only one entry is ever decoded.
-            return new BraretorImageInfo(entry.Width, entry.Height, BraretorImageFormat.Ico, BraretorOrientation.Normal, IsAnimated: true);
+            // Only one entry is ever decoded, so the image is reported as not animated.
+            return new BraretorImageInfo(entry.Width, entry.Height, BraretorImageFormat.Ico, BraretorOrientation.Normal, IsAnimated: false);
         }
         catch (BraretorImageDecodeException)
         {
