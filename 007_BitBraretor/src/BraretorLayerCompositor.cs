@@ -164,7 +164,7 @@ public static class BraretorLayerCompositor
                 {
                     SetAlpha(bytes, alpha, width, area, true);
                 }
-                else if (isOpaque || washed)
+                else if (!stacked && (isOpaque || washed))
                 {
                     SetAlpha(bytes, alpha, width, washed ? result.Bounds : area, false);
                 }

@@ -54,6 +54,23 @@ public class DocumentTests
     }
 
     [Fact]
+    public void SecondClippedLayerBlendsOverTheFirstAsIfOpaque()
+    {
+        using var target = BraretorImageBuffer.Create(4, 4);
+        BraretorLayerCompositor.Composite(target, [
+            new BraretorFillLayer(new BraretorRgba32(255, 0, 0, 128)),
+            new BraretorFillLayer(new BraretorRgba32(0, 255, 0)) { ClipToLayerBelow = true },
+            new BraretorFillLayer(new BraretorRgba32(0, 0, 255)) { ClipToLayerBelow = true, Opacity = 0.5F },
+        ], null, null);
+
+        // Half blue over solid green, then cut to the base's alpha.
+        var pixel = target[1, 1];
+        Assert.InRange(pixel.G, 125, 130);
+        Assert.InRange(pixel.B, 125, 130);
+        Assert.Equal(128, pixel.A);
+    }
+
+    [Fact]
     public async Task ProjectZipReopensTheSameDocument()
     {
         using var source = CodecTests.Gradient(8, 6, alpha: false);
