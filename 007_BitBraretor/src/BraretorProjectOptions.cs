@@ -18,7 +18,7 @@ public sealed record BraretorProjectOptions
     /// unpack limit already stops hostile bytes at a gigabyte; this states what the
     /// caller is willing to hold otherwise, since output on disk is far smaller than
     /// the images it makes.</summary>
-    public long? MaxTotalPixels { get; }
+    public long? MaxTotalPixels { get; init; }
 
     // Four times what the per-image limit allows, or the largest count there is for
     // a limit whose product would overflow.
