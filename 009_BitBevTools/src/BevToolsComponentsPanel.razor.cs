@@ -59,7 +59,7 @@ public class BevToolsComponentsPanel : BevToolsTab
         if (!collapsed)
             foreach (var child in node.Children)
                 childShown |= Walk(child, rows, filter, forceShow || matches);
-        if (!matches && !childShown && filter.HasText)
+        if (!matches && !childShown && !forceShow && filter.HasText)
         {
             rows.RemoveAt(insertAt);
             return false;

@@ -44,6 +44,17 @@ public class PanelTests : BunitContext
     }
 
     [Fact]
+    public void A_filter_that_matches_a_component_keeps_its_children_in_the_tree()
+    {
+        Arrange();
+        var panel = Render<BevToolsPanel>();
+        // The test renderer's root matches; the fragment under it does not match the text itself.
+        panel.InvokeAsync(() => panel.Instance.ShowPanel("components", "BunitRootComponent"));
+
+        panel.WaitForAssertion(() => Assert.Contains("ContainerFragment", panel.Find(".bev-tree").TextContent));
+    }
+
+    [Fact]
     public void The_open_panel_runs_the_diagnostic_rules_each_second()
     {
         var session = Arrange();
