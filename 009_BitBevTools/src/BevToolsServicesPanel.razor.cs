@@ -72,10 +72,16 @@ public partial class BevToolsServicesPanel : BevToolsTab
     /// a type injected twice counts once.
     /// </summary>
     private static Type[] InjectedTypes(Type componentType) => InjectedTypeCache.GetOrAdd(componentType,
-        static t => [.. t.GetProperties(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic)
+        static t => [.. SelfAndBases(t).SelectMany(x => x.GetProperties(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly))
             .Where(p => p.IsDefined(typeof(InjectAttribute), inherit: true))
             .Select(p => p.PropertyType)
             .Distinct()]);
+
+    private static IEnumerable<Type> SelfAndBases(Type type)
+    {
+        for (Type? current = type; current is not null; current = current.BaseType)
+            yield return current;
+    }
 
     private void OnQuery(string value)
     {
