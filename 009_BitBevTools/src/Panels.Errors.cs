@@ -534,6 +534,7 @@ public class BevToolsErrorsPanel : BevToolsTab
                 {
                     Ui.SelectedErrorId = e.Id;
                     Ui.Touch();
+                    OnParametersSet();
                 }));
                 __builder2.OpenElement(214, "td");
                 __builder2.AddAttribute(215, "class", "bev-mono");
