@@ -9,13 +9,13 @@ public sealed class BlowFitViewOptions
     public double Padding { get; set; } = 0.1;
 
     /// <summary>Whether hidden nodes count toward the fit. Default false.</summary>
-    public bool IncludeHiddenNodes { get; private init; }
+    public bool IncludeHiddenNodes { get; set; }
 
     /// <summary>Clamp the computed zoom to a minimum.</summary>
-    public double? MinZoom { get; private init; }
+    public double? MinZoom { get; set; }
 
     /// <summary>Clamp the computed zoom to a maximum.</summary>
-    public double? MaxZoom { get; private init; }
+    public double? MaxZoom { get; set; }
 
     /// <summary>Animation duration in milliseconds; 0 = jump. Default 0.</summary>
     public int Duration { get; set; }
@@ -23,5 +23,5 @@ public sealed class BlowFitViewOptions
     /// <summary>
     /// When non-null, fit these nodes instead of all (or all visible) nodes.
     /// </summary>
-    public IEnumerable<BlowNode>? Nodes { get; private init; }
+    public IEnumerable<BlowNode>? Nodes { get; set; }
 }
