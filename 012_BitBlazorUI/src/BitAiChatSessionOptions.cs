@@ -57,7 +57,7 @@ public sealed record BitAiChatSessionOptions {
     }
 
     /// <summary>The maximum time to wait for the provider to respond to a single turn. <see langword="null"/> = no timeout (default).</summary>
-    public TimeSpan? Timeout { get; }
+    public TimeSpan? Timeout { get; init; }
 
     /// <summary>When <see langword="true"/> (default) and the conversation has no title yet, the first user message seeds the title.</summary>
     public bool AutoTitle { get; init; } = true;
@@ -71,7 +71,7 @@ public sealed record BitAiChatSessionOptions {
     /// an unexpected failure mid-stream (network drop, provider error) — and surfaces them as an error status on the running message, ending it
     /// <see cref="BitAiMessageStatus.Failed"/>. Set <see langword="false"/> to let such exceptions propagate untouched.
     /// </summary>
-    public bool CatchTransportExceptions { get; } = true;
+    public bool CatchTransportExceptions { get; init; } = true;
 
     /// <summary>Localized strings (<see cref="BitAiStrings"/>) shared by every sub-component. Starts as <see cref="BitAiStrings.Default"/>;
     /// assign a custom instance (e.g. from a resource file) for localization.</summary>
