@@ -22,17 +22,17 @@ public sealed class BitAiConversationSerializerOptions
     /// <c>kind</c>/JSON-payload-bearing <see cref="BitAiPartSnapshot"/> for that part, or
     /// <c>null</c> to drop it from snapshots.
     /// </summary>
-    public System.Func<BitAiMessagePart, BitAiPartSnapshot?> SnapshotPart { get; }
+    public System.Func<BitAiMessagePart, BitAiPartSnapshot?> SnapshotPart { get; init; }
 
     /// <summary>
     /// Hook that converts a persisted snapshot back into a live <c>BitAiMessagePart</c>.
     /// Returning <c>null</c> skips the part on restore.
     /// </summary>
-    public System.Func<BitAiPartSnapshot, BitAiMessagePart?> RestorePart { get; }
+    public System.Func<BitAiPartSnapshot, BitAiMessagePart?> RestorePart { get; init; }
 
     /// <summary>
-    /// SnapshotPart and RestorePart are get-only with no initializer, so instances built here leave
-    /// both hooks null.
+    /// SnapshotPart and RestorePart have no default, so instances built here leave both hooks null
+    /// unless they are set in an object initializer.
     /// </summary>
     public BitAiConversationSerializerOptions()
     {
