@@ -311,7 +311,8 @@ public sealed class BitAiMessage : IBitAiMessage
         // When there is nothing to merge into, the incoming bag is returned as-is, so any null
         // values it holds are kept rather than removed.
         if (incoming is null) return existing;
-        if (incoming.Count == 0 || existing is null || existing.Count == 0) return incoming;
+        if (incoming.Count == 0) return existing ?? incoming;
+        if (existing is null || existing.Count == 0) return incoming;
 
         var merged = new Dictionary<string, object?>(existing, ComparerOf(existing));
         foreach (var (key, value) in incoming)

@@ -52,4 +52,19 @@ public class StreamProcessorTests
         Assert.Equal(BitAiToolCallStatus.Completed, call.Status);
         Assert.Equal("42", call.Result!.Text);
     }
+
+    [Fact]
+    public void A_metadata_event_with_an_empty_extra_keeps_the_recorded_extras()
+    {
+        var conversation = new BitAiConversation();
+        var processor = new BitAiConversationStreamProcessor(conversation, null);
+        var reply = processor.BeginGeneration();
+
+        Apply(processor,
+            """{"type":"metadata","metadata":{"extra":{"region":"eu"}}}""",
+            """{"type":"metadata","metadata":{"modelId":"m1","extra":{}}}""");
+
+        Assert.Equal("m1", reply.Metadata.ModelId);
+        Assert.Equal("eu", reply.Metadata.Extra!["region"]?.ToString());
+    }
 }
