@@ -131,7 +131,7 @@ internal static partial class BelemetryBrowserEvidence
                 var value = property.Value.ValueKind switch
                 {
                     JsonValueKind.String => (object?)property.Value.GetString(),
-                    JsonValueKind.Number => property.Value.TryGetInt64(out var i) ? i : property.Value.GetDouble(),
+                    JsonValueKind.Number => property.Value.TryGetInt64(out var i) ? (object)i : property.Value.GetDouble(),
                     JsonValueKind.True => true,
                     JsonValueKind.False => false,
                     _ => null
