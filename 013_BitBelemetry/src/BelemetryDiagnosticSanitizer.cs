@@ -164,6 +164,7 @@ internal sealed class BelemetryDiagnosticSanitizer
         // The byte budget is at least 256 and is shared by reference across the whole tree, so
         // siblings consume what later siblings can use.
         var budget = Math.Max(256, limits.MaxBytes);
+        if (data is null) return new Dictionary<string, object?>(StringComparer.Ordinal);
         // The empty root path skips key redaction and custom sanitizers; the cast assumes the root
         // reaches Map.
         return (Dictionary<string, object?>)Node(string.Empty, data, 0, limits, ref budget, ref counters)!;
