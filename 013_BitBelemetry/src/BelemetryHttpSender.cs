@@ -272,14 +272,15 @@ internal sealed class BelemetryHttpSender : IDisposable
 
                         // The partial success counts as an attempt, so the remainder waits out the
                         // same delay as a failure before it is sent.
-                        continue;
                     }
+                    else
+                    {
+                        // Rejections described in the body are added to those reported by the
+                        // exporter's retry hook, before the delivered count is derived from them.
+                        rejectedItems += ReportPartialSuccess(exporter, request, mediaType, body);
 
-                    // Rejections described in the body are added to those reported by the
-                    // exporter's retry hook, before the delivered count is derived from them.
-                    rejectedItems += ReportPartialSuccess(exporter, request, mediaType, body);
-
-                    return new BelemetrySendResult(BelemetrySendOutcome.Delivered, request, delivered + Math.Max(0, request.Count - rejectedItems), rejected + rejectedItems);
+                        return new BelemetrySendResult(BelemetrySendOutcome.Delivered, request, delivered + Math.Max(0, request.Count - rejectedItems), rejected + rejectedItems);
+                    }
                 }
                 // Sending the data again would meet the same answer, so it is dropped rather than
                 // retried.

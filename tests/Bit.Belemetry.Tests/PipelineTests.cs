@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Net;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
 using Microsoft.Extensions.DependencyInjection;
@@ -65,6 +66,35 @@ public class PipelineTests
         Assert.Contains("kept error", string.Join("", requests.Select(r => r.GetProperty("text").GetString())));
         for (var i = 0; i < 40 && Directory.GetFiles(folder).Length > 0; i++) await Task.Delay(50);
         Assert.Empty(Directory.GetFiles(folder));
+    }
+
+    private sealed class PartialThenOk : HttpMessageHandler
+    {
+        public List<(DateTime Time, string Body)> Sent { get; } = [];
+
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            Sent.Add((DateTime.UtcNow, await request.Content!.ReadAsStringAsync(cancellationToken)));
+            return Sent.Count == 1
+                ? new(HttpStatusCode.PartialContent) { Content = new StringContent("""{"errors":[{"index":1,"statusCode":500}]}""") }
+                : new(HttpStatusCode.OK);
+        }
+    }
+
+    [Fact]
+    public async Task A_partial_success_resends_only_the_remainder_after_the_backoff()
+    {
+        var handler = new PartialThenOk();
+        using var sender = new BelemetryHttpSender(handler, (_, _) => { });
+        var exporter = new BelemetryAzureMonitorExporter(new() { ConnectionString = "InstrumentationKey=00000000-0000-0000-0000-000000000001;IngestionEndpoint=http://127.0.0.1:9/" }, "azure");
+        var request = new BelemetryHttpRequest { Exporter = "azure", Url = exporter.ConnectionString.TrackUrl, ContentType = "application/json", Body = """[{"a":1},{"b":2}]"""u8.ToArray(), Count = 2 };
+
+        var result = await sender.SendWithResultAsync(exporter, request, retry: true, default);
+
+        Assert.Equal((BelemetrySendOutcome.Delivered, 2), (result.Outcome, result.Delivered));
+        Assert.Equal(2, handler.Sent.Count);
+        Assert.Equal("""[{"b":2}]""", handler.Sent[1].Body);
+        Assert.True(handler.Sent[1].Time - handler.Sent[0].Time >= TimeSpan.FromMilliseconds(900));
     }
 
     [Fact]
