@@ -188,6 +188,7 @@ internal sealed partial class BelemetryInstrumentAggregator
                 }
             }
 
+            var wasUpdated = point.Updated;
             point.Updated = true;
             switch (Type)
             {
@@ -197,9 +198,15 @@ internal sealed partial class BelemetryInstrumentAggregator
                     break;
 
                 case BelemetryMetricType.Sum:
-                    // Observable instruments report a total, so only the latest total is stored.
+                    // Observable instruments report a total, so only the latest total is stored;
+                    // the overflow point sums the totals of the tag sets folded into it.
                     // Its delta is worked out in Collect.
-                    if (ObservesCumulative)
+                    if (ObservesCumulative && wasUpdated && key == "\0otel.metric.overflow")
+                    {
+                        point.Value += value;
+                        point.LongValue += longValue;
+                    }
+                    else if (ObservesCumulative)
                     {
                         point.Value = value;
                         point.LongValue = longValue;

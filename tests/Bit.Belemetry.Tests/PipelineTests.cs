@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Diagnostics.Metrics;
 using System.Net;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
@@ -95,6 +96,21 @@ public class PipelineTests
         Assert.Equal(2, handler.Sent.Count);
         Assert.Equal("""[{"b":2}]""", handler.Sent[1].Body);
         Assert.True(handler.Sent[1].Time - handler.Sent[0].Time >= TimeSpan.FromMilliseconds(900));
+    }
+
+    [Fact]
+    public void An_observable_counter_overflow_point_sums_the_tag_sets_folded_into_it()
+    {
+        using var meter = new Meter("Tests.Overflow");
+        var aggregator = new BelemetryInstrumentAggregator(meter.CreateObservableCounter("jobs.done", () => 0L), new BelemetryMetricsOptions { CardinalityLimit = 1 }, 0);
+        BelemetryMetricPoint Observe(params long[] totals)
+        {
+            for (var i = 0; i < totals.Length; i++) aggregator.Record(totals[i], totals[i], [new("queue", i)]);
+            return aggregator.Collect(1)!.Points[1];
+        }
+        Assert.Equal(50, Observe(10, 20, 30).LongValue);
+        var overflow = Observe(10, 25, 35);
+        Assert.Equal((60, 10), (overflow.LongValue, overflow.DeltaLongValue));
     }
 
     [Fact]
