@@ -321,7 +321,7 @@ internal sealed partial class BelemetryPrivacy
     private string ScrubUrl(string url)
     {
         var scheme = url.IndexOf("://", StringComparison.Ordinal);
-        if (scheme < 0)
+        if (scheme < 0 || url.AsSpan(0, scheme).IndexOfAny('/', '?', '#') >= 0)
         {
             return Scrub(url);
         }

@@ -114,6 +114,16 @@ public class PipelineTests
     }
 
     [Fact]
+    public void Scrubbing_a_relative_url_does_not_stop_at_a_nested_url()
+    {
+        var privacy = new BelemetryPrivacy(new BelemetryPrivacyOptions { ScrubPatterns = true });
+        var log = new BelemetryLogRecord { Body = "sign-in" };
+        log.Attributes.Set("http.target", "/sign-in?email=bob@example.com&next=https://shop.example.com/cart");
+        privacy.Apply(log);
+        Assert.DoesNotContain("bob@example.com", log.Attributes.GetString("http.target"));
+    }
+
+    [Fact]
     public void Sampling_is_deterministic_per_trace_and_session()
     {
         var trace = ActivityTraceId.CreateRandom();
