@@ -32,13 +32,13 @@ internal sealed class BelemetrySettings
     }
 
     /// <summary>
-    /// isBrowser defaults to false, so the DI constructor always resolves as a non-browser host;
-    /// Auto then picks Server or Hybrid from the host detection.
+    /// isBrowser defaults to the running platform, so the DI constructor resolves a browser host in
+    /// WebAssembly; otherwise Auto picks Server or Hybrid from the host detection.
     /// </summary>
     public BelemetrySettings(BelemetryOptions options, BelemetryHostDetection detection, bool? isBrowser = null)
     {
         Options = options;
-        IsBrowser = isBrowser ?? false;
+        IsBrowser = isBrowser ?? OperatingSystem.IsBrowser();
         Host = options.Host != BelemetryHostKind.Auto ? options.Host
             : IsBrowser ? BelemetryHostKind.WebAssembly
             : detection.HasWebHost ? BelemetryHostKind.Server
@@ -323,7 +323,11 @@ internal sealed class BelemetrySettings
         attributes.Set("process.runtime.name", ".NET");
         attributes.Set("process.runtime.version", Environment.Version.ToString());
         attributes.Set("process.runtime.description", RuntimeInformation.FrameworkDescription);
-        attributes.Set("os.type", "windows");
+        attributes.Set("os.type", OperatingSystem.IsWindows() ? "windows"
+            : OperatingSystem.IsMacOS() || OperatingSystem.IsIOS() || OperatingSystem.IsMacCatalyst() || OperatingSystem.IsTvOS() ? "darwin"
+            : OperatingSystem.IsFreeBSD() ? "freebsd"
+            : OperatingSystem.IsBrowser() ? null
+            : "linux");
         attributes.Set("os.description", RuntimeInformation.OSDescription);
         attributes.Set("host.arch", RuntimeInformation.OSArchitecture.ToString().ToLowerInvariant());
 
