@@ -85,6 +85,19 @@ public class AppTests : BunitContext, IAsyncLifetime
     }
 
     [Fact]
+    public async Task AnExpiredAccessTokenIsRefreshedForAFreshOne()
+    {
+        var storage = Services.GetRequiredService<IStorageService>();
+        var expired = "e30." + Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes($$"""{"exp":{{DateTimeOffset.UtcNow.AddHours(-1).ToUnixTimeSeconds()}}}""")).TrimEnd('=') + ".x";
+        await storage.SetItem("access_token", expired);
+        await storage.SetItem("refresh_token", "r");
+        answer = path => path.EndsWith("Refresh") ? new(HttpStatusCode.OK) { Content = JsonContent.Create(new { accessToken = "e30.e30.fresh", refreshToken = "r2" }) } : null;
+
+        Assert.Equal("e30.e30.fresh", await Services.GetRequiredService<AuthManager>().GetFreshAccessToken("test"));
+        Assert.Equal(["/api/v1/Identity/Refresh"], calls);
+    }
+
+    [Fact]
     public void AnUnknownAddressShowsTheNotFoundPage()
     {
         Services.GetRequiredService<NavigationManager>().NavigateTo("/a/b/c");

@@ -482,7 +482,7 @@ public partial class AuthManager : AuthenticationStateProvider, IAsyncDisposable
         // Without a stored token no refresh is attempted.
         if (string.IsNullOrWhiteSpace(token)) return null;
 
-        var identity = IAuthTokenProvider.ParseAccessToken(token, ignoreExpiration: true);
+        var identity = IAuthTokenProvider.ParseAccessToken(token, ignoreExpiration: false);
 
         if (identity.IsAuthenticated()) return token;
 
