@@ -9,7 +9,7 @@ public sealed record BitAiUiOptions
     public static readonly BitAiUiOptions Default = new();
 
     /// <summary>Markdown extensions enabled for model and reasoning text.</summary>
-    public BitAiMarkdownOptions Markdown { get; } = BitAiMarkdownOptions.Default;
+    public BitAiMarkdownOptions Markdown { get; init; } = BitAiMarkdownOptions.Default;
 
     /// <summary>Remote and inline image handling.</summary>
     public BitAiImagePolicy Images { get; } = BitAiImagePolicy.Allow;
