@@ -7,7 +7,7 @@ namespace Bit.BlazorUI
 {
     public class BitAiScrollToLatestClassStyles
     {
-        public string? Root { get; }
-        public BitButtonClassStyles? Button { get; }
+        public string? Root { get; set; }
+        public BitButtonClassStyles? Button { get; set; }
     }
 }
