@@ -7,7 +7,7 @@ namespace Bit.BlazorUI
 {
     public class BitAiRendererBoundaryClassStyles
     {
-        public string? Root { get; }
-        public BitTagClassStyles? Notice { get; }
+        public string? Root { get; set; }
+        public BitTagClassStyles? Notice { get; set; }
     }
 }
