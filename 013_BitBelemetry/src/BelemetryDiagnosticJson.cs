@@ -327,7 +327,7 @@ internal static class BelemetryDiagnosticJson
                 attributes[Cut(pair.Name, 256)!] = pair.Value.ValueKind switch
                 {
                     JsonValueKind.String => Cut(pair.Value.GetString(), 2048),
-                    JsonValueKind.Number => pair.Value.TryGetInt64(out var integer) ? integer : pair.Value.GetDouble(),
+                    JsonValueKind.Number => pair.Value.TryGetInt64(out var integer) ? (object)integer : pair.Value.GetDouble(),
                     JsonValueKind.True => true,
                     JsonValueKind.False => false,
                     _ => null
