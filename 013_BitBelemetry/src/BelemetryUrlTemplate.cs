@@ -23,7 +23,7 @@ internal static class BelemetryUrlTemplate
         string? authority = null;
         var path = trimmed;
         var scheme = trimmed.IndexOf("://", StringComparison.Ordinal);
-        if (scheme > 0)
+        if (scheme > 0 && trimmed.AsSpan(0, scheme).IndexOfAny(AuthorityTerminators) < 0)
         {
             // The authority ends at the first '/', '?' or '#' after the scheme. A URL with no path
             // is given "/".
