@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using Bit.BlazorUI;
 using Bit.Blow;
@@ -245,7 +246,7 @@ namespace Bit.Fabric.Client.Diagrams.Components
             builder.AddAttribute(8, "class", "ahp");
             // The outer div gets the authored height for the current layout, since the canvas fits
             // its view to its pane.
-            builder.AddAttribute(9, "style", "height:" + height.ToString() + "px");
+            builder.AddAttribute(9, "style", "height:" + height.ToString(CultureInfo.InvariantCulture) + "px");
             builder.AddAttribute(10, "role", "img");
             builder.AddAttribute(11, "aria-label", Picture.AriaLabel);
             // The scope attribute is added by hand to each element so that scoped styles for this
