@@ -525,8 +525,8 @@ internal sealed partial class BraretorAv1TileDecoder
             }
         // Columns beyond the visible width repeat the last visible column. The rows below then
         // repeat the last visible row, so prediction over the full block reads defined indices.
-        for (int to=0; to<onscreenHeight; to++) for (int to2=onscreenWidth; to2<blockWidth; to2++) map[to*64+to2] = map[to*64+onscreenWidth-1];
-        for (int to=onscreenHeight; to<blockHeight; to++) for (int to2=0; to2<blockWidth; to2++) map[to*64+to2] = map[(onscreenHeight-1)*64+to2];
+        for (int row=0; row<onscreenHeight; row++) for (int col=onscreenWidth; col<blockWidth; col++) map[row*64+col] = map[row*64+onscreenWidth-1];
+        for (int row=onscreenHeight; row<blockHeight; row++) for (int col=0; col<blockWidth; col++) map[row*64+col] = map[(onscreenHeight-1)*64+col];
     }
     /// <summary>
     /// Scores each colour index from the left (weight 2), above (2) and above-left (1) neighbours.
