@@ -64,9 +64,9 @@ internal sealed partial class BraretorVp8Decoder
 
         // These first three bytes are the frame tag: bit 0 is the frame type, with 0 meaning a key
         // frame. Bytes 3-5 are the start code.
-        var bitson = (uint)data[0] | (uint)data[1] << 8 | (uint)data[2] << 16;
+        var frameTag = (uint)data[0] | (uint)data[1] << 8 | (uint)data[2] << 16;
 
-        if ((bitson & 1) != 0)
+        if ((frameTag & 1) != 0)
         {
             // not a key frame
             return null;
