@@ -1299,8 +1299,8 @@ public class BraretorEditor : ComponentBase, IAsyncDisposable
         {
             // The trace runs on a copy no larger than 640 pixels on its longest side. For example,
             // a 2048×1024 preview is traced at 640×320.
-            var drawf = Math.Min(1.0, 640.0 / Math.Max(preview.Width, preview.Height));
-            using var annotated = drawf < 1.0 ? new BraretorResizeOperation(Math.Max(1, (int)Math.Round(preview.Width * drawf)), Math.Max(1, (int)Math.Round(preview.Height * drawf)), BraretorResizeMode.Stretch, BraretorResamplingFilter.Bilinear).Apply(preview, new BraretorOperationContext(Options.Allocator, Options.Limits).WithMutation(false)) : null;
+            var traceScale = Math.Min(1.0, 640.0 / Math.Max(preview.Width, preview.Height));
+            using var annotated = traceScale < 1.0 ? new BraretorResizeOperation(Math.Max(1, (int)Math.Round(preview.Width * traceScale)), Math.Max(1, (int)Math.Round(preview.Height * traceScale)), BraretorResizeMode.Stretch, BraretorResamplingFilter.Bilinear).Apply(preview, new BraretorOperationContext(Options.Allocator, Options.Limits).WithMutation(false)) : null;
             var drawn = annotated ?? preview;
             var scale = _session!.PreviewScale * (double)drawn.Width / preview.Width;
             using var rendered = selection.ForScale(scale).Render(drawn.Size, drawn);
