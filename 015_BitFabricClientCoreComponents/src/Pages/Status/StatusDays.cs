@@ -87,10 +87,10 @@ public static class StatusDays
             // Stretches arrive sorted by start, so a stretch that begins before the end of the
             // last counted one is only counted from that end; overlaps add once. With 10:00–10:30
             // and then 10:20–10:50, that gives 30 + 20 = 50 minutes.
-            var start2 = counted is { } edge && edge > start ? edge : start;
-            if (end > start2)
+            var countedFrom = counted is { } edge && edge > start ? edge : start;
+            if (end > countedFrom)
             {
-                minutes += (end - start2).TotalMinutes;
+                minutes += (end - countedFrom).TotalMinutes;
                 // Only moves forward: a stretch that lies wholly inside an earlier one fails the
                 // check above and leaves the edge where it was.
                 counted = end;
