@@ -374,7 +374,7 @@ public sealed class BlowHistory
         for (var index = 0; index < live.Count; index++)
         {
             var original = live[index];
-            var copy0 = default(T);
+            var previousCopy = default(T);
 
             if (previous is not null)
             {
@@ -382,7 +382,7 @@ public sealed class BlowHistory
                 // built at most once per call, and only on the first mismatch.
                 if (index < previous.Count && id(previous[index]) == id(original))
                 {
-                    copy0 = previous[index];
+                    previousCopy = previous[index];
                 }
                 else
                 {
@@ -396,14 +396,14 @@ public sealed class BlowHistory
                         }
                     }
 
-                    copy0 = byId.GetValueOrDefault(id(original));
+                    previousCopy = byId.GetValueOrDefault(id(original));
                 }
             }
 
             // The previous copy is reused only when it is fully interchangeable, including
             // selection, measurement and handles. Otherwise a fresh Clone is stored, so later
             // in-place edits to the live element cannot reach the snapshot.
-            copied.Add(copy0 is not null && same(copy0, original) ? copy0 : copy(original));
+            copied.Add(previousCopy is not null && same(previousCopy, original) ? previousCopy : copy(original));
         }
 
         return copied;
