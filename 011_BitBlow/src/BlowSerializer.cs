@@ -432,9 +432,9 @@ public static class BlowSerializer
 
     private sealed class Reader : BlowJsonReader
     {
-        private readonly BlowSerializerOptions _o;
+        private readonly BlowSerializerOptions _options;
 
-        public Reader(BlowSerializerOptions options) : base(options.Limits) => _o = options;
+        public Reader(BlowSerializerOptions options) : base(options.Limits) => _options = options;
 
         public BlowImportResult Read(JsonElement root)
         {
@@ -478,7 +478,7 @@ public static class BlowSerializer
             // version the document was saved at, not the one it was read as.
             var sourceVersion = version;
 
-            if (version > _o.CurrentVersion)
+            if (version > _options.CurrentVersion)
             {
                 // Newer documents are refused rather than read, since their fields may mean things
                 // this version does not know. The sourceVersion is still reported, so the editor
@@ -489,11 +489,11 @@ public static class BlowSerializer
                         "newer-version",
                         BlowValidationSeverity.Error,
                         "$.version",
-                        $"The document was saved by a newer version of the application (version {version}; this one reads up to {_o.CurrentVersion})."),
+                        $"The document was saved by a newer version of the application (version {version}; this one reads up to {_options.CurrentVersion})."),
                 }, sourceVersion);
             }
 
-            if (version < _o.CurrentVersion)
+            if (version < _options.CurrentVersion)
             {
                 // The migrated document is disposed when this block ends. ReadDocument copies
                 // everything it keeps out of it first, using Detach for metadata and the data
@@ -524,15 +524,15 @@ public static class BlowSerializer
                 return null;
             }
 
-            while (version < _o.CurrentVersion)
+            while (version < _options.CurrentVersion)
             {
                 // Exactly one step per version. With CurrentVersion 3 and a document at 1, the
                 // steps run from 1 to 2, then from 2 to 3. A gap in the chain stops the load with
                 // missing-migration.
-                var migration = _o.Migrations.FirstOrDefault(m => m.FromVersion == version);
+                var migration = _options.Migrations.FirstOrDefault(m => m.FromVersion == version);
                 if (migration is null)
                 {
-                    Error("missing-migration", "$.version", $"No migration upgrades a document from version {version} (the application is at version {_o.CurrentVersion}).");
+                    Error("missing-migration", "$.version", $"No migration upgrades a document from version {version} (the application is at version {_options.CurrentVersion}).");
                     return null;
                 }
 
@@ -573,7 +573,7 @@ public static class BlowSerializer
 
         private BlowImportResult ReadDocument(JsonElement root, int sourceVersion)
         {
-            var document = new BlowDocument { Version = _o.CurrentVersion };
+            var document = new BlowDocument { Version = _options.CurrentVersion };
 
             foreach (var property in root.EnumerateObject())
             {
@@ -873,7 +873,7 @@ public static class BlowSerializer
             // reader for the default type.
             if (data is { } content)
             {
-                node.Data = Data(content, path + ".data", _o.NodeReader(node.Type));
+                node.Data = Data(content, path + ".data", _options.NodeReader(node.Type));
             }
 
             return node;
@@ -1116,7 +1116,7 @@ public static class BlowSerializer
                     case "data":
                         // Edges use a single reader for all edge data, unlike nodes, whose reader
                         // depends on their type.
-                        edge.Data = Data(value, at, _o.EdgeReader);
+                        edge.Data = Data(value, at, _options.EdgeReader);
                         break;
                     default:
                         Unknown(at);
