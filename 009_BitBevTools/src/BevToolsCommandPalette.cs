@@ -82,11 +82,10 @@ public class BevToolsCommandPalette : ComponentBase, IDisposable
             return;
         }
 
-        var q = text;
         // Shortest names first, so an exact or near-exact component name outranks longer names
         // that merely contain the query.
         foreach (var c in session.Components.All.Where(c => !c.IsDisposed && !c.IsBevTools
-                 && c.DisplayName.Contains(q, StringComparison.OrdinalIgnoreCase))
+                 && c.DisplayName.Contains(text, StringComparison.OrdinalIgnoreCase))
                  .OrderBy(c => c.DisplayName.Length).Take(6))
         {
             // Only the id is captured, not the record, so the action resolves the current state
@@ -102,8 +101,8 @@ public class BevToolsCommandPalette : ComponentBase, IDisposable
         // Reverse makes the newest entries come first before Take trims the list, here and in the
         // other snapshot searches.
         foreach (var e in session.Errors.Snapshot().Reverse()
-                 .Where(e => e.Message.Contains(q, StringComparison.OrdinalIgnoreCase)
-                          || e.ExceptionType.Contains(q, StringComparison.OrdinalIgnoreCase)).Take(4))
+                 .Where(e => e.Message.Contains(text, StringComparison.OrdinalIgnoreCase)
+                          || e.ExceptionType.Contains(text, StringComparison.OrdinalIgnoreCase)).Take(4))
         {
             var id = e.Id;
             items.Add(new Item("Error", e.Message, BevToolsFmt.Time(e.At),
@@ -114,7 +113,7 @@ public class BevToolsCommandPalette : ComponentBase, IDisposable
                 }));
         }
         foreach (var h in session.Http.Snapshot().Reverse()
-                 .Where(h => h.Url.Contains(q, StringComparison.OrdinalIgnoreCase)).Take(4))
+                 .Where(h => h.Url.Contains(text, StringComparison.OrdinalIgnoreCase)).Take(4))
         {
             var id = h.Id;
             // The hint falls back from status code to error text to "pending", so an unfinished
@@ -127,8 +126,8 @@ public class BevToolsCommandPalette : ComponentBase, IDisposable
                 }));
         }
         foreach (var l in session.Logs.Snapshot().Reverse()
-                 .Where(l => l.Text.Contains(q, StringComparison.OrdinalIgnoreCase)
-                          || l.Category.Contains(q, StringComparison.OrdinalIgnoreCase)).Take(4))
+                 .Where(l => l.Text.Contains(text, StringComparison.OrdinalIgnoreCase)
+                          || l.Category.Contains(text, StringComparison.OrdinalIgnoreCase)).Take(4))
         {
             var id = l.Id;
             items.Add(new Item("Log", l.Text, l.LevelLabel + " · " + l.ShortCategory + " · " + BevToolsFmt.Time(l.At),
@@ -143,7 +142,7 @@ public class BevToolsCommandPalette : ComponentBase, IDisposable
         if (graph != null)
         {
             foreach (var svc in graph.Services
-                     .Where(s => !s.IsShadowed && s.ServiceTypeName.Contains(q, StringComparison.OrdinalIgnoreCase)).Take(4))
+                     .Where(s => !s.IsShadowed && s.ServiceTypeName.Contains(text, StringComparison.OrdinalIgnoreCase)).Take(4))
             {
                 var name = svc.ServiceTypeName;
                 items.Add(new Item("Service", name, BevToolsFmt.Lifetime(svc.Lifetime),
@@ -155,7 +154,7 @@ public class BevToolsCommandPalette : ComponentBase, IDisposable
             }
         }
         foreach (var e in session.Timeline.Snapshot().Reverse()
-                 .Where(e => e.Title.Contains(q, StringComparison.OrdinalIgnoreCase)).Take(4))
+                 .Where(e => e.Title.Contains(text, StringComparison.OrdinalIgnoreCase)).Take(4))
         {
             var id = e.Id;
             items.Add(new Item("Event", e.Title, BevToolsFmt.Time(e.Timestamp),
@@ -173,10 +172,10 @@ public class BevToolsCommandPalette : ComponentBase, IDisposable
         }
         // This entry is always appended, so a non-empty, non-command query never yields an empty
         // list; "No matches." can only appear when command mode returns nothing.
-        items.Add(new Item("Timeline", "Filter timeline by \"" + q + "\"", null,
+        items.Add(new Item("Timeline", "Filter timeline by \"" + text + "\"", null,
             () =>
             {
-                Host!.ShowPanel("timeline", q);
+                Host!.ShowPanel("timeline", text);
                 return Task.CompletedTask;
             }));
 
