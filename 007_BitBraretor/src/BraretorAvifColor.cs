@@ -149,13 +149,13 @@ internal static class BraretorAvifColor
                 {
                     // Luma is shifted left 4 to reach the same 16x scale as chroma, so every
                     // channel rounds with 2^19 and shifts by 20 (16 fractional bits plus 4).
-                    g = Clamp8(((long)(yRow[i] - (int)yOffset) << 4) * LInvScale + 524288 >> 20);
+                    g = Clamp8(((long)(yRow[i] - yOffset) << 4) * LInvScale + 524288 >> 20);
                     b = Clamp8(U * LInvScale + 524288 >> 20);
                     r = Clamp8(V * LInvScale + 524288 >> 20);
                 }
                 else if (ycgco)
                 {
-                    long Y = (long)(yRow[i] - (int)yOffset) << 4;
+                    long Y = (long)(yRow[i] - yOffset) << 4;
                     // YCgCo inverse: G = Y + Cg, and with t = Y - Cg, B = t - Co and R = t + Co. U
                     // carries Cg and V carries Co.
                     long t = Y - U;
@@ -167,7 +167,7 @@ internal static class BraretorAvifColor
                 {
                     // Luma is multiplied first and then shifted, which gives the same 2^20 scale
                     // as the chroma products below.
-                    long Y = (long)(yRow[i] - (int)yOffset) * LInvScale << 4;
+                    long Y = (long)(yRow[i] - yOffset) * LInvScale << 4;
                     r = Clamp8(Y + V * rLInvScale + 524288 >> 20);
                     g = Clamp8(Y - U * bgLInvScale - V * grLInvScale + 524288 >> 20);
                     b = Clamp8(Y + U * bbLInvScale + 524288 >> 20);
