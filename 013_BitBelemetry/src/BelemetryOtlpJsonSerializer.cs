@@ -202,7 +202,7 @@ internal static class BelemetryOtlpJsonSerializer
         if (log.ObservedTimeUnixNano != 0)
             WriteNano(w, "observedTimeUnixNano", log.ObservedTimeUnixNano);
         // Severity 0 is UNSPECIFIED in OTLP, so it is omitted.
-        if ((int)log.Severity != 0)
+        if (log.Severity != BelemetrySeverity.Unspecified)
             w.WriteNumber("severityNumber", (int)log.Severity);
         if (!string.IsNullOrEmpty(log.SeverityText))
             w.WriteString("severityText", log.SeverityText);
