@@ -198,7 +198,7 @@ namespace Bit.Fabric.Client.Diagrams.Components
         {
             // Each step delays the entrance by 0.12 s, so step 3 starts 0.36 s in; boxes without a
             // step start at once.
-            return ((BmotionTransition)Bm.Spring(120, 20, 1)).WithDelay(box.Step.GetValueOrDefault() * 0.12);
+            return Bm.Spring(120, 20, 1).WithDelay(box.Step.GetValueOrDefault() * 0.12);
         }
 
         /// <summary>
