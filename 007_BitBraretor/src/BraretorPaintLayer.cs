@@ -42,7 +42,7 @@ public sealed record BraretorPaintLayer : BraretorLayer
         get => _strokes;
         // Copying to an array means a caller who later changes its list cannot change this record,
         // and "with" copies share the same array safely.
-        init => _strokes = ((IReadOnlyList<BraretorPaintStroke>)value ?? throw new ArgumentNullException(nameof(Strokes))).ToArray();
+        init => _strokes = (value ?? throw new ArgumentNullException(nameof(Strokes))).ToArray();
     }
 
     /// <summary>
