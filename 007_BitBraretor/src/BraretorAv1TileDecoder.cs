@@ -1693,7 +1693,7 @@ internal sealed partial class BraretorAv1TileDecoder
         int ac=plane==0?AcQ(qi):(plane==1?AcQ(qi+_hdr.DeltaQUAc):AcQ(qi+_hdr.DeltaQVAc));
         // Quantiser matrices apply only to 2D transform types. Level 15 means none.
         int qmLevel=_hdr.UsingQmatrix&&txType<Idtx?_hdr.SegQMLevel[plane,_segmentId]:15;
-        System.ReadOnlySpan<byte> iqm=qmLevel>=15?default:((System.ReadOnlySpan<byte>)BraretorAv1Tables.QuantizerMatrix).Slice((qmLevel*2+(plane>0?1:0))*3344+BraretorAv1Tables.QmOffset[txSz]);
+        System.ReadOnlySpan<byte> iqm=qmLevel>=15?default:BraretorAv1Tables.QuantizerMatrix.Slice((qmLevel*2+(plane>0?1:0))*3344+BraretorAv1Tables.QmOffset[txSz]);
         int bdMax=(1<<(7+_f.BitDepth))-1,bdMin=-(1<<(7+_f.BitDepth));
         // Only the rectangle up to the last nonzero row and column is dequantised and transformed.
         int[] dequant=_dequant; int maxRows=System.Math.Min(hMin,_maxQuantRow+1),maxCols=System.Math.Min(wMin,_maxQuantCol+1);
