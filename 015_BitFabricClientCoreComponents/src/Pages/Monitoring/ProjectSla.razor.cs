@@ -176,7 +176,7 @@ public partial class ProjectSla : AppComponentBase
 
         // Rounded minutes pick the unit. Example: 1500 minutes reads as 1 day 1 hour; 1450 reads
         // as 1 day, because the leftover hour rounds down to zero.
-        return (whole < 60 ? (LocalizedString)Localizer[nameof(MonitoringDurationMinutes), whole]
+        return (whole < 60 ? Localizer[nameof(MonitoringDurationMinutes), whole]
              : whole < 1440 ? Localizer[nameof(MonitoringDurationHoursMinutes), whole / 60, whole % 60]
              : whole % 1440 < 60 ? Localizer[nameof(MonitoringDurationDays), whole / 1440]
              : Localizer[nameof(MonitoringDurationDaysHours), whole / 1440, (whole % 1440) / 60]).Value;
