@@ -1302,7 +1302,7 @@ public class BraretorEditor : ComponentBase, IAsyncDisposable
             var traceScale = Math.Min(1.0, 640.0 / Math.Max(preview.Width, preview.Height));
             using var annotated = traceScale < 1.0 ? new BraretorResizeOperation(Math.Max(1, (int)Math.Round(preview.Width * traceScale)), Math.Max(1, (int)Math.Round(preview.Height * traceScale)), BraretorResizeMode.Stretch, BraretorResamplingFilter.Bilinear).Apply(preview, new BraretorOperationContext(Options.Allocator, Options.Limits).WithMutation(false)) : null;
             var drawn = annotated ?? preview;
-            var scale = _session!.PreviewScale * (double)drawn.Width / preview.Width;
+            var scale = _session!.PreviewScale * drawn.Width / preview.Width;
             using var rendered = selection.ForScale(scale).Render(drawn.Size, drawn);
             // The cap keeps a busy, noisy mask from sending a flood of path segments through interop.
             var contours = BraretorMaskContours.Trace(rendered, 128, 40000);
