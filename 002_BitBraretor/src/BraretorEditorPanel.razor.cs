@@ -302,7 +302,7 @@ public partial class BraretorEditorPanel : ComponentBase
         var mixer = (Context.FindAdjustment<BraretorHslAdjustment>() ?? new BraretorHslAdjustment()).With(_band, shift);
         // When every band is neutral the mixer is removed from the pipeline.
         return Context.SetAdjustmentAsync<BraretorHslAdjustment>(
-            ((BraretorImageOperation)mixer).IsIdentity ? null : mixer, Context.Strings.ColorMixer, transient);
+            mixer.IsIdentity ? null : mixer, Context.Strings.ColorMixer, transient);
     }
 
     private void OnBandChanged(ChangeEventArgs e)
