@@ -1477,13 +1477,13 @@ internal sealed partial class BraretorAv1TileDecoder
     /// type.
     /// </summary>
     private static readonly short[][] ScanCache = BuildScanCache();
-    internal static short[] qu(System.ReadOnlySpan<byte> s){ var a = new short[s.Length]; for(int i=0;i<s.Length;i++) a[i]=s[i]; return a; }
+    internal static short[] Widen(System.ReadOnlySpan<byte> s){ var a = new short[s.Length]; for(int i=0;i<s.Length;i++) a[i]=s[i]; return a; }
     private static short[][] BuildScanCache()
     {
         return new[]{
-            qu(BraretorAv1Tables.DefaultScan4x4), qu(BraretorAv1Tables.DefaultScan8x8), qu(BraretorAv1Tables.DefaultScan16x16), qu(BraretorAv1Tables.DefaultScan4x8), qu(BraretorAv1Tables.DefaultScan8x4), qu(BraretorAv1Tables.DefaultScan8x16), qu(BraretorAv1Tables.DefaultScan16x8), qu(BraretorAv1Tables.DefaultScan4x16), qu(BraretorAv1Tables.DefaultScan16x4), qu(BraretorAv1Tables.DefaultScan8x32), qu(BraretorAv1Tables.DefaultScan32x8),
-            qu(BraretorAv1Tables.MrowScan4x4), qu(BraretorAv1Tables.MrowScan4x8), qu(BraretorAv1Tables.MrowScan8x4), qu(BraretorAv1Tables.MrowScan8x8), qu(BraretorAv1Tables.MrowScan8x16), qu(BraretorAv1Tables.MrowScan16x8), qu(BraretorAv1Tables.MrowScan16x16), qu(BraretorAv1Tables.MrowScan4x16), qu(BraretorAv1Tables.MrowScan16x4),
-            qu(BraretorAv1Tables.McolScan4x4), qu(BraretorAv1Tables.McolScan4x8), qu(BraretorAv1Tables.McolScan8x4), qu(BraretorAv1Tables.McolScan8x8), qu(BraretorAv1Tables.McolScan8x16), qu(BraretorAv1Tables.McolScan16x8), qu(BraretorAv1Tables.McolScan16x16), qu(BraretorAv1Tables.McolScan4x16), qu(BraretorAv1Tables.McolScan16x4)};
+            Widen(BraretorAv1Tables.DefaultScan4x4), Widen(BraretorAv1Tables.DefaultScan8x8), Widen(BraretorAv1Tables.DefaultScan16x16), Widen(BraretorAv1Tables.DefaultScan4x8), Widen(BraretorAv1Tables.DefaultScan8x4), Widen(BraretorAv1Tables.DefaultScan8x16), Widen(BraretorAv1Tables.DefaultScan16x8), Widen(BraretorAv1Tables.DefaultScan4x16), Widen(BraretorAv1Tables.DefaultScan16x4), Widen(BraretorAv1Tables.DefaultScan8x32), Widen(BraretorAv1Tables.DefaultScan32x8),
+            Widen(BraretorAv1Tables.MrowScan4x4), Widen(BraretorAv1Tables.MrowScan4x8), Widen(BraretorAv1Tables.MrowScan8x4), Widen(BraretorAv1Tables.MrowScan8x8), Widen(BraretorAv1Tables.MrowScan8x16), Widen(BraretorAv1Tables.MrowScan16x8), Widen(BraretorAv1Tables.MrowScan16x16), Widen(BraretorAv1Tables.MrowScan4x16), Widen(BraretorAv1Tables.MrowScan16x4),
+            Widen(BraretorAv1Tables.McolScan4x4), Widen(BraretorAv1Tables.McolScan4x8), Widen(BraretorAv1Tables.McolScan8x4), Widen(BraretorAv1Tables.McolScan8x8), Widen(BraretorAv1Tables.McolScan8x16), Widen(BraretorAv1Tables.McolScan16x8), Widen(BraretorAv1Tables.McolScan16x16), Widen(BraretorAv1Tables.McolScan4x16), Widen(BraretorAv1Tables.McolScan16x4)};
     }
     private static System.ReadOnlySpan<short> DefaultScan(int txSz)=>txSz switch{
         Tx4x4=>ScanCache[0],Tx4x8=>ScanCache[3],Tx8x4=>ScanCache[4],
