@@ -75,10 +75,10 @@ internal sealed partial class BraretorAv1TileDecoder
         // The coefficient CDF set depends on the base quantiser band: up to 20 gives set 0, 21 to
         // 60 gives 1, 61 to 120 gives 2, and anything higher gives 3. For example, BaseQIdx 100
         // picks set 2, so the slice starts at 2 * 3999 = 7998.
-        int qx = _hdr.BaseQIdx <= 20 ? 0 : (_hdr.BaseQIdx <= 60 ? 1 : (_hdr.BaseQIdx <= 120 ? 2 : 3));
+        int coeffCdfSet = _hdr.BaseQIdx <= 20 ? 0 : (_hdr.BaseQIdx <= 60 ? 1 : (_hdr.BaseQIdx <= 120 ? 2 : 3));
         // Only the coefficient part (offset 2737 onwards) is overwritten here. The non-coefficient
         // defaults copied on the line above stay in place.
-        defaults = BraretorAv1Cdf.DefaultCoeff; defaults.Slice(qx * 3999, 3999).CopyTo(_cdf.AsSpan(2737));
+        defaults = BraretorAv1Cdf.DefaultCoeff; defaults.Slice(coeffCdfSet * 3999, 3999).CopyTo(_cdf.AsSpan(2737));
         _sr.Init(data, start, size, _hdr.DisableCdfUpdate);
         // Above coefficient contexts reset once per tile. Left contexts reset at the start of each
         // superblock row (see the loop below).
