@@ -163,7 +163,7 @@ public class PipelineTests
     }
 
     private static string Script([CallerFilePath] string source = "") =>
-        new Uri(Path.GetFullPath(Path.Combine(Path.GetDirectoryName(source)!, "../../013_BitBelemetry/wwwroot/bit-belemetry.js"))).AbsoluteUri;
+        new Uri(Path.GetFullPath(Path.Combine(Path.GetDirectoryName(source)!, "../../Bit.Belemetry/wwwroot/bit-belemetry.js"))).AbsoluteUri;
 
     [Fact]
     public void The_page_script_relays_a_burst_of_errors_in_pieces_within_the_bridge_cap()
