@@ -83,11 +83,11 @@ public partial class BlowCanvas : ComponentBase, IBlowContext, IAsyncDisposable
         }
 
         var (edgeSource, edgeTarget) = GetEdgeEndpoints(edge);
-        // The end that is not being dragged stays fixed, and the line is aimed from it.
-        var fixedPoint = handle == BlowHandleType.Target ? edgeTarget : edgeSource;
-        // Aim from the fixed endpoint instead of the pointer's cursor position.
-        var fixedScreen = FlowToScreenPosition(fixedPoint);
-        if (!BeginReconnect(edge, handle, fixedPoint, fixedScreen.X, fixedScreen.Y))
+        // The line's free end starts at the dragged end; BeginReconnect holds the other end fixed.
+        var draggedPoint = handle == BlowHandleType.Target ? edgeTarget : edgeSource;
+        // With no pointer, the dragged end's screen position stands in for the cursor's.
+        var draggedScreen = FlowToScreenPosition(draggedPoint);
+        if (!BeginReconnect(edge, handle, draggedPoint, draggedScreen.X, draggedScreen.Y))
         {
             return;
         }
