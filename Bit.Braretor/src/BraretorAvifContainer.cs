@@ -33,7 +33,7 @@ internal sealed partial class BraretorAvifContainer
     /// <summary>
     /// Positions in _data, kept apart from the meta item table.
     /// </summary>
-    public (int Start, int End)? FirstTrackSample { get; private set; }
+    public (int Start, int Length)? FirstTrackSample { get; private set; }
 
     public (int Start, int Length)? TrackAv1C { get; private set; }
     public (int W, int H) TrackSize { get; private set; }
@@ -238,7 +238,7 @@ internal sealed partial class BraretorAvifContainer
         }
     }
 
-    private (int Start, int End)? Find(int start, int end, params string[] path)
+    private (int Start, int Length)? Find(int start, int end, params string[] path)
     {
         var (s, l) = (start, end - start);
         foreach (string p in path)
