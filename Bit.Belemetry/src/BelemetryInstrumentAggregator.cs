@@ -72,6 +72,8 @@ internal sealed partial class BelemetryInstrumentAggregator
         }
     }
 
+    // The key of the point that tag sets past the cardinality limit fold into.
+    private const string OverflowKey = "\0otel.metric.overflow";
     private readonly int _cardinalityLimit;
     private readonly long _startTimeUnixNano;
     private long _lastCollectUnixNano;
@@ -168,7 +170,7 @@ internal sealed partial class BelemetryInstrumentAggregator
                 // point. Tag sets already tracked keep their own points.
                 if (_points.Count >= _cardinalityLimit)
                 {
-                    key = "\0otel.metric.overflow"; // sorts first, deterministic regardless of arrival order
+                    key = OverflowKey; // sorts first, deterministic regardless of arrival order
                     if (!_points.TryGetValue(key, out point))
                     {
                         point = new PointState(new BelemetryAttributes().Set("otel.metric.overflow", true), Bounds.Length);
@@ -201,7 +203,7 @@ internal sealed partial class BelemetryInstrumentAggregator
                     // Observable instruments report a total, so only the latest total is stored;
                     // the overflow point sums the totals of the tag sets folded into it.
                     // Its delta is worked out in Collect.
-                    if (ObservesCumulative && wasUpdated && key == "\0otel.metric.overflow")
+                    if (ObservesCumulative && wasUpdated && key == OverflowKey)
                     {
                         point.Value += value;
                         point.LongValue += longValue;
