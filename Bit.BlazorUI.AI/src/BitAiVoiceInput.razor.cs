@@ -341,8 +341,8 @@ public partial class BitAiVoiceInput : BitAiComponentBase
 
             _handle = handle;
 
-            // Disabled is re-read after the await. A handle that arrives after disabling is
-            // stopped and cleared, and the button never shows as listening.
+            // Disabled is re-read after the await. A handle that arrives after disabling or disposing
+            // is stopped and cleared, and the button never shows as listening.
             if (_handle > 0 && (Disabled || IsDisposing))
             {
                 // The component was disabled or disposed while the wrapper was waiting for the mic.

@@ -58,8 +58,8 @@ public class BraretorColorMatrixOperation : BraretorPointOperation
 
     public override BraretorPointOperation? TryFuse(BraretorPointOperation next)
     {
-        // Fusion requires this matrix to preserve range. Otherwise null keeps the two steps
-        // separate.
+        // Fusion requires this matrix to preserve range, and both operations to be built in, so a
+        // subclass's own row processing is not lost. Otherwise null keeps the two steps separate.
         if (next is not BraretorColorMatrixOperation matrixOperation || !Matrix.PreservesRange
             || !IsBuiltIn || !matrixOperation.IsBuiltIn)
         {
