@@ -164,8 +164,8 @@ namespace Bit.Blow
                         // line's end, is recomputed from the same screen position, so the
                         // pan carries it along rather than leaving it behind.
                         ApplyViewport(new BlowViewport(
-                            _viewport.X - dx * seconds,
-                            _viewport.Y - dy * seconds,
+                            _viewport.X + dx * seconds,
+                            _viewport.Y + dy * seconds,
                             _viewport.Zoom));
                         if (_connecting && _keyboardConnecting)
                         {

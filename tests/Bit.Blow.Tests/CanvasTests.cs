@@ -73,6 +73,22 @@ public class CanvasTests
     }
 
     [Fact]
+    public async Task Canvas_pans_towards_the_left_edge_a_connection_is_dragged_to()
+    {
+        using var context = new BunitContext();
+        context.JSInterop.Mode = JSRuntimeMode.Loose;
+        context.JSInterop.SetupModule("./_content/Bit.Blow/bit-blow.js").Setup<BlowDomRect>("getRect", _ => true).SetResult(new BlowDomRect(0, 0, 400, 300));
+        var canvas = context.Render<BlowCanvas>(p => p.Add(c => c.Nodes, [new BlowNode { Id = "a" }]));
+
+        canvas.Find(".bit-blow-handle[data-id='a'][data-handle-type='source']").PointerDown(new PointerEventArgs { PointerId = 1, Buttons = 1 });
+        canvas.Find(".bit-blow").PointerMove(new PointerEventArgs { PointerId = 1, Buttons = 1, PointerType = "mouse", ClientX = 5, ClientY = 150 });
+        await Task.Delay(200);
+
+        // Content left of the view comes into sight only as the offset grows.
+        Assert.True(canvas.Instance.GetViewport().X > 0);
+    }
+
+    [Fact]
     public void Canvas_clears_the_drawn_selection_on_a_click_on_the_empty_pane()
     {
         var (context, canvas) = Render([new() { Id = "a", Selected = true }], []);
