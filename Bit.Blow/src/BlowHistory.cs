@@ -166,7 +166,7 @@ public sealed class BlowHistory
 
         foreach (var (snapshot, label) in _past)
         {
-            past.Add((Patch(snapshot, nodeChanges, edgeChanges), label));
+            past.Add((Patch(snapshot, cursor, nodeChanges, edgeChanges), label));
         }
 
         // Position of the cursor within the flattened timeline. It must be kept in step with every
@@ -181,7 +181,7 @@ public sealed class BlowHistory
         {
             var (snapshot, label) = _future[step];
 
-            past.Add((Patch(snapshot, nodeChanges, edgeChanges), label));
+            past.Add((Patch(snapshot, cursor, nodeChanges, edgeChanges), label));
         }
 
         // Patching can make neighbouring snapshots coincide, so steps whose undo or redo
@@ -340,16 +340,16 @@ public sealed class BlowHistory
     }
 
     /// <summary>
-    /// Applies <paramref name="nodeChanges"/> and <paramref name="edgeChanges"/> to
-    /// <paramref name="snapshot"/>, returning a new snapshot that combines them with
-    /// the original's unchanged elements.
+    /// Applies <paramref name="nodeChanges"/> and <paramref name="edgeChanges"/>, taken against
+    /// <paramref name="cursor"/>, to <paramref name="snapshot"/>, returning a new snapshot that
+    /// combines them with the original's unchanged elements and properties.
     /// </summary>
-    private static BlowSnapshot Patch(BlowSnapshot snapshot,
+    private static BlowSnapshot Patch(BlowSnapshot snapshot, BlowSnapshot cursor,
         Dictionary<string, BlowNode> nodeChanges, Dictionary<string, BlowEdge> edgeChanges)
     {
-        var nodes = Apply(snapshot.Nodes, nodeChanges, static n => n.Id);
+        var nodes = Apply(snapshot.Nodes, nodeChanges, static n => n.Id, cursor.Nodes, static n => n.Clone());
         var ids = new HashSet<string>(nodes.Select(static n => n.Id), StringComparer.Ordinal);
-        var edges = Apply(snapshot.Edges, edgeChanges, static e => e.Id);
+        var edges = Apply(snapshot.Edges, edgeChanges, static e => e.Id, cursor.Edges, static e => e.Clone());
 
         // Edges whose source or target node no longer exists after patching are dropped. If a node
         // was removed by the edit, any edge to it in an older or newer snapshot would otherwise
@@ -410,14 +410,16 @@ public sealed class BlowHistory
     }
 
     /// <summary>
-    /// Replays <paramref name="changes"/> on top of <paramref name="list"/>: replaces changed
-    /// elements, drops nulled ones (deletions), keeps the rest as-is.
+    /// Replays <paramref name="changes"/> on top of <paramref name="list"/>: gives changed
+    /// elements the properties the change altered from <paramref name="before"/>, drops nulled
+    /// ones (deletions), keeps the rest as-is.
     /// </summary>
     internal static List<T> Apply<T>(IReadOnlyList<T> list, Dictionary<string, T> changes,
-        Func<T, string> id) where T : class
+        Func<T, string> id, IReadOnlyList<T> before, Func<T, T> copy) where T : class
     {
         var applied = new List<T>(list.Count);
         var touched = new HashSet<string>(StringComparer.Ordinal);
+        var old = before.DistinctBy(id).ToDictionary(id, StringComparer.Ordinal);
 
         foreach (var item in list)
         {
@@ -434,7 +436,7 @@ public sealed class BlowHistory
             // kept.
             if (replacement is not null)
             {
-                applied.Add(replacement);
+                applied.Add(old.TryGetValue(id(item), out var was) ? Keep(item, was, replacement, copy) : replacement);
             }
         }
 
@@ -451,6 +453,26 @@ public sealed class BlowHistory
         }
 
         return applied;
+    }
+
+    /// <summary>
+    /// A copy of <paramref name="changed"/> that keeps <paramref name="own"/>'s value of every
+    /// property the change left as <paramref name="before"/> had it, so an element that differs
+    /// from the cursor keeps its own position, size or ends where the edit touched others.
+    /// </summary>
+    private static T Keep<T>(T own, T before, T changed, Func<T, T> copy) where T : class
+    {
+        var kept = copy(changed);
+
+        foreach (var property in typeof(T).GetProperties())
+        {
+            if (property.CanWrite && object.Equals(property.GetValue(before), property.GetValue(changed)))
+            {
+                property.SetValue(kept, property.GetValue(own));
+            }
+        }
+
+        return kept;
     }
 
     /// <summary>

@@ -99,6 +99,22 @@ public class EngineTests
     }
 
     [Fact]
+    public void History_rebase_keeps_the_earlier_move_of_the_node_it_relabels()
+    {
+        var history = new BlowHistory();
+        var nodes = new List<BlowNode> { Node("a") };
+        history.Capture(nodes, [], BlowViewport.Identity, "start");
+        nodes[0].Position = new BlowXYPosition(50, 0);
+        history.Capture(nodes, [], BlowViewport.Identity, "move");
+        nodes[0].Label = "A";
+
+        Assert.True(history.Rebase(nodes, [], BlowViewport.Identity));
+        Assert.True(history.CanUndo);
+        var undone = history.Undo()!;
+        Assert.Equal((BlowXYPosition.Zero, "A"), (undone.Nodes[0].Position, undone.Nodes[0].Label));
+    }
+
+    [Fact]
     public void Svg_export_draws_nodes_edges_and_markers()
     {
         var svg = BlowSvgExport.ToSvg([Node("a", 0, 0), Node("b", 300, 0)], [Edge("ab", "a", "b")]);
