@@ -12,7 +12,8 @@ public sealed class BitAiConversation {
     /// Bumped on every Touch with Interlocked, so concurrent changes are never lost from the count.
     /// </summary>
     private int _version;
-    private Action<BitAiConversation>? Changed;
+    /// <summary>Raised after a message is added or removed, the title is set, or an artifact or run is added or changes.</summary>
+    public event Action<BitAiConversation>? Changed;
     private readonly object _gate = new(); // guards _messages mutation + snapshot read
     /// <summary>
     /// The array is never mutated in place; writers swap in a new array under _gate, so readers can

@@ -38,6 +38,18 @@ public class ChatSessionTests
     }
 
     [Fact]
+    public async Task The_conversation_tells_its_listeners_when_a_prompt_is_added()
+    {
+        await using var session = Session(new ScriptedTransport().Reply("Hello"));
+        var changes = 0;
+        session.Conversation.Changed += _ => changes++;
+
+        await session.SubmitAsync("Hi there", null);
+
+        Assert.Equal(3, changes); // the prompt, its title and the reply
+    }
+
+    [Fact]
     public async Task Stop_cancels_the_running_reply()
     {
         var transport = new ScriptedTransport();
