@@ -108,8 +108,9 @@ public class BevToolsComponentsPanel : BevToolsTab
 
     private void OnKeyDown(KeyboardEventArgs e)
     {
-        // Reset on every key so that only the navigation keys handled below suppress the browser
-        // default, such as scrolling. Typing and Tab keep their normal behavior.
+        // Reset on every key so that only the navigation keys handled below highlight the selection.
+        // Their browser default, such as scrolling, is held back by bit-bevtools.js as the key is
+        // pressed; a flag rendered here would only apply to the next key.
         _preventDefault = false;
         if (_visible.Count == 0) return;
         // The result is -1 when the selected component is not in the visible rows, or when nothing
@@ -252,7 +253,6 @@ public class BevToolsComponentsPanel : BevToolsTab
         builder.AddAttribute(44, "role", "tree");
         builder.AddAttribute(45, "aria-label", "Component tree");
         builder.AddAttribute(46, "onkeydown", EventCallback.Factory.Create<KeyboardEventArgs>(this, OnKeyDown));
-        builder.AddEventPreventDefaultAttribute(47, "onkeydown", _preventDefault);
 
         if (_visible.Count == 0)
         {

@@ -56,6 +56,11 @@ export function attach(dotnet, options) {
         } else if ((e.ctrlKey || e.metaKey) && e.key.toLowerCase() === 'k' && document.querySelector('.bev-panel')) {
             e.preventDefault();
             invoke('OpenPalette');
+        } else if (['ArrowUp', 'ArrowDown', 'ArrowLeft', 'ArrowRight', 'Home', 'End'].includes(e.key)
+            && e.target.closest && e.target.closest('[data-bevtools] [role=tree]')) {
+            // The component tree moves its selection on these keys; a flag the panel renders would only hold back
+            // the next key, so their scrolling is held back here, and Tab and typing keep theirs.
+            e.preventDefault();
         }
     }, true);
 
